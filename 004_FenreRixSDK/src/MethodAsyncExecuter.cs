@@ -1,0 +1,51 @@
+using System;
+using System.Management.Automation.Runspaces;
+using System.Threading;
+using System.Windows.Forms;
+using FenreRix.Engine.Shell;
+
+namespace FenreRix.SDK {
+    internal class MethodAsyncExecuter
+    {
+        private readonly MethodInvoker _action;
+        /// <summary>
+        /// Volatile because the worker sets it and the UI thread polls it.
+        /// </summary>
+        private volatile bool _finished;
+        public MethodAsyncExecuter(MethodInvoker action)
+        {
+            _finished = false;
+            _action = action;
+        }
+
+        private void BeginExecute()
+        {
+            MonadShell.CreateDefaultRunspace(false);
+            using (Runspace.DefaultRunspace)
+            {
+            _action();
+                EndExecute();
+            }
+        }
+
+        private void EndExecute()
+        {
+            _finished = true;
+        }
+
+        internal void Execute()
+        {
+            if (_finished) { throw new InvalidOperationException(); }
+            // The action runs on a pool thread; this thread only polls, so the runspace is created
+            // and disposed on the worker, not the UI thread.
+            ThreadPool.QueueUserWorkItem(s => BeginExecute());
+            // Waits by polling every 100 ms while pumping UI messages, so the window stays
+            // responsive.
+            while (!_finished)
+            {
+                Application.DoEvents();
+                Thread.Sleep(100);
+            }
+        }
+    }
+}

@@ -1,0 +1,142 @@
+namespace FenreRix.Configuration.Utils
+{
+    using System;
+    using System.Threading;
+
+    public class UpdateInfo 
+    {
+        private Version m_ProductVersion;
+
+        public Version ProductVersion
+        {
+            get { return m_ProductVersion; }
+            set { m_ProductVersion = value; }
+        }
+
+        private string m_UpdateUrl;
+
+        public string UpdateUrl
+        {
+            get { return m_UpdateUrl; }
+            set { m_UpdateUrl = value; }
+        }
+    }
+	
+	public class ProductUpdater : IDisposable
+	{
+        private IDownloader m_Downloader;
+        private SettingsManager m_Settings;
+
+        public ProductUpdater(SettingsManager settings, IDownloader downloader)
+        {
+            m_Settings = settings;
+            m_Downloader = downloader;
+        }
+
+        ~ProductUpdater()
+        {
+            Dispose(false);
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+
+            GC.SuppressFinalize(this);
+        }
+
+        public UpdateInfo CheckForUpdate()
+        {
+            IContainer version = (IContainer)m_Settings[SettingsManager.ID_VERSION];
+
+            m_Downloader.DownloadFile(new Uri("http://downloads.example/powergui/update.xml"), ProductFolder.UPDATE_MANIFEST);
+
+            XML.XMLConfiguration config = XMLSettingsManager.LoadConfiguration(ProductFolder.UPDATE_MANIFEST);
+
+            IContainer updates = (IContainer)XMLSettingsManager.GetItem(SettingsManager.ID_VERSION, config);
+			
+            return new UpdateInfo()
+            {
+                ProductVersion = new Version((string)((IContainsValue)updates).Value),
+                UpdateUrl = (string)((IContainsValue)((IEasyContainer)updates).Items[0]).Value
+            };
+		}
+
+        protected virtual void Dispose(bool dispose)
+        {
+            if (dispose)
+            {
+                m_Settings = null;
+
+                if (m_Downloader != null && m_Downloader.IsBusy)
+                {
+                    m_Downloader.CancelAsync();
+                }
+                
+                if (m_Downloader != null)
+                {
+                    m_Downloader.Dispose();
+                }
+                m_Downloader = null;
+            }
+        }
+    }
+
+    public class ProductUpdaterAsync : ProductUpdaterBase 
+    {
+        public UpdateInfo updateInfo;
+        private IDownloader m_Downloader;
+        private SettingsManager m_Settings;
+
+        public ProductUpdaterAsync(SettingsManager settings, IDownloader downloader)
+        {
+            m_Settings = settings;
+            m_Downloader = downloader;
+        }
+
+        public void BeginUpdate()
+        {
+            Start(new ThreadStart(run));
+        }
+
+        private void run()
+        {
+            lock (m_SyncObj)
+            {
+                m_StartedEvent.Set();
+                
+                run_1();
+                if (!m_Stop)
+                {
+                    SetComplete();
+                }
+            }
+        }
+
+        private void run_1()
+        {
+            using (m_Settings.Logger.LogScope())
+            {
+                try
+                {
+                    IContainer version = (IContainer)m_Settings[SettingsManager.ID_VERSION];
+
+                    m_Downloader.DownloadFile(new Uri("http://downloads.example/powergui/update.xml"), ProductFolder.UPDATE_MANIFEST);
+
+                    XML.XMLConfiguration config = XMLSettingsManager.LoadConfiguration(ProductFolder.UPDATE_MANIFEST);
+
+                    IContainer updates = (IContainer)XMLSettingsManager.GetItem(SettingsManager.ID_VERSION, config);
+
+                    updateInfo = new UpdateInfo()
+                    {
+                        ProductVersion = new Version((string)((IContainsValue)updates).Value),
+                        UpdateUrl = (string)((IContainsValue)((IEasyContainer)updates).Items[0]).Value
+                    };
+                }
+                catch (Exception)
+                {
+                }
+            }
+        }
+    }
+}

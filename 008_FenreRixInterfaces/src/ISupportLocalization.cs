@@ -1,0 +1,12 @@
+using System.Resources;
+
+namespace FenreRix.Interfaces
+{
+    public interface ISupportLocalization
+    {
+        /// <summary>
+        /// Applies localized resource strings to the implementer.
+        /// </summary>
+        void SetLocalizedStringResources();
+    }
+}
