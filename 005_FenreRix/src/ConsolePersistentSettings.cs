@@ -2,6 +2,7 @@ using System;
 using FenreRix.Configuration.XML;
 using Microsoft.Win32;
 using FenreRix.Engine.Shared;
+using FenreRix.ScriptEditor.Shared;
 
 namespace FenreRix
 {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using FenreRix.ScriptEditor.Shared;
 using System.Xml;
 using System.Collections.Generic;
 

@@ -1,6 +1,7 @@
 using System.Linq;
 using System;
 using System.IO;
+using FenreRix.ScriptEditor.Shared;
 using System.Xml.Serialization;
 using FenreRix.Configuration.XML;
 using FenreRix.Engine.Shared;
@@ -1123,9 +1124,9 @@ namespace FenreRix
                                           ? currentParameter.Type
                                           : p.Type;
 
-                        string[] value = MonadCommandParameter.GetStringArrayFromValuesOrValue(p.GetValuesAsStringArray(), type, p.Value_);
+                        string[] values = MonadCommandParameter.GetStringArrayFromValuesOrValue(p.GetValuesAsStringArray(), type, p.Value_);
 
-                        MonadCommandParameter param = new MonadCommandParameter(p.Name, value, type);
+                        MonadCommandParameter param = new MonadCommandParameter(p.Name, values, type);
 
                         if (evaluateAutoPrompt)
                         {

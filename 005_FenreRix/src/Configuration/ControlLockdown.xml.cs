@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using System.IO;
+using FenreRix.ScriptEditor.Shared;
 using FenreRix.Configuration.XML;
 
 namespace FenreRix.Configuration

@@ -2,6 +2,7 @@ namespace FenreRix.Configuration.Utils
 {
     using System;
     using System.Threading;
+    using FenreRix.ScriptEditor.Shared;
 
     public class UpdateInfo 
     {

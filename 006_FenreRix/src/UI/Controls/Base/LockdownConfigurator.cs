@@ -46,7 +46,7 @@ namespace FenreRix.UI.Controls.Base
         public static LockdownStatus GetLockDownStatus(ILocker obj)
         {
             // A control that is not registered defaults to visible and enabled.
-            LockdownStatus status = LockdownStatus.CanBeVisible | LockdownStatus.CanBeEnabled;
+            LockdownStatus status = LockdownStatus.Visible | LockdownStatus.Enabled;
             IsObjectContains(obj, ref status);
             return status;
         }
@@ -62,7 +62,7 @@ namespace FenreRix.UI.Controls.Base
 
         public static bool CanBeVisible(ILocker control)
         {
-            return (GetLockDownStatus(control) & LockdownStatus.CanBeVisible) == LockdownStatus.CanBeVisible;
+            return (GetLockDownStatus(control) & LockdownStatus.Visible) == LockdownStatus.Visible;
         }
 
         public static bool CanBeVisible( Guid id )
@@ -77,12 +77,12 @@ namespace FenreRix.UI.Controls.Base
 
         public static bool CanBeVisible(LockdownStatus ls)
         {
-            return (ls & LockdownStatus.CanBeVisible) == LockdownStatus.CanBeVisible;
+            return (ls & LockdownStatus.Visible) == LockdownStatus.Visible;
         }
 
         public static bool CanBeEnabled(LockdownStatus ls)
         {
-            return (ls & LockdownStatus.CanBeEnabled) == LockdownStatus.CanBeEnabled;
+            return (ls & LockdownStatus.Enabled) == LockdownStatus.Enabled;
         }
 
         public static void AddControlToLockdown(ILocker control, Guid id)
@@ -135,14 +135,14 @@ namespace FenreRix.UI.Controls.Base
 
 		private static LockdownStatus CorrectControl( ILocker control )
         {
-            var ls = LockdownStatus.CanBeVisible | LockdownStatus.CanBeEnabled;
+            var ls = LockdownStatus.Visible | LockdownStatus.Enabled;
             if (IsObjectContains(control, ref ls))
             {
                 // Lockdown only ever forces Visible or Enabled to false and never sets them back
                 // to true.
-                if (!GetAllowedValue(control, LockdownStatus.CanBeVisible))
+                if (!GetAllowedValue(control, LockdownStatus.Visible))
                     control.Visible = false;
-                if (!GetAllowedValue(control, LockdownStatus.CanBeEnabled))
+                if (!GetAllowedValue(control, LockdownStatus.Enabled))
                     control.Enabled = false;
             }
             return ls;
@@ -158,13 +158,13 @@ namespace FenreRix.UI.Controls.Base
                                                                                                                        // Setting Visible to false raises VisibleChanged
                                                                                                                        // again, but the second pass finds the control
                                                                                                                        // already hidden and sets the same value.
-                                                                                                                       if (!GetAllowedValue(e.Locker, LockdownStatus.CanBeVisible))
+                                                                                                                       if (!GetAllowedValue(e.Locker, LockdownStatus.Visible))
                                                                                                                            e.Locker.Visible = false;
                                                                                                                    });
 
         private static EventHandler<LockerEventArgs> _enabledChangedHandler = new EventHandler<LockerEventArgs>((sender, e) =>
                                                                                                                    {
-                                                                                                                       if (!GetAllowedValue(e.Locker, LockdownStatus.CanBeEnabled))
+                                                                                                                       if (!GetAllowedValue(e.Locker, LockdownStatus.Enabled))
                                                                                                                            e.Locker.Enabled = false;
                                                                                                                    });
     }

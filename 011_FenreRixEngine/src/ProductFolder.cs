@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+
+namespace FenreRix.ScriptEditor.Shared
+{
+    /// <summary>
+    /// The program's folders and the names of its files. The folders are read from the
+    /// environment on each use: user data under the user's application data folder, common data
+    /// under the common application data folder, and the execute folder where the program is.
+    /// </summary>
+    public static class ProductFolder
+    {
+        private const string FolderName = "ScriptEditor";
+
+        public static class SpecialFile
+        {
+            public const string Redirection = "Redirection.xml";
+            public const string OldRedirection = "Redirection.config";
+            public const string ConsoleConfig = "Console.xml";
+            public const string OldConsoleConfig = "Console.config";
+            public const string Lockdown = "ControlLockdown.xml";
+            public const string OldLockdown = "ControlLockdown.config";
+            public const string AdminLockdown = "ControlLockdown.Admin.xml";
+            public const string ConsolePersistent = "ConsolePersistent.xml";
+            public const string UpdateManifest = "update.xml";
+            public const string Log = "ScriptEditor.log";
+        }
+
+        public static class SpecialFolder
+        {
+            public const string PowerPacks = "PowerPacks";
+            public const string CommandsCache = "IntelliSenseCache";
+        }
+
+        public static class SpecialExtension
+        {
+            public const string Backup = ".bak";
+        }
+
+        public static string UserDataFolder
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), FolderName); }
+        }
+
+        public static string CommonDataFolder
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), FolderName); }
+        }
+
+        public static string ExecuteFolder
+        {
+            get { return Path.GetDirectoryName(typeof(ProductFolder).Assembly.Location); }
+        }
+
+        public static string CommandsPathCommon
+        {
+            get { return Path.Combine(CommonDataFolder, SpecialFolder.CommandsCache); }
+        }
+
+        public static string CommandsPathUser
+        {
+            get { return Path.Combine(UserDataFolder, SpecialFolder.CommandsCache); }
+        }
+
+        public static string ConsolePersistentConfig
+        {
+            get { return Path.Combine(UserDataFolder, SpecialFile.ConsolePersistent); }
+        }
+
+        /// <summary>
+        /// Where the product update check saves the downloaded manifest.
+        /// </summary>
+        public static string UPDATE_MANIFEST
+        {
+            get { return Path.Combine(UserDataFolder, SpecialFile.UpdateManifest); }
+        }
+
+        /// <summary>
+        /// The administrator's lockdown file, which can only take permissions away.
+        /// </summary>
+        public static string Console_Lockdown_AdminMode
+        {
+            get { return Path.Combine(CommonDataFolder, SpecialFile.AdminLockdown); }
+        }
+    }
+}

@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+namespace FenreRix
+{
+    /// <summary>
+    /// Small helpers and extension methods used across the configuration code. Not the
+    /// clipboard helper FenreRix.UI.Controls.Base.Utils.
+    /// </summary>
+    public static class Utils
+    {
+        /// <summary>
+        /// Raises the event, if it has handlers, with empty event data.
+        /// </summary>
+        public static void InvokeEx(EventHandler handler, object sender)
+        {
+            if (handler != null)
+            {
+                handler(sender, EventArgs.Empty);
+            }
+        }
+
+        /// <summary>
+        /// Returns false and leaves id as it was when the text is not a Guid.
+        /// </summary>
+        public static bool TryParseGuid(string text, ref Guid id)
+        {
+            Guid parsed;
+            if (text == null || !Guid.TryParse(text, out parsed))
+            {
+                return false;
+            }
+            id = parsed;
+            return true;
+        }
+
+        /// <summary>
+        /// A null sequence reads as an empty one.
+        /// </summary>
+        public static IEnumerable<T> Ensure<T>(this IEnumerable<T> items)
+        {
+            return items ?? Enumerable.Empty<T>();
+        }
+
+        public static List<T> ToEnsureList<T>(this IEnumerable<T> items)
+        {
+            return items.Ensure().ToList();
+        }
+
+        public static T[] ToEnsureArray<T>(this IEnumerable<T> items)
+        {
+            return items.Ensure().ToArray();
+        }
+
+        public static bool IsNullOrEmpty<T>(this IEnumerable<T> items)
+        {
+            return items == null || !items.Any();
+        }
+
+        /// <summary>
+        /// "True" or "False" in any case; anything else, and null, is false.
+        /// </summary>
+        public static bool ToBoolean(this string text)
+        {
+            bool result;
+            return bool.TryParse(text, out result) && result;
+        }
+
+        /// <summary>
+        /// Converts the text to T (an enum name or value, or any convertible type, nullable or
+        /// not). Text that does not convert gives default(T), which is null for a nullable T.
+        /// </summary>
+        public static T To<T>(this string text)
+        {
+            Type type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+            if (text == null)
+            {
+                return default(T);
+            }
+            try
+            {
+                return (T)(type.IsEnum
+                    ? Enum.Parse(type, text)
+                    : Convert.ChangeType(text, type, CultureInfo.InvariantCulture));
+            }
+            catch (Exception ex) when (ex is ArgumentException || ex is FormatException || ex is InvalidCastException || ex is OverflowException)
+            {
+                return default(T);
+            }
+        }
+
+        /// <summary>
+        /// The children of the container that are of type T; none for a null container.
+        /// </summary>
+        public static IEnumerable<T> EnsureGetSubItems<T>(this IContainer container)
+        {
+            return container == null ? Enumerable.Empty<T>() : container.Items.OfType<T>();
+        }
+    }
+}
