@@ -107,6 +107,7 @@ namespace FenreRix
             set { Set(ref m_Type, value, "Type"); }
         }
 
+        [XmlIgnore]
         public virtual object Value
         {
             get { return m_Value; }

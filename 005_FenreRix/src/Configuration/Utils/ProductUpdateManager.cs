@@ -91,6 +91,7 @@ namespace FenreRix.Configuration.Utils
   {
 
     private SettingsManager m_Settings;
+    private IDownloader m_Downloader;
 
     /// <summary>
     /// Комплекты для обновления
@@ -116,10 +117,11 @@ namespace FenreRix.Configuration.Utils
     public List<KeyValuePair<Guid, string>> ListChecked
     { get; protected set; }
 
-    public PowerPackUpdaterAsync(SettingsManager settings)
+    public PowerPackUpdaterAsync(SettingsManager settings, IDownloader downloader = null)
       : base()
     {
       m_Settings = settings;
+      m_Downloader = downloader;
       ListForCheck = new List<KeyValuePair<Guid, string>>();
       ListChecked = new List<KeyValuePair<Guid, string>>();
       PPInfo = new Dictionary<Guid, PowerPackInformation>();
@@ -251,7 +253,7 @@ namespace FenreRix.Configuration.Utils
           try
           {
             PowerPackInformation ppi = new PowerPackInformation(
-              PowerPackInformation.ReadPowerPackInformationFromURL(item.Value));
+              PowerPackInformation.ReadPowerPackInformationFromURL(item.Value, m_Downloader));
             if (ppi.Container != null)
             {
               PPInfo[item.Key] = ppi;
