@@ -7,7 +7,7 @@ namespace ActiproSoftware.UIStudio.Dock
 {
     /// <summary>
     /// The document and tool windows of one form. A host attaches it with
-    /// <c>new DockManager(form)</c> (after its BarManager, if any): it fills the rest of the form,
+    /// <c>new DockManager(form)</c>, before or after its BarManager: it fills the rest of the form,
     /// documents as tabs above and tool windows as tabs in a pane below, shown while any tool
     /// window is open. Windows are made with <c>new DocumentWindow(dockManager, key, text)</c> and
     /// <c>new ToolWindow(dockManager, key, text)</c>, their content is put in their Controls, and
