@@ -132,6 +132,7 @@ namespace ActiproSoftware.SyntaxEditor
         public IntelliPromptMemberListBox()
         {
             DrawMode = DrawMode.OwnerDrawFixed;
+            BackColor = SystemColors.Window;
             ItemHeight = 18;
             IntegralHeight = false;
         }

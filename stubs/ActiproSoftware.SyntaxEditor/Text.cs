@@ -117,7 +117,7 @@ namespace ActiproSoftware.SyntaxEditor
         }
     }
 
-    public class DocumentLineCollection : IEnumerable
+    public class DocumentLineCollection : ICollection
     {
         private readonly Document _document;
 
@@ -142,6 +142,15 @@ namespace ActiproSoftware.SyntaxEditor
         {
             for (int i = 0; i < Count; i++)
                 yield return this[i];
+        }
+
+        public object SyncRoot { get { return _document.SyncRoot; } }
+        public bool IsSynchronized { get { return false; } }
+
+        public void CopyTo(Array array, int index)
+        {
+            for (int i = 0; i < Count; i++)
+                array.SetValue(this[i], index + i);
         }
     }
 
