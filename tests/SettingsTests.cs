@@ -91,7 +91,7 @@ namespace ScriptEditor.Tests
 
         private class Extension : IPowerPackManagementExtension, IXMLPowerPackDataProvider
         {
-            public Guid ID { get; } = Guid.NewGuid();
+            public Guid ID { get; set; } = Guid.NewGuid();
             public void RemovePowerPack(Guid ppID) { }
             public XElement GetDataForPowerPack(Guid id) { return new XElement("pages", new XAttribute("pack", id)); }
             public void LoadDataFromPowerPack(XElement data, Guid id) { }

@@ -3,7 +3,10 @@ namespace FenreRix.Parts
    using System;
    using System.Collections.Generic;
 
-   interface IActionCollection
+   /// <summary>
+   /// Collects handlers to run later; ExecuteAndClear runs them and empties the collection.
+   /// </summary>
+   public interface IActionCollection
    {
       void AddToDo(EventHandler ev);
       void ExecuteAndClear();

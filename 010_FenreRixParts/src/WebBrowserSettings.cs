@@ -7,6 +7,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.Xml.Linq;
 using FenreRix.Parts.Properties;
+using FenreRix.Engine.Shared;
 using System.IO;
 
 namespace FenreRix.Parts
@@ -237,7 +238,7 @@ namespace FenreRix.Parts
                 RemoveItem(item);
             }
 
-            foreach (var item in types.GetItems())
+            foreach (var item in types.Ensure())
             {
                 index2FileObject.Add(new SerializebleKeyValuePair<NavigationID, IFileObject>(new NavigationID(item, TypeOfBinding.ByType, powerPacksIDs), fo));
             }

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using FenreRix.Controls;
+using FenreRix.ScriptEditor.Shared;
 using System.IO;
 
 namespace FenreRix.Parts
@@ -52,7 +53,7 @@ namespace FenreRix.Parts
             }
         }
 
-        bool IWebDataProvider.IsPowerGUIURL(Uri uri)
+        public bool IsPowerGUIURL(Uri uri)
         {
             // Matches the scheme text anywhere in the address, not only at its start.
             if (uri.ToString().Contains("powergui://"))

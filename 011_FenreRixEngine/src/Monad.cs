@@ -232,6 +232,34 @@ namespace FenreRix.Engine.Shell
     using FenreRix.Engine.Shared;
 
     /// <summary>
+    /// The PowerShell session of a run.
+    /// </summary>
+    public class MonadShell
+    {
+        /// <summary>
+        /// The key, in the extended properties of a result table's first column, of the list of
+        /// the objects the run returned (IList&lt;MonadObject&gt;).
+        /// </summary>
+        public const string MonadObjectsKey = "MonadObjects";
+    }
+
+    /// <summary>
+    /// An object a run returned.
+    /// </summary>
+    public class MonadObject
+    {
+        public MonadObject(IEnumerable<string> objectType)
+        {
+            ObjectType = objectType.ToEnsureList();
+        }
+
+        /// <summary>
+        /// The names of the object's type and its base types, most derived first.
+        /// </summary>
+        public List<string> ObjectType { get; private set; }
+    }
+
+    /// <summary>
     /// The commands known to the PowerShell session, by name.
     /// </summary>
     public static class MonadCommandFactory

@@ -9,7 +9,7 @@ namespace FenreRix
 {
     public interface IIDItem
     {
-        Guid ID { get; }
+        Guid ID { get; set; }
     }
 
     /// <summary>
@@ -44,6 +44,14 @@ namespace FenreRix
     public class PowerPackInformation
     {
         public static readonly Guid ID_URL = new Guid("57cfbf18-35c6-46ad-b920-06af2ca1c997");
+
+        /// <summary>
+        /// The installed power pack's item; null when it is not installed.
+        /// </summary>
+        public static IItem GetItemByID(SettingsManager settings, Guid id)
+        {
+            return PowerPackUtils.GetPowerPackInfo(settings, id);
+        }
 
         public PowerPackInformation(IContainer container)
         {

@@ -22,6 +22,11 @@ namespace FenreRix
         public static readonly Guid ID_RESULTPART = new Guid("2fbf714d-9529-4047-9bd7-f50b9d4ab849");
         public static readonly Guid ID_POWERPACKS = new Guid("45223238-e8c8-47c7-9305-0be21d107608");
         public static readonly Guid ID_DIALOGSETTINGS = new Guid("d77679a0-5f42-4b6a-80d8-6aea0f97885b");
+        public static readonly Guid ID_WEBBROWSER_PART = new Guid("5ced1fde-6eb6-4acd-8c84-8d6d86bbd8bc");
+        /// <summary>
+        /// The root node of the navigation part's tree.
+        /// </summary>
+        public static readonly Guid ID_TREE_ROOT_NAME = new Guid("5dab6297-6988-40b8-a784-bc6744be7288");
 
         public const string NAME_VERSION = "Version";
         public const string NAME_HOSTTYPE = "Host";
@@ -97,6 +102,32 @@ namespace FenreRix
                 }
             }
             return null;
+        }
+
+        /// <summary>
+        /// The items from cfg's child down to the item with the id, that item last; empty if
+        /// cfg's tree has no such item below its root.
+        /// </summary>
+        public static List<ItemBase> GetItemList(Guid id, IContainer cfg)
+        {
+            List<ItemBase> path = new List<ItemBase>();
+            FindPath(id, cfg, path);
+            return path;
+        }
+
+        private static bool FindPath(Guid id, IContainer cfg, List<ItemBase> path)
+        {
+            foreach (IItem item in cfg.Items)
+            {
+                path.Add(item as ItemBase);
+                IContainer container = item as IContainer;
+                if (item.ID == id || (container != null && FindPath(id, container, path)))
+                {
+                    return true;
+                }
+                path.RemoveAt(path.Count - 1);
+            }
+            return false;
         }
 
         /// <summary>

@@ -92,6 +92,14 @@ namespace FenreRix
         }
 
         /// <summary>
+        /// True when both hold the same ids in any order; null reads as none.
+        /// </summary>
+        public static bool CompareTo(Guid[] first, Guid[] second)
+        {
+            return first.Ensure().OrderBy(x => x).SequenceEqual(second.Ensure().OrderBy(x => x));
+        }
+
+        /// <summary>
         /// The children of the container that are of type T; none for a null container.
         /// </summary>
         public static IEnumerable<T> EnsureGetSubItems<T>(this IContainer container)

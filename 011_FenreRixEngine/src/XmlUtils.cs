@@ -98,6 +98,14 @@ namespace FenreRix
         }
 
         /// <summary>
+        /// The item's name; empty for a missing item or name.
+        /// </summary>
+        public static string EnsureName(IItem item)
+        {
+            return item == null ? string.Empty : item.Name ?? string.Empty;
+        }
+
+        /// <summary>
         /// The value of item itemId in container containerId, read as a boolean; defaultValue when
         /// either is missing or the text is not a boolean.
         /// </summary>

@@ -13,7 +13,7 @@ namespace FenreRix.Parts.ViewModels
    using UI.WinForm.Controls;
    using Controls;
    using Properties;
-    using View;
+   using ScriptEditor.Shared;
     using Commands;
     using System.Windows.Forms;
     using System.Drawing;
