@@ -72,7 +72,7 @@ namespace FenreRix.Parts
 			// a trailing equal char will signal the line should continue on the next line.
 			if ((this.CurrentLineLength + EncodedValue.Length) >= 75)
 			{
-				sb.AppendLine("=");
+				sb.Append("=\r\n");
 				CurrentLineLength = 0;
 			}
 

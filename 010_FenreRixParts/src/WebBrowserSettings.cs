@@ -343,7 +343,7 @@ namespace FenreRix.Parts
 
         private static string GetSettingsFile(string pathBase)
         {
-            return Path.Combine(pathBase, @"Html\Settings.xml");
+            return Path.Combine(pathBase, "Html", "Settings.xml");
         }
 
         private static string GetHtmlDir(string pathBase)

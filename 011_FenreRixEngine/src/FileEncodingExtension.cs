@@ -12,8 +12,14 @@ namespace FenreRix.Engine.Shared
         };
 
         /// <summary>
-        /// The encoding the file's byte order mark names, or Encoding.Default when it has none;
-        /// leaves the stream just past the mark.
+        /// The system's default encoding, without a byte order mark (Mono's default is UTF-8 with
+        /// one).
+        /// </summary>
+        private static readonly Encoding s_Unmarked = Encoding.Default.GetPreamble().Length == 0 ? Encoding.Default : new UTF8Encoding(false);
+
+        /// <summary>
+        /// The encoding the file's byte order mark names, or the default encoding without a mark
+        /// when it has none; leaves the stream just past the mark.
         /// </summary>
         public static Encoding GetFileEncoding(this FileStream stream)
         {
@@ -21,7 +27,7 @@ namespace FenreRix.Engine.Shared
             stream.Position = 0;
             int read = stream.Read(start, 0, start.Length);
             Encoding encoding = s_WithPreamble.FirstOrDefault(x => x.GetPreamble().Length <= read
-                && x.GetPreamble().SequenceEqual(start.Take(x.GetPreamble().Length))) ?? Encoding.Default;
+                && x.GetPreamble().SequenceEqual(start.Take(x.GetPreamble().Length))) ?? s_Unmarked;
             stream.Position = encoding.GetPreamble().Length;
             return encoding;
         }

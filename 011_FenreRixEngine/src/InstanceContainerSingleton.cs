@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 
 namespace FenreRix
 {
@@ -48,15 +49,42 @@ namespace FenreRix
                     return (T)instance;
                 }
             }
-            Type[] types = typeof(T).Assembly.GetTypes()
-                .Where(x => x.IsClass && !x.IsAbstract && !x.ContainsGenericParameters && typeof(T).IsAssignableFrom(x)
-                    && x.GetConstructor(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
+            Type[] types = LoadableTypes(typeof(T).Assembly)
+                .Where(x => x.IsClass && !x.IsAbstract && !x.ContainsGenericParameters && Implements(x, typeof(T)))
                 .ToArray();
             if (types.Length != 1)
             {
                 throw new InvalidOperationException(string.Format("{0} classes implement {1}; register the one to use.", types.Length, typeof(T)));
             }
             return (T)Activator.CreateInstance(types[0], true);
+        }
+
+        private static bool Implements(Type type, Type service)
+        {
+            try
+            {
+                return service.IsAssignableFrom(type)
+                    && type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null;
+            }
+            catch (TypeLoadException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The assembly's types less those that cannot be loaded here (WPF's under Mono).
+        /// </summary>
+        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                return ex.Types.Where(x => x != null);
+            }
         }
     }
 }
