@@ -398,8 +398,7 @@ namespace FenreRix.ScriptEditor.Shared {
                     var root = PSSyntaxEditorSnippetProvider.CreateSnippetFolder(
                         String.IsNullOrEmpty(snippetsBranch)
                             ? ProductFolder.PGSnippetPath
-                            : Path.GetDirectoryName(Application.ExecutablePath) + @"\snippets\" +
-                              snippetsBranch + @"\");
+                            : Path.Combine(ProductFolder.PGSnippetPath, snippetsBranch));
 
                     IntelliPrompt.CodeSnippets.ShowInsertSnippetPopup(Caret.Offset, Resources.PROMPT_SNIPP_INSERT, root,
                         CodeSnippetTypes.Expansion);

@@ -24,12 +24,14 @@ namespace FenreRix.ScriptEditor.Shared
             public const string ConsolePersistent = "ConsolePersistent.xml";
             public const string UpdateManifest = "update.xml";
             public const string Log = "ScriptEditor.log";
+            public const string EditorWorkSpace = "WorkSpace.xml";
         }
 
         public static class SpecialFolder
         {
             public const string PowerPacks = "PowerPacks";
             public const string CommandsCache = "IntelliSenseCache";
+            public const string Snippets = "snippets";
         }
 
         public static class SpecialExtension
@@ -60,6 +62,23 @@ namespace FenreRix.ScriptEditor.Shared
         public static string CommandsPathUser
         {
             get { return Path.Combine(UserDataFolder, SpecialFolder.CommandsCache); }
+        }
+
+        /// <summary>
+        /// The folders the editor's code snippets are read from, separated by ";": the snippets
+        /// that ship beside the program.
+        /// </summary>
+        public static string PGSnippetPath
+        {
+            get { return Path.Combine(ExecuteFolder, SpecialFolder.Snippets); }
+        }
+
+        /// <summary>
+        /// The editor's workspace file (breakpoints kept between sessions).
+        /// </summary>
+        public static string EditorWorkSpace
+        {
+            get { return Path.Combine(UserDataFolder, SpecialFile.EditorWorkSpace); }
         }
 
         public static string ConsolePersistentConfig
