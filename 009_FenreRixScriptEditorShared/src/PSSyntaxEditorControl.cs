@@ -521,7 +521,7 @@ namespace FenreRix.ScriptEditor.Shared {
         public string TextAsHtml {
             get {
                 return Document.GetTextAsHtml(HtmlExportType.IncludeCssClasses,
-                    LineTerminator.CrLf, GetHTMLTitle());
+                    LineTerminator.CarriageReturnNewline, GetHTMLTitle());
             }
         }
 
@@ -531,7 +531,7 @@ namespace FenreRix.ScriptEditor.Shared {
         /// <returns>The text as RTF.</returns>
         public string TextAsRtf {
             get {
-                return Document.GetTextAsRtf(Font, LineTerminator.CrLf);
+                return Document.GetTextAsRtf(Font, LineTerminator.CarriageReturnNewline);
             }
         }
 
@@ -639,7 +639,7 @@ namespace FenreRix.ScriptEditor.Shared {
 
             if (SelectedView.Selection.Length > 0) {
                 html = "<pre>" + Document.GetSubstringAsHtml(HtmlExportType.ExportSelection, SelectedView.Selection.FirstOffset,
-                            SelectedView.Selection.Length, LineTerminator.CrLf,
+                            SelectedView.Selection.Length, LineTerminator.CarriageReturnNewline,
                             GetHTMLTitle()) + "</pre>";
             }
             else {
@@ -657,7 +657,7 @@ namespace FenreRix.ScriptEditor.Shared {
             string rtf = string.Empty;
 
             if (SelectedView.Selection.Length > 0) {
-                rtf = Document.GetSubstringAsRtf(Font, SelectedView.Selection.FirstOffset, SelectedView.Selection.Length, LineTerminator.CrLf);
+                rtf = Document.GetSubstringAsRtf(Font, SelectedView.Selection.FirstOffset, SelectedView.Selection.Length, LineTerminator.CarriageReturnNewline);
             }
             else {
                 rtf = TextAsRtf;
@@ -702,7 +702,7 @@ namespace FenreRix.ScriptEditor.Shared {
             UpdateParsingEnabled(Filename);
         }
 
-        private void UpdateParsingEnabled(string filename) {
+        protected override void UpdateParsingEnabled(string filename) {
             // Parsing is on for untitled documents and .ps1, .psd1 or .psm1 files, in any letter
             // case. Syntax checking follows it.
             ParsingEnabled = String.IsNullOrEmpty(filename) || (new[] {".ps1", ".psd1", ".psm1"}.Contains(Path.GetExtension(filename).ToLower()));
@@ -1010,11 +1010,11 @@ namespace FenreRix.ScriptEditor.Shared {
                     if (ts.GoToPreviousToken(2)) {
                         if (ts.Token.Key == "NetClassStatic") {
                             var netClassSignature = ts.TokenText.ToLower();
-                            PopulateMemberListWithMethods(netClassSignature, IntelliPromptTypeMemberFlags.StaticKeyword);
+                            PopulateMemberListWithMethods(netClassSignature, IntelliPromptTypeMemberFlags.Static);
                         }
                         else if (ts.Token.Key == "CloseSquareBraceToken" &&
                                  ts.ReadTokenReverse().Key == "OpenSquareBraceToken" && ts.ReadTokenReverse().Key == "NetClassStatic") {
-                            PopulateMemberListWithMethods("system.array", IntelliPromptTypeMemberFlags.StaticKeyword);
+                            PopulateMemberListWithMethods("system.array", IntelliPromptTypeMemberFlags.Static);
                         }
                     }
                     break;
@@ -1588,8 +1588,7 @@ namespace FenreRix.ScriptEditor.Shared {
                 var typ = MemberListPopulator.GetTypeBySignature(netClassSignature);
                 if (typ != null) {
                     IntelliPrompt.MemberList.AddReflectionForTypeMembers(typ,
-                        IntelliPromptTypeMemberFlags.IncludeInherited | IntelliPromptTypeMemberFlags.IncludeMethods |
-                        IntelliPromptTypeMemberFlags.IncludeDuplicateNames | IntelliPromptTypeMemberFlags.IncludePublicAccess |
+                        IntelliPromptTypeMemberFlags.Method | IntelliPromptTypeMemberFlags.Public |
                         instanceType);
 
                     // The cache entry is created only after reflection, so a type that fails to
@@ -1600,7 +1599,7 @@ namespace FenreRix.ScriptEditor.Shared {
                         var memberInfo = (MemberInfo)it.Tag;
                         if (memberInfo != null) {
                             it.Description = GetNetMemberTooltip(memberInfo,
-                                instanceType == IntelliPromptTypeMemberFlags.StaticKeyword
+                                instanceType == IntelliPromptTypeMemberFlags.Static
                                     ? BindingFlags.Static
                                     : BindingFlags.Instance);
                             PSCommandISense.StaticMembersCache[netClassSignature].Add(it);
@@ -1974,10 +1973,10 @@ namespace FenreRix.ScriptEditor.Shared {
                     }
                     if (ts.Token.Key == "NetClassStatic") {
                         var netClassSignature = ts.TokenText.ToLower();
-                        PopulateMemberListWithMethods(netClassSignature, IntelliPromptTypeMemberFlags.StaticKeyword);
+                        PopulateMemberListWithMethods(netClassSignature, IntelliPromptTypeMemberFlags.Static);
                     }
                     else if (ts.Token.StartOffset > 2 && Document.GetSubstring(ts.Token.StartOffset - 1, 2) == "[]") {
-                        PopulateMemberListWithMethods("system.array", IntelliPromptTypeMemberFlags.StaticKeyword);
+                        PopulateMemberListWithMethods("system.array", IntelliPromptTypeMemberFlags.Static);
                     }
                     // The stream is reset to the caret so the word completion below measures the
                     // token actually under the caret.

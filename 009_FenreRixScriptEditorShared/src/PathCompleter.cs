@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using ActiproSoftware.SyntaxEditor;
 using System.Threading;
+using FenreRix.ScriptEditor.Shared.Editor.Intellisense;
 
 namespace FenreRix.ScriptEditor.Shared
 {

@@ -34,6 +34,24 @@ namespace FenreRix.ScriptEditor.Shared
             get { return SupportedLanguage.Xml; }
         }
 
+        /// <summary>
+        /// Puts the selection inside an XML comment.
+        /// </summary>
+        public override void CommentSelection()
+        {
+            SelectedView.ReplaceSelectedText(DocumentModificationType.ReplaceText, "<!--" + SelectedView.SelectedText + "-->");
+        }
+
+        /// <summary>
+        /// Takes the comment marks off a selection that is one XML comment.
+        /// </summary>
+        public override void UnCommentSelection()
+        {
+            string text = SelectedView.SelectedText.Trim();
+            if (text.StartsWith("<!--") && text.EndsWith("-->") && text.Length >= 7)
+                SelectedView.ReplaceSelectedText(DocumentModificationType.ReplaceText, text.Substring(4, text.Length - 7));
+        }
+
         #region SyntaxLanguage
 
         protected override void LoadLanguage()

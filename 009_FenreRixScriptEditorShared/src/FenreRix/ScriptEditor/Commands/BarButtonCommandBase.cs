@@ -74,7 +74,7 @@ namespace FenreRix.ScriptEditor.Commands
 
         public void SetSDKState(bool bEnabled)
         {
-            _customerState = bEnabled ? CommandState.Enabled : CommandState.Disabled;
+            _customerState = bEnabled ? CommandState.VisibleEnabled : CommandState.VisibleNotEnabled;
             if (SDKStateModified != null)
                 SDKStateModified(this, EventArgs.Empty);
         }
@@ -148,10 +148,9 @@ namespace FenreRix.ScriptEditor.Commands
             IContainsCommands cmd = Recievers.Where(x => (((ISupportActived)x).IsActivated || x == DefaultReciever)).FirstOrDefault();
             // A command with no receivers is enabled by default.
             CommandState result = (cmd != null && cmd.CanExecute(FullName)) || Recievers.Count() == 0 ?
-                CommandState.Enabled :
-                CommandState.Disabled;
-            // Attribute states are OR-ed into the result as flags. This throws if the dictionary
-            // is null, and nothing shown ever assigns it.
+                CommandState.VisibleEnabled :
+                CommandState.VisibleNotEnabled;
+            // Attribute states are OR-ed into the result as flags.
             return Attribute2CommandState.Aggregate(result, (acc, y) => acc | y.Value);
         }
     }
