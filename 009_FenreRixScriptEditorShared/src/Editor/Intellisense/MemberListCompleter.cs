@@ -331,7 +331,7 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
                 // as long as the assembly array.
                 IntelliPromptNamespaceAndTypeFlags[] namespaceAndTypeFlags = new IntelliPromptNamespaceAndTypeFlags[assemblies.Length];
                 for (int i = 0; i < namespaceAndTypeFlags.Length; i++)
-                    namespaceAndTypeFlags[i] = IntelliPromptNamespaceAndTypeFlags.All;
+                    namespaceAndTypeFlags[i] = IntelliPromptNamespaceAndTypeFlags.PublicAccess | IntelliPromptNamespaceAndTypeFlags.StaticKeyword | IntelliPromptNamespaceAndTypeFlags.AlwaysUseFriendlyTypeName;
                 
                 try
                 {
