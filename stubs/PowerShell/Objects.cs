@@ -29,6 +29,7 @@ namespace System.Management.Automation
     {
         readonly object _base;
         readonly string _text;
+        readonly bool _remote;
         Collection<string> _typeNames;
         List<PSMemberInfo> _members;
 
@@ -44,6 +45,7 @@ namespace System.Management.Automation
             _base = baseObject;
             _typeNames = new Collection<string>(typeNames.ToList());
             _text = text;
+            _remote = true;
             _members = members;
             foreach (var m in members) m.Owner = this;
         }
@@ -99,6 +101,17 @@ namespace System.Management.Automation
         public PSObject Copy() => new PSObject(_base, TypeNames, _text, AllMembers.Select(m => m.Copy()).ToList());
 
         public override string ToString() => _text ?? _base.ToString();
+
+        /// <summary>Compares base objects; objects rebuilt from the helper compare by type names and text.</summary>
+        public override bool Equals(object obj)
+        {
+            var other = obj as PSObject;
+            if (_remote && other != null && other._remote)
+                return ToString() == other.ToString() && TypeNames.SequenceEqual(other.TypeNames);
+            return !_remote && BaseObject.Equals(other != null ? other.BaseObject : obj);
+        }
+
+        public override int GetHashCode() => _remote ? (ToString() ?? "").GetHashCode() : BaseObject.GetHashCode();
     }
 
     /// <summary>The members of one PSObject of one kind, found by name without regard to case.</summary>

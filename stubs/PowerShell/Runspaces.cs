@@ -178,7 +178,7 @@ namespace System.Management.Automation.Runspaces
         internal Pipeline CreateNestedOrTopPipeline() => Debugger.InBreakpoint ? CreateNestedPipeline() : CreatePipeline();
 
         /// <summary>The top-level pipeline that is running, or null (non-public in Windows PowerShell too).</summary>
-        private Pipeline GetCurrentlyRunningPipeline()
+        internal Pipeline GetCurrentlyRunningPipeline()
         {
             lock (_lock) return _running;
         }

@@ -90,8 +90,9 @@ namespace PowerShellHost
                     else Task.Run(() => RunPipeline(m, false));
                     break;
                 case "stop":
-                    if (_stop != null) _stop.Queue.Add(new JsonObject { ["op"] = "reply", ["value"] = "Stop" });
                     if (_pipes.TryGetValue((int)m["pipe"], out var p)) p.StopAsync();
+                    // stopped at a breakpoint: let the run go on, so that it sees the stop
+                    if (_stop != null) _stop.Queue.Add(new JsonObject { ["op"] = "reply", ["value"] = "Continue" });
                     break;
                 case "close":
                     try { Rs?.Close(); } catch { }
