@@ -92,11 +92,11 @@ namespace FenreRix.ScriptEditor.Shared
 
             //Copy the template and schema files to the temp folder
             string sFile_URI_1 = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, templateName);
-            string sPath_URI_1 = System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP"), sGUID);
-            string sFile_URI_2 = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, templateSchFile);
+            string sPath_URI_1 = System.IO.Path.Combine(System.IO.Path.GetTempPath(), sGUID);
+            string sFile_URI_2 = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, schFile);
             // The schema keeps a fixed temp name and is overwritten on every call, so all
             // generated pages share one copy.
-            string sPath_URI_2 = System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP"), schFile);
+            string sPath_URI_2 = System.IO.Path.Combine(System.IO.Path.GetTempPath(), templateSchFile);
 
             File.Copy(sFile_URI_1, sPath_URI_1);
             File.Copy(sFile_URI_2, sPath_URI_2, true);
