@@ -1,9 +1,9 @@
 // Stand-in for Windows PowerShell's System.Management.Automation: the connection to the helper
 // program (PowerShellHost/PowerShellHost.dll beside this assembly, run with `dotnet`), which holds the
 // real PowerShell runspace. One JSON object a line each way (see the helper's Program.cs): ops and
-// replies go out; answers ("re"), pipeline events ("ev") and calls ("req") to the host and the
-// debugger come back. Calls are served on pool threads, so the reader keeps reading while the
-// debugger is stopped and nested pipelines run.
+// replies go out; answers ("re"), pipeline events ("ev") and calls ("req") to the host, the debugger
+// and this side's objects (ObjectBridge) come back. Calls are served on pool threads, so the reader
+// keeps reading while the debugger is stopped and nested pipelines run.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
@@ -121,6 +121,7 @@ namespace System.Management.Automation
                 {
                     var m = Json.Parse(line) as Dictionary<string, object>;
                     if (m == null) continue;
+                    if (line.Contains("\"sb\"")) Own(m);
                     if (m.ContainsKey("re")) Answer(m);
                     else if (m.ContainsKey("ev")) Event(m);
                     else if (m.ContainsKey("req")) ThreadPool.QueueUserWorkItem(_ => Serve(m));
@@ -135,6 +136,18 @@ namespace System.Management.Automation
             lock (_pipes) pipes = _pipes.Values.ToList();
             foreach (var p in pipes) p.Post(new Dictionary<string, object> { ["ev"] = "state", ["state"] = "Failed" });
             _runspace?.HelperExited();
+        }
+
+        /// <summary>Marks the session's script blocks in a message as this helper's, so that they run here.</summary>
+        void Own(object node)
+        {
+            if (node is Dictionary<string, object> d)
+            {
+                object k;
+                if (d.TryGetValue("k", out k) && (k as string) == "sb") d["c"] = this;
+                foreach (var v in d.Values.ToList()) Own(v);
+            }
+            else if (node is List<object> l) foreach (var v in l) Own(v);
         }
 
         void Answer(Dictionary<string, object> m)
@@ -164,6 +177,11 @@ namespace System.Management.Automation
                         var bp = (Breakpoint)Wire.ToValue(m["bp"]);
                         var type = (BreakpointUpdateType)Enum.Parse(typeof(BreakpointUpdateType), (string)m["type"]);
                         _runspace.Debugger.RaiseBreakpointUpdated(new BreakpointUpdatedEventArgs(bp, type, (int)(long)m["count"]));
+                        break;
+                    case "get": case "set": case "call": case "index": case "enum": case "new":
+                        Interlocked.Increment(ref _runspace.BridgeDepth);
+                        try { reply["value"] = ObjectBridge.Serve(m); }
+                        finally { Interlocked.Decrement(ref _runspace.BridgeDepth); }
                         break;
                     default: reply["value"] = HostBridge.Serve(_runspace.Host, m); break;
                 }

@@ -174,8 +174,11 @@ namespace System.Management.Automation.Runspaces
             return p;
         }
 
-        /// <summary>A nested pipeline while stopped at a breakpoint, otherwise a top-level one.</summary>
-        internal Pipeline CreateNestedOrTopPipeline() => Debugger.InBreakpoint ? CreateNestedPipeline() : CreatePipeline();
+        /// <summary>Calls from the session to this side's objects being served now (ObjectBridge).</summary>
+        internal int BridgeDepth;
+
+        /// <summary>A nested pipeline while stopped at a breakpoint or serving the session's call, otherwise a top-level one.</summary>
+        internal Pipeline CreateNestedOrTopPipeline() => Debugger.InBreakpoint || BridgeDepth > 0 ? CreateNestedPipeline() : CreatePipeline();
 
         /// <summary>The top-level pipeline that is running, or null (non-public in Windows PowerShell too).</summary>
         internal Pipeline GetCurrentlyRunningPipeline()
@@ -480,7 +483,7 @@ namespace System.Management.Automation.Runspaces
             Runspace.Helper.Send(new Dictionary<string, object>
             {
                 ["op"] = "invoke", ["pipe"] = _id, ["nested"] = IsNested, ["cmds"] = cmds, ["history"] = AddToHistory,
-                ["input"] = _input.Items.Count == 0 ? null : _input.Items.Select(Wire.FromValue).ToList()
+                ["input"] = _input.Items.Count == 0 ? null : _input.Items.Select(x => Wire.FromValue(x)).ToList()
             });
             _input.Close();
         }

@@ -154,10 +154,15 @@ namespace System.Management.Automation
         public CommandOrigin CommandOrigin => CommandOrigin.Runspace;
     }
 
-    /// <summary>Script text that PowerShell parses (in the helper program) when it is created.</summary>
+    /// <summary>
+    /// Script text that PowerShell parses (in the helper program) when it is created; or a script block
+    /// of a session (Helper, Handle), which runs in that session (nested while it waits for this side).
+    /// </summary>
     public class ScriptBlock
     {
         readonly string _text;
+        internal HelperConnection Helper;
+        internal int Handle;
         internal ScriptBlock(string text) { _text = text; }
 
         /// <summary>Throws ParseException (IncompleteParseException for input that needs more lines) with PowerShell's message.</summary>
@@ -170,6 +175,14 @@ namespace System.Management.Automation
         /// <summary>Runs the script in the default runspace (a nested pipeline while stopped at a breakpoint).</summary>
         public Collection<PSObject> Invoke(params object[] args)
         {
+            if (Helper != null)
+            {
+                var r = Helper.Ask(new Dictionary<string, object>
+                {
+                    ["op"] = "sb", ["h"] = Handle, ["a"] = (args ?? new object[0]).Select(a => Wire.FromValue(a, true)).ToList()
+                });
+                return new Collection<PSObject>(((List<object>)r["value"]).Select(Wire.ToPSObject).ToList());
+            }
             var rs = Runspaces.Runspace.DefaultRunspace ?? throw new PSInvalidOperationException("There is no runspace to run the script in.");
             var p = rs.CreateNestedOrTopPipeline();
             var cmd = new Runspaces.Command(_text, true);

@@ -1,6 +1,7 @@
 // Stand-in for Windows PowerShell's System.Management.Automation: rebuilds the values the helper
 // program sends (see its Wire.cs for the shapes) as PSObjects, error records, invocation infos,
-// exceptions, session items and breakpoints; and turns plain values into that form to send them.
+// exceptions, session items and breakpoints; and turns plain values into that form to send them, and
+// other objects into live objects of this side (ObjectBridge).
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
@@ -29,7 +30,8 @@ namespace System.Management.Automation
             switch (S(o, "k"))
             {
                 case "p": return Plain(S(o, "t"), S(o, "v"), Get(o, "e"));
-                case "sb": return new ScriptBlock(S(o, "v"));
+                case "sb": return new ScriptBlock(S(o, "v")) { Helper = Get(o, "c") as HelperConnection, Handle = I(o, "h") };
+                case "r": return ObjectBridge.Target(I(o, "h"));
                 case "x": return Special(o);
             }
             var members = new List<PSMemberInfo>();
@@ -61,6 +63,7 @@ namespace System.Management.Automation
                 case "System.DateTime": return DateTime.Parse(v, c, DateTimeStyles.RoundtripKind);
                 case "System.TimeSpan": return TimeSpan.Parse(v, c);
                 case "System.Guid": return new Guid(v);
+                case "System.Drawing.Color": return v.StartsWith("#") ? Drawing.Color.FromArgb(int.Parse(v.Substring(1), NumberStyles.HexNumber)) : Drawing.Color.FromName(v);
             }
             var type = Type.GetType(t);
             if (e != null) return type != null && type.IsEnum ? Enum.ToObject(type, (long)e) : (object)v;
@@ -201,12 +204,20 @@ namespace System.Management.Automation
             };
         }
 
-        /// <summary>A value to send: plain values, lists, dictionaries and script blocks; any other object by its text.</summary>
-        internal static object FromValue(object v)
+        /// <summary>
+        /// A value to send: plain values (enums and colours too), arrays, lists, dictionaries and script blocks;
+        /// any other object (live: also lists and dictionaries but arrays) as a live object of this side.
+        /// </summary>
+        internal static object FromValue(object v, bool live = false)
         {
             if (v is PSObject p) v = p.BaseObject is PSCustomObject ? p.ToString() : p.BaseObject;
             if (v == null) return null;
+            if (v == ObjectBridge.Void) return new Dictionary<string, object> { ["k"] = "void" };
             if (v is SwitchParameter sw) v = sw.IsPresent;
+            if (v is Enum)
+                return new Dictionary<string, object> { ["k"] = "p", ["t"] = v.GetType().FullName, ["v"] = v.ToString(), ["e"] = System.Convert.ToInt64(v) };
+            if (v is Drawing.Color c)
+                return new Dictionary<string, object> { ["k"] = "p", ["t"] = "System.Drawing.Color", ["v"] = c.IsNamedColor ? c.Name : "#" + c.ToArgb().ToString("X8") };
             if (v is string || v is bool || v is char || v is DateTime || v is TimeSpan || v is Guid || v.GetType().IsPrimitive || v is decimal)
             {
                 string text = v is DateTime d ? d.ToString("o", CultureInfo.InvariantCulture)
@@ -215,16 +226,17 @@ namespace System.Management.Automation
                     : Convert.ToString(v, CultureInfo.InvariantCulture);
                 return new Dictionary<string, object> { ["k"] = "p", ["t"] = v.GetType().FullName, ["v"] = text };
             }
-            if (v is ScriptBlock sb) return new Dictionary<string, object> { ["k"] = "sb", ["v"] = sb.ToString() };
+            if (v is ScriptBlock sb) return new Dictionary<string, object> { ["k"] = "sb", ["v"] = sb.ToString(), ["h"] = sb.Handle };
+            if (live && !(v is Array) || !(v is IEnumerable) || !IsFramework(v)) return ObjectBridge.Describe(v);
             if (v is IDictionary dict)
             {
                 var items = new List<object>();
                 foreach (DictionaryEntry e in dict) items.Add(new List<object> { FromValue(e.Key), FromValue(e.Value) });
                 return new Dictionary<string, object> { ["k"] = "d", ["items"] = items };
             }
-            if (v is IEnumerable list)
-                return new Dictionary<string, object> { ["k"] = "a", ["items"] = list.Cast<object>().Select(FromValue).ToList() };
-            return new Dictionary<string, object> { ["k"] = "o", ["s"] = v.ToString() };
+            return new Dictionary<string, object> { ["k"] = "a", ["items"] = ((IEnumerable)v).Cast<object>().Select(x => FromValue(x)).ToList() };
         }
+
+        static bool IsFramework(object v) => v is Array || v.GetType().Assembly == typeof(object).Assembly;
     }
 }

@@ -1,12 +1,15 @@
 // Stand-in helper for Windows PowerShell's System.Management.Automation: the net48 stand-in
 // (stubs/PowerShell) starts this program once per runspace and once for parsing. It holds the real
 // runspace (Microsoft.PowerShell.SDK) and talks over standard input and output, one JSON object a line.
-//   in:  {"op":"open"|"invoke"|"stop"|"parse"|"close"|"reply", ...}
+//   in:  {"op":"open"|"invoke"|"stop"|"parse"|"close"|"reply"|"sb", ...} ("sb" runs a script block sent
+//        earlier, nested on the thread that waits for the caller, if one does)
 //   out: {"re":id,...} answers an op; {"ev":"state"|"out"|"err","pipe":id,...} reports a pipeline;
-//        {"req":n,"call":...} calls the caller's host or debugger and waits for {"op":"reply","re":n}.
+//        {"req":n,"call":...} calls the caller's host, debugger or objects (Bridge.cs) and waits for
+//        {"op":"reply","re":n}.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Management.Automation;
@@ -28,9 +31,13 @@ namespace PowerShellHost
         static readonly ConcurrentDictionary<int, Pipeline> _pipes = new();
         internal static Runspace Rs;
 
-        // While stopped at a breakpoint, the stopped thread serves this queue: nested pipelines and the resume reply.
-        class Stop { public int Req; public BlockingCollection<JsonObject> Queue = new(); }
-        static volatile Stop _stop;
+        // A thread that waits for the caller (stopped at a breakpoint, or in a call to the caller's objects)
+        // serves its queue: nested pipelines and script blocks, until the reply comes.
+        class Waiter { public int Req; public BlockingCollection<JsonObject> Queue = new(); }
+        static readonly List<Waiter> _waiters = new();   // innermost last
+        static volatile Waiter _stop;
+
+        static Waiter Innermost() { lock (_waiters) return _waiters.Count > 0 ? _waiters[^1] : null; }
 
         static void Main()
         {
@@ -68,14 +75,57 @@ namespace PowerShellHost
             return r["value"];
         }
 
+        /// <summary>Calls the caller's objects and waits, running what the caller sends back in the meantime.</summary>
+        internal static JsonObject Ask(string call, JsonObject m)
+        {
+            var w = new Waiter { Req = Interlocked.Increment(ref _nextReq) };
+            m["req"] = w.Req; m["call"] = call;
+            lock (_waiters) _waiters.Add(w);
+            try { Send(m); return Serve(w); }
+            finally { lock (_waiters) _waiters.Remove(w); }
+        }
+
+        static JsonObject Serve(Waiter w)
+        {
+            while (true)
+            {
+                JsonObject m = w.Queue.Take();
+                switch ((string)m["op"])
+                {
+                    case "reply": return m;
+                    case "sb": RunScriptBlock(m, true); break;
+                    default: RunPipeline(m, true); break;
+                }
+            }
+        }
+
+        static void RunScriptBlock(JsonObject m, bool nested)
+        {
+            var reply = new JsonObject { ["re"] = (int)m["id"] };
+            try
+            {
+                var sb = Bridge.Block((int)m["h"]) ?? throw new InvalidOperationException("The script block is unknown.");
+                var args = m["a"].AsArray().Select(Wire.Value).ToArray();
+                Collection<PSObject> r;
+                if (nested) r = sb.Invoke(args);
+                else
+                    using (var ps = PowerShell.Create(Rs))
+                        r = ps.AddScript("param($__sb, $__a) & $__sb @__a").AddArgument(sb).AddArgument(args).Invoke();
+                reply["value"] = new JsonArray(r.Select(o => Wire.Object(o, 0)).ToArray());
+            }
+            catch (Exception ex) { reply["throw"] = Wire.Exception(ex is MethodInvocationException && ex.InnerException != null ? ex.InnerException : ex); }
+            Send(reply);
+        }
+
         static void Dispatch(JsonObject m)
         {
             switch ((string)m["op"])
             {
                 case "reply":
                     int re = (int)m["re"];
-                    var stop = _stop;
-                    if (stop != null && stop.Req == re) stop.Queue.Add(m);
+                    Waiter w;
+                    lock (_waiters) w = _waiters.FirstOrDefault(x => x.Req == re);
+                    if (w != null) w.Queue.Add(m);
                     else if (_pending.TryRemove(re, out var tcs)) tcs.SetResult(m);
                     break;
                 case "open":
@@ -85,14 +135,19 @@ namespace PowerShellHost
                     Send(Parse((int)m["id"], (string)m["text"]));
                     break;
                 case "invoke":
-                    var s = _stop;
+                    var s = Innermost();
                     if ((bool?)m["nested"] == true && s != null) s.Queue.Add(m);
                     else Task.Run(() => RunPipeline(m, false));
+                    break;
+                case "sb":
+                    var i = Innermost();
+                    if (i != null) i.Queue.Add(m);
+                    else Task.Run(() => RunScriptBlock(m, false));
                     break;
                 case "stop":
                     if (_pipes.TryGetValue((int)m["pipe"], out var p)) p.StopAsync();
                     // stopped at a breakpoint: let the run go on, so that it sees the stop
-                    if (_stop != null) _stop.Queue.Add(new JsonObject { ["op"] = "reply", ["value"] = "Continue" });
+                    _stop?.Queue.Add(new JsonObject { ["op"] = "reply", ["value"] = "Continue" });
                     break;
                 case "close":
                     try { Rs?.Close(); } catch { }
@@ -114,7 +169,8 @@ namespace PowerShellHost
                 using (var ps = PowerShell.Create(Rs))   // clears through the host's raw UI, as Windows PowerShell does
                     ps.AddScript(@"function global:Clear-Host { $raw = $Host.UI.RawUI; $raw.CursorPosition = @{ X = 0; Y = 0 }
                         $raw.SetBufferContents(@{ Top = -1; Bottom = -1; Right = -1; Left = -1 },
-                            @{ Character = ' '; ForegroundColor = $raw.ForegroundColor; BackgroundColor = $raw.BackgroundColor }) }").Invoke();
+                            @{ Character = ' '; ForegroundColor = $raw.ForegroundColor; BackgroundColor = $raw.BackgroundColor }) }")
+                        .AddScript(Bridge.NewObject).Invoke();
                 Rs.Debugger.SetDebugMode(DebugModes.LocalScript);
                 Rs.Debugger.DebuggerStop += OnDebuggerStop;
                 Rs.Debugger.BreakpointUpdated += (s, e) => Call("bp", new JsonObject
@@ -147,8 +203,9 @@ namespace PowerShellHost
         static void OnDebuggerStop(object sender, DebuggerStopEventArgs e)
         {
             var outer = _stop;
-            var stop = new Stop { Req = Interlocked.Increment(ref _nextReq) };
+            var stop = new Waiter { Req = Interlocked.Increment(ref _nextReq) };
             _stop = stop;
+            lock (_waiters) _waiters.Add(stop);
             try
             {
                 var frames = new JsonArray();
@@ -166,18 +223,10 @@ namespace PowerShellHost
                     ["req"] = stop.Req, ["call"] = "stop", ["inv"] = Wire.Invocation(e.InvocationInfo),
                     ["bps"] = bps, ["stack"] = frames
                 });
-                while (true)
-                {
-                    JsonObject m = stop.Queue.Take();
-                    if ((string)m["op"] == "reply")
-                    {
-                        e.ResumeAction = Enum.Parse<DebuggerResumeAction>((string)m["value"] ?? "Continue");
-                        break;
-                    }
-                    RunPipeline(m, true);
-                }
+                JsonObject reply = Serve(stop);
+                e.ResumeAction = Enum.Parse<DebuggerResumeAction>((string)reply["value"] ?? "Continue");
             }
-            finally { _stop = outer; }
+            finally { _stop = outer; lock (_waiters) _waiters.Remove(stop); }
         }
 
         static void RunPipeline(JsonObject m, bool nested)

@@ -1,7 +1,8 @@
 // Stand-in helper for Windows PowerShell's System.Management.Automation: turns PowerShell's objects
 // into the JSON the net48 stand-in rebuilds (and plain values back). A value is null or an object
 // with "k": "p" plain value (t, v), "o" object, "a" list, "d" dictionary (tn, s, props, meth, items),
-// "sb" script block, "x" a type the stand-in rebuilds by its "x" name.
+// "sb" script block (with "h", its id here), "x" a type the stand-in rebuilds by its "x" name, "r" an
+// object of the caller's side (Bridge.cs).
 using System;
 using System.Collections;
 using System.Globalization;
@@ -17,7 +18,7 @@ namespace PowerShellHost
 
         static bool IsPlain(object b) => b is string || b is bool || b is char || b is byte || b is sbyte || b is short
             || b is ushort || b is int || b is uint || b is long || b is ulong || b is float || b is double || b is decimal
-            || b is DateTime || b is TimeSpan || b is Guid;
+            || b is DateTime || b is TimeSpan || b is Guid || b is System.Drawing.Color;
 
         static string Plain(object b) => b switch
         {
@@ -25,6 +26,7 @@ namespace PowerShellHost
             TimeSpan t => t.ToString("c", CultureInfo.InvariantCulture),
             double d => d.ToString("R", CultureInfo.InvariantCulture),
             float f => f.ToString("R", CultureInfo.InvariantCulture),
+            System.Drawing.Color c => c.IsNamedColor ? c.Name : "#" + c.ToArgb().ToString("X8"),
             _ => Convert.ToString(b, CultureInfo.InvariantCulture)
         };
 
@@ -35,9 +37,10 @@ namespace PowerShellHost
             var pso = o as PSObject;
             object b = pso != null ? pso.BaseObject : o;
             if (b == null) return null;
+            if (b is RemoteObject ro) return new JsonObject { ["k"] = "r", ["h"] = ro.H };
             if (IsPlain(b)) return new JsonObject { ["k"] = "p", ["t"] = b.GetType().FullName, ["v"] = Plain(b) };
             if (b is Enum) return new JsonObject { ["k"] = "p", ["t"] = b.GetType().FullName, ["v"] = b.ToString(), ["e"] = Convert.ToInt64(b) };
-            if (b is ScriptBlock sb) return new JsonObject { ["k"] = "sb", ["v"] = sb.ToString() };
+            if (b is ScriptBlock sb) return new JsonObject { ["k"] = "sb", ["v"] = sb.ToString(), ["h"] = Bridge.BlockId(sb) };
             var x = Special(b, depth);
             if (x != null) return x;
             pso ??= PSObject.AsPSObject(b);
@@ -201,7 +204,9 @@ namespace PowerShellHost
             switch ((string)o["k"])
             {
                 case "p": return PlainValue((string)o["t"], (string)o["v"]);
-                case "sb": return ScriptBlock.Create((string)o["v"]);
+                case "sb": return Bridge.Block((int?)o["h"] ?? 0) ?? ScriptBlock.Create((string)o["v"]);
+                case "r": return Bridge.Proxy(o);
+                case "void": return System.Management.Automation.Internal.AutomationNull.Value;   // a void method's result: no output
                 case "a": return o["items"].AsArray().Select(Value).ToArray();
                 case "d":
                     var h = new Hashtable(StringComparer.OrdinalIgnoreCase);
@@ -222,6 +227,8 @@ namespace PowerShellHost
                 case "System.DateTime": return DateTime.Parse(v, c, DateTimeStyles.RoundtripKind);
                 case "System.TimeSpan": return TimeSpan.Parse(v, c);
                 case "System.Guid": return Guid.Parse(v);
+                case "System.Drawing.Color":
+                    return v.StartsWith("#") ? System.Drawing.Color.FromArgb(int.Parse(v.Substring(1), NumberStyles.HexNumber)) : System.Drawing.Color.FromName(v);
             }
             var type = Type.GetType(t);
             return type != null && type.IsPrimitive || t == "System.Decimal" ? Convert.ChangeType(v, type, c) : v;
