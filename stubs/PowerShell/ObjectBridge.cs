@@ -7,6 +7,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 
@@ -46,7 +47,7 @@ namespace System.Management.Automation
                             props.Add(new List<object> { p.Name, p.CanWrite });
                     bool enumerable = o is IEnumerable;
                     if (enumerable && !props.Any(x => (string)((List<object>)x)[0] == "Count")) props.Add(new List<object> { "Count", false });
-                    var methods = t.GetMethods(Members).Where(m => !m.IsSpecialName && !Hidden.Contains(m.Name)).Select(m => m.Name)
+                    var methods = t.GetMethods(Members).Where(m => (!m.IsSpecialName || m.Name.StartsWith("add_") || m.Name.StartsWith("remove_")) && !Hidden.Contains(m.Name)).Select(m => m.Name)
                         .Distinct().Cast<object>().ToList();
                     var names = Hierarchy(t).Select(x => (object)x.FullName).ToList();
                     _shapes[t] = shape = new object[] { names, props, methods, enumerable };
@@ -150,6 +151,16 @@ namespace System.Management.Automation
             return (best as MethodInfo)?.ReturnType == typeof(void) ? Void : r;
         }
 
+        /// <summary>A delegate (an event handler: add_Event) that runs the script block with its arguments.</summary>
+        static Delegate Handler(Type t, ScriptBlock sb)
+        {
+            var invoke = t.GetMethod("Invoke");
+            if (invoke.ReturnType != typeof(void)) throw new InvalidCastException("A script block cannot be a \"" + t.FullName + "\".");
+            var ps = invoke.GetParameters().Select(p => Expression.Parameter(p.ParameterType, p.Name)).ToArray();
+            var args = Expression.NewArrayInit(typeof(object), ps.Select(p => Expression.Convert(p, typeof(object))));
+            return Expression.Lambda(t, Expression.Call(Expression.Constant(sb), typeof(ScriptBlock).GetMethod("Invoke"), args), ps).Compile();
+        }
+
         static object Convert(object v, Type t)
         {
             if (v is PSObject p && !(p.BaseObject is PSCustomObject)) v = p.BaseObject;
@@ -158,9 +169,10 @@ namespace System.Management.Automation
             t = Nullable.GetUnderlyingType(t) ?? t;
             if (t.IsEnum) return v is string s ? Enum.Parse(t, s, true) : Enum.ToObject(t, v);
             if (t == typeof(string)) return v.ToString();
-            if (t.IsArray && v is IEnumerable e)
+            if (v is ScriptBlock sb && typeof(Delegate).IsAssignableFrom(t)) return Handler(t, sb);
+            if (t.IsArray)
             {
-                var items = e.Cast<object>().Select(x => Convert(x, t.GetElementType())).ToArray();
+                var items = (v is IEnumerable e && !(v is string) ? e.Cast<object>() : new[] { v }).Select(x => Convert(x, t.GetElementType())).ToArray();
                 var arr = Array.CreateInstance(t.GetElementType(), items.Length);
                 Array.Copy(items, arr, items.Length);
                 return arr;

@@ -247,6 +247,7 @@ namespace System.Management.Automation.Runspaces
         {
             var p = _rs.CreateNestedOrTopPipeline();
             p.Commands.Add(new Command("Set-Variable") { Parameters = { { "Name", name }, { "Value", value } } });
+            if (_rs.BridgeDepth > 0) p.Commands[0].Parameters.Add("Scope", "Global");   // not the scope of the session's call
             p.Invoke();
         }
     }
