@@ -96,7 +96,14 @@ namespace System.Management.Automation
                             Invoke(set, new[] { args[0], value }, (mb, a) => ((MethodInfo)mb).Invoke(target, a), "Item");
                             return null;
                         }
-                        if (indexers.Length == 0 && target is IEnumerable list && args[0] is int i) return Wire.FromValue(list.Cast<object>().ElementAt(i), true);
+                        // as PowerShell indexes lists: from the end for a negative index, nothing past the end
+                        if (args[0] is int i && target is ICollection c && !(target is IDictionary))
+                        {
+                            if (i < 0) i += c.Count;
+                            if (i < 0 || i >= c.Count) return null;
+                            args[0] = i;
+                        }
+                        if (indexers.Length == 0 && target is IEnumerable list && args[0] is int n) return Wire.FromValue(list.Cast<object>().ElementAt(n), true);
                         var get = indexers.Where(p => p.CanRead).Select(p => p.GetGetMethod()).ToArray();
                         return Wire.FromValue(Invoke(get, args, (mb, a) => ((MethodInfo)mb).Invoke(target, a), "Item"), true);
                     case "enum":
