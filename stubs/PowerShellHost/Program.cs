@@ -110,7 +110,7 @@ namespace PowerShellHost
                 if (nested) r = sb.Invoke(args);
                 else
                     using (var ps = PowerShell.Create(Rs))
-                        r = ps.AddScript("param($__sb, $__a) & $__sb @__a").AddArgument(sb).AddArgument(args).Invoke();
+                        r = ps.AddScript("param($__sb, $__a) & $__sb @__a", true).AddArgument(sb).AddArgument(args).Invoke();
                 reply["value"] = new JsonArray(r.Select(o => Wire.Object(o, 0)).ToArray());
             }
             catch (Exception ex) { reply["throw"] = Wire.Exception(ex is MethodInvocationException && ex.InnerException != null ? ex.InnerException : ex); }
