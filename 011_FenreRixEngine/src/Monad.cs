@@ -229,35 +229,9 @@ namespace FenreRix.Engine.Shared
 
 namespace FenreRix.Engine.Shell
 {
+    using System.Management.Automation;
+    using System.Management.Automation.Runspaces;
     using FenreRix.Engine.Shared;
-
-    /// <summary>
-    /// The PowerShell session of a run.
-    /// </summary>
-    public class MonadShell
-    {
-        /// <summary>
-        /// The key, in the extended properties of a result table's first column, of the list of
-        /// the objects the run returned (IList&lt;MonadObject&gt;).
-        /// </summary>
-        public const string MonadObjectsKey = "MonadObjects";
-    }
-
-    /// <summary>
-    /// An object a run returned.
-    /// </summary>
-    public class MonadObject
-    {
-        public MonadObject(IEnumerable<string> objectType)
-        {
-            ObjectType = objectType.ToEnsureList();
-        }
-
-        /// <summary>
-        /// The names of the object's type and its base types, most derived first.
-        /// </summary>
-        public List<string> ObjectType { get; private set; }
-    }
 
     /// <summary>
     /// The commands known to the PowerShell session, by name.
@@ -266,6 +240,53 @@ namespace FenreRix.Engine.Shell
     {
         private static readonly Dictionary<string, MonadCommandInfo> s_Commands =
             new Dictionary<string, MonadCommandInfo>(StringComparer.OrdinalIgnoreCase);
+
+        private static readonly TypesCache s_Types = new TypesCache();
+        private static readonly WMIClassesCollection s_WMIClasses = new WMIClassesCollection();
+
+        /// <summary>
+        /// The session's cmdlets with their parameters, read from a runspace on first use.
+        /// </summary>
+        public static ICollection<MonadCommandInfo> AllCommands
+        {
+            get
+            {
+                lock (s_Commands)
+                {
+                    if (s_Commands.Count == 0)
+                    {
+                        MonadShell.CreateDefaultRunspace(false);
+                        foreach (CommandInfo command in Runspace.DefaultRunspace.ExecuteCommand("Get-Command -CommandType Cmdlet")
+                            .Select(x => x.BaseObject as CommandInfo).Where(x => x != null))
+                        {
+                            s_Commands[command.Name] = new MonadCommandInfo(true, command.Name, command.ModuleName, string.Empty,
+                                command.Parameters.Values.Select(ToParameterInfo).ToArray());
+                        }
+                    }
+                    return s_Commands.Values.ToList();
+                }
+            }
+        }
+
+        public static TypesCache LoadedTypes
+        {
+            get { return s_Types; }
+        }
+
+        public static WMIClassesCollection WMIClasses
+        {
+            get { return s_WMIClasses; }
+        }
+
+        private static MonadCommandParameterInfo ToParameterInfo(ParameterMetadata parameter)
+        {
+            ParameterAttribute attribute = parameter.Attributes.OfType<ParameterAttribute>().FirstOrDefault() ?? new ParameterAttribute();
+            Type type = parameter.ParameterType ?? typeof(object);
+            return new MonadCommandParameterInfo(string.Empty, attribute.HelpMessage ?? string.Empty, type.IsArray, parameter.Name,
+                attribute.ValueFromPipeline, attribute.ValueFromPipelineByPropertyName,
+                attribute.Position < 0 ? "named" : (attribute.Position + 1).ToString(), attribute.Mandatory,
+                type.FullName, false, false, parameter.Aliases.ToArray());
+        }
 
         /// <summary>
         /// Null for a command the session does not know.

@@ -100,6 +100,24 @@ namespace FenreRix
         }
 
         /// <summary>
+        /// The text as a PowerShell single-quoted literal: it's becomes 'it''s'.
+        /// </summary>
+        public static string GetQuotedValue(string text)
+        {
+            return "'" + (text ?? string.Empty).Replace("'", "''") + "'";
+        }
+
+        /// <summary>
+        /// True when both hold equal items in the same order; null reads as none.
+        /// </summary>
+        public static bool IsEqualsEnumerables<T>(this IEnumerable<T> first, IEnumerable<T> second, Func<T, T, bool> equals)
+        {
+            List<T> a = first.ToEnsureList();
+            List<T> b = second.ToEnsureList();
+            return a.Count == b.Count && a.Zip(b, equals).All(x => x);
+        }
+
+        /// <summary>
         /// The children of the container that are of type T; none for a null container.
         /// </summary>
         public static IEnumerable<T> EnsureGetSubItems<T>(this IContainer container)
