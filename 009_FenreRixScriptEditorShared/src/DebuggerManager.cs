@@ -13,7 +13,7 @@ using FenreRix.Interfaces;
 using FenreRix.UI.Controls.Base;
 using FenreRix.ScriptEditor.Shared.Properties;
 using FenreRix.ScriptEditor.Shared.Debugger;
-using Engine;
+using FenreRix.Engine;
 
 namespace FenreRix.ScriptEditor.Shared
 {

@@ -631,7 +631,8 @@ namespace FenreRix.ScriptEditor.Shared
             Error,
             Warning,
             Debug,
-            Verbose
+            Verbose,
+            Console
         }
 
         #region ISupportActived Members
