@@ -1,10 +1,10 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Linq;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
+using FenreRix.Engine.Shell;
 
 namespace FenreRix.Engine.Shared
 {
@@ -29,14 +29,12 @@ namespace FenreRix.Engine.Shared
         }
 
         /// <summary>
-        /// Runs a script and returns its output without nulls; errors give no output.
+        /// Runs a script (nested while the session is stopped at a breakpoint) and returns its
+        /// output without nulls; errors give no output.
         /// </summary>
         internal static IEnumerable<PSObject> Invoke(Runspace runspace, string script)
         {
-            using (Pipeline pipeline = runspace.CreatePipeline(script))
-            {
-                return pipeline.Invoke().Where(o => o != null).ToList();
-            }
+            return runspace.ExecuteCommand(script).Where(o => o != null).ToList();
         }
 
         /// <summary>
