@@ -11,7 +11,6 @@ using System.Management.Automation;
 using System.Text.RegularExpressions;
 using System.Collections.Specialized;
 using FenreRix.Engine.Shared;
-using FenreRix.Engine.Shared.Reflection;
 
 namespace FenreRix.PSLanguage
 {

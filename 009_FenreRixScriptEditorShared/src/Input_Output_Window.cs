@@ -9,7 +9,6 @@ using FenreRix.UI.Controls.Base;
 using ActiproSoftware.SyntaxEditor;
 
 using FontChangedProcessor = System.Action<System.Drawing.Font,System.Drawing.Font>;
-using FenreRix.Resources;
 
 namespace FenreRix.ScriptEditor.Shared
 {

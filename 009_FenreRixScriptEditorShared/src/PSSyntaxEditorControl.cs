@@ -20,7 +20,6 @@ using System.Windows.Forms;
 using ActiproSoftware.SyntaxEditor;
 using ActiproSoftware.SyntaxEditor.Addons.Dynamic;
 using ActiproSoftware.WinUICore.Commands;
-using FenreRix.Engine.Enums;
 using FenreRix.Engine.Shell;
 using FenreRix.Engine.Shell.Host;
 using FenreRix.Engine.Shared;

@@ -4,7 +4,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.Xml.Serialization;
 
-using Engine;
+using FenreRix.Engine;
 using FenreRix.UI.Controls.Base;
 using FenreRix.ScriptEditor.Shared.Properties;
 using FenreRix.Engine.Shell.Host;

@@ -98,7 +98,7 @@ namespace FenreRix.Parts
          if (_encoding == null)
          {
             _fs = File.OpenRead(FilePath);
-            _encoding = FileEncodingExtension.GetFileEncoding(_fs);
+            _encoding = FileEncodingExtension.GetFileEncodingAndSetPositionAfterPreamble(_fs);
          }//Get encoding if FS has not initialized yet
          _fs.Position = _encoding.GetPreamble().Length;
       }

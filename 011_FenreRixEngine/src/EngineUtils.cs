@@ -136,6 +136,16 @@ namespace FenreRix
             return property.GetValue(m_Target, null);
         }
 
+        public void SetProperty(string name, object value)
+        {
+            PropertyInfo property = FindProperty(name);
+            if (property == null)
+            {
+                throw new MissingMemberException(m_Target == null ? null : m_Target.GetType().FullName, name);
+            }
+            property.SetValue(m_Target, value, null);
+        }
+
         /// <summary>
         /// Exceptions the method throws come wrapped in a TargetInvocationException.
         /// </summary>
@@ -252,22 +262,6 @@ namespace FenreRix.Engine
 
 namespace FenreRix.Engine.Shared
 {
-    /// <summary>
-    /// A property change that carries the value before and after.
-    /// </summary>
-    public class ValueChangedEventArgs<T> : PropertyChangedEventArgs
-    {
-        public ValueChangedEventArgs(string propertyName, T previousValue, T currentValue)
-            : base(propertyName)
-        {
-            PreviousValue = previousValue;
-            CurrentValue = currentValue;
-        }
-
-        public T PreviousValue { get; private set; }
-        public T CurrentValue { get; private set; }
-    }
-
     public static class ScriptUtils
     {
         /// <summary>
@@ -288,15 +282,6 @@ namespace FenreRix.Engine.Shared
                 return string.Equals(first, second, StringComparison.OrdinalIgnoreCase);
             }
         }
-    }
-
-    /// <summary>
-    /// The images of the member list that the language code picks by name.
-    /// </summary>
-    public enum ProtectedKnownImages
-    {
-        AutoVar = 15,
-        Operator = 20
     }
 
     /// <summary>

@@ -21,7 +21,7 @@ namespace FenreRix.Engine.Shared
         /// The encoding the file's byte order mark names, or the default encoding without a mark
         /// when it has none; leaves the stream just past the mark.
         /// </summary>
-        public static Encoding GetFileEncoding(this FileStream stream)
+        public static Encoding GetFileEncodingAndSetPositionAfterPreamble(this Stream stream)
         {
             byte[] start = new byte[4];
             stream.Position = 0;

@@ -42,6 +42,11 @@ namespace FenreRix
             StaticLastCreatedLogger.LogError(ex);
         }
 
+        public static void StaticLogWarning(Exception ex)
+        {
+            StaticLastCreatedLogger.Log(TraceEventType.Warning, ex);
+        }
+
         public bool EraseLogOnExit { get; set; }
 
         public SourceLevels SourceLevel

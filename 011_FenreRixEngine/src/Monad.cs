@@ -40,7 +40,7 @@ namespace FenreRix.Engine.Shared
     {
         public MonadCommandParameterInfo(string defaultValue, string description, bool multipleValues, string name,
             bool pipelineInputByValue, bool pipelineInputByName, string position, bool required, string type,
-            bool wildcardChars, bool prompted, string[] aliases)
+            bool wildcardChars, bool prompted, IEnumerable<string> aliases)
         {
             DefaultValue = defaultValue;
             Description = description;
@@ -53,7 +53,7 @@ namespace FenreRix.Engine.Shared
             Type = type;
             WildcardChars = wildcardChars;
             Prompted = prompted;
-            Aliases = aliases;
+            Aliases = aliases == null ? null : aliases.ToArray();
         }
 
         public string DefaultValue { get; private set; }
@@ -71,6 +71,11 @@ namespace FenreRix.Engine.Shared
         public bool WildcardChars { get; private set; }
         public bool Prompted { get; private set; }
         public string[] Aliases { get; private set; }
+
+        /// <summary>
+        /// The type's name without its namespace, as a tooltip shows it.
+        /// </summary>
+        public string LastPartType { get { return Type == null ? null : Type.Substring(Type.LastIndexOf('.') + 1); } }
     }
 
     public class MonadCommandParameterSetInfo
@@ -223,6 +228,11 @@ namespace FenreRix.Engine.Shared
         public override string ToString()
         {
             return Script;
+        }
+
+        public static explicit operator string(MonadScriptBlock block)
+        {
+            return block.Script;
         }
     }
 }

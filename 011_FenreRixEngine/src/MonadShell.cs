@@ -232,6 +232,30 @@ namespace FenreRix.Engine.Shell
     }
 
     /// <summary>
+    /// A runspace opened elsewhere, seen as a shell: its session and its debugger's stops.
+    /// </summary>
+    public class MonadHostRunspace : IMonadHostRunspace
+    {
+        public MonadHostRunspace(Runspace runspace)
+        {
+            Runspace = runspace;
+        }
+
+        public Runspace Runspace { get; private set; }
+
+        public IPSExecutionContext PSExecutionContext
+        {
+            get { return new PSExecutionContext(Runspace); }
+        }
+
+        public event EventHandler<DebuggerStopEventArgs> Runspace_DebuggerStop
+        {
+            add { Runspace.Debugger.DebuggerStop += value; }
+            remove { Runspace.Debugger.DebuggerStop -= value; }
+        }
+    }
+
+    /// <summary>
     /// Reads the session by running its own commands (Get-Variable, Get-Command, Get-Alias,
     /// Get-PSDrive, Get-ChildItem) in the runspace.
     /// </summary>

@@ -84,6 +84,29 @@ namespace FenreRix
         }
 
         /// <summary>
+        /// Creates the settings file when there is none and loads it. When loading fails, the
+        /// error's message is passed to askReset: true empties the file and loads it again, false
+        /// lets the error through.
+        /// </summary>
+        public static void InitSettings(SettingsManager settings, Func<string, bool> askReset)
+        {
+            XMLSettingsManager.CreateEmptyConfigFile(settings.UserPath, false);
+            try
+            {
+                settings.Load();
+            }
+            catch (Exception ex)
+            {
+                if (!askReset(ex.Message))
+                {
+                    throw;
+                }
+                XMLSettingsManager.CreateEmptyConfigFile(settings.UserPath, true);
+                settings.Load();
+            }
+        }
+
+        /// <summary>
         /// The item with the id in cfg's tree, depth first, cfg itself included; null if none.
         /// </summary>
         public static IItem GetItem(Guid id, IContainer cfg)

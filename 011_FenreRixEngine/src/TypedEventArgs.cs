@@ -18,4 +18,20 @@ namespace FenreRix
 
         public T Value { get; set; }
     }
+
+    /// <summary>
+    /// A property change that carries the value before and after.
+    /// </summary>
+    public class ValueChangedEventArgs<T> : System.ComponentModel.PropertyChangedEventArgs
+    {
+        public ValueChangedEventArgs(string propertyName, T previousValue, T currentValue)
+            : base(propertyName)
+        {
+            PreviousValue = previousValue;
+            CurrentValue = currentValue;
+        }
+
+        public T PreviousValue { get; private set; }
+        public T CurrentValue { get; private set; }
+    }
 }

@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 
 namespace FenreRix
@@ -20,6 +22,63 @@ namespace FenreRix
             {
                 handler(sender, EventArgs.Empty);
             }
+        }
+
+        /// <summary>
+        /// Raises the event, if it has handlers.
+        /// </summary>
+        public static void InvokeEx<T>(EventHandler<T> handler, object sender, T e) where T : EventArgs
+        {
+            if (handler != null)
+            {
+                handler(sender, e);
+            }
+        }
+
+        /// <summary>
+        /// The name with the characters a file name cannot hold, and '-', made '_'.
+        /// </summary>
+        public static string CorrectFilename(string name)
+        {
+            return new string(name.Select(c => c == '-' || Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
+        }
+
+        /// <summary>
+        /// The items of the untyped collection that are of type T.
+        /// </summary>
+        public static IEnumerable<T> EnsureOfType<T>(IEnumerable items)
+        {
+            return items == null ? Enumerable.Empty<T>() : items.OfType<T>();
+        }
+
+        /// <summary>
+        /// The version the text names ("1.2", "1.2.3.4"), or null when it names none.
+        /// </summary>
+        public static Version StringToVersion(string text)
+        {
+            Version version;
+            return Version.TryParse(text, out version) ? version : null;
+        }
+
+        /// <summary>
+        /// Calls the action for each file under the folder and its subfolders that matches the
+        /// pattern.
+        /// </summary>
+        public static void WalkFiles(this DirectoryInfo folder, string pattern, Action<FileSystemInfo> action)
+        {
+            foreach (FileInfo file in folder.EnumerateFiles(pattern, SearchOption.AllDirectories))
+            {
+                action(file);
+            }
+        }
+
+        /// <summary>
+        /// The folder that holds the file or folder.
+        /// </summary>
+        public static DirectoryInfo GetParent(this FileSystemInfo item)
+        {
+            FileInfo file = item as FileInfo;
+            return file != null ? file.Directory : ((DirectoryInfo)item).Parent;
         }
 
         /// <summary>

@@ -54,6 +54,8 @@ namespace ActiproSoftware.SyntaxEditor
         }
 
         public int Length { get { return _text.Length; } }
+        public int TabSize { get { return 4; } }
+        public char this[int offset] { get { return _text[offset]; } }
 
         public string Text
         {
@@ -214,6 +216,11 @@ namespace ActiproSoftware.SyntaxEditor
         public bool AppendText(string text, DocumentModificationOptions options)
         {
             return InsertText(DocumentModificationType.InsertText, _text.Length, text, options);
+        }
+
+        public bool ReplaceText(DocumentModificationType type, int offset, int length, string text)
+        {
+            return ReplaceText(type, new TextRange(offset, offset + length), text);
         }
 
         public bool ReplaceText(DocumentModificationType type, TextRange range, string text, DocumentModificationOptions options)

@@ -140,6 +140,18 @@ namespace ActiproSoftware.SyntaxEditor
         public event EventHandler IsSelectionVirtualChanged;
 
         internal ImageList Images { get; set; }
+        internal IntelliPromptMemberList Owner { get; set; }
+        public bool IsSelectionVirtual { get { return Owner != null && Owner.IsSelectionVirtual; } }
+
+        /// <summary>Highlights the item without it counting as chosen.</summary>
+        internal int VirtualSelectedIndex
+        {
+            set
+            {
+                SelectedIndex = value;
+                Owner.SetSelectionVirtual();
+            }
+        }
 
         internal void RaiseIsSelectionVirtualChanged()
         {
@@ -211,6 +223,7 @@ namespace ActiproSoftware.SyntaxEditor
             _editor = editor;
             AllowedCharacters = new CharClass();
             m = new MemberListPopup();
+            m.ListBox.Owner = this;
             m.ListBox.SelectedIndexChanged += (s, e) =>
             {
                 _selected = m.ListBox.SelectedItem as IntelliPromptMemberListItem ?? _selected;
@@ -229,6 +242,15 @@ namespace ActiproSoftware.SyntaxEditor
         public IntelliPromptMemberListItem this[int index] { get { return _items[index]; } }
         public bool Visible { get { return m.Visible; } }
         public bool IsSelectionVirtual { get { return _isSelectionVirtual; } }
+
+        internal void SetSelectionVirtual()
+        {
+            if (!_isSelectionVirtual)
+            {
+                _isSelectionVirtual = true;
+                m.ListBox.RaiseIsSelectionVirtualChanged();
+            }
+        }
 
         public IntelliPromptMemberListItem SelectedItem
         {

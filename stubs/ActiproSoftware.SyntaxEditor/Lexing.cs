@@ -26,6 +26,12 @@ namespace ActiproSoftware.SyntaxEditor
         SyntaxLanguage Language { get; }
     }
 
+    /// <summary>A language's lexical states, also found by key.</summary>
+    public class LexicalStateCollection : List<ILexicalState>
+    {
+        public ILexicalState this[string key] { get { return Find(s => s.Key == key); } }
+    }
+
     public interface ILexicalScope
     {
         ILexicalState LexicalState { get; }
@@ -217,7 +223,15 @@ namespace ActiproSoftware.SyntaxEditor
         private List<IToken> List { get { return _document.Tokens.List; } }
 
         public Document Document { get { return _document; } }
-        public int Offset { get { return _offset; } }
+        public int Offset
+        {
+            get { return _offset; }
+            set
+            {
+                _offset = Math.Max(0, Math.Min(value, _document.Length));
+                _index = List.Count == 0 ? -1 : _document.Tokens.IndexOf(_offset);
+            }
+        }
         public IToken Token { get { return _index >= 0 && _index < List.Count ? List[_index] : null; } }
         public string TokenText { get { return _document.GetTokenText(Token); } }
         public char Character { get { return _offset < _document.Length ? _document.Text[_offset] : '\0'; } }
@@ -564,7 +578,7 @@ namespace ActiproSoftware.SyntaxEditor
         {
             Key = key;
             HighlightingStyles = new HighlightingStyleCollection();
-            LexicalStates = new List<ILexicalState>();
+            LexicalStates = new LexicalStateCollection();
             Triggers = new List<Trigger>();
         }
 
@@ -572,7 +586,7 @@ namespace ActiproSoftware.SyntaxEditor
 
         public string Key { get; set; }
         public HighlightingStyleCollection HighlightingStyles { get; private set; }
-        public List<ILexicalState> LexicalStates { get; private set; }
+        public LexicalStateCollection LexicalStates { get; private set; }
         public ILexicalState DefaultLexicalState { get; set; }
         public List<Trigger> Triggers { get; private set; }
 

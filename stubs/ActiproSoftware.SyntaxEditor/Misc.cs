@@ -90,6 +90,9 @@ namespace ActiproSoftware.SyntaxEditor
     public class VisualStudio2005SyntaxEditorRenderer
     {
         public SimpleBorder Border { get; set; }
+        public bool ResetAllPropertiesOnSystemColorChange { get; set; }
+        public Color SelectionUnfocusedBackColor { get { return SystemColors.Control; } }
+        public Color SelectionUnfocusedForeColor { get { return SystemColors.ControlText; } }
     }
 
     /// <summary>Prints the document's lines in their token colours.</summary>

@@ -149,6 +149,8 @@ namespace ActiproSoftware.SyntaxEditor
             IntelliPrompt = new IntelliPrompt(this);
             PrintSettings = new PrintSettings(this);
             IndicatorMarginVisible = true;
+            IndicatorMarginWidth = 16;
+            SelectionMarginWidth = 4;
             BracketHighlightingVisible = true;
             Font = new Font(FontFamily.GenericMonospace, 10f);
             Document = new Document();
@@ -298,6 +300,10 @@ namespace ActiproSoftware.SyntaxEditor
         public ScrollBarType ScrollBarType { get; set; }
         public int TabSize { get { return 4; } }
         public VisualStudio2005SyntaxEditorRenderer Renderer { get; set; }
+        public VisualStudio2005SyntaxEditorRenderer RendererResolved { get { return Renderer ?? (Renderer = new VisualStudio2005SyntaxEditorRenderer()); } }
+        public int IndicatorMarginWidth { get; set; }
+        public int SelectionMarginWidth { get; set; }
+        public int CharacterWidth { get { return SelectedView.CharacterWidth; } }
 
         public bool LineNumberMarginVisible
         {

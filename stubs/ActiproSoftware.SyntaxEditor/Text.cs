@@ -173,7 +173,10 @@ namespace ActiproSoftware.SyntaxEditor
         Uncomment,
         AutoComplete,
         FindReplace,
-        Other
+        Other,
+        Custom,
+        Insert,
+        Replace
     }
 
     [Flags]

@@ -6,7 +6,6 @@ using System.Management.Automation.Runspaces;
 using FenreRix.Engine;
 using FenreRix.Engine.Shell;
 using FenreRix.Engine.Shell.Host;
-using FenreRix.Engine.Shell.RemoteInvoke;
 using FenreRix.Interfaces;
 using FenreRix.PSLanguage;
 using ActiproSoftware.SyntaxEditor;
@@ -15,7 +14,6 @@ using System.Collections;
 using System.Reflection;
 using System.ComponentModel;
 using System.Windows.Forms;
-using FenreRix.ProductInfo;
 using System.IO;
 
 namespace FenreRix.ScriptEditor.Shared.Debugger

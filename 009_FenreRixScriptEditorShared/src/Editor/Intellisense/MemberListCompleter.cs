@@ -7,7 +7,6 @@ using System.Reflection;
 using ActiproSoftware.SyntaxEditor;
 using FenreRix.Interfaces;
 using FenreRix.PSLanguage;
-using FenreRix.Utility;
 using FenreRix.ScriptEditor.Shared.Properties;
 
 namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense

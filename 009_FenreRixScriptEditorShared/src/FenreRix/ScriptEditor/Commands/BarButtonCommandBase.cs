@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using ActiproSoftware.UIStudio.Bar;
 using FenreRix.Engine.Shell.Host;
-using FenreRix.Engine.Shell.Host.Executors;
 using FenreRix.Interfaces;
 
 namespace FenreRix.ScriptEditor.Commands

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using FenreRix.Engine.Commandlets;
 using FenreRix.ScriptEditor.Shared;
 using FenreRix.UI.Controls.Base.Commands;
 
