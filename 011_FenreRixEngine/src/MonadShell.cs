@@ -36,6 +36,7 @@ namespace FenreRix.Engine.Shell
         public const string MonadObjectsKey = "MonadObjects";
 
         private readonly MonadHostBase m_Host;
+        private bool m_LastAvailability;
         private Runspace m_Runspace;
         private bool m_IgnoreExecutionPolicy;
         private bool m_Disposed;
@@ -102,11 +103,12 @@ namespace FenreRix.Engine.Shell
         }
 
         /// <summary>
-        /// True while the runspace takes commands: free, or stopped at a breakpoint.
+        /// True while the session's own debugger can be used: the runspace is open and the host
+        /// has no remote runspace pushed. A run that keeps the runspace busy leaves it true.
         /// </summary>
         public bool Debugger_Availability
         {
-            get { return m_Runspace != null && IsAvailable(m_Runspace.RunspaceAvailability); }
+            get { return m_Runspace != null && m_Runspace.RunspaceStateInfo.State == RunspaceState.Opened && (m_Host == null || !m_Host.IsRunspacePushed); }
         }
 
         /// <summary>
@@ -156,11 +158,6 @@ namespace FenreRix.Engine.Shell
             }
         }
 
-        private static bool IsAvailable(RunspaceAvailability availability)
-        {
-            return availability == RunspaceAvailability.Available || availability == RunspaceAvailability.AvailableForNestedCommand;
-        }
-
         private void OnDebuggerStop(object sender, DebuggerStopEventArgs e)
         {
             EventHandler<DebuggerStopEventArgs> handler = Runspace_DebuggerStop;
@@ -181,10 +178,12 @@ namespace FenreRix.Engine.Shell
 
         private void OnAvailabilityChanged(object sender, RunspaceAvailabilityEventArgs e)
         {
+            bool available = Debugger_Availability;
             EventHandler<TypedEventArgs<bool>> handler = Debugger_AvailabilityChanged;
-            if (handler != null)
+            if (handler != null && available != m_LastAvailability)
             {
-                handler(this, new TypedEventArgs<bool>(IsAvailable(e.RunspaceAvailability)));
+                m_LastAvailability = available;
+                handler(this, new TypedEventArgs<bool>(available));
             }
         }
 
