@@ -113,5 +113,27 @@ namespace ScriptEditor.Tests
             Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("it failed")), ConsoleText);
             Assert.Contains("hello from script", ConsoleText);
         }
+
+        [Fact]
+        public void LineBreakpointStopsThenStepOverStopsOnNextLine()
+        {
+            string path = m_Session.Script("$a = 1\n$b = $a + 1\n$c = $b + 1\n'done ' + $c\n");
+            PSSyntaxEditorControl editor = new PSSyntaxEditorControl();
+            editor.Initialize(false);
+            editor.LoadFile(path);
+            m_Session.Manager.CurrentPSControl = editor;
+            int line = -1;
+            m_Session.Manager.ScriptSuspended += (s, e) => line = e.Value.Line;
+            m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[1].StartOffset, true);
+            ScriptProvider script = new ScriptProvider { ScriptName = path, Script = editor.Text };
+
+            m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
+            Assert.True(m_Session.WaitFor(() => line == 1), "stopped at " + line);
+            line = -1;
+            m_Session.Manager.Execute(script, RunScriptMode.StepOver);
+            Assert.True(m_Session.WaitFor(() => line == 2), "stopped at " + line);
+            m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("done 3")), ConsoleText);
+        }
     }
 }
