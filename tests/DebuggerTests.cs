@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using FenreRix;
@@ -43,6 +44,9 @@ namespace ScriptEditor.Tests
             Manager.ScriptCompleted += (s, e) => Done.Set();
             Manager.ScriptFailed += (s, e) => Done.Set();
             Manager.GetCurrentMonadShell(RunScriptMode.Run, () => new SnapinInfo[0]);
+            Console.Initialize();
+            // As the main window joins them: a command entered in the console pane runs in the session.
+            Console.Model.OutputRequested += (s, command) => Manager.Execute(new ScriptProvider { Script = command }, RunScriptMode.ExecuteCommandLine);
         }
 
         public DebuggerManager Manager { get; private set; }
@@ -134,6 +138,28 @@ namespace ScriptEditor.Tests
             Assert.True(m_Session.WaitFor(() => line == 2), "stopped at " + line);
             m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
             Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("done 3")), ConsoleText);
+        }
+
+        [Fact]
+        public void CommandEnteredInConsolePaneRunsInTheSessionWithHistoryAndContinuation()
+        {
+            PSSyntaxEditorControl command = (PSSyntaxEditorControl)m_Session.Console.Controls.Find("edbCommand", true).Single();
+            Action<Keys> press = key => typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(command, new object[] { new KeyEventArgs(key) });
+            string path = m_Session.Script("$global:fromScript = 41\n");
+            m_Session.Manager.Execute(new ScriptProvider { ScriptName = path, Script = File.ReadAllText(path) }, RunScriptMode.Run);
+            Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle));
+
+            command.Text = "if ($fromScript) {";
+            press(Keys.Enter);
+            Assert.Equal("if ($fromScript) {\n", command.Text);
+            command.Text = "'answer ' + ($fromScript + 1)";
+            press(Keys.Enter);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("answer 42")), ConsoleText);
+            // Under Mono the command box does not follow its view model (the binding does not
+            // listen to its change notifications), so the model is read.
+            Assert.Equal(string.Empty, m_Session.Console.Model.CommandText);
+            press(Keys.Up);
+            Assert.Equal("'answer ' + ($fromScript + 1)", m_Session.Console.Model.CommandText);
         }
     }
 }
