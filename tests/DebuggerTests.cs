@@ -119,9 +119,9 @@ namespace ScriptEditor.Tests
         }
 
         [Fact]
-        public void LineBreakpointStopsThenStepOverStopsOnNextLine()
+        public void LineBreakpointStopsThenStepOverAndRunToCursorStopOnTheirLines()
         {
-            string path = m_Session.Script("$a = 1\n$b = $a + 1\n$c = $b + 1\n'done ' + $c\n");
+            string path = m_Session.Script("$a = 1\n$b = $a + 1\n$c = $b + 1\n$d = $c + 1\n'done ' + $d\n");
             PSSyntaxEditorControl editor = new PSSyntaxEditorControl();
             editor.Initialize(false);
             editor.LoadFile(path);
@@ -136,8 +136,12 @@ namespace ScriptEditor.Tests
             line = -1;
             m_Session.Manager.Execute(script, RunScriptMode.StepOver);
             Assert.True(m_Session.WaitFor(() => line == 2), "stopped at " + line);
+            line = -1;
+            editor.Caret.Offset = editor.Document.Lines[4].StartOffset;
+            m_Session.Manager.Execute(script, RunScriptMode.RunToCursor);
+            Assert.True(m_Session.WaitFor(() => line == 4), "stopped at " + line);
             m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
-            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("done 3")), ConsoleText);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("done 4")), ConsoleText);
         }
 
         [Fact]

@@ -376,7 +376,8 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
         }
 
         /// <summary>
-        /// While stopped, goes on with the action and gives true.
+        /// While stopped, sets the breakpoints queued meanwhile (run to cursor), goes on with the
+        /// action and gives true.
         /// </summary>
         private bool Step(DebuggerResumeAction action)
         {
@@ -384,6 +385,7 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
             {
                 return false;
             }
+            BreakpointManager.CheckAndSetPSBreakPoint(true);
             DebuggerSettings.BreakExecuting = false;
             _stepMode = action;
             _wait.Set();

@@ -103,13 +103,13 @@ namespace ActiproSoftware.SyntaxEditor
             set { Offset = _editor.Document.PositionToOffset(value); }
         }
 
-        /// <summary>The caret's line and column, tabs expanded.</summary>
+        /// <summary>The caret's line and column as shown to the user: one-based, tabs expanded.</summary>
         public DocumentPosition DisplayDocumentPosition
         {
             get
             {
                 EditPosition p = _editor.SelectedView.OffsetToPosition(Offset);
-                return new DocumentPosition(p.Line, p.Character);
+                return new DocumentPosition(p.Line + 1, p.Character + 1);
             }
         }
 

@@ -257,12 +257,12 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
                     break;
 
                 case RunScriptMode.RunToCursor:
-                    dbg.Resume();
                     // Caret line and character come from the current control, so _psControl must
                     // be set before RunToCursor.
                     dbg.SetPSBreakPoint(_psControl, _psControl.ActualFileName,
                                             _psControl.Caret.DisplayDocumentPosition.Line,
                                             _psControl.Caret.DisplayDocumentPosition.Character);
+                    dbg.Resume();
                 
                     SetBreakPossibility(dbg);
                     dbg.RunToCursor(_psControl);
