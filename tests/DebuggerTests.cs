@@ -165,5 +165,14 @@ namespace ScriptEditor.Tests
             press(Keys.Up);
             Assert.Equal("'answer ' + ($fromScript + 1)", m_Session.Console.Model.CommandText);
         }
+
+        [Fact]
+        public void SelectionRunsInTheSessionAndItsVariablesAreListed()
+        {
+            m_Session.Manager.Execute(new ScriptProvider { Script = "$selected = 'from selection'; $selected" }, RunScriptMode.ExecuteSelection);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("from selection")), ConsoleText);
+            Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle));
+            Assert.Equal("from selection", m_Session.Manager.PSVariables["selected"].Value);
+        }
     }
 }
