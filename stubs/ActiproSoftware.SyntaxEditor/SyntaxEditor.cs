@@ -103,13 +103,13 @@ namespace ActiproSoftware.SyntaxEditor
             set { Offset = _editor.Document.PositionToOffset(value); }
         }
 
-        /// <summary>The caret's line and column, tabs expanded.</summary>
+        /// <summary>The caret's line and column as shown to the user: one-based, tabs expanded.</summary>
         public DocumentPosition DisplayDocumentPosition
         {
             get
             {
                 EditPosition p = _editor.SelectedView.OffsetToPosition(Offset);
-                return new DocumentPosition(p.Line, p.Character);
+                return new DocumentPosition(p.Line + 1, p.Character + 1);
             }
         }
 
@@ -149,6 +149,8 @@ namespace ActiproSoftware.SyntaxEditor
             IntelliPrompt = new IntelliPrompt(this);
             PrintSettings = new PrintSettings(this);
             IndicatorMarginVisible = true;
+            IndicatorMarginWidth = 16;
+            SelectionMarginWidth = 4;
             BracketHighlightingVisible = true;
             Font = new Font(FontFamily.GenericMonospace, 10f);
             Document = new Document();
@@ -298,6 +300,10 @@ namespace ActiproSoftware.SyntaxEditor
         public ScrollBarType ScrollBarType { get; set; }
         public int TabSize { get { return 4; } }
         public VisualStudio2005SyntaxEditorRenderer Renderer { get; set; }
+        public VisualStudio2005SyntaxEditorRenderer RendererResolved { get { return Renderer ?? (Renderer = new VisualStudio2005SyntaxEditorRenderer()); } }
+        public int IndicatorMarginWidth { get; set; }
+        public int SelectionMarginWidth { get; set; }
+        public int CharacterWidth { get { return SelectedView.CharacterWidth; } }
 
         public bool LineNumberMarginVisible
         {
@@ -480,6 +486,7 @@ namespace ActiproSoftware.SyntaxEditor
                 v.Selection.Shift(m.StartOffset, m.DeletionEndOffset, m.InsertedText.Length - m.DeletedText.Length);
             RefreshViews();
             OnDocumentTextChanged(e);
+            OnTextChanged(EventArgs.Empty);
         }
 
         private void Document_Invalidated(object sender, EventArgs e)

@@ -6,7 +6,6 @@ using System.Management.Automation.Runspaces;
 using FenreRix.Engine;
 using FenreRix.Engine.Shell;
 using FenreRix.Engine.Shell.Host;
-using FenreRix.Engine.Shell.RemoteInvoke;
 using FenreRix.Interfaces;
 using FenreRix.PSLanguage;
 using ActiproSoftware.SyntaxEditor;
@@ -15,7 +14,6 @@ using System.Collections;
 using System.Reflection;
 using System.ComponentModel;
 using System.Windows.Forms;
-using FenreRix.ProductInfo;
 using System.IO;
 
 namespace FenreRix.ScriptEditor.Shared.Debugger
@@ -259,12 +257,12 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
                     break;
 
                 case RunScriptMode.RunToCursor:
-                    dbg.Resume();
                     // Caret line and character come from the current control, so _psControl must
                     // be set before RunToCursor.
                     dbg.SetPSBreakPoint(_psControl, _psControl.ActualFileName,
                                             _psControl.Caret.DisplayDocumentPosition.Line,
                                             _psControl.Caret.DisplayDocumentPosition.Character);
+                    dbg.Resume();
                 
                     SetBreakPossibility(dbg);
                     dbg.RunToCursor(_psControl);

@@ -1,0 +1,178 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using FenreRix;
+using FenreRix.Engine.Shell;
+using FenreRix.Engine.Shell.Host;
+using FenreRix.ScriptEditor.Shared;
+using FenreRix.ScriptEditor.Shared.Debugger;
+using Xunit;
+
+namespace ScriptEditor.Tests
+{
+    /// <summary>
+    /// One session for the class: a debugger manager as the program makes it, its host's writes
+    /// shown in a console pane.
+    /// </summary>
+    public sealed class DebuggerSession : IDisposable
+    {
+        private readonly string m_Home = Path.Combine(Path.GetTempPath(), "se-dbg-" + Guid.NewGuid().ToString("N"));
+
+        public DebuggerSession()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", m_Home);
+            Directory.CreateDirectory(ProductFolder.UserDataFolder);
+            XMLSettingsManager settings = new XMLSettingsManager();
+            XMLSettingsManager.CreateEmptyConfigFile(settings.UserPath, false);
+            settings.Load();
+            Console = new Input_Output_Window { Dock = DockStyle.Fill };
+            Form = new Form { Width = 700, Height = 400, Text = "Console" };
+            Form.Controls.Add(Console);
+            Form.Show();
+            DebuggerManager.SetMainHostCallBack((s, e) =>
+            {
+                HostWriteParameter w = e as HostWriteParameter;
+                if (w != null)
+                {
+                    Console.AppendText(w.Text, w.WriteType == HostWriteTypeEnum.Error ? Input_Output_Window.OutputViewType.Error : Input_Output_Window.OutputViewType.Simple);
+                }
+            });
+            Manager = new DebuggerManager(settings, new UserSettings());
+            Manager.ScriptCompleted += (s, e) => Done.Set();
+            Manager.ScriptFailed += (s, e) => Done.Set();
+            Manager.GetCurrentMonadShell(RunScriptMode.Run, () => new SnapinInfo[0]);
+            Console.Initialize();
+            // As the main window joins them: a command entered in the console pane runs in the session.
+            Console.Model.OutputRequested += (s, command) => Manager.Execute(new ScriptProvider { Script = command }, RunScriptMode.ExecuteCommandLine);
+        }
+
+        public DebuggerManager Manager { get; private set; }
+        public Input_Output_Window Console { get; private set; }
+        public Form Form { get; private set; }
+
+        /// <summary>
+        /// Pumps the form's messages until the condition holds; false after 30 seconds.
+        /// </summary>
+        public bool WaitFor(Func<bool> condition)
+        {
+            DateTime end = DateTime.Now.AddSeconds(30);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                    return false;
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+        public readonly AutoResetEvent Done = new AutoResetEvent(false);
+
+        public string Script(string text)
+        {
+            string path = Path.Combine(m_Home, Guid.NewGuid().ToString("N") + ".ps1");
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        public void Dispose()
+        {
+            Manager.Dispose();
+            Form.Dispose();
+            Directory.Delete(m_Home, true);
+        }
+
+        private class UserSettings : IDebuggerUserSettings
+        {
+            public bool LoadProfiles { get; set; }
+            public bool DebugInNewRunspace { get; set; }
+            public bool STAMode { get; set; }
+            public bool UseBreaking { get; set; }
+            public bool IsIgnoreSignature { get; set; }
+        }
+    }
+
+    [Collection("user data folder")]
+    public class DebuggerTests : IClassFixture<DebuggerSession>
+    {
+        private readonly DebuggerSession m_Session;
+
+        public DebuggerTests(DebuggerSession session)
+        {
+            m_Session = session;
+        }
+
+        private string ConsoleText
+        {
+            get { return m_Session.Console.Controls.Find("richTextBox1", true).Single().Text; }
+        }
+
+        [Fact]
+        public void RunScriptShowsOutputAndErrorsInConsolePane()
+        {
+            string path = m_Session.Script("'hello from script'\nWrite-Error 'it failed'\n");
+            m_Session.Manager.Execute(new ScriptProvider { ScriptName = path, Script = File.ReadAllText(path) }, RunScriptMode.Run);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("it failed")), ConsoleText);
+            Assert.Contains("hello from script", ConsoleText);
+        }
+
+        [Fact]
+        public void LineBreakpointStopsThenStepOverAndRunToCursorStopOnTheirLines()
+        {
+            string path = m_Session.Script("$a = 1\n$b = $a + 1\n$c = $b + 1\n$d = $c + 1\n'done ' + $d\n");
+            PSSyntaxEditorControl editor = new PSSyntaxEditorControl();
+            editor.Initialize(false);
+            editor.LoadFile(path);
+            m_Session.Manager.CurrentPSControl = editor;
+            int line = -1;
+            m_Session.Manager.ScriptSuspended += (s, e) => line = e.Value.Line;
+            m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[1].StartOffset, true);
+            ScriptProvider script = new ScriptProvider { ScriptName = path, Script = editor.Text };
+
+            m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
+            Assert.True(m_Session.WaitFor(() => line == 1), "stopped at " + line);
+            line = -1;
+            m_Session.Manager.Execute(script, RunScriptMode.StepOver);
+            Assert.True(m_Session.WaitFor(() => line == 2), "stopped at " + line);
+            line = -1;
+            editor.Caret.Offset = editor.Document.Lines[4].StartOffset;
+            m_Session.Manager.Execute(script, RunScriptMode.RunToCursor);
+            Assert.True(m_Session.WaitFor(() => line == 4), "stopped at " + line);
+            m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("done 4")), ConsoleText);
+        }
+
+        [Fact]
+        public void CommandEnteredInConsolePaneRunsInTheSessionWithHistoryAndContinuation()
+        {
+            PSSyntaxEditorControl command = (PSSyntaxEditorControl)m_Session.Console.Controls.Find("edbCommand", true).Single();
+            Action<Keys> press = key => typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(command, new object[] { new KeyEventArgs(key) });
+            string path = m_Session.Script("$global:fromScript = 41\n");
+            m_Session.Manager.Execute(new ScriptProvider { ScriptName = path, Script = File.ReadAllText(path) }, RunScriptMode.Run);
+            Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle));
+
+            command.Text = "if ($fromScript) {";
+            press(Keys.Enter);
+            Assert.Equal("if ($fromScript) {\n", command.Text);
+            command.Text = "'answer ' + ($fromScript + 1)";
+            press(Keys.Enter);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("answer 42")), ConsoleText);
+            // Under Mono the command box does not follow its view model (the binding does not
+            // listen to its change notifications), so the model is read.
+            Assert.Equal(string.Empty, m_Session.Console.Model.CommandText);
+            press(Keys.Up);
+            Assert.Equal("'answer ' + ($fromScript + 1)", m_Session.Console.Model.CommandText);
+        }
+
+        [Fact]
+        public void SelectionRunsInTheSessionAndItsVariablesAreListed()
+        {
+            m_Session.Manager.Execute(new ScriptProvider { Script = "$selected = 'from selection'; $selected" }, RunScriptMode.ExecuteSelection);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("from selection")), ConsoleText);
+            Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle));
+            Assert.Equal("from selection", m_Session.Manager.PSVariables["selected"].Value);
+        }
+    }
+}
