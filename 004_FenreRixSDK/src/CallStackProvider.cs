@@ -162,19 +162,19 @@ namespace FenreRix.SDK
             }
         }
         /// <summary>
-        /// Rebuilds only while the debugger manager reports Queued. In every other state the
+        /// Rebuilds only while the debugger manager reports InBreakPoint. In every other state the
         /// previous snapshot is left as it was.
         /// </summary>
         void OnDebuggerStateChanged(object sender, EventArgs args)
         {
             IDebuggerManager debuggerManager = Main.Instance.GetDebuggerManager();
-            if (debuggerManager.State != ShellExecutingState.Queued) return;
+            if (debuggerManager.State != ShellExecutingState.InBreakPoint) return;
             // The list is cleared first, so a missing call stack field leaves it empty instead of
             // stale.
             IvokeSyncInternalAction(() => _items.Clear());
-            // Reads a non-public field of the default runspace's debugger, so this depends on that
-            // runspace existing and on the field having this name.
-            InternalBinder runspaceDebugger = new InternalBinder(Runspace.DefaultRunspace.Debugger);
+            // Reads a non-public field of the debugger shell's runspace debugger, so this depends on
+            // the field having this name.
+            InternalBinder runspaceDebugger = new InternalBinder(debuggerManager.Shell.Runspace.Debugger);
             ICollection callStackList = runspaceDebugger.GetField("_callStack") as ICollection;
             if (callStackList == null) return;
 

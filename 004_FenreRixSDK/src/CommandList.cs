@@ -14,7 +14,7 @@ namespace FenreRix.SDK
     {
         // Create a ProxyCommandList which is an IList containing Command proxy objects
         internal CommandList(BarCommandCollection barCommands)
-            : base(barCommands, Command.GetCommand, o => o.FullName)
+            : base(barCommands, Command.GetCommand, o => o.FullName, cmd => cmd.OriginalObject)
         {
         }
 

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using ActiproSoftware.SyntaxEditor;
 using FenreRix.ScriptEditor.Shared;
-using FenreRix.ScriptEditor.Shared.Controls;
 
 namespace FenreRix.SDK
 {

@@ -3,7 +3,6 @@ using System.Management.Automation.Runspaces;
 using System.Windows.Forms;
 using FenreRix.Engine.Shell;
 using FenreRix.ScriptEditor;
-using FenreRix.ScriptEditor.Shared.Shell;
 using System.Management.Automation;
 using System.Threading;
 

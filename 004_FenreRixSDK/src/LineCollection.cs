@@ -1,6 +1,5 @@
 using ActiproSoftware.SyntaxEditor;
 using FenreRix.ScriptEditor.Shared;
-using FenreRix.ScriptEditor.Shared.Controls;
 using FenreRix.ViewModel;
 
 namespace FenreRix.SDK

@@ -216,9 +216,15 @@ namespace FenreRix.SDK
         internal delegate Source SourceFromInitializer(Initializer obj);
 
         /// <summary>
-        /// A null creator makes Add and Insert throw when they are called; CommandList passes none.
+        /// Makes the source item that Add and Insert put in the list.
         /// </summary>
         internal SourceFromInitializer _creatorFn;
+
+        internal ProxyCollectionOnList(IList sourceCollection, GetBoundInstanceFn<Target, Source> getInstanceFn, Filter filterFn, SourceFromInitializer creatorFn)
+            : base(sourceCollection, getInstanceFn, filterFn, (coll, idx) => (Source)coll[idx])
+        {
+            _creatorFn = creatorFn;
+        }
         
         public Target this[int index]
         {

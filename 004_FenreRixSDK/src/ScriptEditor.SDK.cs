@@ -310,6 +310,25 @@ namespace FenreRix.SDK
             }));            
         }
 
+        /// <summary>
+        /// Opens a new tool window, named and titled name, which no other tool window may have.
+        /// </summary>
+        internal ActiproSoftware.UIStudio.Dock.ToolWindow CreateToolWindow(string name)
+        {
+            ToolWindow.CheckUniqueness(name);
+            return (ActiproSoftware.UIStudio.Dock.ToolWindow)Invoke(new Function(() =>
+            {
+                var window = new ActiproSoftware.UIStudio.Dock.ToolWindow(_seMain.DockManager, name, name);
+                window.Activate();
+                return window;
+            }));
+        }
+
+        internal void StopDebug()
+        {
+            _seMain.GetDebuggerManager().StopDebug();
+        }
+
         internal void CloseDocumentSilently(TabWindow document)
         {
             SDK.Invoke(() =>

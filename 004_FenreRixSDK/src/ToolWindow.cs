@@ -45,6 +45,14 @@ namespace FenreRix.SDK
 			: base(orgWin)
 		{
 		}
+
+		/// <summary>
+		/// Opens a new tool window with the given name (and title).
+		/// </summary>
+		internal ToolWindow(string name)
+			: base(ScriptEditorFactory.CurrentInstance.CreateToolWindow(name))
+		{
+		}
 		
 		/// <summary>
 		/// Looks the name up through the live script editor's tool window list before any rename,

@@ -212,7 +212,7 @@ namespace FenreRix.SDK
         /// Internal constructor. Creates proxy collection of Toolbars based on a collection is Toolbars.
         /// </summary>
         internal ToolbarCollection(BarManagerDockableToolBarCollection originalCollection)
-            : base(originalCollection, Toolbar.Cache.ForceGetToolbar, obj => !(obj is MenuBar), null)
+            : base(originalCollection, Toolbar.Cache.ForceGetToolbar, obj => !(obj is MenuBar), toolbar => toolbar.OriginalObject)
         {
  
         }

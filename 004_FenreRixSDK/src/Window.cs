@@ -15,6 +15,26 @@ namespace FenreRix.SDK
         protected internal OriginalWindowClass OriginalWindow { get; private set; }
 
         /// <summary>
+        /// Wraps the window and keeps this wrapper in its Tag, so the window gets one wrapper.
+        /// </summary>
+        protected Window(OriginalWindowClass orgWin)
+        {
+            OriginalWindow = orgWin;
+            orgWin.Tag = this;
+        }
+
+        /// <summary>
+        /// Parts this wrapper from its window, which is no longer valid for it; returns the window.
+        /// </summary>
+        protected OriginalWindowClass Detach()
+        {
+            OriginalWindowClass orgWin = OriginalWindow;
+            orgWin.Tag = null;
+            OriginalWindow = null;
+            return orgWin;
+        }
+
+        /// <summary>
         /// Checks whether the window this window object wraps is still valid and can be used to perform actions.
         /// </summary>
         protected void CheckWindowValid()

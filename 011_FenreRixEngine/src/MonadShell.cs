@@ -27,7 +27,7 @@ namespace FenreRix.Engine.Shell
     /// The PowerShell session of a run: a runspace on the shell's host, opened by
     /// SetApartmentStateAndOpen, with its debugger events passed on.
     /// </summary>
-    public class MonadShell : IShellPart, IHostPart
+    public partial class MonadShell : IShellPart, IHostPart
     {
         /// <summary>
         /// The key, in the extended properties of a result table's first column, of the list of
@@ -368,7 +368,7 @@ namespace FenreRix.Engine.Shell
     /// <summary>
     /// A snap-in or module to load into new runspaces.
     /// </summary>
-    public class SnapinInfo
+    public partial class SnapinInfo
     {
         public string Name { get; set; }
         public SnapinType Type { get; set; }
