@@ -1,10 +1,12 @@
 using System;
 using System.Windows.Forms;
 
+
 namespace FenreRix.ScriptEditor
 {
     /// <summary>
-    /// The Script Editor's start: opens the main window with the files named on the command line.
+    /// The Script Editor's start: loads the settings (a new user's empty ones made first) and
+    /// opens the main window with the files named on the command line.
     /// </summary>
     static class Program
     {
@@ -12,7 +14,10 @@ namespace FenreRix.ScriptEditor
         static void Main(string[] args)
         {
             Application.EnableVisualStyles();
-            Application.Run(new Main(args));
+            XMLSettingsManager settings = new XMLSettingsManager();
+            XMLSettingsManager.CreateEmptyConfigFile(settings.UserPath, false);
+            settings.Load();
+            Application.Run(new Main(settings, args));
         }
     }
 }
