@@ -132,6 +132,13 @@ namespace ActiproSoftware.SyntaxEditor
 
     public class SyntaxEditor : Control
     {
+        // Display flags the SDK reads and sets; the stand-in does not draw whitespace glyphs or
+        // allow virtual space.
+        public bool VirtualSpaceAtLineEndEnabled { get; set; }
+        public bool WhitespaceSpacesVisible { get; set; }
+        public bool WhitespaceTabsVisible { get; set; }
+        public bool WordWrapGlyphVisible { get; set; }
+
         private Document _document;
         private EditorView _selectedView;
         private bool _hasHorizontalSplit, _hasVerticalSplit;
