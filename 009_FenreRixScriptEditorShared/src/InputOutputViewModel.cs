@@ -377,6 +377,8 @@ namespace FenreRix.ScriptEditor.Shared
             {
                 return string.Empty;
             }
+            // shlwapi and gdi32 are not there under Mono: the prompt is shown whole.
+            if (Type.GetType("Mono.Runtime") != null) return strPath;
             string sb;
             using (Graphics gfx = createGraphics())
             {

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
@@ -25,6 +26,8 @@ namespace FenreRix.ScriptEditor.Shared
             // Reaches the PropertyGrid's non-public "gridView" field and its "Edit" property by
             // name through InternalBinder. Focused, HasSelection and SelectedText all depend on
             // those names.
+            // Mono's grid has other internals: there the grid's own focus and no edit-box selection.
+            if (Type.GetType("Mono.Runtime") != null) return;
             _gridView = new InternalBinder((new InternalBinder( propertyGrid1 )).GetField("gridView")); 
             _editView = new InternalBinder(_gridView.GetProperty("Edit"));
         }
@@ -85,7 +88,7 @@ namespace FenreRix.ScriptEditor.Shared
             get
             {
                 // Reports focus anywhere inside the grid view, not only on this control.
-                return (bool)_gridView.GetProperty("FocusInside");
+                return _gridView == null ? base.Focused : (bool)_gridView.GetProperty("FocusInside");
             }
         }
 
@@ -94,7 +97,7 @@ namespace FenreRix.ScriptEditor.Shared
             get
             {
                 // Selection comes from the grid's inline edit box, not from the selected row.
-                return (int)_editView.GetProperty("SelectionLength") > 0;
+                return _editView != null && (int)_editView.GetProperty("SelectionLength") > 0;
             }
         }
 
@@ -102,7 +105,7 @@ namespace FenreRix.ScriptEditor.Shared
         {
             get
             {
-                return (string)_editView.GetProperty("SelectedText");                
+                return _editView == null ? string.Empty : (string)_editView.GetProperty("SelectedText");                
             }
         }
         //-----------------------  IContainsCommands implementation  ------------------

@@ -1,6 +1,6 @@
 using System;
 using System.Windows.Forms;
-
+using FenreRix.ScriptEditor.Shared;
 
 namespace FenreRix.ScriptEditor
 {
@@ -15,8 +15,7 @@ namespace FenreRix.ScriptEditor
         {
             Application.EnableVisualStyles();
             XMLSettingsManager settings = new XMLSettingsManager();
-            XMLSettingsManager.CreateEmptyConfigFile(settings.UserPath, false);
-            settings.Load();
+            PowerGUISettings.InitSettings(settings);
             Application.Run(new Main(settings, args));
         }
     }

@@ -1,5 +1,9 @@
 using System.IO;
+using System.Text;
+using System.Windows.Forms;
 using ActiproSoftware.UIStudio.Dock;
+using FenreRix.ScriptEditor.Shared;
+using FenreRix.ScriptEditor.Shared.Properties;
 
 namespace FenreRix.ScriptEditor
 {
@@ -9,40 +13,47 @@ namespace FenreRix.ScriptEditor
     public class TabWindow : DocumentWindow
     {
         private static int s_untitled;
+        private Encoding _encoding = Encoding.UTF8;
 
         /// <summary>
-        /// A new untitled script when fileName is null, else the file's script.
+        /// A new untitled script when fileName is null, else the file's script. The debugger
+        /// manager follows the script's breakpoints through its loads and saves.
         /// </summary>
-        public TabWindow(DockManager dockManager, string fileName)
-            : base(dockManager, fileName, fileName == null ? "Untitled" + ++s_untitled + ".ps1" : Path.GetFileName(fileName))
+        public TabWindow(DockManager dockManager, string fileName, IDebuggerManager debuggerManager)
+            : base(dockManager, fileName, fileName == null ? Resources.FILENAME_Untitled + ++s_untitled + ".ps1" : Path.GetFileName(fileName))
         {
-            PSControl = new ActiproSoftware.SyntaxEditor.SyntaxEditor();
-            PSControl.Dock = System.Windows.Forms.DockStyle.Fill;
+            PSControl = new PSSyntaxEditorControl();
+            PSControl.Dock = DockStyle.Fill;
             Controls.Add(PSControl);
+            PSControl.Initialize(false);
+            PSControl.LoadedFile += debuggerManager.PSSyntaxEditorControl_LoadedFile;
+            PSControl.SavedFile += debuggerManager.PSSyntaxEditorControl_SavedFile;
+            PSControl.ToggleBreakpoint += (sender, e) => debuggerManager.PSSyntaxEditorControl_ToggleBreakpoint(e.Editor, e.Offset, e.SimpleAlgorithm);
             if (fileName != null)
             {
-                PSControl.Document.LoadFile(fileName);
-                PSControl.Document.Filename = fileName;
+                _encoding = PSControl.LoadFile(fileName);
             }
         }
 
-        public ActiproSoftware.SyntaxEditor.SyntaxEditor PSControl { get; private set; }
-
-        public string FileName
-        {
-            get { return PSControl.Document.Filename; }
-        }
+        public PSSyntaxEditorControl PSControl { get; private set; }
 
         public bool Modified
         {
             get { return PSControl.Document.Modified; }
         }
 
+        /// <summary>
+        /// Saves the script under the name given, or, with null, where it is (an untitled
+        /// script in its temporary file, still modified).
+        /// </summary>
         public void Save(string fileName)
         {
-            PSControl.Document.SaveFile(fileName, ActiproSoftware.SyntaxEditor.LineTerminator.CarriageReturnNewline);
-            PSControl.Document.Filename = fileName;
-            PSControl.Document.Modified = false;
+            if (fileName == null)
+            {
+                PSControl.SaveFile(_encoding, !string.IsNullOrEmpty(PSControl.Filename));
+                return;
+            }
+            PSControl.SaveFile(fileName, _encoding);
             Key = fileName;
             Text = Path.GetFileName(fileName);
         }
@@ -52,6 +63,7 @@ namespace FenreRix.ScriptEditor
         /// </summary>
         public void CloseSilently(AutosaveManager autosaveManager)
         {
+            PSControl.ClearTempFile();
             Close();
         }
     }

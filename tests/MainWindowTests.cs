@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Management.Automation.Runspaces;
+using System.Threading;
+using System.Windows.Forms;
+using ActiproSoftware.UIStudio.Bar;
+using FenreRix;
+using FenreRix.ScriptEditor;
+using FenreRix.ScriptEditor.Shared;
+using Xunit;
+
+namespace ScriptEditor.Tests
+{
+    /// <summary>
+    /// The program's start: the main window with a script named on the command line.
+    /// </summary>
+    [Collection("user data folder")]
+    public class MainWindowTests : IDisposable
+    {
+        private readonly string m_Home = Path.Combine(Path.GetTempPath(), "se-main-" + Guid.NewGuid().ToString("N"));
+
+        public MainWindowTests()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", m_Home);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(m_Home, true);
+        }
+
+        private static bool WaitFor(Func<bool> condition)
+        {
+            DateTime end = DateTime.Now.AddSeconds(60);
+            while (!condition() && DateTime.Now < end)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return condition();
+        }
+
+        [Fact]
+        public void StartOpensTheScriptInATabAndRunShowsItsOutputInTheConsole()
+        {
+            Directory.CreateDirectory(m_Home);
+            string script = Path.Combine(m_Home, "hello.ps1");
+            File.WriteAllText(script, "'hello from ' + 'the script'\n");
+            XMLSettingsManager settings = new XMLSettingsManager();
+            PowerGUISettings.InitSettings(settings);
+            Main main = new Main(settings, new[] { script });
+            try
+            {
+                main.Show();
+                TabWindow tab = ((ITabWindowsManager)((IScriptEditor)main).TabWindowsManager).ActiveDocumentWindow;
+                Assert.Equal(script, tab.PSControl.Filename);
+
+                // The session is up when the console shows its prompt and the runspace is free.
+                Assert.True(WaitFor(() => !string.IsNullOrEmpty(main.ConsoleWindow.Model.PromptText)
+                    && main.GetDebuggerManager().Shell.Runspace.RunspaceAvailability == RunspaceAvailability.Available));
+                BarManager bar = (BarManager)((IScriptEditor)main).BarManager;
+                ((BarButtonCommand)bar.Commands.Single(c => c.FullName == "Debug.Run")).RaiseClickEvent(null);
+                Control output = main.ConsoleWindow.Controls.Find("richTextBox1", true).Single();
+                Assert.True(WaitFor(() => output.Text.Contains("hello from the script")), output.Text);
+            }
+            finally
+            {
+                main.Close();
+            }
+        }
+    }
+}
