@@ -486,6 +486,7 @@ namespace ActiproSoftware.SyntaxEditor
                 v.Selection.Shift(m.StartOffset, m.DeletionEndOffset, m.InsertedText.Length - m.DeletedText.Length);
             RefreshViews();
             OnDocumentTextChanged(e);
+            OnTextChanged(EventArgs.Empty);
         }
 
         private void Document_Invalidated(object sender, EventArgs e)
