@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using ActiproSoftware.UIStudio.Bar;
 using ActiproSoftware.UIStudio.Dock;
+using FenreRix.Engine.Shared;
 using FenreRix.Engine.Shell;
 using FenreRix.Engine.Shell.Host;
 using FenreRix.Interfaces;
@@ -41,6 +42,7 @@ namespace FenreRix.ScriptEditor
         private readonly DebuggerManager _debuggerManager;
         private readonly PropertyGridCtrl _variables = new PropertyGridCtrl();
         private readonly List<BarButtonCommandBase> _checkableCommands = new List<BarButtonCommandBase>();
+        private HelpInfo _help;
 
         public static Main Instance { get; private set; }
 
@@ -150,8 +152,27 @@ namespace FenreRix.ScriptEditor
         /// </summary>
         public void ShowHelp(string topic)
         {
-            // The help window (009's HelpInfo, filled by DataToXML) is joined here once it is in
-            // the build.
+            object data = GetHelp(topic);
+            if (data == null)
+                return;
+            if (_help == null || _help.IsDisposed)
+            {
+                _help = new HelpInfo();
+                _help.HelpRequested += (sender, link) =>
+                {
+                    object linked = GetHelp(link);
+                    if (linked != null)
+                        _help.UpdateData(linked);
+                };
+            }
+            _help.PrepareData(data);
+            _help.Show();
+            _help.Activate();
+        }
+
+        private object GetHelp(string topic)
+        {
+            return HelpData.Get(((IMonadHostRunspace)_debuggerManager.Shell).Runspace, topic);
         }
 
         private TabWindow ActiveTab
