@@ -40,7 +40,7 @@ namespace ScriptEditor.Tests
                     Console.AppendText(w.Text, w.WriteType == HostWriteTypeEnum.Error ? Input_Output_Window.OutputViewType.Error : Input_Output_Window.OutputViewType.Simple);
                 }
             });
-            Manager = new DebuggerManager(settings, new UserSettings());
+            Manager = new DebuggerManager(settings, Settings);
             Manager.ScriptCompleted += (s, e) => Done.Set();
             Manager.ScriptFailed += (s, e) => Done.Set();
             Manager.GetCurrentMonadShell(RunScriptMode.Run, () => new SnapinInfo[0]);
@@ -50,6 +50,7 @@ namespace ScriptEditor.Tests
         }
 
         public DebuggerManager Manager { get; private set; }
+        public readonly IDebuggerUserSettings Settings = new UserSettings();
         public Input_Output_Window Console { get; private set; }
         public Form Form { get; private set; }
 
@@ -104,6 +105,21 @@ namespace ScriptEditor.Tests
             m_Session = session;
         }
 
+        private int m_Line = -1;
+
+        /// <summary>
+        /// The script file in an editor control, the current one; each stop's line goes to m_Line.
+        /// </summary>
+        private PSSyntaxEditorControl Open(string script)
+        {
+            PSSyntaxEditorControl editor = new PSSyntaxEditorControl();
+            editor.Initialize(false);
+            editor.LoadFile(m_Session.Script(script));
+            m_Session.Manager.CurrentPSControl = editor;
+            m_Session.Manager.ScriptSuspended += (s, e) => m_Line = e.Value.Line;
+            return editor;
+        }
+
         private string ConsoleText
         {
             get { return m_Session.Console.Controls.Find("richTextBox1", true).Single().Text; }
@@ -121,27 +137,69 @@ namespace ScriptEditor.Tests
         [Fact]
         public void LineBreakpointStopsThenStepOverAndRunToCursorStopOnTheirLines()
         {
-            string path = m_Session.Script("$a = 1\n$b = $a + 1\n$c = $b + 1\n$d = $c + 1\n'done ' + $d\n");
-            PSSyntaxEditorControl editor = new PSSyntaxEditorControl();
-            editor.Initialize(false);
-            editor.LoadFile(path);
-            m_Session.Manager.CurrentPSControl = editor;
-            int line = -1;
-            m_Session.Manager.ScriptSuspended += (s, e) => line = e.Value.Line;
+            PSSyntaxEditorControl editor = Open("$a = 1\n$b = $a + 1\n$c = $b + 1\n$d = $c + 1\n'done ' + $d\n");
             m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[1].StartOffset, true);
-            ScriptProvider script = new ScriptProvider { ScriptName = path, Script = editor.Text };
+            ScriptProvider script = new ScriptProvider { ScriptName = editor.ActualFileName, Script = editor.Text };
 
             m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
-            Assert.True(m_Session.WaitFor(() => line == 1), "stopped at " + line);
-            line = -1;
+            Assert.True(m_Session.WaitFor(() => m_Line == 1), "stopped at " + m_Line);
+            m_Line = -1;
             m_Session.Manager.Execute(script, RunScriptMode.StepOver);
-            Assert.True(m_Session.WaitFor(() => line == 2), "stopped at " + line);
-            line = -1;
+            Assert.True(m_Session.WaitFor(() => m_Line == 2), "stopped at " + m_Line);
+            m_Line = -1;
             editor.Caret.Offset = editor.Document.Lines[4].StartOffset;
             m_Session.Manager.Execute(script, RunScriptMode.RunToCursor);
-            Assert.True(m_Session.WaitFor(() => line == 4), "stopped at " + line);
+            Assert.True(m_Session.WaitFor(() => m_Line == 4), "stopped at " + m_Line);
             m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
             Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("done 4")), ConsoleText);
+        }
+
+        [Fact]
+        public void StepIntoEntersFunctionStepOutLeavesItAndContinueRunsToTheEnd()
+        {
+            PSSyntaxEditorControl editor = Open("function f {\n    $x = 1\n    $y = 2\n}\nf\n'after f'\n'end of script'\n");
+            ScriptProvider script = new ScriptProvider { ScriptName = editor.ActualFileName, Script = editor.Text };
+
+            // From idle, step into stops at the script's first command.
+            m_Session.Manager.Execute(script, RunScriptMode.StepInto);
+            Assert.True(m_Session.WaitFor(() => m_Line == 4), "stopped at " + m_Line);
+            // Into the function: its opening brace, then its first statement.
+            m_Line = -1;
+            m_Session.Manager.Execute(script, RunScriptMode.StepInto);
+            Assert.True(m_Session.WaitFor(() => m_Line == 0), "stopped at " + m_Line);
+            m_Line = -1;
+            m_Session.Manager.Execute(script, RunScriptMode.StepInto);
+            Assert.True(m_Session.WaitFor(() => m_Line == 1), "stopped at " + m_Line);
+            m_Line = -1;
+            m_Session.Manager.Execute(script, RunScriptMode.StepOut);
+            Assert.True(m_Session.WaitFor(() => m_Line == 5), "stopped at " + m_Line);
+            m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("end of script")), ConsoleText);
+            Assert.Equal(5, m_Line);
+        }
+
+        [Fact]
+        public void BreakPausesARunningScriptAndStopEndsIt()
+        {
+            PSSyntaxEditorControl editor = Open("$i = 0\nwhile ($true) {\n    $i++; Start-Sleep -Milliseconds 20\n}\n'never printed'\n");
+            m_Session.Settings.UseBreaking = true;
+            try
+            {
+                m_Session.Manager.Execute(new ScriptProvider { ScriptName = editor.ActualFileName, Script = editor.Text }, RunScriptMode.RunDebug);
+                Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Executing));
+                Thread.Sleep(500);
+                Assert.Equal(-1, m_Line);
+                m_Session.Manager.BreakDebug();
+                Assert.True(m_Session.WaitFor(() => m_Line == 2), "stopped at " + m_Line);
+                Assert.Equal(ShellExecutingState.Suspended, m_Session.Manager.State);
+                m_Session.Manager.StopDebug();
+                Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle));
+            }
+            finally
+            {
+                m_Session.Settings.UseBreaking = false;
+            }
+            Assert.DoesNotContain("never printed", ConsoleText);
         }
 
         [Fact]

@@ -376,8 +376,8 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
         }
 
         /// <summary>
-        /// While stopped, sets the breakpoints queued meanwhile (run to cursor), goes on with the
-        /// action and gives true.
+        /// While stopped, drops the internal breakpoints that served this stop (first step, run to
+        /// cursor, break), sets those queued meanwhile, goes on with the action and gives true.
         /// </summary>
         private bool Step(DebuggerResumeAction action)
         {
@@ -385,6 +385,7 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
             {
                 return false;
             }
+            BreakpointManager.ClearTempPSBreakPoint(true);
             BreakpointManager.CheckAndSetPSBreakPoint(true);
             DebuggerSettings.BreakExecuting = false;
             _stepMode = action;

@@ -178,7 +178,7 @@ namespace System.Management.Automation
                         var type = (BreakpointUpdateType)Enum.Parse(typeof(BreakpointUpdateType), (string)m["type"]);
                         _runspace.Debugger.RaiseBreakpointUpdated(new BreakpointUpdatedEventArgs(bp, type, (int)(long)m["count"]));
                         break;
-                    case "get": case "set": case "call": case "index": case "enum": case "new":
+                    case "get": case "set": case "call": case "index": case "enum": case "new": case "type": case "sget":
                         Interlocked.Increment(ref _runspace.BridgeDepth);
                         try { reply["value"] = ObjectBridge.Serve(m); }
                         finally { Interlocked.Decrement(ref _runspace.BridgeDepth); }

@@ -3,7 +3,8 @@
 // is kept in a handle table (for the process's lifetime) and goes as {"k":"r","h":handle,...} with
 // its members' names; the helper program's proxy reads and sets properties, calls methods, indexes
 // and enumerates it through the calls "get", "set", "call", "index" and "enum", served here by
-// reflection on a pool thread; "new" makes an object of a public type of the program's assemblies.
+// reflection on a pool thread; "new" makes an object of a public type of the program's assemblies,
+// "type" gives the names of such a type's public static properties and "sget" reads one.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -67,6 +68,8 @@ namespace System.Management.Automation
             var call = (string)m["call"];
             var args = m.ContainsKey("a") ? ((List<object>)m["a"]).Select(Wire.ToValue).ToArray() : new object[0];
             if (call == "new") return New((string)m["n"], args);
+            if (call == "type") return ProgramType((string)m["n"])?.GetProperties(BindingFlags.Public | BindingFlags.Static).Select(p => (object)p.Name).ToList();
+            if (call == "sget") return Wire.FromValue(ProgramType((string)m["t"]).GetProperty((string)m["n"], BindingFlags.Public | BindingFlags.Static).GetValue(null, null), true);
             var target = Target((int)(long)m["h"]) ?? throw new InvalidOperationException("The object is unknown.");
             var t = target.GetType();
             try
@@ -122,12 +125,14 @@ namespace System.Management.Automation
         /// <summary>A public type of the program's own assemblies (not the framework's) made with the arguments; null for other names.</summary>
         static object New(string name, object[] args)
         {
-            var type = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && !IsFramework(a.GetName().Name))
-                .Select(a => a.GetType(name, false, true)).FirstOrDefault(x => x != null && x.IsPublic && !x.IsAbstract);
-            if (type == null) return null;
+            var type = ProgramType(name);
+            if (type == null || type.IsAbstract) return null;
             try { return Wire.FromValue(Invoke(type.GetConstructors(), args, (mb, a) => ((ConstructorInfo)mb).Invoke(a), name), true); }
             catch (TargetInvocationException ex) when (ex.InnerException != null) { throw ex.InnerException; }
         }
+
+        static Type ProgramType(string name) => AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && !IsFramework(a.GetName().Name))
+            .Select(a => a.GetType(name, false, true)).FirstOrDefault(x => x != null && x.IsPublic);
 
         static bool IsFramework(string name) => name == "mscorlib" || name == "netstandard" || name.StartsWith("System") || name.StartsWith("Microsoft")
             || name.StartsWith("Mono") || name.StartsWith("xunit");

@@ -4,11 +4,17 @@
 // here it becomes a proxy: a PSObject over RemoteObject whose script properties and methods ask the
 // caller ("get", "set", "call"), with an indexer ("index") and, for enumerables, "enum".
 // New-Object asks the caller ("new") for type names it knows before falling back to the cmdlet.
+// A command's text naming a type by its full name ([Namespace.Type]) asks the caller once per name
+// ("type"); for a type of the caller's program, a type of that name is made here whose static
+// properties read the caller's ("sget").
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Text.RegularExpressions;
 using System.Text.Json.Nodes;
 
 namespace PowerShellHost
@@ -54,6 +60,35 @@ namespace PowerShellHost
             }
             Microsoft.PowerShell.Utility\New-Object @PSBoundParameters
         }";
+
+        static readonly HashSet<string> _typesAsked = new();
+        static readonly Regex TypeLiteral = new(@"\[([A-Za-z_]\w*(?:\.\w+)+)\]");
+        static ModuleBuilder _types;
+
+        internal static void DefineTypes(string text)
+        {
+            foreach (Match match in TypeLiteral.Matches(text))
+            {
+                string name = match.Groups[1].Value;
+                lock (_typesAsked) if (!_typesAsked.Add(name)) continue;
+                if (Program.Call("type", new JsonObject { ["n"] = name }) is not JsonArray props) continue;
+                _types ??= AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("CallerTypes"), AssemblyBuilderAccess.Run).DefineDynamicModule("CallerTypes");
+                var tb = _types.DefineType(name, TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed);
+                foreach (var p in props)
+                {
+                    var get = tb.DefineMethod("get_" + (string)p, MethodAttributes.Public | MethodAttributes.Static | MethodAttributes.SpecialName, typeof(object), Type.EmptyTypes);
+                    var il = get.GetILGenerator();
+                    il.Emit(OpCodes.Ldstr, name);
+                    il.Emit(OpCodes.Ldstr, (string)p);
+                    il.Emit(OpCodes.Call, typeof(Bridge).GetMethod(nameof(GetStatic)));
+                    il.Emit(OpCodes.Ret);
+                    tb.DefineProperty((string)p, PropertyAttributes.None, typeof(object), null).SetGetMethod(get);
+                }
+                tb.CreateType();
+            }
+        }
+
+        public static object GetStatic(string type, string name) => Ask("sget", new JsonObject { ["t"] = type, ["n"] = name });
 
         static ScriptBlock Script(string text)
         {

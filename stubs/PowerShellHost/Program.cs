@@ -256,6 +256,7 @@ namespace PowerShellHost
                 p = nested ? Rs.CreateNestedPipeline() : Rs.CreatePipeline();
                 foreach (JsonObject c in m["cmds"].AsArray())
                 {
+                    Bridge.DefineTypes((string)c["text"]);
                     var cmd = new Command((string)c["text"], (bool)c["script"], (bool)c["local"]);
                     foreach (JsonArray pa in c["params"].AsArray())
                         cmd.Parameters.Add((string)pa[0], Wire.Value(pa[1]));
