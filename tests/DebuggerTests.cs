@@ -25,7 +25,7 @@ namespace ScriptEditor.Tests
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", m_Home);
             Directory.CreateDirectory(ProductFolder.UserDataFolder);
-            XMLSettingsManager settings = new XMLSettingsManager();
+            XMLSettingsManager settings = SettingsManager = new XMLSettingsManager();
             XMLSettingsManager.CreateEmptyConfigFile(settings.UserPath, false);
             settings.Load();
             Console = new Input_Output_Window { Dock = DockStyle.Fill };
@@ -51,6 +51,7 @@ namespace ScriptEditor.Tests
 
         public DebuggerManager Manager { get; private set; }
         public readonly IDebuggerUserSettings Settings = new UserSettings();
+        public XMLSettingsManager SettingsManager { get; private set; }
         public Input_Output_Window Console { get; private set; }
         public Form Form { get; private set; }
 
@@ -200,6 +201,48 @@ namespace ScriptEditor.Tests
                 m_Session.Settings.UseBreaking = false;
             }
             Assert.DoesNotContain("never printed", ConsoleText);
+        }
+
+        [Fact]
+        public void BreakpointsPerLineAndStatementAreKeptInTheWorkspaceAndRestoredWhenTheFileIsOpenedAgain()
+        {
+            PSSyntaxEditorControl editor = Open("$a = 1\n$b = 2; $c = 3\n'sum ' + ($a + $b + $c)\n");
+            int statement = editor.Text.IndexOf("$c = 3");
+            m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[0].StartOffset + 2, true);
+            m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, statement + 1, false);
+            m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[2].StartOffset, true);
+            m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[2].StartOffset + 3, true);
+            WorkSpaceManager.WorkSpace.Save();
+
+            // As at the program's next start: the workspace loaded, a new manager, the file opened.
+            WorkSpaceManager.WorkSpace.Load(false);
+            using (DebuggerManager restarted = new DebuggerManager(m_Session.SettingsManager, m_Session.Settings))
+            {
+                PSSyntaxEditorControl reopened = new PSSyntaxEditorControl();
+                reopened.Initialize(false);
+                reopened.LoadedFile += restarted.PSSyntaxEditorControl_LoadedFile;
+                reopened.LoadFile(editor.ActualFileName);
+                Func<int, int, int> marks = (start, end) => reopened.FindAllBreakPointIndicatorGuids(start, end).Count;
+                Assert.Equal(1, marks(reopened.Document.Lines[0].StartOffset, reopened.Document.Lines[0].EndOffset));
+                Assert.Equal(0, marks(reopened.Document.Lines[1].StartOffset, statement));
+                Assert.Equal(1, marks(statement, reopened.Document.Lines[1].EndOffset));
+                Assert.Equal(0, marks(reopened.Document.Lines[2].StartOffset, reopened.Document.Lines[2].EndOffset));
+
+                // They stop there: the line, then the statement (not the line's first one).
+                SEPosition stop = null;
+                restarted.CurrentPSControl = reopened;
+                restarted.ScriptSuspended += (s, e) => stop = e.Value;
+                restarted.GetCurrentMonadShell(RunScriptMode.RunDebug, () => new SnapinInfo[0]);
+                ScriptProvider script = new ScriptProvider { ScriptName = reopened.ActualFileName, Script = reopened.Text };
+                restarted.Execute(script, RunScriptMode.RunDebug);
+                Assert.True(m_Session.WaitFor(() => stop != null && stop.Line == 0), "stopped at " + (stop == null ? -1 : stop.Line));
+                stop = null;
+                restarted.Execute(script, RunScriptMode.RunDebug);
+                Assert.True(m_Session.WaitFor(() => stop != null), "no stop");
+                Assert.Equal(statement, stop.Offset);
+                restarted.Execute(script, RunScriptMode.RunDebug);
+                Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("sum 6")), ConsoleText);
+            }
         }
 
         [Fact]
