@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -242,6 +243,44 @@ namespace ScriptEditor.Tests
                 Assert.Equal(statement, stop.Offset);
                 restarted.Execute(script, RunScriptMode.RunDebug);
                 Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("sum 6")), ConsoleText);
+            }
+        }
+
+        [Fact]
+        public void VariablesPaneShowsTheStoppedScopesVariablesWithTheirProperties()
+        {
+            PSSyntaxEditorControl editor = Open("$global:top = 'session value'\nfunction f($p) {\n    $item = [pscustomobject]@{ Name = 'inner'; Size = $p * 2 }\n    $item.Size\n}\nf 21\n");
+            m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[3].StartOffset, true);
+            PropertyGridCtrl pane = new PropertyGridCtrl { Dock = DockStyle.Fill };
+            using (Form form = new Form { Width = 500, Height = 400, Text = "Variables" })
+            {
+                form.Controls.Add(pane);
+                form.Show();
+                ScriptProvider script = new ScriptProvider { ScriptName = editor.ActualFileName, Script = editor.Text };
+                m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
+                Assert.True(m_Session.WaitFor(() => m_Line == 3), "stopped at " + m_Line);
+
+                // As the program fills the pane at a stop: the stopped scope's variables.
+                pane.AddRange(m_Session.Manager.GetPSVariablesAtScope("0").Select(v => new GridRecord("$" + v.Key, v.Value.Value)).ToList());
+                ICustomTypeDescriptor shown = (ICustomTypeDescriptor)((PropertyGrid)pane.Controls.Find("propertyGrid1", true).Single()).SelectedObject;
+                PropertyDescriptor[] rows = shown.GetProperties().Cast<PropertyDescriptor>().ToArray();
+                Func<string, object> row = name => rows.Single(r => r.DisplayName == name).GetValue(shown);
+                Assert.Equal("21", row("$p").ToString());
+                Assert.DoesNotContain(rows, r => r.DisplayName == "$top");
+                PropertyDescriptorCollection item = ((ICustomTypeDescriptor)row("$item")).GetProperties();
+                Assert.Equal("inner", item["Name"].GetValue(row("$item")).ToString());
+                Assert.Equal("42", item["Size"].GetValue(row("$item")).ToString());
+                Application.DoEvents();
+
+                m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
+                Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle));
+
+                // After the run: the session's variables that the runs set or changed.
+                pane.Clear();
+                pane.AddRange(m_Session.Manager.AutoVariables.Select(v => new GridRecord(v.Key, v.Value)).ToList());
+                rows = shown.GetProperties().Cast<PropertyDescriptor>().ToArray();
+                Assert.Equal("session value", row("$top").ToString());
+                Assert.DoesNotContain(rows, r => r.DisplayName == "$PSHOME");
             }
         }
 

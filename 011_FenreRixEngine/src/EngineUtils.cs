@@ -30,12 +30,38 @@ namespace FenreRix
 
     /// <summary>
     /// Reaches an object's members by name, public or not (fields, properties and methods of
-    /// the object's type and its base types).
+    /// the object's type and its base types). Under Mono, WinForms' internals that callers name
+    /// as .NET Framework has them are reached by Mono's names (a path of fields or properties).
     /// </summary>
     public class InternalBinder
     {
         private const BindingFlags c_Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        private static readonly Dictionary<string, string[]> s_MonoNames = new Dictionary<string, string[]>
+        {
+            { "System.Windows.Forms.PropertyGrid.gridView", new[] { "property_grid_view" } },
+            { "System.Windows.Forms.PropertyGridInternal.PropertyGridView.Edit", new[] { "grid_textbox", "textbox" } },
+            { "System.Windows.Forms.PropertyGridInternal.PropertyGridView.FocusInside", new[] { "ContainsFocus" } },
+        };
         private readonly object m_Target;
+
+        /// <summary>
+        /// The member reached by Mono's names for the .NET Framework one; false if there is none.
+        /// </summary>
+        private bool TryMonoPath(string name, out object value)
+        {
+            string[] path;
+            value = m_Target;
+            if (m_Target == null || !s_MonoNames.TryGetValue(m_Target.GetType().FullName + "." + name, out path))
+            {
+                return false;
+            }
+            foreach (string part in path)
+            {
+                InternalBinder step = new InternalBinder(value);
+                value = step.IsFieldExist(part) ? step.GetField(part) : step.GetProperty(part);
+            }
+            return true;
+        }
 
         public InternalBinder(object target)
         {
@@ -119,6 +145,11 @@ namespace FenreRix
         public object GetField(string name)
         {
             FieldInfo field = FindField(name);
+            object value;
+            if (field == null && TryMonoPath(name, out value))
+            {
+                return value;
+            }
             if (field == null)
             {
                 throw new MissingFieldException(m_Target == null ? null : m_Target.GetType().FullName, name);
@@ -129,6 +160,11 @@ namespace FenreRix
         public object GetProperty(string name)
         {
             PropertyInfo property = FindProperty(name);
+            object value;
+            if (property == null && TryMonoPath(name, out value))
+            {
+                return value;
+            }
             if (property == null)
             {
                 throw new MissingMemberException(m_Target == null ? null : m_Target.GetType().FullName, name);
