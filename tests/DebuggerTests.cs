@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using FenreRix;
 using FenreRix.Engine.Shell;
 using FenreRix.Engine.Shell.Host;
+using FenreRix.PSLanguage;
 using FenreRix.ScriptEditor.Shared;
 using FenreRix.ScriptEditor.Shared.Debugger;
 using Xunit;
@@ -282,6 +283,40 @@ namespace ScriptEditor.Tests
                 Assert.Equal("session value", row("$top").ToString());
                 Assert.DoesNotContain(rows, r => r.DisplayName == "$PSHOME");
             }
+        }
+
+        [Fact]
+        public void ResetRunspaceStartsANewSessionWithoutTheOldVariables()
+        {
+            m_Session.Manager.Execute(new ScriptProvider { Script = "$beforeReset = 'old'" }, RunScriptMode.ExecuteSelection);
+            Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle && m_Session.Manager.PSVariables.ContainsKey("beforeReset")));
+            IShellPart old = m_Session.Manager.Shell;
+
+            m_Session.Manager.ResetRunspace(() => new SnapinInfo[0]);
+            Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle));
+            Assert.NotSame(old, m_Session.Manager.Shell);
+            Assert.True(old.IsDisposed);
+            Assert.False(m_Session.Manager.PSVariables.ContainsKey("beforeReset"));
+            m_Session.Manager.Execute(new ScriptProvider { Script = "'after reset ' + (6 * 7)" }, RunScriptMode.ExecuteCommandLine);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("after reset 42")), ConsoleText);
+        }
+
+        [Fact]
+        public void IntelliSenseGetsTheSessionsCommandsVariablesFunctionsAliasesDrivesAndTypes()
+        {
+            m_Session.Manager.Execute(new ScriptProvider { Script = "function Get-Doubled { param([int]$Number) $Number * 2 }; Set-Alias dbl Get-Doubled; $global:isenseVariable = 5; "
+                + "New-PSDrive -Name isense -PSProvider FileSystem -Root ([IO.Path]::GetTempPath()) -Scope Global | Out-Null" }, RunScriptMode.ExecuteSelection);
+            Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle && m_Session.Manager.PSVariables.ContainsKey("isenseVariable")));
+
+            // As the program initializes it for a session.
+            PSSyntaxEditorControl.InitializeProviderISense(m_Session.Manager.Shell, m_Session.Manager);
+            Assert.Contains(PSCommandISense.GetCommand("Get-ChildItem").Parameters, p => p.Name == "Recurse");
+            Assert.Contains("isenseVariable", PSCommandISense.PSVariables.Keys);
+            Assert.Equal("Number", PSCommandISense.GetCommand("Get-Doubled").Parameters.Single().Name);
+            Assert.Equal("Number", PSCommandISense.GetCommand("dbl").Parameters.Single().Name);
+            Assert.Contains("dbl", PSCommandISense.Aliases);
+            Assert.Contains("isense", PSCommandISense.PSDrives.Keys);
+            Assert.Same(typeof(System.Text.StringBuilder), PSCommandISense.LoadedTypes["System.Text.StringBuilder"]);
         }
 
         [Fact]

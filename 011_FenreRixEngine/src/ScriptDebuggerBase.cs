@@ -219,9 +219,12 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
             }
         }
 
+        /// <summary>
+        /// Idle only once the run's internal breakpoints are removed, so that nothing started on
+        /// Idle meets the commands that remove them.
+        /// </summary>
         private void Finish()
         {
-            _currentState = ShellExecutingState.Idle;
             DebuggerSettings.BreakExecuting = false;
             try
             {
@@ -231,6 +234,7 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
             {
                 Logger.LogError(ex);
             }
+            _currentState = ShellExecutingState.Idle;
         }
 
         /// <summary>
