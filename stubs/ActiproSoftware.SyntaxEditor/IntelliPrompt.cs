@@ -214,7 +214,7 @@ namespace ActiproSoftware.SyntaxEditor
         private readonly SyntaxEditor _editor;
         private readonly List<IntelliPromptMemberListItem> _items = new List<IntelliPromptMemberListItem>();
         private MemberListPopup m;
-        private int _start, _end;
+        private int l, _end;   // l: where the completed range starts (callers read it by name)
         private bool _isSelectionVirtual = true;
         private IntelliPromptMemberListItem _selected;
 
@@ -260,7 +260,7 @@ namespace ActiproSoftware.SyntaxEditor
         /// <summary>The text typed so far in the completed range.</summary>
         public string SelectedText
         {
-            get { return _editor.Document.GetSubstring(_start, Math.Max(0, _end - _start)); }
+            get { return _editor.Document.GetSubstring(l, Math.Max(0, _end - l)); }
         }
 
         public void Add(IntelliPromptMemberListItem item)
@@ -311,12 +311,12 @@ namespace ActiproSoftware.SyntaxEditor
                 return;
             if (Sorted)
                 _items.Sort((a, b) => string.Compare(a.Text, b.Text, StringComparison.OrdinalIgnoreCase));
-            _start = offset;
+            l = offset;
             _end = offset + length;
             m.ListBox.Images = ImageList;
             UpdateMatch();
             EditorView view = _editor.SelectedView;
-            Rectangle r = view.GetCharacterBounds(view.OffsetToPosition(_start));
+            Rectangle r = view.GetCharacterBounds(view.OffsetToPosition(l));
             m.ShowAt(view, view.PointToScreen(new Point(Math.Max(0, r.Left - 20), r.Bottom + 2)));
         }
 
@@ -328,7 +328,7 @@ namespace ActiproSoftware.SyntaxEditor
             int caret = _editor.Caret.Offset;
             if (caret > _end)
                 _end = caret;
-            string typed = _editor.Document.GetSubstring(_start, Math.Max(0, caret - _start));
+            string typed = _editor.Document.GetSubstring(l, Math.Max(0, caret - l));
             StringComparison cmp = CaseSensitiveMatch ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
             List<IntelliPromptMemberListItem> shown = _items.Where(i => i.MatchText(MatchBasedOnItemPreText).StartsWith(typed, cmp)).ToList();
             bool wasVirtual = _isSelectionVirtual;
@@ -364,7 +364,7 @@ namespace ActiproSoftware.SyntaxEditor
             List<IntelliPromptMemberListItem> matches = _items.Where(i => i.MatchText(MatchBasedOnItemPreText).StartsWith(typed, cmp)).ToList();
             if (matches.Count == 1)
             {
-                _start = offset;
+                l = offset;
                 _end = offset + length;
                 _selected = matches[0];
                 Insert(matches[0]);
@@ -397,8 +397,8 @@ namespace ActiproSoftware.SyntaxEditor
         {
             string pre = item.AutoCompletePreText ?? item.Text, post = item.AutoCompletePostText ?? string.Empty;
             int end = Math.Max(_end, _editor.Caret.Offset);
-            _editor.Document.ReplaceText(DocumentModificationType.AutoComplete, new TextRange(_start, end), pre + post);
-            _editor.Caret.Offset = _start + pre.Length;
+            _editor.Document.ReplaceText(DocumentModificationType.AutoComplete, new TextRange(l, end), pre + post);
+            _editor.Caret.Offset = l + pre.Length;
         }
 
         private void Close(bool cancel)
@@ -421,7 +421,7 @@ namespace ActiproSoftware.SyntaxEditor
 
         internal void CaretMoved()
         {
-            if (Visible && (_editor.Caret.Offset < _start || _editor.Caret.Offset > _editor.Document.Length))
+            if (Visible && (_editor.Caret.Offset < l || _editor.Caret.Offset > _editor.Document.Length))
                 Abort();
         }
 
