@@ -74,9 +74,9 @@ namespace ScriptEditor.Tests
         }
         public readonly AutoResetEvent Done = new AutoResetEvent(false);
 
-        public string Script(string text)
+        public string Script(string text, string name = null)
         {
-            string path = Path.Combine(m_Home, Guid.NewGuid().ToString("N") + ".ps1");
+            string path = Path.Combine(m_Home, name ?? Guid.NewGuid().ToString("N") + ".ps1");
             File.WriteAllText(path, text);
             return path;
         }
@@ -113,11 +113,11 @@ namespace ScriptEditor.Tests
         /// <summary>
         /// The script file in an editor control, the current one; each stop's line goes to m_Line.
         /// </summary>
-        private PSSyntaxEditorControl Open(string script)
+        private PSSyntaxEditorControl Open(string script, string name = null)
         {
             PSSyntaxEditorControl editor = new PSSyntaxEditorControl();
             editor.Initialize(false);
-            editor.LoadFile(m_Session.Script(script));
+            editor.LoadFile(m_Session.Script(script, name));
             m_Session.Manager.CurrentPSControl = editor;
             m_Session.Manager.ScriptSuspended += (s, e) => m_Line = e.Value.Line;
             return editor;
@@ -155,6 +155,19 @@ namespace ScriptEditor.Tests
             Assert.True(m_Session.WaitFor(() => m_Line == 4), "stopped at " + m_Line);
             m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
             Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("done 4")), ConsoleText);
+        }
+
+        [Fact]
+        public void BreakpointStopsInAFileWhosePathHasAQuoteAndBrackets()
+        {
+            // The breakpoint's command quotes the path and escapes its wildcard brackets.
+            PSSyntaxEditorControl editor = Open("$a = 1\n'odd name ' + $a\n", "it's [1].ps1");
+            m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[1].StartOffset, true);
+            ScriptProvider script = new ScriptProvider { ScriptName = editor.ActualFileName, Script = editor.Text };
+            m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
+            Assert.True(m_Session.WaitFor(() => m_Line == 1), "stopped at " + m_Line);
+            m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("odd name 1")), ConsoleText);
         }
 
         [Fact]
