@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -7,6 +8,7 @@ using System.Windows.Forms;
 using FenreRix;
 using FenreRix.Engine.Shell;
 using FenreRix.Engine.Shell.Host;
+using FenreRix.PSLanguage;
 using FenreRix.ScriptEditor.Shared;
 using FenreRix.ScriptEditor.Shared.Debugger;
 using Xunit;
@@ -25,7 +27,7 @@ namespace ScriptEditor.Tests
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", m_Home);
             Directory.CreateDirectory(ProductFolder.UserDataFolder);
-            XMLSettingsManager settings = new XMLSettingsManager();
+            XMLSettingsManager settings = SettingsManager = new XMLSettingsManager();
             XMLSettingsManager.CreateEmptyConfigFile(settings.UserPath, false);
             settings.Load();
             Console = new Input_Output_Window { Dock = DockStyle.Fill };
@@ -40,7 +42,7 @@ namespace ScriptEditor.Tests
                     Console.AppendText(w.Text, w.WriteType == HostWriteTypeEnum.Error ? Input_Output_Window.OutputViewType.Error : Input_Output_Window.OutputViewType.Simple);
                 }
             });
-            Manager = new DebuggerManager(settings, new UserSettings());
+            Manager = new DebuggerManager(settings, Settings);
             Manager.ScriptCompleted += (s, e) => Done.Set();
             Manager.ScriptFailed += (s, e) => Done.Set();
             Manager.GetCurrentMonadShell(RunScriptMode.Run, () => new SnapinInfo[0]);
@@ -50,6 +52,8 @@ namespace ScriptEditor.Tests
         }
 
         public DebuggerManager Manager { get; private set; }
+        public readonly IDebuggerUserSettings Settings = new UserSettings();
+        public XMLSettingsManager SettingsManager { get; private set; }
         public Input_Output_Window Console { get; private set; }
         public Form Form { get; private set; }
 
@@ -70,9 +74,9 @@ namespace ScriptEditor.Tests
         }
         public readonly AutoResetEvent Done = new AutoResetEvent(false);
 
-        public string Script(string text)
+        public string Script(string text, string name = null)
         {
-            string path = Path.Combine(m_Home, Guid.NewGuid().ToString("N") + ".ps1");
+            string path = Path.Combine(m_Home, name ?? Guid.NewGuid().ToString("N") + ".ps1");
             File.WriteAllText(path, text);
             return path;
         }
@@ -104,6 +108,21 @@ namespace ScriptEditor.Tests
             m_Session = session;
         }
 
+        private int m_Line = -1;
+
+        /// <summary>
+        /// The script file in an editor control, the current one; each stop's line goes to m_Line.
+        /// </summary>
+        private PSSyntaxEditorControl Open(string script, string name = null)
+        {
+            PSSyntaxEditorControl editor = new PSSyntaxEditorControl();
+            editor.Initialize(false);
+            editor.LoadFile(m_Session.Script(script, name));
+            m_Session.Manager.CurrentPSControl = editor;
+            m_Session.Manager.ScriptSuspended += (s, e) => m_Line = e.Value.Line;
+            return editor;
+        }
+
         private string ConsoleText
         {
             get { return m_Session.Console.Controls.Find("richTextBox1", true).Single().Text; }
@@ -121,27 +140,196 @@ namespace ScriptEditor.Tests
         [Fact]
         public void LineBreakpointStopsThenStepOverAndRunToCursorStopOnTheirLines()
         {
-            string path = m_Session.Script("$a = 1\n$b = $a + 1\n$c = $b + 1\n$d = $c + 1\n'done ' + $d\n");
-            PSSyntaxEditorControl editor = new PSSyntaxEditorControl();
-            editor.Initialize(false);
-            editor.LoadFile(path);
-            m_Session.Manager.CurrentPSControl = editor;
-            int line = -1;
-            m_Session.Manager.ScriptSuspended += (s, e) => line = e.Value.Line;
+            PSSyntaxEditorControl editor = Open("$a = 1\n$b = $a + 1\n$c = $b + 1\n$d = $c + 1\n'done ' + $d\n");
             m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[1].StartOffset, true);
-            ScriptProvider script = new ScriptProvider { ScriptName = path, Script = editor.Text };
+            ScriptProvider script = new ScriptProvider { ScriptName = editor.ActualFileName, Script = editor.Text };
 
             m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
-            Assert.True(m_Session.WaitFor(() => line == 1), "stopped at " + line);
-            line = -1;
+            Assert.True(m_Session.WaitFor(() => m_Line == 1), "stopped at " + m_Line);
+            m_Line = -1;
             m_Session.Manager.Execute(script, RunScriptMode.StepOver);
-            Assert.True(m_Session.WaitFor(() => line == 2), "stopped at " + line);
-            line = -1;
+            Assert.True(m_Session.WaitFor(() => m_Line == 2), "stopped at " + m_Line);
+            m_Line = -1;
             editor.Caret.Offset = editor.Document.Lines[4].StartOffset;
             m_Session.Manager.Execute(script, RunScriptMode.RunToCursor);
-            Assert.True(m_Session.WaitFor(() => line == 4), "stopped at " + line);
+            Assert.True(m_Session.WaitFor(() => m_Line == 4), "stopped at " + m_Line);
             m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
             Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("done 4")), ConsoleText);
+        }
+
+        [Fact]
+        public void BreakpointStopsInAFileWhosePathHasAQuoteAndBrackets()
+        {
+            // The breakpoint's command quotes the path and escapes its wildcard brackets.
+            PSSyntaxEditorControl editor = Open("$a = 1\n'odd name ' + $a\n", "it's [1].ps1");
+            m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[1].StartOffset, true);
+            ScriptProvider script = new ScriptProvider { ScriptName = editor.ActualFileName, Script = editor.Text };
+            m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
+            Assert.True(m_Session.WaitFor(() => m_Line == 1), "stopped at " + m_Line);
+            m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("odd name 1")), ConsoleText);
+        }
+
+        [Fact]
+        public void StepIntoEntersFunctionStepOutLeavesItAndContinueRunsToTheEnd()
+        {
+            PSSyntaxEditorControl editor = Open("function f {\n    $x = 1\n    $y = 2\n}\nf\n'after f'\n'end of script'\n");
+            ScriptProvider script = new ScriptProvider { ScriptName = editor.ActualFileName, Script = editor.Text };
+
+            // From idle, step into stops at the script's first command.
+            m_Session.Manager.Execute(script, RunScriptMode.StepInto);
+            Assert.True(m_Session.WaitFor(() => m_Line == 4), "stopped at " + m_Line);
+            // Into the function: its opening brace, then its first statement.
+            m_Line = -1;
+            m_Session.Manager.Execute(script, RunScriptMode.StepInto);
+            Assert.True(m_Session.WaitFor(() => m_Line == 0), "stopped at " + m_Line);
+            m_Line = -1;
+            m_Session.Manager.Execute(script, RunScriptMode.StepInto);
+            Assert.True(m_Session.WaitFor(() => m_Line == 1), "stopped at " + m_Line);
+            m_Line = -1;
+            m_Session.Manager.Execute(script, RunScriptMode.StepOut);
+            Assert.True(m_Session.WaitFor(() => m_Line == 5), "stopped at " + m_Line);
+            m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("end of script")), ConsoleText);
+            Assert.Equal(5, m_Line);
+        }
+
+        [Fact]
+        public void BreakPausesARunningScriptAndStopEndsIt()
+        {
+            PSSyntaxEditorControl editor = Open("$i = 0\nwhile ($true) {\n    $i++; Start-Sleep -Milliseconds 20\n}\n'never printed'\n");
+            m_Session.Settings.UseBreaking = true;
+            try
+            {
+                m_Session.Manager.Execute(new ScriptProvider { ScriptName = editor.ActualFileName, Script = editor.Text }, RunScriptMode.RunDebug);
+                Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Executing));
+                Thread.Sleep(500);
+                Assert.Equal(-1, m_Line);
+                m_Session.Manager.BreakDebug();
+                Assert.True(m_Session.WaitFor(() => m_Line == 2), "stopped at " + m_Line);
+                Assert.Equal(ShellExecutingState.Suspended, m_Session.Manager.State);
+                m_Session.Manager.StopDebug();
+                Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle));
+            }
+            finally
+            {
+                m_Session.Settings.UseBreaking = false;
+            }
+            Assert.DoesNotContain("never printed", ConsoleText);
+        }
+
+        [Fact]
+        public void BreakpointsPerLineAndStatementAreKeptInTheWorkspaceAndRestoredWhenTheFileIsOpenedAgain()
+        {
+            PSSyntaxEditorControl editor = Open("$a = 1\n$b = 2; $c = 3\n'sum ' + ($a + $b + $c)\n");
+            int statement = editor.Text.IndexOf("$c = 3");
+            m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[0].StartOffset + 2, true);
+            m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, statement + 1, false);
+            m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[2].StartOffset, true);
+            m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[2].StartOffset + 3, true);
+            WorkSpaceManager.WorkSpace.Save();
+
+            // As at the program's next start: the workspace loaded, a new manager, the file opened.
+            WorkSpaceManager.WorkSpace.Load(false);
+            using (DebuggerManager restarted = new DebuggerManager(m_Session.SettingsManager, m_Session.Settings))
+            {
+                PSSyntaxEditorControl reopened = new PSSyntaxEditorControl();
+                reopened.Initialize(false);
+                reopened.LoadedFile += restarted.PSSyntaxEditorControl_LoadedFile;
+                reopened.LoadFile(editor.ActualFileName);
+                Func<int, int, int> marks = (start, end) => reopened.FindAllBreakPointIndicatorGuids(start, end).Count;
+                Assert.Equal(1, marks(reopened.Document.Lines[0].StartOffset, reopened.Document.Lines[0].EndOffset));
+                Assert.Equal(0, marks(reopened.Document.Lines[1].StartOffset, statement));
+                Assert.Equal(1, marks(statement, reopened.Document.Lines[1].EndOffset));
+                Assert.Equal(0, marks(reopened.Document.Lines[2].StartOffset, reopened.Document.Lines[2].EndOffset));
+
+                // They stop there: the line, then the statement (not the line's first one).
+                SEPosition stop = null;
+                restarted.CurrentPSControl = reopened;
+                restarted.ScriptSuspended += (s, e) => stop = e.Value;
+                restarted.GetCurrentMonadShell(RunScriptMode.RunDebug, () => new SnapinInfo[0]);
+                ScriptProvider script = new ScriptProvider { ScriptName = reopened.ActualFileName, Script = reopened.Text };
+                restarted.Execute(script, RunScriptMode.RunDebug);
+                Assert.True(m_Session.WaitFor(() => stop != null && stop.Line == 0), "stopped at " + (stop == null ? -1 : stop.Line));
+                stop = null;
+                restarted.Execute(script, RunScriptMode.RunDebug);
+                Assert.True(m_Session.WaitFor(() => stop != null), "no stop");
+                Assert.Equal(statement, stop.Offset);
+                restarted.Execute(script, RunScriptMode.RunDebug);
+                Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("sum 6")), ConsoleText);
+            }
+        }
+
+        [Fact]
+        public void VariablesPaneShowsTheStoppedScopesVariablesWithTheirProperties()
+        {
+            PSSyntaxEditorControl editor = Open("$global:top = 'session value'\nfunction f($p) {\n    $item = [pscustomobject]@{ Name = 'inner'; Size = $p * 2 }\n    $item.Size\n}\nf 21\n");
+            m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[3].StartOffset, true);
+            PropertyGridCtrl pane = new PropertyGridCtrl { Dock = DockStyle.Fill };
+            using (Form form = new Form { Width = 500, Height = 400, Text = "Variables" })
+            {
+                form.Controls.Add(pane);
+                form.Show();
+                ScriptProvider script = new ScriptProvider { ScriptName = editor.ActualFileName, Script = editor.Text };
+                m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
+                Assert.True(m_Session.WaitFor(() => m_Line == 3), "stopped at " + m_Line);
+
+                // As the program fills the pane at a stop: the stopped scope's variables.
+                pane.AddRange(m_Session.Manager.GetPSVariablesAtScope("0").Select(v => new GridRecord("$" + v.Key, v.Value.Value)).ToList());
+                ICustomTypeDescriptor shown = (ICustomTypeDescriptor)((PropertyGrid)pane.Controls.Find("propertyGrid1", true).Single()).SelectedObject;
+                PropertyDescriptor[] rows = shown.GetProperties().Cast<PropertyDescriptor>().ToArray();
+                Func<string, object> row = name => rows.Single(r => r.DisplayName == name).GetValue(shown);
+                Assert.Equal("21", row("$p").ToString());
+                Assert.DoesNotContain(rows, r => r.DisplayName == "$top");
+                PropertyDescriptorCollection item = ((ICustomTypeDescriptor)row("$item")).GetProperties();
+                Assert.Equal("inner", item["Name"].GetValue(row("$item")).ToString());
+                Assert.Equal("42", item["Size"].GetValue(row("$item")).ToString());
+                Application.DoEvents();
+
+                m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
+                Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle));
+
+                // After the run: the session's variables that the runs set or changed.
+                pane.Clear();
+                pane.AddRange(m_Session.Manager.AutoVariables.Select(v => new GridRecord(v.Key, v.Value)).ToList());
+                rows = shown.GetProperties().Cast<PropertyDescriptor>().ToArray();
+                Assert.Equal("session value", row("$top").ToString());
+                Assert.DoesNotContain(rows, r => r.DisplayName == "$PSHOME");
+            }
+        }
+
+        [Fact]
+        public void ResetRunspaceStartsANewSessionWithoutTheOldVariables()
+        {
+            m_Session.Manager.Execute(new ScriptProvider { Script = "$beforeReset = 'old'" }, RunScriptMode.ExecuteSelection);
+            Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle && m_Session.Manager.PSVariables.ContainsKey("beforeReset")));
+            IShellPart old = m_Session.Manager.Shell;
+
+            m_Session.Manager.ResetRunspace(() => new SnapinInfo[0]);
+            Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle));
+            Assert.NotSame(old, m_Session.Manager.Shell);
+            Assert.True(old.IsDisposed);
+            Assert.False(m_Session.Manager.PSVariables.ContainsKey("beforeReset"));
+            m_Session.Manager.Execute(new ScriptProvider { Script = "'after reset ' + (6 * 7)" }, RunScriptMode.ExecuteCommandLine);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("after reset 42")), ConsoleText);
+        }
+
+        [Fact]
+        public void IntelliSenseGetsTheSessionsCommandsVariablesFunctionsAliasesDrivesAndTypes()
+        {
+            m_Session.Manager.Execute(new ScriptProvider { Script = "function Get-Doubled { param([int]$Number) $Number * 2 }; Set-Alias dbl Get-Doubled; $global:isenseVariable = 5; "
+                + "New-PSDrive -Name isense -PSProvider FileSystem -Root ([IO.Path]::GetTempPath()) -Scope Global | Out-Null" }, RunScriptMode.ExecuteSelection);
+            Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle && m_Session.Manager.PSVariables.ContainsKey("isenseVariable")));
+
+            // As the program initializes it for a session.
+            PSSyntaxEditorControl.InitializeProviderISense(m_Session.Manager.Shell, m_Session.Manager);
+            Assert.Contains(PSCommandISense.GetCommand("Get-ChildItem").Parameters, p => p.Name == "Recurse");
+            Assert.Contains("isenseVariable", PSCommandISense.PSVariables.Keys);
+            Assert.Equal("Number", PSCommandISense.GetCommand("Get-Doubled").Parameters.Single().Name);
+            Assert.Equal("Number", PSCommandISense.GetCommand("dbl").Parameters.Single().Name);
+            Assert.Contains("dbl", PSCommandISense.Aliases);
+            Assert.Contains("isense", PSCommandISense.PSDrives.Keys);
+            Assert.Same(typeof(System.Text.StringBuilder), PSCommandISense.LoadedTypes["System.Text.StringBuilder"]);
         }
 
         [Fact]

@@ -219,9 +219,12 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
             }
         }
 
+        /// <summary>
+        /// Idle only once the run's internal breakpoints are removed, so that nothing started on
+        /// Idle meets the commands that remove them.
+        /// </summary>
         private void Finish()
         {
-            _currentState = ShellExecutingState.Idle;
             DebuggerSettings.BreakExecuting = false;
             try
             {
@@ -231,6 +234,7 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
             {
                 Logger.LogError(ex);
             }
+            _currentState = ShellExecutingState.Idle;
         }
 
         /// <summary>
@@ -376,8 +380,8 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
         }
 
         /// <summary>
-        /// While stopped, sets the breakpoints queued meanwhile (run to cursor), goes on with the
-        /// action and gives true.
+        /// While stopped, drops the internal breakpoints that served this stop (first step, run to
+        /// cursor, break), sets those queued meanwhile, goes on with the action and gives true.
         /// </summary>
         private bool Step(DebuggerResumeAction action)
         {
@@ -385,6 +389,7 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
             {
                 return false;
             }
+            BreakpointManager.ClearTempPSBreakPoint(true);
             BreakpointManager.CheckAndSetPSBreakPoint(true);
             DebuggerSettings.BreakExecuting = false;
             _stepMode = action;
