@@ -69,5 +69,38 @@ namespace ScriptEditor.Tests
                 main.Close();
             }
         }
+            [Fact]
+        public void BreakpointsAreKeptInTheWorkspaceAcrossStarts()
+        {
+            Directory.CreateDirectory(m_Home);
+            string script = Path.Combine(m_Home, "kept.ps1");
+            File.WriteAllText(script, "'one'\n'two'\n");
+            for (int start = 0; start < 2; start++)
+            {
+                // A new start has a new process: nothing kept in memory.
+                WorkSpaceManager.WorkSpace = new WorkSpaceManager();
+                XMLSettingsManager settings = new XMLSettingsManager();
+                PowerGUISettings.InitSettings(settings);
+                Main main = new Main(settings, new[] { script });
+                try
+                {
+                    main.Show();
+                    TabWindow tab = ((ITabWindowsManager)((IScriptEditor)main).TabWindowsManager).ActiveDocumentWindow;
+                    Assert.True(WaitFor(() => main.GetDebuggerManager().Shell != null
+                        && main.GetDebuggerManager().Shell.Runspace.RunspaceAvailability == RunspaceAvailability.Available));
+                    if (start == 0)
+                    {
+                        tab.PSControl.Caret.Offset = tab.PSControl.Document.Lines[1].StartOffset;
+                        BarManager bar = (BarManager)((IScriptEditor)main).BarManager;
+                        ((BarButtonCommand)bar.Commands.Single(c => c.FullName == "Debug.ToggleBreakpoint")).RaiseClickEvent(null);
+                    }
+                    Assert.True(WaitFor(() => tab.PSControl.FindAllBreakPointIndicatorGuids(0, tab.PSControl.Document.Length).Count == 1), "start " + start);
+                }
+                finally
+                {
+                    main.Close();
+                }
+            }
+        }
     }
 }

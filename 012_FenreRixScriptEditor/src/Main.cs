@@ -57,6 +57,7 @@ namespace FenreRix.ScriptEditor
             _barManager = new BarManager(this);
             _tabWindowsManager = new TabWindowsManager(_dockManager);
             AutosaveManager = new AutosaveManager();
+            WorkSpaceManager.WorkSpace.Load(false);
 
             _debuggerSettings = new DebuggerUserSettings(settings.DialogSettings);
             _debuggerManager = new DebuggerManager(settings, _debuggerSettings);
@@ -523,6 +524,7 @@ namespace FenreRix.ScriptEditor
             if (!e.Cancel)
             {
                 SaveSettings();
+                WorkSpaceManager.WorkSpace.Save();
                 _debuggerManager.Dispose();
             }
         }
