@@ -453,12 +453,13 @@ namespace FenreRix.PSLanguage
                             return CreateToken(startOffset, length, lexicalParseFlags, parentToken, "CmdletToken");
                         }
                     case "NetClassStaticMethod":
-                        TextStream tokenStream = documentReference.GetTextStream(startOffset);
-                        // Steps back four tokens from the method name to reach the owning type.
+                        TextStream tokenStream = documentReference.GetTextStream(startOffset - 1);
+                        // Steps back three tokens from the ':' before the method name (the method
+                        // token is not made yet) to reach the owning type.
                         // This covers "[Type]::Member", and "[Type[]]::Member" via the extra
                         // square-brace check. The method becomes a child of the type token, so
                         // GetNetType can walk the chain.
-                        tokenStream.GoToPreviousToken(4);
+                        tokenStream.GoToPreviousToken(3);
                         Type type = null;
                         IToken netClassToken = null;
                         if (tokenStream.Token.Key == "NetClassStatic"

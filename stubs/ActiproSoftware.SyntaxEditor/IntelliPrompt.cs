@@ -294,14 +294,10 @@ namespace ActiproSoftware.SyntaxEditor
             return char.IsLetterOrDigit(c) || c == '_' || AllowedCharacters.Contains(c);
         }
 
-        /// <summary>Shows the list for the word before the caret.</summary>
+        /// <summary>Shows the list at the caret: what is typed from there on is matched.</summary>
         public void Show()
         {
-            int caret = _editor.Caret.Offset, start = caret;
-            string text = _editor.Document.Text;
-            while (start > 0 && IsWordChar(text[start - 1]))
-                start--;
-            Show(start, caret - start);
+            Show(_editor.Caret.Offset, 0);
         }
 
         /// <summary>Shows the list for the range that a completion replaces.</summary>
@@ -353,7 +349,7 @@ namespace ActiproSoftware.SyntaxEditor
                 _editor.IntelliPrompt.QuickInfo.Hide();
                 return;
             }
-            _editor.IntelliPrompt.QuickInfo.ShowAt(m, _selected.Description, new Point(m.Right + 2, m.Top));
+            _editor.IntelliPrompt.QuickInfo.ShowAt(_editor.SelectedView, _selected.Description, new Point(m.Right + 2, m.Top));
         }
 
         /// <summary>Replaces the range with the word when exactly one item starts with it; otherwise shows the list.</summary>
@@ -677,6 +673,8 @@ namespace ActiproSoftware.SyntaxEditor
             BackColor = SystemColors.Info;
             ForeColor = SystemColors.InfoText;
             Font = SystemFonts.DefaultFont;
+            // Disabled, so showing it under Mono does not take the focus (which closes the member list).
+            Enabled = false;
             SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint, true);
         }
 
