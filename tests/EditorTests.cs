@@ -199,5 +199,146 @@ namespace ScriptEditor.Tests
             Assert.True(m_Session.Debugger.WaitFor(() => m_Editor.Document.SpanIndicatorLayers["Syntax error"] != null
                 && m_Editor.Document.SpanIndicatorLayers["Syntax error"].Cast<SpanIndicator>().OfType<SyntaxErrorSpanIndicator>().Any()));
         }
+        [Fact]
+        public void FindNextReplaceAllAndGoToLineMoveThroughTheText()
+        {
+            m_Editor.Text = "$a = 1\n$b = $a\n$c = $a\n";
+            m_Editor.Caret.Offset = 1;
+            m_Editor.FindNextSelected();
+            Assert.Equal(12, m_Editor.SelectedView.Selection.FirstOffset);
+            m_Editor.FindNext();
+            Assert.Equal(20, m_Editor.SelectedView.Selection.FirstOffset);
+
+            // The dialogs are answered as a user would: the count of replacements is closed, and
+            // the go-to-line dialog gets a line number and OK.
+            var answer = new System.Windows.Forms.Timer { Interval = 100 };
+            answer.Tick += (s, e) =>
+            {
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                {
+                    if (dialog.GetType().Name == "GoToLineForm")
+                    {
+                        dialog.Controls.OfType<TextBox>().Single().Text = "3";
+                        ((Button)dialog.AcceptButton).PerformClick();
+                    }
+                    else
+                        dialog.Close();
+                }
+            };
+            answer.Start();
+            m_Editor.ShowFindTextForm(m_Session.Form);
+            Form find = PGSyntaxEditor.findReplaceForm;
+            find.Controls.OfType<TextBox>().First().Text = "$a";
+            find.Controls.OfType<TextBox>().Last().Text = "$z";
+            find.Controls.OfType<Button>().ElementAt(2).PerformClick();
+            find.Hide();
+            Assert.Equal("$z = 1\n$b = $z\n$c = $z\n", m_Editor.Text);
+            m_Editor.GoToLine();
+            answer.Dispose();
+            Assert.Equal(2, m_Editor.Caret.DocumentPosition.Line);
+        }
+
+        [Fact]
+        public void CommentAndUncommentCoverEveryLineTheSelectionTouches()
+        {
+            m_Editor.Text = "a\n  b\nc\n";
+            m_Editor.SelectedView.Selection.SelectRange(new TextRange(0, 4));
+            m_Editor.CommentSelection();
+            Assert.Equal("#a\n#  b\nc\n", m_Editor.Text);
+            m_Editor.UnCommentSelection();
+            Assert.Equal("a\n  b\nc\n", m_Editor.Text);
+        }
+
+        [Fact]
+        public void BookmarksAreToggledAndVisitedInTurn()
+        {
+            m_Editor.Text = "a\nb\nc\nd\n";
+            foreach (int line in new[] { 1, 3 })
+            {
+                m_Editor.Caret.Offset = m_Editor.Document.Lines[line].StartOffset;
+                m_Editor.ToggleBookMark();
+            }
+            m_Editor.Caret.Offset = 0;
+            m_Editor.NextBookMark();
+            Assert.Equal(1, m_Editor.Caret.DocumentPosition.Line);
+            m_Editor.NextBookMark();
+            Assert.Equal(3, m_Editor.Caret.DocumentPosition.Line);
+            m_Editor.ToggleBookMark();
+            m_Editor.NextBookMark();
+            Assert.Equal(1, m_Editor.Caret.DocumentPosition.Line);
+            m_Editor.ClearBookMarks();
+        }
+
+        [Fact]
+        public void SplitViewShowsTheDocumentTwiceAndSwitchesViews()
+        {
+            m_Editor.Text = "Get-Date";
+            m_Editor.HorizontalSplit = true;
+            Assert.Equal(2, m_Editor.Views.Count);
+            EditorView first = m_Editor.SelectedView;
+            m_Editor.SelectNextView();
+            Assert.NotSame(first, m_Editor.SelectedView);
+            m_Editor.HorizontalSplit = false;
+            Assert.Equal(1, m_Editor.Views.Count);
+        }
+
+        [Fact]
+        public void ExportAndCopyAsHtmlAndRtfKeepTheColours()
+        {
+            m_Editor.Text = "Get-Date # now";
+            string html = Path.GetTempFileName(), rtf = Path.GetTempFileName();
+            m_Editor.ExportFileAsHtml(html, HtmlExportType.IncludeAll, LineTerminator.CarriageReturnNewline);
+            m_Editor.ExportFileAsRtf(rtf, m_Editor.Font, LineTerminator.CarriageReturnNewline);
+            Assert.Contains("Get-Date", File.ReadAllText(html));
+            Assert.Contains("color", File.ReadAllText(html));
+            Assert.StartsWith("{\\rtf", File.ReadAllText(rtf));
+            Assert.Contains("colortbl", File.ReadAllText(rtf));
+            File.Delete(html);
+            File.Delete(rtf);
+
+            m_Editor.SelectedView.Selection.SelectRange(new TextRange(0, 8));
+            m_Editor.CopyAsHTML();
+            Assert.Contains("Get-Date", Clipboard.GetText());
+            Assert.DoesNotContain("now", Clipboard.GetText());
+            m_Editor.CopyAsRTF();
+            Assert.StartsWith("{\\rtf", Clipboard.GetText());
+        }
+
+        [Fact]
+        public void PrintingProducesAPagePerScreenfulOfLines()
+        {
+            m_Editor.Text = string.Join("\n", Enumerable.Range(1, 150).Select(i => "'line " + i + "'"));
+            PrintDocument document = m_Editor.PrintSettings.PrintDocument;
+            // Under Mono with no printer PrintDocument.Print throws before the first page, so its
+            // loop is run here, each page drawn on a bitmap.
+            Func<string, EventArgs, object> raise = (name, e) => typeof(PrintDocument).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(document, new object[] { e });
+            var pages = new System.Collections.Generic.List<Bitmap>();
+            raise("OnBeginPrint", new PrintEventArgs());
+            PrintPageEventArgs page;
+            do
+            {
+                pages.Add(new Bitmap(850, 1100));
+                Graphics g = Graphics.FromImage(pages[pages.Count - 1]);
+                g.Clear(Color.White);
+                page = new PrintPageEventArgs(g, new Rectangle(100, 100, 650, 900), new Rectangle(0, 0, 850, 1100), new PageSettings());
+                raise("OnPrintPage", page);
+                g.Dispose();
+            } while (page.HasMorePages);
+            Assert.True(pages.Count > 1);
+            Assert.Contains(Enumerable.Range(100, 300), x => pages[1].GetPixel(x, 108).ToArgb() != Color.White.ToArgb());
+        }
+
+        [Fact]
+        public void DoubleClickHighlightsEveryMatchingToken()
+        {
+            m_Editor.Text = "$a = 1\n$b = $a + $a\n";
+            m_Session.Mouse("OnViewMouseDown", 0, 2);
+            object manager = typeof(PSSyntaxEditorControl).GetField("_selectionManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(m_Editor);
+            object sync = manager.GetType().GetField("_syncSelectionObject", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(manager);
+            var tokens = (Array)sync.GetType().GetProperty("Tokens", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(sync);
+            Assert.Equal(2, tokens.Length);
+            Assert.True(m_Session.Debugger.WaitFor(() => m_Editor.SelectedView.SelectedText == "$a"));
+            m_Session.Mouse("OnViewMouseDown", 2, 1);
+        }
     }
 }
