@@ -63,6 +63,12 @@ namespace FenreRix.ScriptEditor
             _debuggerManager = new DebuggerManager(settings, _debuggerSettings);
             DebuggerManager.SetMainHostCallBack(OnHostCallBack);
             _debuggerManager.RunspaceCreated += OnRunspaceCreated;
+            // IntelliSense reads each new session's variables, functions, aliases and drives.
+            _debuggerManager.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == "Shell" && _debuggerManager.Shell != null)
+                    PSSyntaxEditorControl.InitializeProviderISense(_debuggerManager.Shell, _debuggerManager);
+            };
             _debuggerManager.ScriptCompleted += (sender, e) => BeginInvoke((MethodInvoker)OnScriptStopped);
             _debuggerManager.ScriptFailed += (sender, e) => BeginInvoke((MethodInvoker)OnScriptStopped);
             _debuggerManager.ScriptSuspended += (sender, e) => BeginInvoke((MethodInvoker)OnScriptStopped);
