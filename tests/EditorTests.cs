@@ -174,7 +174,7 @@ namespace ScriptEditor.Tests
             m_Session.Type("[System.Math]::");
             Assert.Contains("Abs", m_Session.Items);
             m_Session.Type("Abs(", false);
-            Assert.True(m_Session.Debugger.WaitFor(() => m_Editor.IntelliPrompt.ParameterInfo.Visible));
+            Assert.True(m_Session.Debugger.WaitFor(() => m_Editor.IntelliPrompt.ParameterInfo.Visible), m_Editor.Text + "|" + m_Editor.IntelliPrompt.MemberList.Visible);
             Assert.Contains(m_Editor.IntelliPrompt.ParameterInfo.Info, i => i.Contains("Abs"));
         }
 
