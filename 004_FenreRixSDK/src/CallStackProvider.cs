@@ -162,13 +162,13 @@ namespace FenreRix.SDK
             }
         }
         /// <summary>
-        /// Rebuilds only while the debugger manager reports InBreakPoint. In every other state the
+        /// Rebuilds only while the debugger manager reports a stop (Suspended). In every other state the
         /// previous snapshot is left as it was.
         /// </summary>
         void OnDebuggerStateChanged(object sender, EventArgs args)
         {
             IDebuggerManager debuggerManager = Main.Instance.GetDebuggerManager();
-            if (debuggerManager.State != ShellExecutingState.InBreakPoint) return;
+            if (debuggerManager.State != ShellExecutingState.Suspended) return;
             // The list is cleared first, so a missing call stack field leaves it empty instead of
             // stale.
             IvokeSyncInternalAction(() => _items.Clear());

@@ -135,7 +135,7 @@ namespace FenreRix.SDK
 			switch (mode) {
 			    // The interactive close may show prompts that the user can cancel.
 			    case OperationMode.Interactive:
-			        base.Close();
+			        ScriptEditorFactory.CurrentInstance.CloseDocument(OriginalWindow);
 
 			        // User might cancel closing the document.
 			        // So we check whether the document has been removed...

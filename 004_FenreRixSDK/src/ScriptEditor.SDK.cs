@@ -261,6 +261,10 @@ namespace FenreRix.SDK
             // command executes.
             Singleton<ProducerConsumerQueue>.Instance.EnqueueTask((Action)delegate()
             {
+                // A command queued by a line still running (as typed in the console) waits for it
+                // to end: the runspace would refuse it while busy.
+                while (dbgMgr.Shell.Runspace.RunspaceAvailability == System.Management.Automation.Runspaces.RunspaceAvailability.Busy)
+                    System.Threading.Thread.Sleep(50);
                 dbgMgr.ExecuteAction(delegate(bool b)
                 {
                     if (showCommandText)
@@ -327,6 +331,14 @@ namespace FenreRix.SDK
         internal void StopDebug()
         {
             _seMain.GetDebuggerManager().StopDebug();
+        }
+
+        /// <summary>
+        /// Closes the document as the user's Close does, asking first to save a modified script.
+        /// </summary>
+        internal void CloseDocument(TabWindow document)
+        {
+            SDK.Invoke(() => _seMain.CloseDocument(document));
         }
 
         internal void CloseDocumentSilently(TabWindow document)

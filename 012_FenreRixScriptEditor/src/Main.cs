@@ -132,7 +132,7 @@ namespace FenreRix.ScriptEditor
         /// </summary>
         public bool Debugging(TabWindow tab)
         {
-            return _debuggerManager.State != ShellExecutingState.Idle && _debuggerManager.CurrentPSControl == tab.PSControl;
+            return _debuggerManager.State != ShellExecutingState.Idle && _debuggerManager.DebugEnabled && _debuggerManager.CurrentPSControl == tab.PSControl;
         }
 
         public void SaveSettings()

@@ -73,6 +73,9 @@ namespace ActiproSoftware.UIStudio.Dock
 
         private void RemoveTab()
         {
+            // Mono's tab control keeps the index of a removed selected last tab and fails to paint.
+            if (_tabs.SelectedTab == _page && _tabs.TabCount > 1)
+                _tabs.SelectedIndex = _tabs.SelectedIndex == 0 ? 1 : _tabs.SelectedIndex - 1;
             _tabs.TabPages.Remove(_page);
             DockManager.UpdateTabs();
         }
