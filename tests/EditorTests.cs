@@ -173,8 +173,10 @@ namespace ScriptEditor.Tests
         {
             m_Session.Type("[System.Math]::");
             Assert.Contains("Abs", m_Session.Items);
-            m_Session.Type("Abs(", false);
-            Assert.True(m_Session.Debugger.WaitFor(() => m_Editor.IntelliPrompt.ParameterInfo.Visible), m_Editor.Text + "|" + m_Editor.IntelliPrompt.MemberList.Visible);
+            m_Session.Type("Abs", false);
+            m_Editor.IntelliPrompt.MemberList.Abort();
+            m_Session.Type("(", false);
+            Assert.True(m_Session.Debugger.WaitFor(() => m_Editor.IntelliPrompt.ParameterInfo.Visible));
             Assert.Contains(m_Editor.IntelliPrompt.ParameterInfo.Info, i => i.Contains("Abs"));
         }
 

@@ -173,10 +173,10 @@ namespace ScriptEditor.Tests
             // The user answers Cancel to the question to save.
             System.Threading.Tasks.Task<string> cancel = System.Threading.Tasks.Task.Run(() =>
             {
-                m_Program.WaitFor(() => m_Program.OnUi(() => Application.OpenForms.Count > 1), "the question");
+                m_Program.WaitFor(() => m_Program.OnUi(() => Application.OpenForms.Cast<Form>().Any(f => f.Modal)), "the question");
                 return m_Program.OnUi(() =>
                 {
-                    Form question = Application.OpenForms.Cast<Form>().Single(f => f != m_Program.Main);
+                    Form question = Application.OpenForms.Cast<Form>().Single(f => f.Modal);
                     question.DialogResult = DialogResult.Cancel;
                     return question.GetType().Name;
                 });
