@@ -216,7 +216,7 @@ namespace ScriptEditor.Tests
         [Fact]
         public void ExecuteRunsTheCommandInTheConsoleAfterTheLineThatQueuedIt()
         {
-            m_Program.Type("$PGSE.Execute(\"'executed=' + 6 * 7\", $true); Start-Sleep -Milliseconds 500");
+            m_Program.Type("$PGSE.Execute(\"'executed=' + 6 * 7\"); Start-Sleep -Milliseconds 500");
             m_Program.WaitFor(() => m_Program.Output.Contains("executed=42"), "the executed command");
         }
 

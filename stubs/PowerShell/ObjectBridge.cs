@@ -146,11 +146,12 @@ namespace System.Management.Automation
             foreach (var mb in overloads)
             {
                 var ps = mb.GetParameters();
-                if (ps.Length != args.Length) continue;
-                var converted = new object[args.Length];
+                // Parameters past the arguments must be optional: they take their default values.
+                if (ps.Length < args.Length || ps.Skip(args.Length).Any(p => !p.IsOptional)) continue;
+                var converted = ps.Select(p => p.DefaultValue).ToArray();
                 int score = 0;
                 bool ok = true;
-                for (int i = 0; i < ps.Length && ok; i++)
+                for (int i = 0; i < args.Length && ok; i++)
                 {
                     var a = args[i] is PSObject p && !(p.BaseObject is PSCustomObject) ? p.BaseObject : args[i];
                     if (a == null || ps[i].ParameterType.IsInstanceOfType(a)) score++;
