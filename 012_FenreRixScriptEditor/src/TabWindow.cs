@@ -33,6 +33,11 @@ namespace FenreRix.ScriptEditor
             {
                 _encoding = PSControl.LoadFile(fileName);
             }
+            else
+            {
+                // An untitled script is parsed, so its syntax is checked as it is typed.
+                PSControl.AutoCheckSyntax = true;
+            }
         }
 
         public PSSyntaxEditorControl PSControl { get; private set; }
