@@ -160,8 +160,23 @@ namespace FenreRix.ViewModel
         public static IEnumerable<T> FindInAssembliesAndCreate<T>(IEnumerable<Assembly> assemblies)
         {
             return assemblies.SelectMany(GetTypes)
-                .Where(t => typeof(T).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null)
+                .Where(t => IsCreatable<T>(t))
                 .Select(t => (T)Activator.CreateInstance(t));
+        }
+
+        /// <summary>
+        /// Under Mono the types that need WPF do not load: they are none.
+        /// </summary>
+        private static bool IsCreatable<T>(Type t)
+        {
+            try
+            {
+                return typeof(T).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null;
+            }
+            catch (TypeLoadException)
+            {
+                return false;
+            }
         }
 
         private static IEnumerable<Type> GetTypes(Assembly assembly)

@@ -16,6 +16,7 @@ using FenreRix.ScriptEditor.Commands;
 using FenreRix.ScriptEditor.Shared;
 using FenreRix.ScriptEditor.Shared.Debugger;
 using FenreRix.ScriptEditor.Shared.Properties;
+using FenreRix.ViewModel;
 using OutputViewType = FenreRix.ScriptEditor.Shared.Input_Output_Window.OutputViewType;
 
 namespace FenreRix.ScriptEditor
@@ -370,36 +371,12 @@ namespace FenreRix.ScriptEditor
         /// </summary>
         private void OnRunspaceCreated(object sender, TypedEventArgs<Runspace> e)
         {
-            Type[] types;
-            try
+            foreach (IAutoVariablesProvider provider in AssemblyTypesHelper.FindInAssembliesAndCreate<IAutoVariablesProvider>(new[] { typeof(Main).Assembly }))
             {
-                types = typeof(Main).Assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException ex)
-            {
-                types = ex.Types;
-            }
-            foreach (Type type in types.Where(IsAutoVariablesProvider))
-            {
-                foreach (KeyValuePair<string, object> variable in ((IAutoVariablesProvider)Activator.CreateInstance(type)).GetVariables())
+                foreach (KeyValuePair<string, object> variable in provider.GetVariables())
                 {
                     e.Value.SessionStateProxy.SetVariable(variable.Key, variable.Value);
                 }
-            }
-        }
-
-        /// <summary>
-        /// Under Mono the types that need WPF do not load: they are none.
-        /// </summary>
-        private static bool IsAutoVariablesProvider(Type type)
-        {
-            try
-            {
-                return type != null && typeof(IAutoVariablesProvider).IsAssignableFrom(type) && type.IsClass && !type.IsAbstract;
-            }
-            catch (TypeLoadException)
-            {
-                return false;
             }
         }
 
