@@ -97,6 +97,18 @@ namespace ScriptEditor.Tests
         }
 
         [Fact]
+        public void ANewUserGetsThePageBesideTheProgramForAnUnboundType()
+        {
+            string folder = Path.Combine(m_Home, "new user");
+            XMLSettingsManager manager = new XMLSettingsManager(folder);
+            SettingsManager.InitSettings(manager, message => false);
+            WebBrowserSettings settings = WebBrowserSettings.CreateFrom(folder);
+            settings.Initialize(manager);
+
+            Assert.Equal("default: " + File.ReadAllText(Path.Combine(ProductFolder.ExecuteFolder, "Welcome.html")), PageFor(settings, ByType(ProcessType)));
+        }
+
+        [Fact]
         public void TheSamePageBoundTwiceIsKeptOnce()
         {
             WebBrowserSettings settings = Pages(ProductFolder.UserDataFolder);

@@ -48,6 +48,16 @@ namespace ScriptEditor.Tests
             return settings;
         }
 
+        /// <summary>
+        /// The settings as the program's start makes and loads them; a load error is let through.
+        /// </summary>
+        private static XMLSettingsManager StartedSettings()
+        {
+            XMLSettingsManager settings = new XMLSettingsManager();
+            SettingsManager.InitSettings(settings, message => false);
+            return settings;
+        }
+
         [Fact]
         public void SettingsAreSavedLoadedBackedUpAndRestored()
         {
@@ -66,6 +76,10 @@ namespace ScriptEditor.Tests
             reader.Restore();
             reader.Load();
             Assert.Equal("blue", reader[item].Value);
+
+            StartedSettings();
+            File.Delete(settings.UserPath);
+            Assert.Equal("blue", StartedSettings()[item].Value);
         }
 
         [Fact]
@@ -214,11 +228,28 @@ namespace ScriptEditor.Tests
             return file;
         }
 
-        [Fact]
-        public void ProductUpdateCheckReadsVersionAndUrlOfTheManifest()
+        /// <summary>
+        /// Installs a power pack of version 1.0 whose newest information is read from a URL.
+        /// </summary>
+        private static void InstallPack(SettingsManager settings, Guid packId)
         {
+            IContainer packs = settings.GetContainer(SettingsManager.ID_POWERPACKS, "PowerPacks", settings.Configuration);
+            settings.GetContainer(packId, "Pack", packs);
+            settings.SetItem(packs, packId, PowerPackInformation.ID_URL, "URL", "http://packs.invalid/pack.xml");
+            settings.SetItem(packs, packId, SettingsManager.ID_VERSION, "Version", "1.0");
+        }
+
+        [Fact]
+        public void ProductUpdateCheckReadsTheManifestBesideAnInstalledPowerPack()
+        {
+            XMLSettingsManager settings = StartedSettings();
+            Guid packId = Guid.NewGuid();
+            InstallPack(settings, packId);
+            settings.Save();
+            Assert.Equal("1.0", new PowerPackInformation((IContainer)PowerPackInformation.GetItemByID(settings, packId)).Version);
+
             string manifest = Manifest("update.xml", Guid.Empty, "9.1.0.2", "file:///srv/setup.msi");
-            using (ProductUpdater updater = new ProductUpdater(LoadedSettings(), new LocalFileDownloader(manifest)))
+            using (ProductUpdater updater = new ProductUpdater(settings, new LocalFileDownloader(manifest)))
             {
                 UpdateInfo info = updater.CheckForUpdate();
                 Assert.Equal(new Version(9, 1, 0, 2), info.ProductVersion);
@@ -231,10 +262,7 @@ namespace ScriptEditor.Tests
         {
             XMLSettingsManager settings = LoadedSettings();
             Guid packId = Guid.NewGuid();
-            IContainer packs = settings.GetContainer(SettingsManager.ID_POWERPACKS, "PowerPacks", settings.Configuration);
-            settings.GetContainer(packId, "Pack", packs);
-            settings.SetItem(packs, packId, PowerPackInformation.ID_URL, "URL", "http://packs.invalid/pack.xml");
-            settings.SetItem(packs, packId, SettingsManager.ID_VERSION, "Version", "1.0");
+            InstallPack(settings, packId);
             LocalFileDownloader downloader = new LocalFileDownloader(Manifest("pack.xml", packId, "1.2", "unused"));
             PowerPackUpdaterAsync updater = new PowerPackUpdaterAsync(settings, downloader);
             ManualResetEvent done = new ManualResetEvent(false);

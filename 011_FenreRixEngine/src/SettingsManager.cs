@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using FenreRix.Configuration;
+using FenreRix.Configuration.XML;
+using FenreRix.ScriptEditor.Shared;
 
 namespace FenreRix
 {
@@ -84,16 +87,25 @@ namespace FenreRix
         }
 
         /// <summary>
-        /// Creates the settings file when there is none and loads it. When loading fails, the
-        /// error's message is passed to askReset: true empties the file and loads it again, false
-        /// lets the error through.
+        /// Loads the settings (Load restores a missing file from its backup) and backs them up.
+        /// A new user, with neither file, first gets settings holding the product's version and,
+        /// as the main page, the page beside the program. When loading fails, the error's message
+        /// is passed to askReset: true empties the file and loads it again, false lets the error
+        /// through.
         /// </summary>
         public static void InitSettings(SettingsManager settings, Func<string, bool> askReset)
         {
-            XMLSettingsManager.CreateEmptyConfigFile(settings.UserPath, false);
+            if (!File.Exists(settings.UserPath) && !File.Exists(settings.UserPath + ProductFolder.SpecialExtension.Backup))
+            {
+                XMLConfiguration cfg = new XMLConfiguration();
+                settings.SetRequiredProductVersion(cfg);
+                settings.GetContainer(ID_HOME, "Home", cfg).Value = Path.Combine(ProductFolder.ExecuteFolder, "Welcome.html");
+                XmlUtils.SaveConfiguration(settings.UserPath, cfg);
+            }
             try
             {
                 settings.Load();
+                settings.BackUp();
             }
             catch (Exception ex)
             {
