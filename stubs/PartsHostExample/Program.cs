@@ -1,7 +1,8 @@
 // Stands in for the admin console that hosts the details-page part (010), which is not in the
 // tree. It plays the console's part and no more: it gives the part a settings manager, binds a
-// page to a result type, reads the binding back with a new instance, exports the page into a
-// power pack and imports the pack into an empty folder. The part's view (WPF) is not shown.
+// page to a result type, reads the binding back with a new instance, asks for the page of a type
+// no page is bound to, exports the page into a power pack and imports the pack into an empty
+// folder. The part's view (WPF) is not shown.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -47,8 +48,7 @@ namespace PartsHostExample
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
             XMLSettingsManager manager = new XMLSettingsManager();
-            XMLSettingsManager.CreateEmptyConfigFile(manager.UserPath, false);
-            manager.Load();
+            SettingsManager.InitSettings(manager, message => false);
             NavigationID byType = new NavigationID(ResultType, TypeOfBinding.ByType, null);
 
             string page = Path.Combine(folder, "process.html");
@@ -61,6 +61,7 @@ namespace PartsHostExample
 
             string bound = PageFor(ProductFolder.UserDataFolder, manager, byType);
             Console.WriteLine("A new instance gives for {0}: {1}", ResultType, bound);
+            Console.WriteLine("An unbound type (System.String) gets: {0}", PageFor(ProductFolder.UserDataFolder, manager, new NavigationID("System.String", TypeOfBinding.ByType, null)));
 
             Guid packId = Guid.NewGuid();
             WebBrowserAdvanceExport export = new WebBrowserAdvanceExport(pages, SettingsManager.ID_WEBBROWSER_PART);
@@ -91,15 +92,15 @@ namespace PartsHostExample
         }
 
         /// <summary>
-        /// The page a new instance of the part's settings in the folder gives; null when none is
-        /// bound.
+        /// The page a new instance of the part's settings in the folder gives; when none is bound,
+        /// the default page's file and text.
         /// </summary>
         private static string PageFor(string folder, SettingsManager manager, NavigationID nav)
         {
             WebBrowserSettings pages = WebBrowserSettings.CreateFrom(folder);
             pages.Initialize(manager);
             IFileObject fo;
-            return pages.TryGetPageObject(nav, out fo) ? fo.FileContent : null;
+            return pages.TryGetPageObject(nav, out fo) ? fo.FileContent : "the default page " + fo.FilePath + ": " + fo.FileContent;
         }
     }
 }
