@@ -241,6 +241,28 @@ namespace ScriptEditor.Tests
         }
 
         [Fact]
+        public void FindDialogsCloseButtonEndsTheModalOneAndHidesTheModelessOne()
+        {
+            var close = new System.Windows.Forms.Timer { Interval = 100 };
+            close.Tick += (s, e) =>
+            {
+                foreach (Form dialog in Application.OpenForms.OfType<FindReplaceForm>().Where(f => f.Modal && f.Visible).ToList())
+                    dialog.Controls.OfType<Button>().Last().PerformClick();
+            };
+            close.Start();
+            m_Editor.ShowFindTextForm();
+            close.Dispose();
+            // Under Mono a modal dialog that is only hidden leaves its owner disabled.
+            Assert.True(m_Session.Form.Enabled);
+
+            m_Editor.ShowFindTextForm(m_Session.Form);
+            Form find = PGSyntaxEditor.findReplaceForm;
+            find.Controls.OfType<Button>().Last().PerformClick();
+            Assert.False(find.Visible);
+            Assert.False(find.IsDisposed);
+        }
+
+        [Fact]
         public void CommentAndUncommentCoverEveryLineTheSelectionTouches()
         {
             m_Editor.Text = "a\n  b\nc\n";

@@ -77,7 +77,7 @@ namespace ActiproSoftware.SyntaxEditor
             _replaceButton.Click += (s, e) => { Store(); Replace(); };
             _replaceAll.Click += (s, e) => { Store(); ReplaceAll(); };
             _markAll.Click += (s, e) => { Store(); MarkAll(); };
-            _close.Click += (s, e) => Hide();
+            _close.Click += (s, e) => { if (Modal) Close(); else Hide(); };
             AcceptButton = _findButton;
             UpdateStringResources();
             _find.Text = options.FindText;
