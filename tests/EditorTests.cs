@@ -271,6 +271,13 @@ namespace ScriptEditor.Tests
             Assert.Equal("#a\n#  b\nc\n", m_Editor.Text);
             m_Editor.UnCommentSelection();
             Assert.Equal("a\n  b\nc\n", m_Editor.Text);
+            // Each command is one undo step, over all its lines.
+            m_Editor.Undo();
+            Assert.Equal("#a\n#  b\nc\n", m_Editor.Text);
+            m_Editor.Undo();
+            Assert.Equal("a\n  b\nc\n", m_Editor.Text);
+            m_Editor.Redo();
+            Assert.Equal("#a\n#  b\nc\n", m_Editor.Text);
         }
 
         [Fact]

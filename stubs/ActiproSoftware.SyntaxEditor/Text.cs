@@ -205,6 +205,8 @@ namespace ActiproSoftware.SyntaxEditor
         public int InsertionEndOffset { get { return StartOffset + InsertedText.Length; } }
         public bool HasDeletion { get { return DeletedText.Length > 0; } }
         public bool HasInsertion { get { return InsertedText.Length > 0; } }
+        /// <summary>Undone and redone in one step with the modification before it.</summary>
+        internal bool WithPrevious { get; set; }
     }
 
     public class DocumentModificationEventArgs : CancelEventArgs
@@ -252,6 +254,15 @@ namespace ActiproSoftware.SyntaxEditor
             _undo.Add(m);
         }
 
+        internal int Count { get { return _undo.Count; } }
+
+        /// <summary>Makes the modifications recorded since there were count of them one step.</summary>
+        internal void Group(int count)
+        {
+            for (int i = count + 1; i < _undo.Count; i++)
+                _undo[i].WithPrevious = true;
+        }
+
         public void Clear()
         {
             _undo.Clear();
@@ -272,19 +283,25 @@ namespace ActiproSoftware.SyntaxEditor
         {
             if (from.Count == 0 || _document.ReadOnly)
                 return false;
-            DocumentModification m = from[from.Count - 1];
-            from.RemoveAt(from.Count - 1);
-            Suspended = true;
-            try
+            DocumentModification m;
+            bool first = true;
+            do
             {
-                _document.ReplaceText(type, new TextRange(m.StartOffset, m.InsertionEndOffset), m.DeletedText);
-            }
-            finally
-            {
-                Suspended = false;
-            }
-            to.Add(new DocumentModification(m.Type, m.StartOffset, m.InsertedText, m.DeletedText));
-            _document.MoveCaretsAfterUndo(m.StartOffset + m.DeletedText.Length);
+                m = from[from.Count - 1];
+                from.RemoveAt(from.Count - 1);
+                Suspended = true;
+                try
+                {
+                    _document.ReplaceText(type, new TextRange(m.StartOffset, m.InsertionEndOffset), m.DeletedText);
+                }
+                finally
+                {
+                    Suspended = false;
+                }
+                to.Add(new DocumentModification(m.Type, m.StartOffset, m.InsertedText, m.DeletedText) { WithPrevious = !first });
+                _document.MoveCaretsAfterUndo(m.StartOffset + m.DeletedText.Length);
+                first = false;
+            } while (m.WithPrevious);
             return true;
         }
     }
