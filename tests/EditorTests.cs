@@ -338,7 +338,7 @@ namespace ScriptEditor.Tests
         [Fact]
         public void PrintingProducesAPagePerScreenfulOfLines()
         {
-            m_Editor.Text = string.Join("\n", Enumerable.Range(1, 150).Select(i => "'line " + i + "'"));
+            m_Editor.Text = string.Join("\n", Enumerable.Range(1, 150).Select(i => "    'line " + i + "'"));
             PrintDocument document = m_Editor.PrintSettings.PrintDocument;
             // Under Mono with no printer PrintDocument.Print throws before the first page, so its
             // loop is run here, each page drawn on a bitmap.
@@ -357,6 +357,8 @@ namespace ScriptEditor.Tests
             } while (page.HasMorePages);
             Assert.True(pages.Count > 1);
             Assert.Contains(Enumerable.Range(100, 300), x => pages[1].GetPixel(x, 108).ToArgb() != Color.White.ToArgb());
+            // The indent keeps its four characters' width.
+            Assert.DoesNotContain(Enumerable.Range(100, 30), x => pages[1].GetPixel(x, 108).ToArgb() != Color.White.ToArgb());
         }
 
         [Fact]

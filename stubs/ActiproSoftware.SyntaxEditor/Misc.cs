@@ -157,7 +157,7 @@ namespace ActiproSoftware.SyntaxEditor
             _page++;
             if (_nextLine < first)
                 _nextLine = first;
-            float y = e.MarginBounds.Top;
+            float y = e.MarginBounds.Top, cw = e.Graphics.MeasureString("MMMMMMMMMM", _editor.Font, PointF.Empty, StringFormat.GenericTypographic).Width / 10;
             for (int n = 0; n < perPage && _nextLine <= last; n++, _nextLine++)
             {
                 DocumentLine line = doc.Lines[_nextLine];
@@ -173,8 +173,8 @@ namespace ActiproSoftware.SyntaxEditor
                     HighlightingStyle style = t.HighlightingStyle;
                     Color fore = style != null && !style.ForeColor.IsEmpty ? style.ForeColor : Color.Black;
                     using (var brush = new SolidBrush(fore))
-                        e.Graphics.DrawString(run, _editor.Font, brush, x, y, StringFormat.GenericTypographic);
-                    x += e.Graphics.MeasureString(run, _editor.Font, PointF.Empty, StringFormat.GenericTypographic).Width;
+                        e.Graphics.DrawString(run, _editor.SelectedView.FontFor(style), brush, x, y, StringFormat.GenericTypographic);
+                    x += run.Length * cw;
                 }
                 y += _editor.Font.Height;
             }
