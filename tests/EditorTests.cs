@@ -200,6 +200,8 @@ namespace ScriptEditor.Tests
             m_Editor.Text = "if ($true) {\n  'x'\n";
             Assert.True(m_Session.Debugger.WaitFor(() => m_Editor.Document.SpanIndicatorLayers["Syntax error"] != null
                 && m_Editor.Document.SpanIndicatorLayers["Syntax error"].Cast<SpanIndicator>().OfType<SyntaxErrorSpanIndicator>().Any()));
+            // Its tip names the position once, after PowerShell's message.
+            Assert.DoesNotContain("At line:", (string)m_Editor.Document.SpanIndicatorLayers["Syntax error"].Cast<SpanIndicator>().Single().Tag);
         }
         [Fact]
         public void FindNextReplaceAllAndGoToLineMoveThroughTheText()

@@ -188,10 +188,7 @@ namespace PowerShellHost
             Parser.ParseInput(text, out _, out ParseError[] errors);
             if (errors.Length > 0)
             {
-                string msg;
-                try { ScriptBlock.Create(text); msg = errors[0].Message; }
-                catch (ParseException pe) { msg = pe.Message; }
-                reply["error"] = msg;
+                reply["error"] = errors[0].Message;
                 reply["incomplete"] = errors.Any(e => e.IncompleteInput);
                 reply["line"] = errors[0].Extent.StartLineNumber;
                 reply["col"] = errors[0].Extent.StartColumnNumber;
