@@ -200,6 +200,8 @@ namespace ScriptEditor.Tests
             m_Editor.Text = "if ($true) {\n  'x'\n";
             Assert.True(m_Session.Debugger.WaitFor(() => m_Editor.Document.SpanIndicatorLayers["Syntax error"] != null
                 && m_Editor.Document.SpanIndicatorLayers["Syntax error"].Cast<SpanIndicator>().OfType<SyntaxErrorSpanIndicator>().Any()));
+            // Its tip names the position once, after PowerShell's message.
+            Assert.DoesNotContain("At line:", (string)m_Editor.Document.SpanIndicatorLayers["Syntax error"].Cast<SpanIndicator>().Single().Tag);
         }
         [Fact]
         public void FindNextReplaceAllAndGoToLineMoveThroughTheText()
@@ -241,6 +243,28 @@ namespace ScriptEditor.Tests
         }
 
         [Fact]
+        public void FindDialogsCloseButtonEndsTheModalOneAndHidesTheModelessOne()
+        {
+            var close = new System.Windows.Forms.Timer { Interval = 100 };
+            close.Tick += (s, e) =>
+            {
+                foreach (Form dialog in Application.OpenForms.OfType<FindReplaceForm>().Where(f => f.Modal && f.Visible).ToList())
+                    dialog.Controls.OfType<Button>().Last().PerformClick();
+            };
+            close.Start();
+            m_Editor.ShowFindTextForm();
+            close.Dispose();
+            // Under Mono a modal dialog that is only hidden leaves its owner disabled.
+            Assert.True(m_Session.Form.Enabled);
+
+            m_Editor.ShowFindTextForm(m_Session.Form);
+            Form find = PGSyntaxEditor.findReplaceForm;
+            find.Controls.OfType<Button>().Last().PerformClick();
+            Assert.False(find.Visible);
+            Assert.False(find.IsDisposed);
+        }
+
+        [Fact]
         public void CommentAndUncommentCoverEveryLineTheSelectionTouches()
         {
             m_Editor.Text = "a\n  b\nc\n";
@@ -249,6 +273,13 @@ namespace ScriptEditor.Tests
             Assert.Equal("#a\n#  b\nc\n", m_Editor.Text);
             m_Editor.UnCommentSelection();
             Assert.Equal("a\n  b\nc\n", m_Editor.Text);
+            // Each command is one undo step, over all its lines.
+            m_Editor.Undo();
+            Assert.Equal("#a\n#  b\nc\n", m_Editor.Text);
+            m_Editor.Undo();
+            Assert.Equal("a\n  b\nc\n", m_Editor.Text);
+            m_Editor.Redo();
+            Assert.Equal("#a\n#  b\nc\n", m_Editor.Text);
         }
 
         [Fact]
@@ -309,7 +340,7 @@ namespace ScriptEditor.Tests
         [Fact]
         public void PrintingProducesAPagePerScreenfulOfLines()
         {
-            m_Editor.Text = string.Join("\n", Enumerable.Range(1, 150).Select(i => "'line " + i + "'"));
+            m_Editor.Text = string.Join("\n", Enumerable.Range(1, 150).Select(i => "    'line " + i + "'"));
             PrintDocument document = m_Editor.PrintSettings.PrintDocument;
             // Under Mono with no printer PrintDocument.Print throws before the first page, so its
             // loop is run here, each page drawn on a bitmap.
@@ -328,6 +359,8 @@ namespace ScriptEditor.Tests
             } while (page.HasMorePages);
             Assert.True(pages.Count > 1);
             Assert.Contains(Enumerable.Range(100, 300), x => pages[1].GetPixel(x, 108).ToArgb() != Color.White.ToArgb());
+            // The indent keeps its four characters' width.
+            Assert.DoesNotContain(Enumerable.Range(100, 30), x => pages[1].GetPixel(x, 108).ToArgb() != Color.White.ToArgb());
         }
 
         [Fact]
