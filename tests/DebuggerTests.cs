@@ -140,7 +140,7 @@ namespace ScriptEditor.Tests
         [Fact]
         public void LineBreakpointStopsThenStepOverAndRunToCursorStopOnTheirLines()
         {
-            PSSyntaxEditorControl editor = Open("$a = 1\n$b = $a + 1\n$c = $b + 1\n$d = $c + 1\n'done ' + $d\n");
+            PSSyntaxEditorControl editor = Open("$a = 1\n$b = $a + 1\n$c = $b + 1\n$d = $c + 1\n'done ' + $d\n'piped ' + $d | Write-Output\n'end'\n");
             m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[1].StartOffset, true);
             ScriptProvider script = new ScriptProvider { ScriptName = editor.ActualFileName, Script = editor.Text };
 
@@ -153,8 +153,15 @@ namespace ScriptEditor.Tests
             editor.Caret.Offset = editor.Document.Lines[4].StartOffset;
             m_Session.Manager.Execute(script, RunScriptMode.RunToCursor);
             Assert.True(m_Session.WaitFor(() => m_Line == 4), "stopped at " + m_Line);
+            // The caret inside a line, in a pipeline's second command: the run stops on that line.
+            m_Line = -1;
+            editor.Caret.Offset = editor.Document.Lines[5].StartOffset + 18;
+            m_Session.Manager.Execute(script, RunScriptMode.RunToCursor);
+            Assert.True(m_Session.WaitFor(() => m_Line == 5), "stopped at " + m_Line);
             m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
-            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("done 4")), ConsoleText);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("end")), ConsoleText);
+            Assert.Contains("done 4", ConsoleText);
+            Assert.Contains("piped 4", ConsoleText);
         }
 
         [Fact]

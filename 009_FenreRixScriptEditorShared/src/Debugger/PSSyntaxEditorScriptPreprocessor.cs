@@ -387,11 +387,11 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
             else
             {
                 // Going backwards, string, comment and region ends also count as boundaries so a
-                // statement never starts inside them.
+                // statement never starts inside them; a pipe does not, as the debugger stops only
+                // at a pipeline's first command.
                 searchTokenTypes = new[] { 
                             idOpenBrace, 
                             idLineTerminator,
-                            idPipeline,
                             idCmdDividers,
                             idStringEnd,
                             idCommentEnd,
