@@ -69,6 +69,40 @@ namespace ScriptEditor.Tests
                 main.Close();
             }
         }
+        [Fact]
+        public void ExitAsksToSaveAModifiedScriptAndCancelLeavesEveryTabOpen()
+        {
+            Directory.CreateDirectory(m_Home);
+            string first = Path.Combine(m_Home, "first.ps1"), second = Path.Combine(m_Home, "second.ps1");
+            File.WriteAllText(first, "'first'\n");
+            File.WriteAllText(second, "'second'\n");
+            XMLSettingsManager settings = new XMLSettingsManager();
+            PowerGUISettings.InitSettings(settings);
+            Main main = new Main(settings, new[] { first, second });
+            main.Show();
+            ((ITabWindowsManager)((IScriptEditor)main).TabWindowsManager).ActiveDocumentWindow.PSControl.Document.AppendText("#");
+            Assert.True(WaitFor(() => main.GetDebuggerManager().Shell != null
+                && main.GetDebuggerManager().Shell.Runspace.RunspaceAvailability == RunspaceAvailability.Available));
+            // The user answers the question to save Cancel, then, at the next exit, No.
+            DialogResult[] answers = { DialogResult.Cancel, DialogResult.No };
+            int asked = 0;
+            System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 50 };
+            answer.Tick += (sender, e) =>
+            {
+                Form question = Application.OpenForms.Cast<Form>().SingleOrDefault(f => f.Modal);
+                if (question != null)
+                    question.DialogResult = answers[asked++];
+            };
+            answer.Start();
+            main.Close();
+            Assert.Equal(1, asked);
+            Assert.Equal(2, main.DockManager.DocumentWindows.OfType<TabWindow>().Count());
+            main.Close();
+            answer.Stop();
+            Assert.Equal(2, asked);
+            Assert.True(main.IsDisposed);
+        }
+
             [Fact]
         public void BreakpointsAreKeptInTheWorkspaceAcrossStarts()
         {

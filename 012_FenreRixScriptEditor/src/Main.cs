@@ -473,6 +473,19 @@ namespace FenreRix.ScriptEditor
             {
                 return true;
             }
+            if (!AskToSave(tab))
+            {
+                return false;
+            }
+            tab.CloseSilently(AutosaveManager);
+            return true;
+        }
+
+        /// <summary>
+        /// Asks to save a modified script and saves it when told; false when the user cancels.
+        /// </summary>
+        private bool AskToSave(TabWindow tab)
+        {
             if (tab.Modified)
             {
                 DialogResult answer = MessageBox.Show(this, string.Format("Save changes to {0}?", tab.Text), Text, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
@@ -481,7 +494,6 @@ namespace FenreRix.ScriptEditor
                     return false;
                 }
             }
-            tab.CloseSilently(AutosaveManager);
             return true;
         }
 
@@ -497,15 +509,17 @@ namespace FenreRix.ScriptEditor
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             base.OnFormClosing(e);
-            foreach (TabWindow tab in _dockManager.DocumentWindows.OfType<TabWindow>().ToArray())
+            TabWindow[] tabs = _dockManager.DocumentWindows.OfType<TabWindow>().ToArray();
+            if (!e.Cancel && !tabs.All(AskToSave))
             {
-                if (!e.Cancel && !CloseTab(tab))
-                {
-                    e.Cancel = true;
-                }
+                e.Cancel = true;
             }
             if (!e.Cancel)
             {
+                foreach (TabWindow tab in tabs)
+                {
+                    tab.CloseSilently(AutosaveManager);
+                }
                 SaveSettings();
                 WorkSpaceManager.WorkSpace.Save();
                 _debuggerManager.Dispose();
