@@ -156,13 +156,16 @@ namespace ScriptEditor.Tests
             string output = m_Program.Type("$a = $PGSE.DocumentWindows.Add('" + a + "'); $b = $PGSE.DocumentWindows.Add('" + b + "'); "
                 + "'current=' + $PGSE.CurrentDocumentWindow.Title; $a.Activate(); 'text=' + $PGSE.CurrentDocumentWindow.Document.Text; "
                 + "'titles=' + (($PGSE.DocumentWindows | % { $_.Title }) -join ','); 'last=' + $PGSE.DocumentWindows[$PGSE.DocumentWindows.Count - 1].Title; "
-                + "$b.Document.Append('#'); try { $b.Close('Silent') } catch { 'silent refused' }; $b.Close('Force'); 'left=' + (($PGSE.DocumentWindows | % { $_.Title }) -join ',')");
+                + "$b.Document.Append('#'); try { $b.Close('Silent') } catch { 'silent refused' }; $b.Close('Force'); 'left=' + (($PGSE.DocumentWindows | % { $_.Title }) -join ','); "
+                + "$n = $PGSE.DocumentWindows.Count; try { $PGSE.DocumentWindows.Add('" + Path.Combine(m_Program.Folder, "missing.ps1") + "') } catch { 'missing refused' }; 'added=' + ($PGSE.DocumentWindows.Count - $n)");
             Assert.Contains("current=b.ps1", output);
             Assert.Contains("text='script a'", output);
             Assert.Matches("titles=([\\w.]+\\.ps1,)*a.ps1,b.ps1\\n", output);
             Assert.Contains("last=b.ps1", output);
             Assert.Contains("silent refused", output);
             Assert.DoesNotContain("b.ps1", output.Substring(output.LastIndexOf("left=")));
+            Assert.Contains("missing refused", output);
+            Assert.Contains("added=0", output);
         }
 
         [Fact]

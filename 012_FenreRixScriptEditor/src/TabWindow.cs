@@ -31,7 +31,16 @@ namespace FenreRix.ScriptEditor
             PSControl.ToggleBreakpoint += (sender, e) => debuggerManager.PSSyntaxEditorControl_ToggleBreakpoint(e.Editor, e.Offset, e.SimpleAlgorithm);
             if (fileName != null)
             {
-                _encoding = PSControl.LoadFile(fileName);
+                try
+                {
+                    _encoding = PSControl.LoadFile(fileName);
+                }
+                catch
+                {
+                    // A file that does not load leaves no document behind in the dock manager.
+                    Dispose();
+                    throw;
+                }
             }
             else
             {
