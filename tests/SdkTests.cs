@@ -232,6 +232,17 @@ namespace ScriptEditor.Tests
             Assert.Contains("Debugger.UseBreaking", output);
             Assert.Contains("lp=True", output);
             Assert.Contains("Debugger.LoadProfiles", File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), "ScriptEditor", "Console.xml")));
+            // The Debug menu, opened by a click, shows the setting as it is now.
+            ToolStripMenuItem debug = (ToolStripMenuItem)Item(true, "&Debug");
+            Assert.True(m_Program.OnUi(() =>
+            {
+                MouseEventArgs at = new MouseEventArgs(MouseButtons.Left, 1, debug.Bounds.X + 5, debug.Bounds.Y + 5, 0);
+                foreach (string mouse in new[] { "OnMouseMove", "OnMouseDown" })
+                    typeof(Control).GetMethod(mouse, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(debug.Owner, new object[] { at });
+                bool loadProfiles = ((ToolStripMenuItem)debug.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "Load Profiles")).Checked;
+                debug.HideDropDown();
+                return loadProfiles;
+            }));
             m_Program.Type("$PGSE.Configuration['Debugger.LoadProfiles'] = $false");
         }
 

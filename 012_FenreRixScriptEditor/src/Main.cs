@@ -85,6 +85,8 @@ namespace FenreRix.ScriptEditor
             AddToolWindow("Console", ConsoleWindow);
 
             CreateMenus();
+            // A setting may have changed elsewhere (the SDK's configuration) since its item was shown.
+            MainMenuStrip.MenuActivate += delegate { _checkableCommands.ForEach(c => c.ReadCheckedState()); };
             foreach (string file in files)
             {
                 AddTab(Path.GetFullPath(file));
@@ -275,6 +277,7 @@ namespace FenreRix.ScriptEditor
             description.Checkable = true;
             BarButtonCommandBase command = AddCommand(menu, description, (sender, e) => set(e.Command is BarButtonCommand && ((BarButtonCommand)e.Command).Checked), get);
             command.ReadCheckedState();
+            _checkableCommands.Add(command);
         }
 
         /// <summary>
