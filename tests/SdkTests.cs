@@ -263,6 +263,8 @@ namespace ScriptEditor.Tests
             m_Program.OnUi(() => { m_Program.Main.GetDebuggerManager().StopDebug(); return 0; });
             Assert.Contains("state=ExecWhenPaused", output);
             Assert.Contains("frame=$x + 1@2\nframe=Inner 5@4\n", output);
+            // The stopped run's document, closed by a line typed after the run was stopped: the line ends.
+            Assert.Contains("open=False", m_Program.Type("$e.Close('Force'); 'open=' + ($PGSE.DocumentWindows -contains $e)"));
         }
 
         [Fact]

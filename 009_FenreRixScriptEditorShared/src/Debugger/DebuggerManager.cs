@@ -541,7 +541,7 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
         {
             // True only for the full-debug debugger. The run, selection and command-line debuggers
             // report false.
-            get { return _debugger is Debugger.PSEditorDebuggerP; }
+            get { return _debugger is Debugger.PSEditorDebuggerP && !(_debugger is PSEditorDebuggerI); }
         }
 
         public void Dispose()
