@@ -37,6 +37,9 @@ namespace ScriptEditor.Tests
                 Assert.Contains("<h2>Synopsis</h2>", html);
                 Assert.Contains("Get-ChildItem [[-Path] &lt;string[]&gt;] [[-Filter] &lt;string&gt;]", html);
                 Assert.Contains("<h3>-Filter &lt;string&gt;</h3>", html);
+                // A word that names several commands: the page of the first, all of it.
+                CmdLetHelpInformer shared = (CmdLetHelpInformer)HelpData.Get(runspace, "Path");
+                Assert.Equal(Page(HelpData.Get(runspace, shared.Details.Name)), Page(shared));
 
                 // The help PowerShell makes up for a command without help content has no examples.
                 runspace.CreatePipeline("function Test-Help { <#\n.SYNOPSIS\nSays hello.\n.EXAMPLE\nTest-Help -Name World\n#>\n"

@@ -19,7 +19,7 @@ namespace FenreRix.Engine.Shared
         /// </summary>
         public static object Get(Runspace runspace, string topic)
         {
-            string help = "(Get-Help -Name '" + topic.Replace("'", "''") + "' -Full)";
+            string help = "(Get-Help -Name '" + topic.Replace("'", "''") + "' -Full | Select-Object -First 1)";
             PSObject top = Invoke(runspace, help).FirstOrDefault();
             if (top == null)
                 return null;
