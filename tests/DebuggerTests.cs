@@ -359,6 +359,17 @@ namespace ScriptEditor.Tests
             Assert.Equal(string.Empty, m_Session.Console.Model.CommandText);
             press(Keys.Up);
             Assert.Equal("'answer ' + ($fromScript + 1)", m_Session.Console.Model.CommandText);
+
+            // F1 (the main window asks the pane for its context help): the word at the command box's caret.
+            string topic = null;
+            HelpRequestedHandler help = (s, word) => topic = word;
+            PSSyntaxEditorControl.HelpRequested += help;
+            command.Text = "Get-Item";
+            command.Focus();
+            command.Caret.Offset = 3;
+            m_Session.Console.RaisePSContextHelp();
+            PSSyntaxEditorControl.HelpRequested -= help;
+            Assert.Equal("Get-Item", topic);
         }
 
         [Fact]

@@ -461,6 +461,15 @@ namespace ActiproSoftware.SyntaxEditor
                 v.RefreshLayout();
         }
 
+        /// <summary>
+        /// The editor has the focus when its view has it, as the real control, which takes the
+        /// focus itself, reports it.
+        /// </summary>
+        public override bool Focused
+        {
+            get { return base.Focused || _selectedView != null && _selectedView.Focused; }
+        }
+
         protected override void OnGotFocus(EventArgs e)
         {
             base.OnGotFocus(e);
