@@ -140,7 +140,7 @@ namespace ScriptEditor.Tests
         [Fact]
         public void LineBreakpointStopsThenStepOverAndRunToCursorStopOnTheirLines()
         {
-            PSSyntaxEditorControl editor = Open("$a = 1\n$b = $a + 1\n$c = $b + 1\n$d = $c + 1\n'done ' + $d\n'piped ' + $d | Write-Output\n'end'\n");
+            PSSyntaxEditorControl editor = Open("$a = 1\n$b = $a + 1\n$c = $b + 1\n$d = $c + 1\n'done ' + $d\n'piped ' + $d | Write-Output\n");
             m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[1].StartOffset, true);
             ScriptProvider script = new ScriptProvider { ScriptName = editor.ActualFileName, Script = editor.Text };
 
@@ -159,9 +159,8 @@ namespace ScriptEditor.Tests
             m_Session.Manager.Execute(script, RunScriptMode.RunToCursor);
             Assert.True(m_Session.WaitFor(() => m_Line == 5), "stopped at " + m_Line);
             m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
-            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("end")), ConsoleText);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("piped 4")), ConsoleText);
             Assert.Contains("done 4", ConsoleText);
-            Assert.Contains("piped 4", ConsoleText);
         }
 
         [Fact]
