@@ -140,7 +140,7 @@ namespace ScriptEditor.Tests
         [Fact]
         public void LineBreakpointStopsThenStepOverAndRunToCursorStopOnTheirLines()
         {
-            PSSyntaxEditorControl editor = Open("$a = 1\n$b = $a + 1\n$c = $b + 1\n$d = $c + 1\n'done ' + $d\n");
+            PSSyntaxEditorControl editor = Open("$a = 1\n$b = $a + 1\n$c = $b + 1\n$d = $c + 1\n'done ' + $d\n'piped ' + $d | Write-Output\n");
             m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[1].StartOffset, true);
             ScriptProvider script = new ScriptProvider { ScriptName = editor.ActualFileName, Script = editor.Text };
 
@@ -153,8 +153,14 @@ namespace ScriptEditor.Tests
             editor.Caret.Offset = editor.Document.Lines[4].StartOffset;
             m_Session.Manager.Execute(script, RunScriptMode.RunToCursor);
             Assert.True(m_Session.WaitFor(() => m_Line == 4), "stopped at " + m_Line);
+            // The caret inside a line, in a pipeline's second command: the run stops on that line.
+            m_Line = -1;
+            editor.Caret.Offset = editor.Document.Lines[5].StartOffset + 18;
+            m_Session.Manager.Execute(script, RunScriptMode.RunToCursor);
+            Assert.True(m_Session.WaitFor(() => m_Line == 5), "stopped at " + m_Line);
             m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
-            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("done 4")), ConsoleText);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("piped 4")), ConsoleText);
+            Assert.Contains("done 4", ConsoleText);
         }
 
         [Fact]
@@ -352,6 +358,17 @@ namespace ScriptEditor.Tests
             Assert.Equal(string.Empty, m_Session.Console.Model.CommandText);
             press(Keys.Up);
             Assert.Equal("'answer ' + ($fromScript + 1)", m_Session.Console.Model.CommandText);
+
+            // F1 (the main window asks the pane for its context help): the word at the command box's caret.
+            string topic = null;
+            HelpRequestedHandler help = (s, word) => topic = word;
+            PSSyntaxEditorControl.HelpRequested += help;
+            command.Text = "Get-Item";
+            command.Focus();
+            command.Caret.Offset = 3;
+            m_Session.Console.RaisePSContextHelp();
+            PSSyntaxEditorControl.HelpRequested -= help;
+            Assert.Equal("Get-Item", topic);
         }
 
         [Fact]

@@ -156,13 +156,16 @@ namespace ScriptEditor.Tests
             string output = m_Program.Type("$a = $PGSE.DocumentWindows.Add('" + a + "'); $b = $PGSE.DocumentWindows.Add('" + b + "'); "
                 + "'current=' + $PGSE.CurrentDocumentWindow.Title; $a.Activate(); 'text=' + $PGSE.CurrentDocumentWindow.Document.Text; "
                 + "'titles=' + (($PGSE.DocumentWindows | % { $_.Title }) -join ','); 'last=' + $PGSE.DocumentWindows[$PGSE.DocumentWindows.Count - 1].Title; "
-                + "$b.Document.Append('#'); try { $b.Close('Silent') } catch { 'silent refused' }; $b.Close('Force'); 'left=' + (($PGSE.DocumentWindows | % { $_.Title }) -join ',')");
+                + "$b.Document.Append('#'); try { $b.Close('Silent') } catch { 'silent refused' }; $b.Close('Force'); 'left=' + (($PGSE.DocumentWindows | % { $_.Title }) -join ','); "
+                + "$n = $PGSE.DocumentWindows.Count; try { $PGSE.DocumentWindows.Add('" + Path.Combine(m_Program.Folder, "missing.ps1") + "') } catch { 'missing refused' }; 'added=' + ($PGSE.DocumentWindows.Count - $n)");
             Assert.Contains("current=b.ps1", output);
             Assert.Contains("text='script a'", output);
             Assert.Matches("titles=([\\w.]+\\.ps1,)*a.ps1,b.ps1\\n", output);
             Assert.Contains("last=b.ps1", output);
             Assert.Contains("silent refused", output);
             Assert.DoesNotContain("b.ps1", output.Substring(output.LastIndexOf("left=")));
+            Assert.Contains("missing refused", output);
+            Assert.Contains("added=0", output);
         }
 
         [Fact]
@@ -229,6 +232,17 @@ namespace ScriptEditor.Tests
             Assert.Contains("Debugger.UseBreaking", output);
             Assert.Contains("lp=True", output);
             Assert.Contains("Debugger.LoadProfiles", File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), "ScriptEditor", "Console.xml")));
+            // The Debug menu, opened by a click, shows the setting as it is now.
+            ToolStripMenuItem debug = (ToolStripMenuItem)Item(true, "&Debug");
+            Assert.True(m_Program.OnUi(() =>
+            {
+                MouseEventArgs at = new MouseEventArgs(MouseButtons.Left, 1, debug.Bounds.X + 5, debug.Bounds.Y + 5, 0);
+                foreach (string mouse in new[] { "OnMouseMove", "OnMouseDown" })
+                    typeof(Control).GetMethod(mouse, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(debug.Owner, new object[] { at });
+                bool loadProfiles = ((ToolStripMenuItem)debug.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "Load Profiles")).Checked;
+                debug.HideDropDown();
+                return loadProfiles;
+            }));
             m_Program.Type("$PGSE.Configuration['Debugger.LoadProfiles'] = $false");
         }
 
@@ -249,6 +263,8 @@ namespace ScriptEditor.Tests
             m_Program.OnUi(() => { m_Program.Main.GetDebuggerManager().StopDebug(); return 0; });
             Assert.Contains("state=ExecWhenPaused", output);
             Assert.Contains("frame=$x + 1@2\nframe=Inner 5@4\n", output);
+            // The stopped run's document, closed by a line typed after the run was stopped: the line ends.
+            Assert.Contains("open=False", m_Program.Type("$e.Close('Force'); 'open=' + ($PGSE.DocumentWindows -contains $e)"));
         }
 
         [Fact]
