@@ -6,8 +6,10 @@ using System.Threading;
 using System.Windows.Forms;
 using ActiproSoftware.UIStudio.Bar;
 using FenreRix;
+using FenreRix.Engine.Shell;
 using FenreRix.ScriptEditor;
 using FenreRix.ScriptEditor.Shared;
+using FenreRix.ScriptEditor.Shared.Debugger;
 using Xunit;
 
 namespace ScriptEditor.Tests
@@ -41,26 +43,37 @@ namespace ScriptEditor.Tests
             return condition();
         }
 
+        /// <summary>
+        /// The main window started with a script of the home folder named on the command line.
+        /// </summary>
+        private Main Start(string name, string text)
+        {
+            Directory.CreateDirectory(m_Home);
+            File.WriteAllText(Path.Combine(m_Home, name), text);
+            XMLSettingsManager settings = new XMLSettingsManager();
+            PowerGUISettings.InitSettings(settings);
+            return new Main(settings, new[] { Path.Combine(m_Home, name) });
+        }
+
+        private static void Click(Main main, string command)
+        {
+            ((BarButtonCommand)((BarManager)((IScriptEditor)main).BarManager).Commands.Single(c => c.FullName == command)).RaiseClickEvent(null);
+        }
+
         [Fact]
         public void StartOpensTheScriptInATabAndRunShowsItsOutputInTheConsole()
         {
-            Directory.CreateDirectory(m_Home);
-            string script = Path.Combine(m_Home, "hello.ps1");
-            File.WriteAllText(script, "'hello from ' + 'the script'\n");
-            XMLSettingsManager settings = new XMLSettingsManager();
-            PowerGUISettings.InitSettings(settings);
-            Main main = new Main(settings, new[] { script });
+            Main main = Start("hello.ps1", "'hello from ' + 'the script'\n");
             try
             {
                 main.Show();
                 TabWindow tab = ((ITabWindowsManager)((IScriptEditor)main).TabWindowsManager).ActiveDocumentWindow;
-                Assert.Equal(script, tab.PSControl.Filename);
+                Assert.Equal(Path.Combine(m_Home, "hello.ps1"), tab.PSControl.Filename);
 
                 // The session is up when the console shows its prompt and the runspace is free.
                 Assert.True(WaitFor(() => !string.IsNullOrEmpty(main.ConsoleWindow.Model.PromptText)
                     && main.GetDebuggerManager().Shell.Runspace.RunspaceAvailability == RunspaceAvailability.Available));
-                BarManager bar = (BarManager)((IScriptEditor)main).BarManager;
-                ((BarButtonCommand)bar.Commands.Single(c => c.FullName == "Debug.Run")).RaiseClickEvent(null);
+                Click(main, "Debug.Run");
                 Control output = main.ConsoleWindow.Controls.Find("richTextBox1", true).Single();
                 Assert.True(WaitFor(() => output.Text.Contains("hello from the script")), output.Text);
             }
@@ -69,6 +82,45 @@ namespace ScriptEditor.Tests
                 main.Close();
             }
         }
+
+        [Fact]
+        public void VariablesPaneAfterAStepShowsTheVariablesTheStepSetAndEachRowsOwnValue()
+        {
+            Main main = Start("v.ps1", "Write-Error \"first error\"\n$first = \"alpha\"\n$second = \"beta\"\n\"done\"\n");
+            try
+            {
+                main.Show();
+                TabWindow tab = ((ITabWindowsManager)((IScriptEditor)main).TabWindowsManager).ActiveDocumentWindow;
+                IDebuggerManager manager = main.GetDebuggerManager();
+                // The session's first command (run as the window is shown) has ended.
+                Assert.True(WaitFor(() => manager.Shell != null && manager.State == ShellExecutingState.Idle));
+                tab.PSControl.Caret.Offset = tab.PSControl.Document.Lines[2].StartOffset;
+                Click(main, "Debug.ToggleBreakpoint");
+                Click(main, "Debug.Run");
+                Assert.True(WaitFor(() => manager.State == ShellExecutingState.Suspended));
+                Click(main, "Debug.StepOver");
+                // The rows the Variables pane shows, with their values as text.
+                PropertyGrid grid = main.Controls.Find("propertyGrid1", true).OfType<PropertyGrid>().Single();
+                Func<GridItem[]> rows = () =>
+                {
+                    GridItem root = grid.SelectedGridItem;
+                    while (root != null && root.Parent != null)
+                        root = root.Parent;
+                    return root == null ? new GridItem[0] : root.GridItems.Cast<GridItem>().ToArray();
+                };
+                Func<string, string> row = name => rows().Where(r => r.Label == name).Select(r => r.PropertyDescriptor.Converter.ConvertToString(r.Value)).SingleOrDefault();
+                Assert.True(WaitFor(() => row("$second") == "beta"), row("$second"));
+                Assert.Equal(manager.AutoVariables.Keys.OrderBy(k => k), rows().Select(r => r.Label).OrderBy(l => l));
+                Assert.Equal("alpha", row("$first"));
+                Assert.Contains("first error", row("$Error"));
+                Click(main, "Debug.Stop");
+            }
+            finally
+            {
+                main.Close();
+            }
+        }
+
             [Fact]
         public void BreakpointsAreKeptInTheWorkspaceAcrossStarts()
         {

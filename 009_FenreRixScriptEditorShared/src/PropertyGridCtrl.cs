@@ -79,8 +79,9 @@ namespace FenreRix.ScriptEditor.Shared
 
         public void UpdateGrid()
         {
-            // Reassigning SelectedObject makes the grid rebuild its rows from the collection.
-            propertyGrid1.SelectedObject = _Collection;
+            // Assigning SelectedObjects makes the grid rebuild its rows from the collection, also
+            // when it shows it already (Mono's SelectedObject setter then does nothing).
+            propertyGrid1.SelectedObjects = new object[] { _Collection };
         }
 
         public override bool Focused
