@@ -129,12 +129,20 @@ namespace ScriptEditor.Tests
         }
 
         [Fact]
-        public void RunScriptShowsOutputAndErrorsInConsolePane()
+        public void RunScriptShowsOutputAndErrorsInConsolePaneEachInItsColour()
         {
-            string path = m_Session.Script("'hello from script'\nWrite-Error 'it failed'\n");
+            string path = m_Session.Script("'hello from script'\nWrite-Error 'it failed'\n'plain after the error'\n");
             m_Session.Manager.Execute(new ScriptProvider { ScriptName = path, Script = File.ReadAllText(path) }, RunScriptMode.Run);
-            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("it failed")), ConsoleText);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("it failed") && ConsoleText.Contains("plain after the error")), ConsoleText);
             Assert.Contains("hello from script", ConsoleText);
+            RichTextBox output = (RichTextBox)m_Session.Console.Controls.Find("richTextBox1", true).Single();
+            Func<string, int> colour = text =>
+            {
+                output.Select(output.Text.IndexOf(text), 1);
+                return output.SelectionColor.ToArgb();
+            };
+            Assert.Equal(m_Session.Console.ErrorForegroundColor.ToArgb(), colour("it failed"));
+            Assert.Equal(m_Session.Console.ForegroundColor.ToArgb(), colour("plain after the error"));
         }
 
         [Fact]

@@ -178,13 +178,12 @@ namespace FenreRix.ScriptEditor.Shared
         /// <param name="clrBack">Desired background color.</param>
         public void AppendText(string strText, Color clrFore, Color clrBack)
         {
-            Color oldColor = this.ForeColor;
+            Select(int.MaxValue, 0);
 
-            // Colours are compared by ARGB value, so named and unnamed colours of the same value
-            // count as equal. If they match, no selection change is made before appending.
-            if (oldColor.ToArgb() != clrFore.ToArgb() || this.BackColor.ToArgb() != clrBack.ToArgb())
+            // Colours are compared by ARGB value with those at the end of the text, so named and
+            // unnamed colours of the same value count as equal. If they match, they are not set.
+            if (SelectionColor.ToArgb() != clrFore.ToArgb() || SelectionBackColor.ToArgb() != clrBack.ToArgb())
             {
-                Select(int.MaxValue, 0);
                 SelectionColor = clrFore;
                 SelectionBackColor = clrBack;
             }  
