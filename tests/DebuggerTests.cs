@@ -355,11 +355,12 @@ namespace ScriptEditor.Tests
             command.Text = "'answer ' + ($fromScript + 1)";
             press(Keys.Enter);
             Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("answer 42")), ConsoleText);
-            // Under Mono the command box does not follow its view model (the binding does not
-            // listen to its change notifications), so the model is read.
-            Assert.Equal(string.Empty, m_Session.Console.Model.CommandText);
+            Assert.Equal(string.Empty, command.Text);
             press(Keys.Up);
-            Assert.Equal("'answer ' + ($fromScript + 1)", m_Session.Console.Model.CommandText);
+            Assert.Equal("'answer ' + ($fromScript + 1)", command.Text);
+            // The prompt box shows the prompt the program gives at the end of a run.
+            m_Session.Console.Init("PS " + Path.GetTempPath() + "> ");
+            Assert.Equal("PS " + Path.GetTempPath() + "> ", m_Session.Console.Controls.Find("edbPrompt", true).Single().Text);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using FenreRix.Interfaces;
@@ -70,6 +71,19 @@ namespace FenreRix.ScriptEditor.Shared
             if (e.PropertyName == "Font")
             {
                 richTextBox1.Font = Model.Font;
+            }
+            // Mono's binding does not listen to PropertyChanged: the bound controls read the
+            // model's values again, each one that does not hold its value already.
+            foreach (Control control in new Control[] { this, edbPrompt, edbCommand })
+            {
+                foreach (Binding binding in control.DataBindings)
+                {
+                    object value = TypeDescriptor.GetProperties(Model)[binding.BindingMemberInfo.BindingField].GetValue(Model);
+                    if (!Equals(TypeDescriptor.GetProperties(control)[binding.PropertyName].GetValue(control), value))
+                    {
+                        binding.ReadValue();
+                    }
+                }
             }
         }
 
