@@ -129,12 +129,20 @@ namespace ScriptEditor.Tests
         }
 
         [Fact]
-        public void RunScriptShowsOutputAndErrorsInConsolePane()
+        public void RunScriptShowsOutputAndErrorsInConsolePaneEachInItsColour()
         {
-            string path = m_Session.Script("'hello from script'\nWrite-Error 'it failed'\n");
+            string path = m_Session.Script("'hello from script'\nWrite-Error 'it failed'\n'plain after the error'\n");
             m_Session.Manager.Execute(new ScriptProvider { ScriptName = path, Script = File.ReadAllText(path) }, RunScriptMode.Run);
-            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("it failed")), ConsoleText);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("it failed") && ConsoleText.Contains("plain after the error")), ConsoleText);
             Assert.Contains("hello from script", ConsoleText);
+            RichTextBox output = (RichTextBox)m_Session.Console.Controls.Find("richTextBox1", true).Single();
+            Func<string, int> colour = text =>
+            {
+                output.Select(output.Text.IndexOf(text), 1);
+                return output.SelectionColor.ToArgb();
+            };
+            Assert.Equal(m_Session.Console.ErrorForegroundColor.ToArgb(), colour("it failed"));
+            Assert.Equal(m_Session.Console.ForegroundColor.ToArgb(), colour("plain after the error"));
         }
 
         [Fact]
@@ -353,11 +361,12 @@ namespace ScriptEditor.Tests
             command.Text = "'answer ' + ($fromScript + 1)";
             press(Keys.Enter);
             Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("answer 42")), ConsoleText);
-            // Under Mono the command box does not follow its view model (the binding does not
-            // listen to its change notifications), so the model is read.
-            Assert.Equal(string.Empty, m_Session.Console.Model.CommandText);
+            Assert.Equal(string.Empty, command.Text);
             press(Keys.Up);
-            Assert.Equal("'answer ' + ($fromScript + 1)", m_Session.Console.Model.CommandText);
+            Assert.Equal("'answer ' + ($fromScript + 1)", command.Text);
+            // The prompt box shows the prompt the program gives at the end of a run.
+            m_Session.Console.Init("PS " + Path.GetTempPath() + "> ");
+            Assert.Equal("PS " + Path.GetTempPath() + "> ", m_Session.Console.Controls.Find("edbPrompt", true).Single().Text);
 
             // F1 (the main window asks the pane for its context help): the word at the command box's caret.
             string topic = null;
