@@ -46,7 +46,7 @@ namespace ScriptEditor.Tests
         {
             Directory.CreateDirectory(m_Home);
             string script = Path.Combine(m_Home, "hello.ps1");
-            File.WriteAllText(script, "'hello from ' + 'the script'\n");
+            File.WriteAllText(script, "'hello from ' + 'the script'\n1..5 | % { Write-Host red -ForegroundColor Red -NoNewline; Write-Host green -ForegroundColor Green }\n");
             XMLSettingsManager settings = new XMLSettingsManager();
             PowerGUISettings.InitSettings(settings);
             Main main = new Main(settings, new[] { script });
@@ -59,10 +59,14 @@ namespace ScriptEditor.Tests
                 // The session is up when the console shows its prompt and the runspace is free.
                 Assert.True(WaitFor(() => !string.IsNullOrEmpty(main.ConsoleWindow.Model.PromptText)
                     && main.GetDebuggerManager().Shell.Runspace.RunspaceAvailability == RunspaceAvailability.Available));
+                // The session's writes, in colours that change, reach the output box on its own thread.
+                Control output = main.ConsoleWindow.Controls.Find("richTextBox1", true).Single();
+                int otherThreads = 0;
+                output.TextChanged += (sender, e) => otherThreads += output.InvokeRequired ? 1 : 0;
                 BarManager bar = (BarManager)((IScriptEditor)main).BarManager;
                 ((BarButtonCommand)bar.Commands.Single(c => c.FullName == "Debug.Run")).RaiseClickEvent(null);
-                Control output = main.ConsoleWindow.Controls.Find("richTextBox1", true).Single();
-                Assert.True(WaitFor(() => output.Text.Contains("hello from the script")), output.Text);
+                Assert.True(WaitFor(() => output.Text.Contains("hello from the script") && output.Text.Split('\n').Count(l => l == "redgreen") == 5), output.Text);
+                Assert.Equal(0, otherThreads);
             }
             finally
             {

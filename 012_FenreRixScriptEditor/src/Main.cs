@@ -348,6 +348,11 @@ namespace FenreRix.ScriptEditor
         /// </summary>
         private void OnHostCallBack(object sender, HostCallbackParameter param)
         {
+            if (InvokeRequired)
+            {
+                BeginInvoke(new EventHandler<HostCallbackParameter>(OnHostCallBack), sender, param);
+                return;
+            }
             HostWriteParameter write = param as HostWriteParameter;
             if (write != null)
             {
@@ -361,7 +366,7 @@ namespace FenreRix.ScriptEditor
             }
             else if (param.Type == HostCallbackParameterTypeEnum.ClearOutput)
             {
-                BeginInvoke((MethodInvoker)ConsoleWindow.CleanOutputWindow);
+                ConsoleWindow.CleanOutputWindow();
             }
         }
 
