@@ -252,6 +252,37 @@ namespace ScriptEditor.Tests
         }
 
         [Fact]
+        public void DebuggerStateChangedScriptBlockIsCalledBackWhileTheRunGoesOn()
+        {
+            string f = m_Program.NewScript("f.ps1", "$global:seen = @()\nStart-Sleep -Milliseconds 1500\n$null = $PGSE.DebugContext\n'seen=' + ($global:seen -join ',')\n");
+            // An add-on's handler ahead of the script's takes its time when the run starts, so that the
+            // script block is called back while the run is under way.
+            FenreRix.SDK.DebugContext context = m_Program.OnUi(() => FenreRix.SDK.ScriptEditorFactory.CurrentInstance.DebugContext);
+            bool run = false;
+            EventHandler slow = (s, e) => { if (run && context.DebuggerState == FenreRix.SDK.DebuggerState.Running) Thread.Sleep(500); };
+            context.DebuggerStateChanged += slow;
+            try
+            {
+                m_Program.Type("$global:seen = $null; $PGSE.DebugContext.add_DebuggerStateChanged({ if ($null -ne $global:seen) { $global:seen += [string]$args[0].DebugContext.DebuggerState } }); "
+                    + "$f = $PGSE.DocumentWindows.Add('" + f + "')");
+                m_Program.WaitFor(() => m_Program.Main.GetDebuggerManager().State == ShellExecutingState.Idle, "idle");
+                run = true;
+                m_Program.OnUi(() =>
+                {
+                    ((ActiproSoftware.UIStudio.Bar.BarButtonCommand)((ActiproSoftware.UIStudio.Bar.BarManager)((IScriptEditor)m_Program.Main).BarManager).Commands.Cast<ActiproSoftware.UIStudio.Bar.BarCommand>()
+                        .Single(c => c.FullName == "Debug.Run")).RaiseClickEvent(null);
+                    return 0;
+                });
+                m_Program.WaitFor(() => m_Program.Output.Contains("seen="), "the run");
+            }
+            finally
+            {
+                context.DebuggerStateChanged -= slow;
+            }
+            Assert.Contains("seen=Running\n", m_Program.Output);
+        }
+
+        [Fact]
         public void ModulesAreListedImportedAndRemoved()
         {
             string folder = Path.Combine(m_Program.Folder, "Modules", "SdkTestModule");

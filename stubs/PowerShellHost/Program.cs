@@ -2,7 +2,8 @@
 // (stubs/PowerShell) starts this program once per runspace and once for parsing. It holds the real
 // runspace (Microsoft.PowerShell.SDK) and talks over standard input and output, one JSON object a line.
 //   in:  {"op":"open"|"invoke"|"stop"|"parse"|"close"|"reply"|"sb", ...} ("sb" runs a script block sent
-//        earlier, nested on the thread that waits for the caller, if one does)
+//        earlier, nested on the thread that waits for the caller, if one does; while a script runs, on the
+//        next one that does or once the run ends)
 //   out: {"re":id,...} answers an op; {"ev":"state"|"out"|"err","pipe":id,...} reports a pipeline;
 //        {"req":n,"call":...} calls the caller's host, debugger or objects (Bridge.cs) and waits for
 //        {"op":"reply","re":n}.
@@ -38,6 +39,27 @@ namespace PowerShellHost
         static volatile Waiter _stop;
 
         static Waiter Innermost() { lock (_waiters) return _waiters.Count > 0 ? _waiters[^1] : null; }
+
+        // Script blocks sent while a script runs and no thread waits: the next thread that waits runs them, or
+        // the session once it is free.
+        static readonly List<JsonObject> _later = new();
+
+        static void Wait(Waiter w)
+        {
+            lock (_waiters)
+            {
+                _waiters.Add(w);
+                _later.ForEach(w.Queue.Add);
+                _later.Clear();
+            }
+        }
+
+        /// <summary>A waiter that has its reply takes nothing more: what comes after it goes to the next one.</summary>
+        static void Answer(Waiter w, JsonObject reply)
+        {
+            lock (_waiters) _waiters.Remove(w);
+            w.Queue.Add(reply);
+        }
 
         static void Main()
         {
@@ -80,7 +102,7 @@ namespace PowerShellHost
         {
             var w = new Waiter { Req = Interlocked.Increment(ref _nextReq) };
             m["req"] = w.Req; m["call"] = call;
-            lock (_waiters) _waiters.Add(w);
+            Wait(w);
             try { Send(m); return Serve(w); }
             finally { lock (_waiters) _waiters.Remove(w); }
         }
@@ -125,7 +147,7 @@ namespace PowerShellHost
                     int re = (int)m["re"];
                     Waiter w;
                     lock (_waiters) w = _waiters.FirstOrDefault(x => x.Req == re);
-                    if (w != null) w.Queue.Add(m);
+                    if (w != null) Answer(w, m);
                     else if (_pending.TryRemove(re, out var tcs)) tcs.SetResult(m);
                     break;
                 case "open":
@@ -140,14 +162,18 @@ namespace PowerShellHost
                     else Task.Run(() => RunPipeline(m, false));
                     break;
                 case "sb":
-                    var i = Innermost();
-                    if (i != null) i.Queue.Add(m);
-                    else Task.Run(() => RunScriptBlock(m, false));
+                    lock (_waiters)
+                    {
+                        var i = Innermost();
+                        if (i != null) i.Queue.Add(m);
+                        else if (Rs.RunspaceAvailability == RunspaceAvailability.Busy) _later.Add(m);
+                        else Task.Run(() => RunScriptBlock(m, false));
+                    }
                     break;
                 case "stop":
                     if (_pipes.TryGetValue((int)m["pipe"], out var p)) p.StopAsync();
                     // stopped at a breakpoint: let the run go on, so that it sees the stop
-                    _stop?.Queue.Add(new JsonObject { ["op"] = "reply", ["value"] = "Continue" });
+                    if (_stop is Waiter stop) Answer(stop, new JsonObject { ["op"] = "reply", ["value"] = "Continue" });
                     break;
                 case "close":
                     try { Rs?.Close(); } catch { }
@@ -171,6 +197,13 @@ namespace PowerShellHost
                         $raw.SetBufferContents(@{ Top = -1; Bottom = -1; Right = -1; Left = -1 },
                             @{ Character = ' '; ForegroundColor = $raw.ForegroundColor; BackgroundColor = $raw.BackgroundColor }) }")
                         .AddScript(Bridge.NewObject).Invoke();
+                Rs.AvailabilityChanged += (s, e) =>
+                {
+                    if (e.RunspaceAvailability != RunspaceAvailability.Available) return;
+                    List<JsonObject> later;
+                    lock (_waiters) { later = _later.ToList(); _later.Clear(); }
+                    if (later.Count > 0) Task.Run(() => later.ForEach(l => RunScriptBlock(l, false)));
+                };
                 Rs.Debugger.SetDebugMode(DebugModes.LocalScript);
                 Rs.Debugger.DebuggerStop += OnDebuggerStop;
                 Rs.Debugger.BreakpointUpdated += (s, e) => Call("bp", new JsonObject
@@ -205,7 +238,7 @@ namespace PowerShellHost
             var outer = _stop;
             var stop = new Waiter { Req = Interlocked.Increment(ref _nextReq) };
             _stop = stop;
-            lock (_waiters) _waiters.Add(stop);
+            Wait(stop);
             try
             {
                 var frames = new JsonArray();
