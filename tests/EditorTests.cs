@@ -152,6 +152,17 @@ namespace ScriptEditor.Tests
         }
 
         [Fact]
+        public void SpaceAfterADashInArithmeticKeepsItAsTyped()
+        {
+            // The command's list before the dash's had its item chosen; the dash's has none.
+            foreach (string line in new[] { "Write-Host (5 - 3)", "echo 5 - 3" })
+            {
+                m_Session.Type(line);
+                Assert.Equal(line, m_Editor.Text);
+            }
+        }
+
+        [Fact]
         public void DotAfterSessionVariableListsMembersOfItsValue()
         {
             m_Session.Debugger.Manager.Execute(new ScriptProvider { Script = "$x = 1" }, RunScriptMode.ExecuteSelection);

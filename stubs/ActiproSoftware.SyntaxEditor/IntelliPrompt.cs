@@ -310,13 +310,15 @@ namespace ActiproSoftware.SyntaxEditor
             l = offset;
             _end = offset + length;
             m.ListBox.Images = ImageList;
+            m.ListBox.Items.Clear();
             UpdateMatch();
             EditorView view = _editor.SelectedView;
             Rectangle r = view.GetCharacterBounds(view.OffsetToPosition(l));
             m.ShowAt(view, view.PointToScreen(new Point(Math.Max(0, r.Left - 20), r.Bottom + 2)));
         }
 
-        /// <summary>Shows the items that start with the typed text; with none, all of them and a virtual selection.</summary>
+        /// <summary>Shows the items that start with the typed text, with none all of them; the selection is virtual while
+        /// none matches or the text has no letter or digit yet (a bare "-").</summary>
         internal void UpdateMatch()
         {
             if (!Visible && m.ListBox.Items.Count > 0 || _items.Count == 0)
@@ -328,7 +330,7 @@ namespace ActiproSoftware.SyntaxEditor
             StringComparison cmp = CaseSensitiveMatch ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
             List<IntelliPromptMemberListItem> shown = _items.Where(i => i.MatchText(MatchBasedOnItemPreText).StartsWith(typed, cmp)).ToList();
             bool wasVirtual = _isSelectionVirtual;
-            _isSelectionVirtual = typed.Length == 0 || shown.Count == 0;
+            _isSelectionVirtual = !typed.Any(char.IsLetterOrDigit) || shown.Count == 0;
             if (shown.Count == 0)
                 shown = _items.ToList();
             m.ListBox.BeginUpdate();
