@@ -132,6 +132,52 @@ namespace ScriptEditor.Tests
                 .SelectMany(t => t.Items.Cast<ToolStripItem>()).Single(i => i.Text == text));
         }
 
+        /// <summary>
+        /// Clicks the main window's command (menu item) with the full name.
+        /// </summary>
+        private void Click(string command)
+        {
+            m_Program.OnUi(() =>
+            {
+                ((ActiproSoftware.UIStudio.Bar.BarButtonCommand)((ActiproSoftware.UIStudio.Bar.BarManager)((IScriptEditor)m_Program.Main).BarManager).Commands.Cast<ActiproSoftware.UIStudio.Bar.BarCommand>()
+                    .Single(c => c.FullName == command)).RaiseClickEvent(null);
+                return 0;
+            });
+        }
+
+        /// <summary>
+        /// Answers the modal question that comes up with the result, as the user does; gives the
+        /// question's form type.
+        /// </summary>
+        private System.Threading.Tasks.Task<string> Answer(DialogResult result)
+        {
+            return System.Threading.Tasks.Task.Run(() =>
+            {
+                m_Program.WaitFor(() => m_Program.OnUi(() => Application.OpenForms.Cast<Form>().Any(f => f.Modal)), "the question");
+                return m_Program.OnUi(() =>
+                {
+                    Form question = Application.OpenForms.Cast<Form>().Single(f => f.Modal);
+                    question.DialogResult = result;
+                    return question.GetType().Name;
+                });
+            });
+        }
+
+        /// <summary>
+        /// Opens the script in a tab, puts a breakpoint on its second line and runs it.
+        /// </summary>
+        private void RunToBreakpointOnLine2(string script)
+        {
+            m_Program.Type("$PGSE.DocumentWindows.Add('" + script + "') | Out-Null");
+            m_Program.OnUi(() =>
+            {
+                PSSyntaxEditorControl editor = ((TabWindow)m_Program.Main.DockManager.ActiveDocumentWindow).PSControl;
+                ((DebuggerManager)m_Program.Main.GetDebuggerManager()).PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[1].StartOffset, true);
+                return 0;
+            });
+            Click("Debug.Run");
+        }
+
         [Fact]
         public void MenuItemAndToolbarCommandRunTheirScriptBlockWhenClicked()
         {
@@ -171,16 +217,7 @@ namespace ScriptEditor.Tests
             string c = m_Program.NewScript("c.ps1", "'script c'");
             m_Program.Type("$c = $PGSE.DocumentWindows.Add('" + c + "'); $c.Document.Append('#')");
             // The user answers Cancel to the question to save.
-            System.Threading.Tasks.Task<string> cancel = System.Threading.Tasks.Task.Run(() =>
-            {
-                m_Program.WaitFor(() => m_Program.OnUi(() => Application.OpenForms.Cast<Form>().Any(f => f.Modal)), "the question");
-                return m_Program.OnUi(() =>
-                {
-                    Form question = Application.OpenForms.Cast<Form>().Single(f => f.Modal);
-                    question.DialogResult = DialogResult.Cancel;
-                    return question.GetType().Name;
-                });
-            });
+            System.Threading.Tasks.Task<string> cancel = Answer(DialogResult.Cancel);
             string output = m_Program.Type("try { $c.Close() } catch { 'canceled' }; 'open=' + $c.Title");
             Assert.Equal("MessageBoxForm", cancel.Result);
             Assert.Contains("canceled", output);
@@ -235,16 +272,7 @@ namespace ScriptEditor.Tests
         [Fact]
         public void DebuggerStateAndCallStackAreReadWhileStoppedAtABreakpoint()
         {
-            string e = m_Program.NewScript("e.ps1", "function Inner($x) {\n  $x + 1\n}\nInner 5\n");
-            m_Program.Type("$e = $PGSE.DocumentWindows.Add('" + e + "')");
-            m_Program.OnUi(() =>
-            {
-                PSSyntaxEditorControl editor = ((TabWindow)m_Program.Main.DockManager.ActiveDocumentWindow).PSControl;
-                ((DebuggerManager)m_Program.Main.GetDebuggerManager()).PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[1].StartOffset, true);
-                ((ActiproSoftware.UIStudio.Bar.BarButtonCommand)((ActiproSoftware.UIStudio.Bar.BarManager)((IScriptEditor)m_Program.Main).BarManager).Commands.Cast<ActiproSoftware.UIStudio.Bar.BarCommand>()
-                    .Single(c => c.FullName == "Debug.Run")).RaiseClickEvent(null);
-                return 0;
-            });
+            RunToBreakpointOnLine2(m_Program.NewScript("e.ps1", "function Inner($x) {\n  $x + 1\n}\nInner 5\n"));
             string output = m_Program.Type("'state=' + $PGSE.DebugContext.DebuggerState; $PGSE.DebugContext.CallStack | % { 'frame=' + $_.InvocationName + '@' + $_.Line }", ShellExecutingState.Suspended);
             m_Program.OnUi(() => { m_Program.Main.GetDebuggerManager().StopDebug(); return 0; });
             Assert.Contains("state=ExecWhenPaused", output);
@@ -267,12 +295,7 @@ namespace ScriptEditor.Tests
                     + "$f = $PGSE.DocumentWindows.Add('" + f + "')");
                 m_Program.WaitFor(() => m_Program.Main.GetDebuggerManager().State == ShellExecutingState.Idle, "idle");
                 run = true;
-                m_Program.OnUi(() =>
-                {
-                    ((ActiproSoftware.UIStudio.Bar.BarButtonCommand)((ActiproSoftware.UIStudio.Bar.BarManager)((IScriptEditor)m_Program.Main).BarManager).Commands.Cast<ActiproSoftware.UIStudio.Bar.BarCommand>()
-                        .Single(c => c.FullName == "Debug.Run")).RaiseClickEvent(null);
-                    return 0;
-                });
+                Click("Debug.Run");
                 m_Program.WaitFor(() => m_Program.Output.Contains("seen="), "the run");
             }
             finally
@@ -280,6 +303,21 @@ namespace ScriptEditor.Tests
                 context.DebuggerStateChanged -= slow;
             }
             Assert.Contains("seen=Running\n", m_Program.Output);
+        }
+
+        [Fact]
+        public void ClosingTheTabOfAScriptStoppedAtABreakpointAsksAndEndsTheRun()
+        {
+            string g = m_Program.NewScript("g.ps1", "'g-one'\n'g-two'\n");
+            RunToBreakpointOnLine2(g);
+            m_Program.WaitFor(() => m_Program.Main.GetDebuggerManager().State == ShellExecutingState.Suspended, "the breakpoint");
+            // The user answers Yes to the question to stop debugging.
+            System.Threading.Tasks.Task<string> yes = Answer(DialogResult.Yes);
+            Click("File.Close");
+            Assert.Equal("MessageBoxForm", yes.Result);
+            m_Program.WaitFor(() => m_Program.Main.GetDebuggerManager().State == ShellExecutingState.Idle, "the end of the run");
+            Assert.DoesNotContain(g, m_Program.OnUi(() => m_Program.Main.DockManager.DocumentWindows.OfType<TabWindow>().Select(t => t.PSControl.Filename).ToList()));
+            Assert.DoesNotContain("g-two", m_Program.Output);
         }
 
         [Fact]

@@ -17,8 +17,8 @@ namespace FenreRix.ScriptEditor
         }
 
         /// <summary>
-        /// Closes the tab as File, Close does, asking first to save a modified script; false when
-        /// the user cancels.
+        /// Closes the tab as File, Close does, asking first to stop the debugging of its script and
+        /// to save a modified script; false when the user cancels.
         /// </summary>
         public bool CloseDocument(TabWindow tab)
         {

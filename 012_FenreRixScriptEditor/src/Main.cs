@@ -470,13 +470,22 @@ namespace FenreRix.ScriptEditor
         }
 
         /// <summary>
-        /// Closes the tab, asking first to save a modified script; false when the user cancels.
+        /// Closes the tab, asking first to stop the debugging of its script and to save a modified
+        /// script; false when the user cancels.
         /// </summary>
         private bool CloseTab(TabWindow tab)
         {
             if (tab == null)
             {
                 return true;
+            }
+            if (Debugging(tab))
+            {
+                if (MessageBox.Show(this, string.Format("Stop debugging {0} and close it?", tab.Text), Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                {
+                    return false;
+                }
+                _debuggerManager.StopDebug();
             }
             if (tab.Modified)
             {
