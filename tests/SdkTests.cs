@@ -286,9 +286,10 @@ namespace ScriptEditor.Tests
             // An add-on's handler ahead of the script's takes its time when the run starts, so that the
             // script block is called back while the run is under way.
             FenreRix.SDK.DebugContext context = m_Program.OnUi(() => FenreRix.SDK.ScriptEditorFactory.CurrentInstance.DebugContext);
+            FieldInfo handlers = typeof(FenreRix.SDK.DebugContext).GetField("DebuggerStateChanged", BindingFlags.Instance | BindingFlags.NonPublic);
+            Delegate[] before = ((Delegate)handlers.GetValue(context)).GetInvocationList();
             bool run = false;
-            EventHandler slow = (s, e) => { if (run && context.DebuggerState == FenreRix.SDK.DebuggerState.Running) Thread.Sleep(500); };
-            context.DebuggerStateChanged += slow;
+            context.DebuggerStateChanged += (s, e) => { if (run && context.DebuggerState == FenreRix.SDK.DebuggerState.Running) Thread.Sleep(500); };
             try
             {
                 m_Program.Type("$global:seen = $null; $PGSE.DebugContext.add_DebuggerStateChanged({ if ($null -ne $global:seen) { $global:seen += [string]$args[0].DebugContext.DebuggerState } }); "
@@ -300,7 +301,11 @@ namespace ScriptEditor.Tests
             }
             finally
             {
-                context.DebuggerStateChanged -= slow;
+                // Later tests' lines are not called back.
+                foreach (Delegate handler in ((Delegate)handlers.GetValue(context)).GetInvocationList().Except(before))
+                {
+                    context.DebuggerStateChanged -= (EventHandler)handler;
+                }
             }
             Assert.Contains("seen=Running\n", m_Program.Output);
         }
