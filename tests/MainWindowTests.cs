@@ -63,7 +63,7 @@ namespace ScriptEditor.Tests
         [Fact]
         public void StartOpensTheScriptInATabAndRunShowsItsOutputInTheConsole()
         {
-            Main main = Start("hello.ps1", "'hello from ' + 'the script'\n");
+            Main main = Start("hello.ps1", "'hello from ' + 'the script'\n1..5 | % { Write-Host red -ForegroundColor Red -NoNewline; Write-Host green -ForegroundColor Green }\n");
             try
             {
                 main.Show();
@@ -73,9 +73,13 @@ namespace ScriptEditor.Tests
                 // The session is up when the console shows its prompt and the runspace is free.
                 Assert.True(WaitFor(() => !string.IsNullOrEmpty(main.ConsoleWindow.Model.PromptText)
                     && main.GetDebuggerManager().Shell.Runspace.RunspaceAvailability == RunspaceAvailability.Available));
-                Click(main, "Debug.Run");
+                // The session's writes, in colours that change, reach the output box on its own thread.
                 Control output = main.ConsoleWindow.Controls.Find("richTextBox1", true).Single();
-                Assert.True(WaitFor(() => output.Text.Contains("hello from the script")), output.Text);
+                int otherThreads = 0;
+                output.TextChanged += (sender, e) => otherThreads += output.InvokeRequired ? 1 : 0;
+                Click(main, "Debug.Run");
+                Assert.True(WaitFor(() => output.Text.Contains("hello from the script") && output.Text.Split('\n').Count(l => l == "redgreen") == 5), output.Text);
+                Assert.Equal(0, otherThreads);
             }
             finally
             {
