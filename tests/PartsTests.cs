@@ -242,6 +242,18 @@ namespace ScriptEditor.Tests
         }
 
         [Fact]
+        public void ACopiedPageNeverReadIsDeleted()
+        {
+            IFileObjectFactory factory = new FileObjectFactory();
+            factory.Initialize(Path.Combine(m_Home, "Html"));
+            IFileObject copy = factory.CreateNewFileObject(Page("p.html", "<p>page</p>"));
+
+            copy.Delete();
+
+            Assert.False(File.Exists(copy.FilePath));
+        }
+
+        [Fact]
         public void QuotedPrintableEscapesAndBreaksLongLines()
         {
             QPEncoder encoder = new QPEncoder();

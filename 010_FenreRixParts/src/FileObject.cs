@@ -62,14 +62,13 @@ namespace FenreRix.Parts
 
       void IFileObject.Delete()
       {
-         // The file is deleted only when it has been opened; an object never read leaves the file
-         // untouched.
+         // An open stream is closed first; the file is deleted whether or not it has been read.
          if (_fs != null)
          {
             _fs.Dispose();
             _fs = null;
-            File.Delete(FilePath);
          }
+         File.Delete(FilePath);
       }
 
       Uri IFileObject.Uri
