@@ -254,6 +254,21 @@ namespace ScriptEditor.Tests
         }
 
         [Fact]
+        public void AnExistingPageWithOtherTextIsLeftClosed()
+        {
+            IFileObjectFactory factory = new FileObjectFactory();
+            factory.Initialize(Path.Combine(m_Home, "Html"));
+            string existing = Path.Combine(m_Home, "Html", "p.html");
+            File.WriteAllText(existing, "<p>old</p>");
+
+            IFileObject written = factory.GetFileObject("p.html", "<p>new</p>", Encoding.UTF8);
+            File.WriteAllText(existing, "<p>edited</p>");
+
+            Assert.Equal("<p>new</p>", written.FileContent);
+            Assert.Equal("<p>edited</p>", File.ReadAllText(existing));
+        }
+
+        [Fact]
         public void QuotedPrintableEscapesAndBreaksLongLines()
         {
             QPEncoder encoder = new QPEncoder();

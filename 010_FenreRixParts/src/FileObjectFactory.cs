@@ -75,6 +75,7 @@ namespace FenreRix.Parts
 
                 if (!String.Equals(objTemp.FileContent, content))
                 {
+                    objTemp.Dispose();
                     //Create new FilePath
                     string newFilePath = Guid.NewGuid().ToString() + Path.GetExtension(strFileName);
                     // Path.Combine returns the second path when it is rooted, so the folder is not
