@@ -44,11 +44,20 @@ namespace FenreRix.Parts.Commands
 
 			if (oldCommand != null)
 			{
-				oldCommand.CanExecuteChanged -= commandReference.CanExecuteChanged;
+				oldCommand.CanExecuteChanged -= commandReference.OnCanExecuteChanged;
 			}
 			if (newCommand != null)
 			{
-				newCommand.CanExecuteChanged += commandReference.CanExecuteChanged;
+				newCommand.CanExecuteChanged += commandReference.OnCanExecuteChanged;
+			}
+		}
+
+		private void OnCanExecuteChanged(object sender, EventArgs e)
+		{
+			EventHandler handler = CanExecuteChanged;
+			if (handler != null)
+			{
+				handler(this, e);
 			}
 		}
 
