@@ -381,6 +381,7 @@ namespace FenreRix.Parts.ViewModels
 
       void IPartControl.Shutdown()
       {
+         SystemEvents.UserPreferenceChanged -= new UserPreferenceChangedEventHandler(SystemEvents_UserPreferenceChanged);
       }
 
       void IPartControl.ProcessMessage(IHostPart sender, HostPartEventArgs e)
@@ -547,12 +548,13 @@ namespace FenreRix.Parts.ViewModels
                      {
                         ProceedStartedIfNeed();
                         ProcessEngineMessageBase(ea);
-                        // Run assumes a result whose first column carries the objects, with at
-                        // least one object, and a selected node.
+                        // Run assumes a result whose first column carries the objects, and a
+                        // selected node.
                         IList<MonadObject> asCtrlProperties = (IList<MonadObject>)ea.Result.Columns[0].ExtendedProperties[MonadShell.MonadObjectsKey];
-                        // When the node's declared types have no page, the type of the first
-                        // actual output object is tried.
-                        if (FileObject == null && CurrentNode.IsDynamic)
+                        // When the node's declared types have no page (the default is shown or
+                        // pending), the type of the first actual output object, if any, is tried.
+                        IFileObject declaredPage = _FileObjectApplicant ?? FileObject;
+                        if ((declaredPage == null || declaredPage == _webSettings.GetDefaultFileObject()) && CurrentNode.IsDynamic && asCtrlProperties.Count > 0)
                         {
                            TryNavigateByTypes(asCtrlProperties[0].ObjectType);
                         }
