@@ -78,9 +78,8 @@ namespace FenreRix.Parts
                     objTemp.Dispose();
                     //Create new FilePath
                     string newFilePath = Guid.NewGuid().ToString() + Path.GetExtension(strFileName);
-                    // Path.Combine returns the second path when it is rooted, so the folder is not
-                    // added twice.
-                    return CreateFileObjectFromContent(Path.Combine(_defaultDataFolder, newFilePath), content, enc);
+                    // CreateFileObjectFromContent adds the folder, so the bare name is given.
+                    return CreateFileObjectFromContent(newFilePath, content, enc);
  
                 }
                 else
