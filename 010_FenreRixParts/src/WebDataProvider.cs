@@ -55,8 +55,8 @@ namespace FenreRix.Parts
 
         public bool IsPowerGUIURL(Uri uri)
         {
-            // Matches the scheme text anywhere in the address, not only at its start.
-            if (uri.ToString().Contains("powergui://"))
+            // Matches the scheme text at the start of the address only.
+            if (uri.ToString().StartsWith("powergui://", StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
