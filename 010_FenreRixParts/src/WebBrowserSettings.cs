@@ -99,11 +99,19 @@ namespace FenreRix.Parts
                 if (arg.PropertyName == "HtmlDataFolder")
                 {
                     foFactory.Initialize(wbProvider.HtmlDataFolder);
+                    // Entries sharing one file object share its replacement, which the length
+                    // index is built from again.
+                    var moved = new Dictionary<IFileObject, IFileObject>();
                     foreach (var fo in index2FileObject)
                     {
-                        fo.Value.Dispose();
-                        fo.Value = foFactory.GetFileObject(fo.Value.FileName);
+                        if (!moved.ContainsKey(fo.Value))
+                        {
+                            fo.Value.Dispose();
+                            moved[fo.Value] = foFactory.GetFileObject(fo.Value.FileName);
+                        }
+                        fo.Value = moved[fo.Value];
                     }
+                    _hashFilesByLength = null;
                 }
             };
         }
@@ -248,9 +256,10 @@ namespace FenreRix.Parts
         {
             index2FileObject.Remove(key);
             List<IFileObject> fileObjects;
-            if (HashFile.TryGetValue(key.Value.Length, out fileObjects))
+            // The file object stays in the length index while another binding still uses it.
+            if (HashFile.TryGetValue(key.Value.Length, out fileObjects) && !index2FileObject.Any(x => x.Value == key.Value))
             {
-                fileObjects.Remove(key.Value);
+                fileObjects.RemoveAll(x => x == key.Value);
             }
         }
 
@@ -502,7 +511,7 @@ namespace FenreRix.Parts
 
             foreach (var fo in xml)
             {
-                if (lstFileObjects.Contains(fo.Value) == false)
+                if (lstFileObjects.Any(x => string.Equals(x.FileName, fo.Value.FileName)) == false)
                 {
                     var cnns = (from x in xml
                                 where string.Equals(x.Value.FileName, fo.Value.FileName)
