@@ -242,6 +242,33 @@ namespace ScriptEditor.Tests
         }
 
         [Fact]
+        public void ACopiedPageNeverReadIsDeleted()
+        {
+            IFileObjectFactory factory = new FileObjectFactory();
+            factory.Initialize(Path.Combine(m_Home, "Html"));
+            IFileObject copy = factory.CreateNewFileObject(Page("p.html", "<p>page</p>"));
+
+            copy.Delete();
+
+            Assert.False(File.Exists(copy.FilePath));
+        }
+
+        [Fact]
+        public void AnExistingPageWithOtherTextIsLeftClosed()
+        {
+            IFileObjectFactory factory = new FileObjectFactory();
+            factory.Initialize(Path.Combine(m_Home, "Html"));
+            string existing = Path.Combine(m_Home, "Html", "p.html");
+            File.WriteAllText(existing, "<p>old</p>");
+
+            IFileObject written = factory.GetFileObject("p.html", "<p>new</p>", Encoding.UTF8);
+            File.WriteAllText(existing, "<p>edited</p>");
+
+            Assert.Equal("<p>new</p>", written.FileContent);
+            Assert.Equal("<p>edited</p>", File.ReadAllText(existing));
+        }
+
+        [Fact]
         public void QuotedPrintableEscapesAndBreaksLongLines()
         {
             QPEncoder encoder = new QPEncoder();

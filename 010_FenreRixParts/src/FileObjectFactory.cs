@@ -75,11 +75,11 @@ namespace FenreRix.Parts
 
                 if (!String.Equals(objTemp.FileContent, content))
                 {
+                    objTemp.Dispose();
                     //Create new FilePath
                     string newFilePath = Guid.NewGuid().ToString() + Path.GetExtension(strFileName);
-                    // Path.Combine returns the second path when it is rooted, so the folder is not
-                    // added twice.
-                    return CreateFileObjectFromContent(Path.Combine(_defaultDataFolder, newFilePath), content, enc);
+                    // CreateFileObjectFromContent adds the folder, so the bare name is given.
+                    return CreateFileObjectFromContent(newFilePath, content, enc);
  
                 }
                 else
