@@ -10,6 +10,7 @@ using ActiproSoftware.SyntaxEditor;
 using FenreRix;
 using FenreRix.Engine.Shell;
 using FenreRix.Engine.Shell.Host;
+using FenreRix.PSLanguage;
 using FenreRix.ScriptEditor.Shared;
 using FenreRix.ScriptEditor.Shared.Debugger;
 using Xunit;
@@ -170,6 +171,19 @@ namespace ScriptEditor.Tests
             m_Session.Type("$x = 1; $x.");
             Assert.Contains("CompareTo", m_Session.Items);
             Assert.Contains("GetTypeCode", m_Session.Items);
+        }
+
+        [Fact]
+        public void LanguageMadeWithAKeyLexesAScript()
+        {
+            var loaded = m_Editor.Language;
+            var language = new PowerShellDynamicSyntaxLanguage("PowerShell", false) { DefaultLexicalState = loaded.DefaultLexicalState };
+            language.LexicalStates.AddRange(loaded.LexicalStates);
+            language.OnChanged();
+            var document = new Document { Text = "function Do-It { $a }\nDo-It" };
+            document.Language = language;
+            Assert.Equal("FunctionToken", document.Tokens.Cast<IToken>().Last(t => t.Length > 0).Key);
+            Assert.Equal(new[] { "$a" }, language.ScriptVariables);
         }
 
         [Fact]

@@ -102,6 +102,11 @@ namespace FenreRix.PSLanguage
         public PowerShellDynamicSyntaxLanguage(string key, bool secure)
             : base(key, secure)
         {
+            this.Changed += new SyntaxLanguageEventHandler(PowerShellDynamicSyntaxLanguage_Changed);
+            _variablesList = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase);
+            _declaredFunctionsList = new Dictionary<string, FunctionDeclarationData>(StringComparer.InvariantCultureIgnoreCase);
+            _functionsCallsList = new Dictionary<string, List<IToken>>(StringComparer.InvariantCultureIgnoreCase);
+            PSCommandISense.PropertyChanged += new PropertyChangedEventHandler(PSCommandISense_PropertyChanged);
         }
 
         public override void GetTokenOutliningAction(TokenStream tokenStream, ref string outliningKey, ref OutliningNodeAction tokenAction)
