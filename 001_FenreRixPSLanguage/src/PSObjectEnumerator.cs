@@ -132,10 +132,11 @@ namespace FenreRix.PSLanguage
 						if (adapterData.IsFieldExist("getters"))
 						{
 							MethodInfo[] getters = (MethodInfo[])adapterData.GetField("getters");
-							// This read assumes the setters field was present; without it the key
-							// is missing and the lookup throws.
-							MethodInfo[] setters = res[methInfo.Name];
-							int arrayLen = setters.Length;
+							// A read-only property has no setters (no field, or a null one), so the
+							// getters are appended to an empty list.
+							MethodInfo[] setters;
+							res.TryGetValue(methInfo.Name, out setters);
+							int arrayLen = setters == null ? 0 : setters.Length;
 
 							Array.Resize(ref setters, arrayLen  + getters.Length);
 							Array.ConstrainedCopy(getters, 0, setters, arrayLen , getters.Length);
