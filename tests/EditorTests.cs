@@ -187,6 +187,23 @@ namespace ScriptEditor.Tests
         }
 
         [Fact]
+        public void ScriptVariablesReadDuringAParseAreAllOfThem()
+        {
+            // Each parse clears the list and fills it again; the one variable comes after two
+            // thousand lines.
+            m_Editor.Text = string.Concat(Enumerable.Repeat("Get-Date\n", 2000)) + "$a";
+            PowerShellDynamicSyntaxLanguage language = m_Editor.Language;
+            bool parsing = true, whole = true;
+            var reader = new Thread(() => { while (parsing) whole &= language.ScriptVariables.Contains("$a"); });
+            reader.Start();
+            for (int i = 0; i < 5; i++)
+                m_Editor.Document.Reparse();
+            parsing = false;
+            reader.Join();
+            Assert.True(whole);
+        }
+
+        [Fact]
         public void EnvDriveListsEnvironmentVariables()
         {
             m_Session.Type("$env:");

@@ -1220,7 +1220,10 @@ namespace FenreRix.PSLanguage
         {
             get
             {
-                return _variablesList.Keys.ToList();
+                lock (_variablesList)
+                {
+                    return _variablesList.Keys.ToList();
+                }
             }
         }
 
