@@ -204,6 +204,19 @@ namespace ScriptEditor.Tests
         }
 
         [Fact]
+        public void MethodOfSessionVariableShowsTheParameterOfEachOverload()
+        {
+            m_Session.Debugger.Manager.Execute(new ScriptProvider { Script = "$x = 1" }, RunScriptMode.ExecuteSelection);
+            Assert.True(m_Session.Debugger.WaitFor(() => m_Session.Debugger.Manager.State == ShellExecutingState.Idle));
+            m_Session.Type("$x.CompareTo");
+            m_Editor.IntelliPrompt.MemberList.Abort();
+            m_Session.Type("(", false);
+            Assert.True(m_Session.Debugger.WaitFor(() => m_Editor.IntelliPrompt.ParameterInfo.Visible));
+            // Both overloads take one parameter.
+            Assert.All(m_Editor.IntelliPrompt.ParameterInfo.Info, i => Assert.Contains(" value", i));
+        }
+
+        [Fact]
         public void EnvDriveListsEnvironmentVariables()
         {
             m_Session.Type("$env:");

@@ -187,7 +187,7 @@ namespace FenreRix.PSLanguage
 		{
 			// Matches text such as "System.String Substring(System.Int32 startIndex, System.Int32
 			// length)": group 1 is the return type, group 3 the name, group 4 the parameter text.
-			Regex r = new Regex(@"(^(\w+\.){1,}\w+)\s(\w+)\(((.+,){1,}(.+)\))*");
+			Regex r = new Regex(@"(^(\w+\.){1,}\w+)\s(\w+)\(((.+,){0,}(.+)\))*");
 			Match m = r.Match(methodDefinition);
 
 			string retType =  m.Groups[1].Value;
