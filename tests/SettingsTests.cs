@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -13,6 +14,7 @@ using FenreRix.Configuration.Utils;
 using FenreRix.Configuration.XML;
 using FenreRix.Engine.Shared;
 using FenreRix.ScriptEditor.Shared;
+using FenreRix.UI.Controls;
 using FenreRix.UI.Controls.Base;
 using Xunit;
 using IContainer = FenreRix.IContainer;
@@ -175,6 +177,19 @@ namespace ScriptEditor.Tests
             Assert.True(disabled.Visible);
             Assert.False(disabled.Enabled);
             Assert.True(LockdownConfigurator.CanBeEnabled(Guid.NewGuid()));
+        }
+
+        [Fact]
+        public void CachedImageListKeepsOneCopyOfAnImageAddedUnderTwoKeys()
+        {
+            CachedImageList images = new CachedImageList();
+            images.Initialize(new ImageList());
+            Bitmap bitmap = new Bitmap(16, 16);
+            images.Add("first", bitmap);
+            images.Add("second", bitmap);
+
+            Assert.Single(images.ImageList.Images);
+            Assert.Equal(0, images.GetImageIndex("second"));
         }
 
         [Fact]

@@ -20,7 +20,7 @@ namespace FenreRix.UI.Controls
         /// <summary>
         /// Словарь ассоциирует внутреннее изображение с индеком в целевом imageList
         /// </summary>
-        private Dictionary<byte[], int> _icon2Index = new Dictionary<byte[], int>();
+        private Dictionary<string, int> _icon2Index = new Dictionary<string, int>();
         /// <summary>
         /// Целевой imageList
         /// </summary>
@@ -118,7 +118,7 @@ namespace FenreRix.UI.Controls
         {
             int iconIndex;
             // A known image reuses its index and nothing is added to the list.
-            if (_icon2Index.TryGetValue(icon.GetInternalData(), out iconIndex))
+            if (_icon2Index.TryGetValue(icon.ToBase64String(), out iconIndex))
             {
                 _key2Index[key] = iconIndex;
             }
@@ -128,7 +128,7 @@ namespace FenreRix.UI.Controls
                 // Images.Add appends, so the new image sits at Count - 1. For example, with 4
                 // images already present the new index is 4.
                 _key2Index[key] = ImageList.Images.Count - 1;
-                _icon2Index[icon.GetInternalData()] = _key2Index[key];
+                _icon2Index[icon.ToBase64String()] = _key2Index[key];
             }
         }
         /// <summary>
