@@ -91,7 +91,10 @@ namespace FenreRix.PSLanguage {
                 if (mcpix.Position == "named") return 1;
                 if (mcpiy.Position == "named") return -1;
 
-                // Positions are compared as strings, not numbers, so "10" sorts before "2".
+                // Positions are compared as numbers, so "2" sorts before "10".
+                int positionX, positionY;
+                if (int.TryParse(mcpix.Position, out positionX) && int.TryParse(mcpiy.Position, out positionY))
+                    return positionX.CompareTo(positionY);
                 return String.Compare(mcpix.Position, mcpiy.Position);
             }
         }
