@@ -423,10 +423,10 @@ namespace FenreRix.PSLanguage
         {
             get
             {
-                // Returns a copy, so callers can enumerate or change it without touching the
-                // provider's table.
+                // Returns a copy built under the lock, so callers can enumerate or change it
+                // without touching the provider's table while a refresh rebuilds it.
                 var functions = new Dictionary<string, FunctionData>(StringComparer.InvariantCultureIgnoreCase);
-
+                lock (_syncObject) {
                     if (_providerItems != null)
                     {
                         foreach (KeyValuePair<string, FunctionData> pair in _providerItems.Functions)
@@ -434,6 +434,7 @@ namespace FenreRix.PSLanguage
                             functions.Add(pair.Key, pair.Value);
                         }
                     }
+                }
                 return functions;
             }
         }
