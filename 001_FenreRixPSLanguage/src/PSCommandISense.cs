@@ -580,7 +580,7 @@ namespace FenreRix.PSLanguage
             {
                 //everything grouped for avoiding two pieces of code-copy-paste
                 if (!AutoVariables.Keys.Cast<string>().IsEqualsEnumerables(value.Keys.Cast<string>(), (x, y) => String.Equals(x, y))
-                    || !AutoVariables.Keys.Cast<string>().Select(x => AutoVariables.GetValues(x)).IsEqualsEnumerables(value.Keys.Cast<string>().Select(x => value.GetValues(x)), (x, y) => Object.Equals(x, y)))
+                    || !AutoVariables.Keys.Cast<string>().Select(x => AutoVariables.GetValues(x)).IsEqualsEnumerables(value.Keys.Cast<string>().Select(x => value.GetValues(x)), (x, y) => x.IsEqualsEnumerables(y, (a, b) => String.Equals(a, b))))
                 {
                     _psAutoVariablesList = value;
                     // The event name matches Collection.Variables, and the sender is the new
