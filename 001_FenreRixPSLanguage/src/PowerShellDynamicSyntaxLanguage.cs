@@ -515,15 +515,16 @@ namespace FenreRix.PSLanguage
         }
 
         /// <summary>
-        /// Records the declaration under its full text. GetFunctionDeclarationData strips any
-        /// "scope:" prefix only from its local copy, so the key still contains the scope.
+        /// Records the declaration under its name without any "scope:" prefix, which
+        /// GetFunctionDeclarationData strips, so calls by the plain name find it.
         /// </summary>
         IToken CreateFunctionDeclarationToken(int startOffset, int length, LexicalParseFlags lexicalParseFlags, IToken parentToken, ITokenLexicalParseData lexicalParseData)
         {
             IToken funcToken = base.CreateToken(startOffset, length, lexicalParseFlags, parentToken, lexicalParseData);
             string funcName = documentReference.GetTokenText(funcToken);
 
-            _declaredFunctionsList[funcName] = GetFunctionDeclarationData(startOffset, funcToken, ref funcName);
+            FunctionDeclarationData funcData = GetFunctionDeclarationData(startOffset, funcToken, ref funcName);
+            _declaredFunctionsList[funcName] = funcData;
             return funcToken;
         }
 
@@ -983,7 +984,8 @@ namespace FenreRix.PSLanguage
             foreach (var funcToken in functions)
             {
                 string funcName = documentReference.GetTokenText(funcToken);
-                newFunctionsDict[funcName] = GetFunctionDeclarationData(funcToken.StartOffset, funcToken, ref funcName);
+                FunctionDeclarationData funcData = GetFunctionDeclarationData(funcToken.StartOffset, funcToken, ref funcName);
+                newFunctionsDict[funcName] = funcData;
             }
             _declaredFunctionsList = newFunctionsDict;
             //update calls
