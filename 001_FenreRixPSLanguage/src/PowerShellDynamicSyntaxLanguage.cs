@@ -259,10 +259,6 @@ namespace FenreRix.PSLanguage
                         outliningKey = "CommentBlock";
                         tokenAction = OutliningNodeAction.None;
                     }
-                    // These assignments override the branch above, so a comment-block end always
-                    // closes a fold.
-                    outliningKey = "CommentBlock";
-                    tokenAction = OutliningNodeAction.End;
                     break;
                 case "FunctionDeclarationToken":
                     break;
