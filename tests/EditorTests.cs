@@ -10,6 +10,7 @@ using ActiproSoftware.SyntaxEditor;
 using FenreRix;
 using FenreRix.Engine.Shell;
 using FenreRix.Engine.Shell.Host;
+using FenreRix.PSLanguage;
 using FenreRix.ScriptEditor.Shared;
 using FenreRix.ScriptEditor.Shared.Debugger;
 using Xunit;
@@ -170,6 +171,49 @@ namespace ScriptEditor.Tests
             m_Session.Type("$x = 1; $x.");
             Assert.Contains("CompareTo", m_Session.Items);
             Assert.Contains("GetTypeCode", m_Session.Items);
+        }
+
+        [Fact]
+        public void LanguageMadeWithAKeyLexesAScript()
+        {
+            var loaded = m_Editor.Language;
+            var language = new PowerShellDynamicSyntaxLanguage("PowerShell", false) { DefaultLexicalState = loaded.DefaultLexicalState };
+            language.LexicalStates.AddRange(loaded.LexicalStates);
+            language.OnChanged();
+            var document = new Document { Text = "function Do-It { $a }\nDo-It" };
+            document.Language = language;
+            Assert.Equal("FunctionToken", document.Tokens.Cast<IToken>().Last(t => t.Length > 0).Key);
+            Assert.Equal(new[] { "$a" }, language.ScriptVariables);
+        }
+
+        [Fact]
+        public void ScriptVariablesReadDuringAParseAreAllOfThem()
+        {
+            // Each parse clears the list and fills it again; the one variable comes after two
+            // thousand lines.
+            m_Editor.Text = string.Concat(Enumerable.Repeat("Get-Date\n", 2000)) + "$a";
+            PowerShellDynamicSyntaxLanguage language = m_Editor.Language;
+            bool parsing = true, whole = true;
+            var reader = new Thread(() => { while (parsing) whole &= language.ScriptVariables.Contains("$a"); });
+            reader.Start();
+            for (int i = 0; i < 5; i++)
+                m_Editor.Document.Reparse();
+            parsing = false;
+            reader.Join();
+            Assert.True(whole);
+        }
+
+        [Fact]
+        public void MethodOfSessionVariableShowsTheParameterOfEachOverload()
+        {
+            m_Session.Debugger.Manager.Execute(new ScriptProvider { Script = "$x = 1" }, RunScriptMode.ExecuteSelection);
+            Assert.True(m_Session.Debugger.WaitFor(() => m_Session.Debugger.Manager.State == ShellExecutingState.Idle));
+            m_Session.Type("$x.CompareTo");
+            m_Editor.IntelliPrompt.MemberList.Abort();
+            m_Session.Type("(", false);
+            Assert.True(m_Session.Debugger.WaitFor(() => m_Editor.IntelliPrompt.ParameterInfo.Visible));
+            // Both overloads take one parameter.
+            Assert.All(m_Editor.IntelliPrompt.ParameterInfo.Info, i => Assert.Contains(" value", i));
         }
 
         [Fact]

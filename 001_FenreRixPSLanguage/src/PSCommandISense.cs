@@ -423,10 +423,10 @@ namespace FenreRix.PSLanguage
         {
             get
             {
-                // Returns a copy, so callers can enumerate or change it without touching the
-                // provider's table.
+                // Returns a copy built under the lock, so callers can enumerate or change it
+                // without touching the provider's table while a refresh rebuilds it.
                 var functions = new Dictionary<string, FunctionData>(StringComparer.InvariantCultureIgnoreCase);
-
+                lock (_syncObject) {
                     if (_providerItems != null)
                     {
                         foreach (KeyValuePair<string, FunctionData> pair in _providerItems.Functions)
@@ -434,6 +434,7 @@ namespace FenreRix.PSLanguage
                             functions.Add(pair.Key, pair.Value);
                         }
                     }
+                }
                 return functions;
             }
         }
@@ -579,7 +580,7 @@ namespace FenreRix.PSLanguage
             {
                 //everything grouped for avoiding two pieces of code-copy-paste
                 if (!AutoVariables.Keys.Cast<string>().IsEqualsEnumerables(value.Keys.Cast<string>(), (x, y) => String.Equals(x, y))
-                    || !AutoVariables.Keys.Cast<string>().Select(x => AutoVariables.GetValues(x)).IsEqualsEnumerables(value.Keys.Cast<string>().Select(x => value.GetValues(x)), (x, y) => Object.Equals(x, y)))
+                    || !AutoVariables.Keys.Cast<string>().Select(x => AutoVariables.GetValues(x)).IsEqualsEnumerables(value.Keys.Cast<string>().Select(x => value.GetValues(x)), (x, y) => x.IsEqualsEnumerables(y, (a, b) => String.Equals(a, b))))
                 {
                     _psAutoVariablesList = value;
                     // The event name matches Collection.Variables, and the sender is the new

@@ -132,10 +132,11 @@ namespace FenreRix.PSLanguage
 						if (adapterData.IsFieldExist("getters"))
 						{
 							MethodInfo[] getters = (MethodInfo[])adapterData.GetField("getters");
-							// This read assumes the setters field was present; without it the key
-							// is missing and the lookup throws.
-							MethodInfo[] setters = res[methInfo.Name];
-							int arrayLen = setters.Length;
+							// A read-only property has no setters (no field, or a null one), so the
+							// getters are appended to an empty list.
+							MethodInfo[] setters;
+							res.TryGetValue(methInfo.Name, out setters);
+							int arrayLen = setters == null ? 0 : setters.Length;
 
 							Array.Resize(ref setters, arrayLen  + getters.Length);
 							Array.ConstrainedCopy(getters, 0, setters, arrayLen , getters.Length);
@@ -186,7 +187,7 @@ namespace FenreRix.PSLanguage
 		{
 			// Matches text such as "System.String Substring(System.Int32 startIndex, System.Int32
 			// length)": group 1 is the return type, group 3 the name, group 4 the parameter text.
-			Regex r = new Regex(@"(^(\w+\.){1,}\w+)\s(\w+)\(((.+,){1,}(.+)\))*");
+			Regex r = new Regex(@"(^(\w+\.){1,}\w+)\s(\w+)\(((.+,){0,}(.+)\))*");
 			Match m = r.Match(methodDefinition);
 
 			string retType =  m.Groups[1].Value;

@@ -102,6 +102,11 @@ namespace FenreRix.PSLanguage
         public PowerShellDynamicSyntaxLanguage(string key, bool secure)
             : base(key, secure)
         {
+            this.Changed += new SyntaxLanguageEventHandler(PowerShellDynamicSyntaxLanguage_Changed);
+            _variablesList = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase);
+            _declaredFunctionsList = new Dictionary<string, FunctionDeclarationData>(StringComparer.InvariantCultureIgnoreCase);
+            _functionsCallsList = new Dictionary<string, List<IToken>>(StringComparer.InvariantCultureIgnoreCase);
+            PSCommandISense.PropertyChanged += new PropertyChangedEventHandler(PSCommandISense_PropertyChanged);
         }
 
         public override void GetTokenOutliningAction(TokenStream tokenStream, ref string outliningKey, ref OutliningNodeAction tokenAction)
@@ -254,10 +259,6 @@ namespace FenreRix.PSLanguage
                         outliningKey = "CommentBlock";
                         tokenAction = OutliningNodeAction.None;
                     }
-                    // These assignments override the branch above, so a comment-block end always
-                    // closes a fold.
-                    outliningKey = "CommentBlock";
-                    tokenAction = OutliningNodeAction.End;
                     break;
                 case "FunctionDeclarationToken":
                     break;
@@ -510,15 +511,16 @@ namespace FenreRix.PSLanguage
         }
 
         /// <summary>
-        /// Records the declaration under its full text. GetFunctionDeclarationData strips any
-        /// "scope:" prefix only from its local copy, so the key still contains the scope.
+        /// Records the declaration under its name without any "scope:" prefix, which
+        /// GetFunctionDeclarationData strips, so calls by the plain name find it.
         /// </summary>
         IToken CreateFunctionDeclarationToken(int startOffset, int length, LexicalParseFlags lexicalParseFlags, IToken parentToken, ITokenLexicalParseData lexicalParseData)
         {
             IToken funcToken = base.CreateToken(startOffset, length, lexicalParseFlags, parentToken, lexicalParseData);
             string funcName = documentReference.GetTokenText(funcToken);
 
-            _declaredFunctionsList[funcName] = GetFunctionDeclarationData(startOffset, funcToken, ref funcName);
+            FunctionDeclarationData funcData = GetFunctionDeclarationData(startOffset, funcToken, ref funcName);
+            _declaredFunctionsList[funcName] = funcData;
             return funcToken;
         }
 
@@ -978,7 +980,8 @@ namespace FenreRix.PSLanguage
             foreach (var funcToken in functions)
             {
                 string funcName = documentReference.GetTokenText(funcToken);
-                newFunctionsDict[funcName] = GetFunctionDeclarationData(funcToken.StartOffset, funcToken, ref funcName);
+                FunctionDeclarationData funcData = GetFunctionDeclarationData(funcToken.StartOffset, funcToken, ref funcName);
+                newFunctionsDict[funcName] = funcData;
             }
             _declaredFunctionsList = newFunctionsDict;
             //update calls
@@ -1215,7 +1218,10 @@ namespace FenreRix.PSLanguage
         {
             get
             {
-                return _variablesList.Keys.ToList();
+                lock (_variablesList)
+                {
+                    return _variablesList.Keys.ToList();
+                }
             }
         }
 
