@@ -288,10 +288,14 @@ namespace FenreRix.UI.Controls.Base
             {
                 throw new InvalidOperationException("Cannot change locker id!");
             }
+            bool registered = Id != Guid.Empty;
             Id = id;
             // Registering with the configurator applies the lockdown at once and keeps reapplying
-            // it on later changes.
-            LockdownConfigurator.AddControlToLockdown(this, Id);
+            // it on later changes, so a locker is registered once.
+            if (!registered)
+            {
+                LockdownConfigurator.AddControlToLockdown(this, Id);
+            }
         }
     }
 }
