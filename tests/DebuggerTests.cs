@@ -45,6 +45,8 @@ namespace ScriptEditor.Tests
             Manager = new DebuggerManager(settings, Settings);
             Manager.ScriptCompleted += (s, e) => Done.Set();
             Manager.ScriptFailed += (s, e) => Done.Set();
+            // No script is open in a tab of the program's window.
+            Manager.GetControlFromFileFunc = file => null;
             Manager.GetCurrentMonadShell(RunScriptMode.Run, () => new SnapinInfo[0]);
             Console.Initialize();
             // As the main window joins them: a command entered in the console pane runs in the session.
@@ -326,6 +328,20 @@ namespace ScriptEditor.Tests
             Assert.False(m_Session.Manager.PSVariables.ContainsKey("beforeReset"));
             m_Session.Manager.Execute(new ScriptProvider { Script = "'after reset ' + (6 * 7)" }, RunScriptMode.ExecuteCommandLine);
             Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("after reset 42")), ConsoleText);
+        }
+
+        [Fact]
+        public void BreakpointWithAnActionSetInTheConsoleIsSetAgainWithItInANewSession()
+        {
+            string path = m_Session.Script("$x = 1\n'after the action ' + $actionRan\n");
+            m_Session.Manager.Execute(new ScriptProvider { Script = "Set-PSBreakpoint -Script '" + path + "' -Line 1 -Action { $global:actionRan = 'yes' } | Out-Null" }, RunScriptMode.ExecuteCommandLine);
+            Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle
+                && WorkSpaceManager.WorkSpace.WorkSpaceInfo.Breakpoints.Any(b => b.StringScript == path)), ConsoleText);
+
+            m_Session.Manager.ResetRunspace(() => new SnapinInfo[0]);
+            Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle));
+            m_Session.Manager.Execute(new ScriptProvider { ScriptName = path, Script = File.ReadAllText(path) }, RunScriptMode.Run);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("after the action yes")), ConsoleText);
         }
 
         [Fact]

@@ -76,8 +76,9 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
         public string Action
         {
             // A missing action becomes an empty string, so a copied BreakpointInfo drops the
-            // action when it builds the command.
-            get { return _breakpoint.Action == null ? string.Empty : _breakpoint.Action.ToString(); }
+            // action when it builds the command. The script block's text comes without its braces,
+            // so they are put back: the command passes the action as a script block.
+            get { return _breakpoint.Action == null ? string.Empty : "{" + _breakpoint.Action.ToString() + "}"; }
         }
 
         public int? Column
