@@ -138,7 +138,7 @@ namespace FenreRix.ScriptEditor.Shared
 
         /// <summary>
         /// The current topic goes onto the forward stack before the previous one is shown. Deleting
-        /// the current page file here is not guarded.
+        /// the current page file may fail and is ignored, as in UpdateData.
         /// </summary>
         private void tsBtnBack_Click(object sender, EventArgs e)
         {
@@ -150,7 +150,14 @@ namespace FenreRix.ScriptEditor.Shared
                 }
                 m_NextLinks.Add(m_CurrentData);
                 
-                File.Delete(m_Path);
+                try
+                {
+                    File.Delete(m_Path);
+                }
+                catch
+                {
+                    //possibly html file is locked by a process. We must ignore.
+                }
                 // Prepare reads the top entry before RemoveAt drops it.
                 Prepare(m_BackLinks[m_BackLinks.Count - 1]);                
                 m_BackLinks.RemoveAt(m_BackLinks.Count - 1);
@@ -170,7 +177,14 @@ namespace FenreRix.ScriptEditor.Shared
             {
                 m_BackLinks.Add(m_CurrentData);
 
-                File.Delete(m_Path);
+                try
+                {
+                    File.Delete(m_Path);
+                }
+                catch
+                {
+                    //possibly html file is locked by a process. We must ignore.
+                }
                 Prepare(m_NextLinks[m_NextLinks.Count-1]);
                 m_NextLinks.RemoveAt(m_NextLinks.Count - 1);
             }
