@@ -279,7 +279,7 @@ namespace ScriptEditor.Tests
         [Fact]
         public void VariablesPaneShowsTheStoppedScopesVariablesWithTheirProperties()
         {
-            PSSyntaxEditorControl editor = Open("$global:top = 'session value'\nfunction f($p) {\n    $item = [pscustomobject]@{ Name = 'inner'; Size = $p * 2 }\n    $item.Size\n}\nf 21\n");
+            PSSyntaxEditorControl editor = Open("$global:top = 'session value'\nfunction f($p) {\n    $item = [pscustomobject]@{ Name = 'inner'; Size = $p * 2 }; $none = $null\n    $item.Size\n}\nf 21\n");
             m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[3].StartOffset, true);
             PropertyGridCtrl pane = new PropertyGridCtrl { Dock = DockStyle.Fill };
             using (Form form = new Form { Width = 500, Height = 400, Text = "Variables" })
@@ -300,6 +300,8 @@ namespace ScriptEditor.Tests
                 PropertyDescriptorCollection item = ((ICustomTypeDescriptor)row("$item")).GetProperties();
                 Assert.Equal("inner", item["Name"].GetValue(row("$item")).ToString());
                 Assert.Equal("42", item["Size"].GetValue(row("$item")).ToString());
+                // A null value expands to no properties.
+                Assert.Empty(((ICustomTypeDescriptor)row("$none")).GetProperties());
                 Application.DoEvents();
 
                 m_Session.Manager.Execute(script, RunScriptMode.RunDebug);

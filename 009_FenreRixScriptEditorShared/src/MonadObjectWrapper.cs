@@ -105,6 +105,10 @@ namespace FenreRix.ScriptEditor.Shared
         {
             PropertyDescriptorCollection ret = new PropertyDescriptorCollection(null);
 
+            // A wrapper of a null value (a record added with no value) has no properties.
+            if (m_MonadObject == null)
+                return ret;
+
             foreach (string property in m_MonadObject.PropertyNames)
             {
                 // Every value is read up front, one property at a time. An object with N slow
