@@ -145,6 +145,8 @@ namespace ScriptEditor.Tests
             };
             Assert.Equal(m_Session.Console.ErrorForegroundColor.ToArgb(), colour("it failed"));
             Assert.Equal(m_Session.Console.ForegroundColor.ToArgb(), colour("plain after the error"));
+            // The console colours, dark yellow too, as drawing colours.
+            Assert.Equal(System.Drawing.Color.Olive.ToArgb(), m_Session.Console.Model.GetForeground(Input_Output_Window.OutputViewType.Console, ConsoleColor.DarkYellow).ToArgb());
         }
 
         [Fact]

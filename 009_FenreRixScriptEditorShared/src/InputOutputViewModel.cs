@@ -73,8 +73,9 @@ namespace FenreRix.ScriptEditor.Shared
             foreach (ConsoleColor nPos in Enum.GetValues(typeof(ConsoleColor)))
             {
                 // Each ConsoleColor name maps to the System.Drawing colour of the same name, for
-                // example DarkBlue to Color.DarkBlue.
-                _translateColor[nPos] = Color.FromName(nPos.ToString());
+                // example DarkBlue to Color.DarkBlue. DarkYellow names no drawing colour, so it
+                // maps to Olive, the console's dark yellow.
+                _translateColor[nPos] = nPos == ConsoleColor.DarkYellow ? Color.Olive : Color.FromName(nPos.ToString());
             }
         }
 
