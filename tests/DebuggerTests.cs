@@ -147,6 +147,11 @@ namespace ScriptEditor.Tests
             Assert.Equal(m_Session.Console.ForegroundColor.ToArgb(), colour("plain after the error"));
             // The console colours, dark yellow too, as drawing colours.
             Assert.Equal(System.Drawing.Color.Olive.ToArgb(), m_Session.Console.Model.GetForeground(Input_Output_Window.OutputViewType.Console, ConsoleColor.DarkYellow).ToArgb());
+
+            // The box scrolls by a turn of the wheel itself; the native control does not scroll as well.
+            HandledMouseEventArgs wheel = new HandledMouseEventArgs(MouseButtons.None, 0, 10, 10, -120);
+            typeof(Control).GetMethod("OnMouseWheel", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(output, new object[] { wheel });
+            Assert.True(wheel.Handled);
         }
 
         [Fact]

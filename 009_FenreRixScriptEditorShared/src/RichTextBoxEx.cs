@@ -132,6 +132,10 @@ namespace FenreRix.ScriptEditor.Shared
             // lines. The sign is flipped because positive delta means wheel up. Integer division
             // drops partial notches, so deltas under one notch do nothing.
             Scroll(-e.Delta / WheelDelta * WheelScrollLines);
+            // Marked handled, so the native control does not scroll by the wheel as well.
+            HandledMouseEventArgs handled = e as HandledMouseEventArgs;
+            if (handled != null)
+                handled.Handled = true;
         }
 
         protected override void OnResize(EventArgs e)
