@@ -193,11 +193,13 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
             using (Logger.LogScope())
             {
                 // While a nested pipeline runs, such as a command at a breakpoint, only that
-                // pipeline is stopped and the main one stays paused.
-                if (_nestedPipe == null)
+                // pipeline is stopped and the main one stays paused. The field is read once, as
+                // ExecutePipeline clears it on another thread.
+                Pipeline nestedPipe = _nestedPipe;
+                if (nestedPipe == null)
                     _pipe.StopAsync();
                 else
-                    _nestedPipe.StopAsync();
+                    nestedPipe.StopAsync();
             }
         }
 
