@@ -44,9 +44,9 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
 
 		private void DoPipeline(object pipe)
 		{
-            // Locking on the runspace's Version object serializes pipelines started for the same
-            // runspace by this processor.
-            lock (((Pipeline)pipe).Runspace.Version)
+            // Locking on the runspace serializes pipelines started for the same runspace by this
+            // processor. (Its Version is one object shared by every runspace.)
+            lock (((Pipeline)pipe).Runspace)
             {
                 // The runspace may still be busy with another pipeline; starting before it is free
                 // would make the invoke fail.
