@@ -64,7 +64,8 @@ namespace FenreRix.ScriptEditor.Shared
 
         public override object GetValue(object component)
         {
-            return this.m_Collection[this.m_Index].Value;
+            // An index past the end of a shrunk collection gives no value, as DisplayName does.
+            return this.m_Collection.Count > this.m_Index ? this.m_Collection[this.m_Index].Value : null;
         }
 
         public override bool IsReadOnly
