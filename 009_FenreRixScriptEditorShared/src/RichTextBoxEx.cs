@@ -58,6 +58,11 @@ namespace FenreRix.ScriptEditor.Shared
             get { return _scrollBar; }
             set 
             { 
+                if (_scrollBarInitialized)
+                {
+                    _scrollBar.Scroll -= new ScrollEventHandler(ExternalScrollBar_Scroll);
+                    _scrollBarInitialized = false;
+                }
                 _scrollBar = value; 
                 InitializeExternalBar(); 
             }
@@ -68,10 +73,10 @@ namespace FenreRix.ScriptEditor.Shared
         /// </summary>
         private void InitializeExternalBar()
         {
-            if (!_scrollBarInitialized)
+            if (!_scrollBarInitialized && _scrollBar != null)
             {
-                // The handler is subscribed only once. A later bar assigned through the property
-                // is stored but never subscribed, so only the first bar drives scrolling.
+                // The handler is subscribed once per bar. The setter lets go of the bar before, so
+                // only the bar assigned last drives scrolling.
                 _scrollBar.Scroll += new ScrollEventHandler(ExternalScrollBar_Scroll);
                 _scrollBarInitialized = true;
             }
