@@ -388,12 +388,13 @@ namespace FenreRix.ScriptEditor.Shared
                 IntPtr hfnt = Font.ToHfont();
                 // The font must be selected into the device context so PathCompactPath measures
                 // with it.
-                SelectObject(hdc, hfnt);
+                IntPtr hOldFont = SelectObject(hdc, hfnt);
                 // The prompt is shortened to fit one third of the pane width, for example 200
                 // pixels for a width of 600.
                 PathCompactPath(hdc, sbPath, Size.Width / 3);
-                // The HFONT from ToHfont is deleted here, and the DC released before the Graphics
-                // is disposed.
+                // The DC's own font goes back in, so the HFONT from ToHfont is no longer selected
+                // and can be deleted here, and the DC released before the Graphics is disposed.
+                SelectObject(hdc, hOldFont);
                 DeleteObject(hfnt);
                 gfx.ReleaseHdc(hdc);
                 sb = sbPath.ToString();
@@ -489,7 +490,7 @@ namespace FenreRix.ScriptEditor.Shared
         private static extern bool PathCompactPath(IntPtr hDC,
             [In, Out] StringBuilder pszPath, int dx);
         [DllImport("gdi32.dll", CharSet = CharSet.Auto)]
-        private static extern bool SelectObject(IntPtr hDC, IntPtr obj);
+        private static extern IntPtr SelectObject(IntPtr hDC, IntPtr obj);
         [DllImport("gdi32.dll", CharSet = CharSet.Auto)]
         private static extern bool DeleteObject(IntPtr obj);
         #endregion
