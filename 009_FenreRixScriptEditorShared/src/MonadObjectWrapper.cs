@@ -174,6 +174,11 @@ namespace FenreRix.ScriptEditor.Shared
 
                 res = (T)(object)Resources.EvaluationTimeout;
             }
+            else
+            {
+                // The task has set the event and touches it no more.
+                propertyReady.Close();
+            }
 
             return res;
         }
