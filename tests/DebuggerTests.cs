@@ -45,6 +45,8 @@ namespace ScriptEditor.Tests
             Manager = new DebuggerManager(settings, Settings);
             Manager.ScriptCompleted += (s, e) => Done.Set();
             Manager.ScriptFailed += (s, e) => Done.Set();
+            // No script is open in a tab of the program's window.
+            Manager.GetControlFromFileFunc = file => null;
             Manager.GetCurrentMonadShell(RunScriptMode.Run, () => new SnapinInfo[0]);
             Console.Initialize();
             // As the main window joins them: a command entered in the console pane runs in the session.
@@ -143,6 +145,13 @@ namespace ScriptEditor.Tests
             };
             Assert.Equal(m_Session.Console.ErrorForegroundColor.ToArgb(), colour("it failed"));
             Assert.Equal(m_Session.Console.ForegroundColor.ToArgb(), colour("plain after the error"));
+            // The console colours, dark yellow too, as drawing colours.
+            Assert.Equal(System.Drawing.Color.Olive.ToArgb(), m_Session.Console.Model.GetForeground(Input_Output_Window.OutputViewType.Console, ConsoleColor.DarkYellow).ToArgb());
+
+            // The box scrolls by a turn of the wheel itself; the native control does not scroll as well.
+            HandledMouseEventArgs wheel = new HandledMouseEventArgs(MouseButtons.None, 0, 10, 10, -120);
+            typeof(Control).GetMethod("OnMouseWheel", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(output, new object[] { wheel });
+            Assert.True(wheel.Handled);
         }
 
         [Fact]
@@ -277,7 +286,7 @@ namespace ScriptEditor.Tests
         [Fact]
         public void VariablesPaneShowsTheStoppedScopesVariablesWithTheirProperties()
         {
-            PSSyntaxEditorControl editor = Open("$global:top = 'session value'\nfunction f($p) {\n    $item = [pscustomobject]@{ Name = 'inner'; Size = $p * 2 }\n    $item.Size\n}\nf 21\n");
+            PSSyntaxEditorControl editor = Open("$global:top = 'session value'\nfunction f($p) {\n    $item = [pscustomobject]@{ Name = 'inner'; Size = $p * 2 }; $none = $null\n    $item.Size\n}\nf 21\n");
             m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[3].StartOffset, true);
             PropertyGridCtrl pane = new PropertyGridCtrl { Dock = DockStyle.Fill };
             using (Form form = new Form { Width = 500, Height = 400, Text = "Variables" })
@@ -298,6 +307,8 @@ namespace ScriptEditor.Tests
                 PropertyDescriptorCollection item = ((ICustomTypeDescriptor)row("$item")).GetProperties();
                 Assert.Equal("inner", item["Name"].GetValue(row("$item")).ToString());
                 Assert.Equal("42", item["Size"].GetValue(row("$item")).ToString());
+                // A null value expands to no properties.
+                Assert.Empty(((ICustomTypeDescriptor)row("$none")).GetProperties());
                 Application.DoEvents();
 
                 m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
@@ -326,6 +337,20 @@ namespace ScriptEditor.Tests
             Assert.False(m_Session.Manager.PSVariables.ContainsKey("beforeReset"));
             m_Session.Manager.Execute(new ScriptProvider { Script = "'after reset ' + (6 * 7)" }, RunScriptMode.ExecuteCommandLine);
             Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("after reset 42")), ConsoleText);
+        }
+
+        [Fact]
+        public void BreakpointWithAnActionSetInTheConsoleIsSetAgainWithItInANewSession()
+        {
+            string path = m_Session.Script("$x = 1\n'after the action ' + $actionRan\n");
+            m_Session.Manager.Execute(new ScriptProvider { Script = "Set-PSBreakpoint -Script '" + path + "' -Line 1 -Action { $global:actionRan = 'yes' } | Out-Null" }, RunScriptMode.ExecuteCommandLine);
+            Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle
+                && WorkSpaceManager.WorkSpace.WorkSpaceInfo.Breakpoints.Any(b => b.StringScript == path)), ConsoleText);
+
+            m_Session.Manager.ResetRunspace(() => new SnapinInfo[0]);
+            Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle));
+            m_Session.Manager.Execute(new ScriptProvider { ScriptName = path, Script = File.ReadAllText(path) }, RunScriptMode.Run);
+            Assert.True(m_Session.WaitFor(() => ConsoleText.Contains("after the action yes")), ConsoleText);
         }
 
         [Fact]

@@ -105,6 +105,10 @@ namespace FenreRix.ScriptEditor.Shared
         {
             PropertyDescriptorCollection ret = new PropertyDescriptorCollection(null);
 
+            // A wrapper of a null value (a record added with no value) has no properties.
+            if (m_MonadObject == null)
+                return ret;
+
             foreach (string property in m_MonadObject.PropertyNames)
             {
                 // Every value is read up front, one property at a time. An object with N slow
@@ -169,6 +173,11 @@ namespace FenreRix.ScriptEditor.Shared
                 PropertiesQueue = new PropertiesQueue();
 
                 res = (T)(object)Resources.EvaluationTimeout;
+            }
+            else
+            {
+                // The task has set the event and touches it no more.
+                propertyReady.Close();
             }
 
             return res;

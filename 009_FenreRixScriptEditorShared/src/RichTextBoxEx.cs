@@ -58,6 +58,11 @@ namespace FenreRix.ScriptEditor.Shared
             get { return _scrollBar; }
             set 
             { 
+                if (_scrollBarInitialized)
+                {
+                    _scrollBar.Scroll -= new ScrollEventHandler(ExternalScrollBar_Scroll);
+                    _scrollBarInitialized = false;
+                }
                 _scrollBar = value; 
                 InitializeExternalBar(); 
             }
@@ -68,10 +73,10 @@ namespace FenreRix.ScriptEditor.Shared
         /// </summary>
         private void InitializeExternalBar()
         {
-            if (!_scrollBarInitialized)
+            if (!_scrollBarInitialized && _scrollBar != null)
             {
-                // The handler is subscribed only once. A later bar assigned through the property
-                // is stored but never subscribed, so only the first bar drives scrolling.
+                // The handler is subscribed once per bar. The setter lets go of the bar before, so
+                // only the bar assigned last drives scrolling.
                 _scrollBar.Scroll += new ScrollEventHandler(ExternalScrollBar_Scroll);
                 _scrollBarInitialized = true;
             }
@@ -132,6 +137,10 @@ namespace FenreRix.ScriptEditor.Shared
             // lines. The sign is flipped because positive delta means wheel up. Integer division
             // drops partial notches, so deltas under one notch do nothing.
             Scroll(-e.Delta / WheelDelta * WheelScrollLines);
+            // Marked handled, so the native control does not scroll by the wheel as well.
+            HandledMouseEventArgs handled = e as HandledMouseEventArgs;
+            if (handled != null)
+                handled.Handled = true;
         }
 
         protected override void OnResize(EventArgs e)
