@@ -209,8 +209,13 @@ namespace ScriptEditor.Tests
         public void UnclosedBraceIsMarkedAsSyntaxError()
         {
             m_Editor.Text = "if ($true) {\n  'x'\n";
-            Assert.True(m_Session.Debugger.WaitFor(() => m_Editor.Document.SpanIndicatorLayers["Syntax error"] != null
-                && m_Editor.Document.SpanIndicatorLayers["Syntax error"].Cast<SpanIndicator>().OfType<SyntaxErrorSpanIndicator>().Any()));
+            Func<bool> marked = () => m_Editor.Document.SpanIndicatorLayers["Syntax error"] != null
+                && m_Editor.Document.SpanIndicatorLayers["Syntax error"].Cast<SpanIndicator>().OfType<SyntaxErrorSpanIndicator>().Any();
+            // The check runs on a timer's thread, the mark is made on the window's thread: none
+            // while that thread is busy.
+            Thread.Sleep(3000);
+            Assert.False(marked());
+            Assert.True(m_Session.Debugger.WaitFor(marked));
             // Its tip names the position once, after PowerShell's message.
             Assert.DoesNotContain("At line:", (string)m_Editor.Document.SpanIndicatorLayers["Syntax error"].Cast<SpanIndicator>().Single().Tag);
         }

@@ -767,8 +767,9 @@ namespace FenreRix.ScriptEditor.Shared {
         }
 
         /// <summary>
-        /// Runs on the timer thread. Any parse failure is turned into a syntax-error indicator.
-        /// Every other exception is swallowed so the timer thread never throws.
+        /// Runs on the timer thread. Any parse failure is turned into a syntax-error indicator,
+        /// marked on the UI thread. Every other exception is swallowed so the timer thread never
+        /// throws.
         /// </summary>
         private void AutoCheckSyntaxM(object o) {
             try {
@@ -2703,6 +2704,12 @@ namespace FenreRix.ScriptEditor.Shared {
 
         #region ErrorTextMark operations
         private void MarkErrorText(PipelineStateInfoEventArgs e) {
+            // The syntax check's timer and the debugger call this from other threads; the mark is
+            // made on the UI thread.
+            if (InvokeRequired) {
+                Invoke(new Action<PipelineStateInfoEventArgs>(MarkErrorText), e);
+                return;
+            }
             // Empty lines get no mark, because a one-character range would not fit on them.
             if (Document.Lines[e.LineNumber].TextRange.AbsoluteLength > 0) {
                 //clear previously  ErrorText Range
