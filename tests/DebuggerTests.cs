@@ -185,6 +185,34 @@ namespace ScriptEditor.Tests
         }
 
         [Fact]
+        public void StopInAShownEditorIsMarkedOnItsWindowsThread()
+        {
+            PSSyntaxEditorControl editor = Open("$a = 1\n$b = $a + 1\n$c = $b + 1\n");
+            Form form = new Form();
+            form.Controls.Add(editor);
+            form.Show();
+            m_Session.Manager.PSSyntaxEditorControl_ToggleBreakpoint(editor, editor.Document.Lines[1].StartOffset, true);
+            ScriptProvider script = new ScriptProvider { ScriptName = editor.ActualFileName, Script = editor.Text };
+            // The debugger reports on its own threads; a window's handle touched from there throws.
+            Control.CheckForIllegalCrossThreadCalls = true;
+            try
+            {
+                m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
+                Assert.True(m_Session.WaitFor(() => editor.Document.Lines[1].SpanIndicators.Contains("Current statement")));
+                Assert.Equal(ShellExecutingState.Suspended, m_Session.Manager.State);
+                m_Session.Manager.Execute(script, RunScriptMode.RunDebug);
+                Assert.True(m_Session.WaitFor(() => m_Session.Manager.State == ShellExecutingState.Idle && editor.Document.SpanIndicatorLayers["Current statement"].Count == 0));
+                // It stopped once: a mark that failed let the run step on to the next line.
+                Assert.Equal(1, m_Line);
+            }
+            finally
+            {
+                Control.CheckForIllegalCrossThreadCalls = false;
+                form.Dispose();
+            }
+        }
+
+        [Fact]
         public void StepIntoEntersFunctionStepOutLeavesItAndContinueRunsToTheEnd()
         {
             PSSyntaxEditorControl editor = Open("function f {\n    $x = 1\n    $y = 2\n}\nf\n'after f'\n'end of script'\n");

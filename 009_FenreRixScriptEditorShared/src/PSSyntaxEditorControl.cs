@@ -196,6 +196,11 @@ namespace FenreRix.ScriptEditor.Shared {
         /// <param name="sender"></param>
         /// <param name="e"></param>
         internal void Debugger_ScriptResumed(object sender, TypedEventArgs<SEPosition> e) {
+            // Raised on the runspace's thread; the mark is cleared on the UI thread.
+            if (InvokeRequired) {
+                Invoke(new EventHandler<TypedEventArgs<SEPosition>>(Debugger_ScriptResumed), sender, e);
+                return;
+            }
             // Clears the current-statement mark on resume, using the same line correction as
             // suspend.
             if (!_isDisposing && e.Value.Line >= 0 && e.Value.Offset >= 0 &&
@@ -217,6 +222,11 @@ namespace FenreRix.ScriptEditor.Shared {
         /// <param name="sender"></param>
         /// <param name="e"></param>
         internal void Debugger_ScriptSuspended(object sender, TypedEventArgs<SEPosition> e) {
+            // Raised on the runspace's thread; the mark is set on the UI thread.
+            if (InvokeRequired) {
+                Invoke(new EventHandler<TypedEventArgs<SEPosition>>(Debugger_ScriptSuspended), sender, e);
+                return;
+            }
 
             // Only positions in this document that allow breakpoints are marked.
             if (!_isDisposing && e.Value.Document == Document && e.Value.Offset >= 0 && e.Value.Offset <= Document.Length &&
@@ -297,6 +307,11 @@ namespace FenreRix.ScriptEditor.Shared {
         /// <param name="sender"></param>
         /// <param name="e"></param>
         internal void Debugger_ScriptCompleted(object sender, EventArgs e) {
+            // Raised on the pipeline's thread; the mark is cleared on the UI thread.
+            if (InvokeRequired) {
+                BeginInvoke(new EventHandler(Debugger_ScriptCompleted), sender, e);
+                return;
+            }
 
             if (!IsDisposed && !_isDisposing) {
                 ReadOnly = false;
