@@ -202,8 +202,8 @@ namespace FenreRix.ScriptEditor.Shared {
                 return;
             }
             // Clears the current-statement mark on resume, using the same line correction as
-            // suspend.
-            if (!_isDisposing && e.Value.Line >= 0 && e.Value.Offset >= 0 &&
+            // suspend, for positions in this document only.
+            if (!_isDisposing && e.Value.Document == Document && e.Value.Line >= 0 && e.Value.Offset >= 0 &&
                 e.Value.Offset <= Document.Length) { // Set for CUrrentStatement Indicator
                 int endBPLine; // Fix position & line to show CurrentStatement - when setting BP at CMD Line
 
