@@ -746,6 +746,9 @@ namespace FenreRix.ScriptEditor.Shared {
             if (disposing && _selectionManager != null) {
                 _selectionManager.Close();
             }
+            if (disposing && _autoSyntaxCheckTimer != null) {
+                _autoSyntaxCheckTimer.Dispose();
+            }
 
             base.Dispose(disposing);
         }
