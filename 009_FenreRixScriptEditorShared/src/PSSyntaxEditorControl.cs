@@ -2202,8 +2202,8 @@ namespace FenreRix.ScriptEditor.Shared {
             // other receivers use reflection on the type.
             if (ts.Token.ParentToken.ID == (int)TokenId.Variable) {
                 var obj = Language.GetPSObjectEnumeratorFromToken(Document, ts.Token.ParentToken);
-                var methods = obj.GetMethodsInfo();
-                if (methods.ContainsKey(currMethodName)) {
+                var methods = obj != null ? obj.GetMethodsInfo() : null;
+                if (methods != null && methods.ContainsKey(currMethodName)) {
                     currMethods = methods[currMethodName];
                     foreach (var curMethod in currMethods) {
                         AddMethodParameterInfo(curMethod);
