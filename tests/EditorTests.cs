@@ -391,5 +391,18 @@ namespace ScriptEditor.Tests
             Assert.True(m_Session.Debugger.WaitFor(() => m_Editor.SelectedView.SelectedText == "$a"));
             m_Session.Mouse("OnViewMouseDown", 2, 1);
         }
+
+        [Fact]
+        public void SnippetsOfEveryFolderLoadPastAFileThatDoesNotParse()
+        {
+            string bad = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            string good = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            File.WriteAllText(Path.Combine(bad, "broken.snippet"), "<CodeSnippets><CodeSnippet>");
+            File.WriteAllText(Path.Combine(good, "hello.snippet"), "<CodeSnippets><CodeSnippet><Header><Title>hello</Title></Header><Snippet><Code>'hello'</Code></Snippet></CodeSnippet></CodeSnippets>");
+            CodeSnippetFolder root = PSSyntaxEditorSnippetProvider.CreateSnippetFolder(bad + ";" + good);
+            Directory.Delete(bad, true);
+            Directory.Delete(good, true);
+            Assert.Equal("hello", root.CodeSnippets.Cast<CodeSnippet>().Single().Title);
+        }
     }
 }

@@ -64,8 +64,9 @@ namespace FenreRix.ScriptEditor.Shared
                                 }
                             }
                         }
-                        catch (UnauthorizedAccessException ex)
+                        catch (Exception ex)
                         {
+                            // A file that cannot be read or parsed is skipped; the walk goes on.
                             Logger.StaticLogError(ex);
                         }
                     });
