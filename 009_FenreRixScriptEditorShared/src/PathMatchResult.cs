@@ -38,12 +38,12 @@ namespace FenreRix.ScriptEditor.Shared
             get
             {
                 TextStream stream = _editor.Document.GetTextStream(StartOffset);
+                TextStream after = _editor.Document.GetTextStream(EndOffset);
                 // The path counts as quoted only if the tokens just before and just after it both
-                // contain a quote character.
+                // contain a quote character; the path may span several tokens.
                 return stream.GoToPreviousToken() &&
                        (stream.TokenText.Contains('\'') || stream.TokenText.Contains('\"')) &&
-                       stream.GoToNextToken(2) &&
-                       (stream.TokenText.Contains('\'') || stream.TokenText.Contains('\"'));
+                       (after.TokenText.Contains('\'') || after.TokenText.Contains('\"'));
             }
         }
 
