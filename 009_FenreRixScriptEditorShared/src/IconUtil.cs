@@ -78,9 +78,15 @@ namespace FenreRix.ScriptEditor.Shared
         /// <returns>Greyscale of input icon</returns>
         public static Icon ConvertToGreyScale(Icon Icon)
         {
-            Bitmap bmSource = Icon.ToBitmap();
-            bmSource = ConvertToGreyScale(bmSource);
-            return System.Drawing.Icon.FromHandle(bmSource.GetHicon());
+            using (Bitmap bmIcon = Icon.ToBitmap())
+            using (Bitmap bmSource = ConvertToGreyScale(bmIcon))
+            {
+                // Cloned so the native handle and the bitmaps can be released here.
+                IntPtr hIcon = bmSource.GetHicon();
+                Icon result = (Icon)System.Drawing.Icon.FromHandle(hIcon).Clone();
+                DestroyIcon(hIcon);
+                return result;
+            }
         }
 
         /// <summary>
