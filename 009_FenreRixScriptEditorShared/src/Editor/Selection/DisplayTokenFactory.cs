@@ -23,9 +23,9 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Selection
 			// Measuring needs a Graphics from the view; it is disposed before returning.
 			using (var g = _view.CreateGraphics()) {
 
-				// Distance of the token's text from the start of its document range; used as the
+				// Distance of the token's text from the start of its display line; used as the
 				// character index of the token within the display line text.
-				int foldedDisplayOffset = token.TextRange.FirstOffset - token.StartOffset;
+				int foldedDisplayOffset = token.TextRange.FirstOffset - _view.DisplayLines[lineIndex].StartOffset;
 				SizeF offsetToStartCharSizeF = g.MeasureString(_view.DisplayLines[lineIndex].Text.Substring(0, foldedDisplayOffset), _view.SyntaxEditor.Font);
 				var tokenStringValue = _view.DisplayLines[lineIndex].Text.Substring(foldedDisplayOffset, token.Length);
 				var result2 = new Rectangle();
