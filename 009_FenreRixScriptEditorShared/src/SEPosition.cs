@@ -70,9 +70,8 @@ namespace FenreRix.ScriptEditor.Shared
         /// <returns>New instance of the <see cref="SEPosition"/> class.</returns>
         public SEPosition Previous()
         {
-            // There is no lower bound here; at offset 0 the result is -1, which is also used to
-            // mean the offset is unknown.
-            return new SEPosition(Document, Offset - 1);
+            // At offset 0 the result stays at 0: -1 would read as the unknown offset.
+            return new SEPosition(Document, Math.Max(Offset - 1, 0));
         }
 
         /// <summary>
