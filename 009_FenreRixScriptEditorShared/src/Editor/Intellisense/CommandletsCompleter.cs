@@ -158,6 +158,12 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
             {
                 foreach (MonadCommandParameterInfo oParam in commandInfo.Parameters)
                 {
+                    // The command's name goes before the first parameter, as for a parameter set.
+                    if (sbDef.Length == 0)
+                    {
+                        sbDef = AppendCommandName(commandInfo, sbDef, false);
+                    }
+                    sbDef = sbDef.Append(" ");
                     sbDef = AppendParameter(sbDef, oParam);
                     if (sbDef.Length > maxTooltipSize)
                     {
