@@ -253,8 +253,13 @@ namespace ScriptEditor.Tests
         public void UnclosedBraceIsMarkedAsSyntaxError()
         {
             m_Editor.Text = "if ($true) {\n  'x'\n";
-            Assert.True(m_Session.Debugger.WaitFor(() => m_Editor.Document.SpanIndicatorLayers["Syntax error"] != null
-                && m_Editor.Document.SpanIndicatorLayers["Syntax error"].Cast<SpanIndicator>().OfType<SyntaxErrorSpanIndicator>().Any()));
+            Func<bool> marked = () => m_Editor.Document.SpanIndicatorLayers["Syntax error"] != null
+                && m_Editor.Document.SpanIndicatorLayers["Syntax error"].Cast<SpanIndicator>().OfType<SyntaxErrorSpanIndicator>().Any();
+            // The check runs on a timer's thread, the mark is made on the window's thread: none
+            // while that thread is busy.
+            Thread.Sleep(3000);
+            Assert.False(marked());
+            Assert.True(m_Session.Debugger.WaitFor(marked));
             // Its tip names the position once, after PowerShell's message.
             Assert.DoesNotContain("At line:", (string)m_Editor.Document.SpanIndicatorLayers["Syntax error"].Cast<SpanIndicator>().Single().Tag);
         }
@@ -429,6 +434,19 @@ namespace ScriptEditor.Tests
             Assert.Equal(2, tokens.Length);
             Assert.True(m_Session.Debugger.WaitFor(() => m_Editor.SelectedView.SelectedText == "$a"));
             m_Session.Mouse("OnViewMouseDown", 2, 1);
+        }
+
+        [Fact]
+        public void SnippetsOfEveryFolderLoadPastAFileThatDoesNotParse()
+        {
+            string bad = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            string good = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            File.WriteAllText(Path.Combine(bad, "broken.snippet"), "<CodeSnippets><CodeSnippet>");
+            File.WriteAllText(Path.Combine(good, "hello.snippet"), "<CodeSnippets><CodeSnippet><Header><Title>hello</Title></Header><Snippet><Code>'hello'</Code></Snippet></CodeSnippet></CodeSnippets>");
+            CodeSnippetFolder root = PSSyntaxEditorSnippetProvider.CreateSnippetFolder(bad + ";" + good);
+            Directory.Delete(bad, true);
+            Directory.Delete(good, true);
+            Assert.Equal("hello", root.CodeSnippets.Cast<CodeSnippet>().Single().Title);
         }
     }
 }

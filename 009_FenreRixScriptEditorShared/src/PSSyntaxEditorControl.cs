@@ -196,9 +196,14 @@ namespace FenreRix.ScriptEditor.Shared {
         /// <param name="sender"></param>
         /// <param name="e"></param>
         internal void Debugger_ScriptResumed(object sender, TypedEventArgs<SEPosition> e) {
+            // Raised on the runspace's thread; the mark is cleared on the UI thread.
+            if (InvokeRequired) {
+                Invoke(new EventHandler<TypedEventArgs<SEPosition>>(Debugger_ScriptResumed), sender, e);
+                return;
+            }
             // Clears the current-statement mark on resume, using the same line correction as
-            // suspend.
-            if (!_isDisposing && e.Value.Line >= 0 && e.Value.Offset >= 0 &&
+            // suspend, for positions in this document only.
+            if (!_isDisposing && e.Value.Document == Document && e.Value.Line >= 0 && e.Value.Offset >= 0 &&
                 e.Value.Offset <= Document.Length) { // Set for CUrrentStatement Indicator
                 int endBPLine; // Fix position & line to show CurrentStatement - when setting BP at CMD Line
 
@@ -217,6 +222,11 @@ namespace FenreRix.ScriptEditor.Shared {
         /// <param name="sender"></param>
         /// <param name="e"></param>
         internal void Debugger_ScriptSuspended(object sender, TypedEventArgs<SEPosition> e) {
+            // Raised on the runspace's thread; the mark is set on the UI thread.
+            if (InvokeRequired) {
+                Invoke(new EventHandler<TypedEventArgs<SEPosition>>(Debugger_ScriptSuspended), sender, e);
+                return;
+            }
 
             // Only positions in this document that allow breakpoints are marked.
             if (!_isDisposing && e.Value.Document == Document && e.Value.Offset >= 0 && e.Value.Offset <= Document.Length &&
@@ -297,6 +307,11 @@ namespace FenreRix.ScriptEditor.Shared {
         /// <param name="sender"></param>
         /// <param name="e"></param>
         internal void Debugger_ScriptCompleted(object sender, EventArgs e) {
+            // Raised on the pipeline's thread; the mark is cleared on the UI thread.
+            if (InvokeRequired) {
+                BeginInvoke(new EventHandler(Debugger_ScriptCompleted), sender, e);
+                return;
+            }
 
             if (!IsDisposed && !_isDisposing) {
                 ReadOnly = false;
@@ -731,6 +746,9 @@ namespace FenreRix.ScriptEditor.Shared {
             if (disposing && _selectionManager != null) {
                 _selectionManager.Close();
             }
+            if (disposing && _autoSyntaxCheckTimer != null) {
+                _autoSyntaxCheckTimer.Dispose();
+            }
 
             base.Dispose(disposing);
         }
@@ -767,8 +785,9 @@ namespace FenreRix.ScriptEditor.Shared {
         }
 
         /// <summary>
-        /// Runs on the timer thread. Any parse failure is turned into a syntax-error indicator.
-        /// Every other exception is swallowed so the timer thread never throws.
+        /// Runs on the timer thread. Any parse failure is turned into a syntax-error indicator,
+        /// marked on the UI thread. Every other exception is swallowed so the timer thread never
+        /// throws.
         /// </summary>
         private void AutoCheckSyntaxM(object o) {
             try {
@@ -2183,8 +2202,8 @@ namespace FenreRix.ScriptEditor.Shared {
             // other receivers use reflection on the type.
             if (ts.Token.ParentToken.ID == (int)TokenId.Variable) {
                 var obj = Language.GetPSObjectEnumeratorFromToken(Document, ts.Token.ParentToken);
-                var methods = obj.GetMethodsInfo();
-                if (methods.ContainsKey(currMethodName)) {
+                var methods = obj != null ? obj.GetMethodsInfo() : null;
+                if (methods != null && methods.ContainsKey(currMethodName)) {
                     currMethods = methods[currMethodName];
                     foreach (var curMethod in currMethods) {
                         AddMethodParameterInfo(curMethod);
@@ -2703,6 +2722,12 @@ namespace FenreRix.ScriptEditor.Shared {
 
         #region ErrorTextMark operations
         private void MarkErrorText(PipelineStateInfoEventArgs e) {
+            // The syntax check's timer and the debugger call this from other threads; the mark is
+            // made on the UI thread.
+            if (InvokeRequired) {
+                Invoke(new Action<PipelineStateInfoEventArgs>(MarkErrorText), e);
+                return;
+            }
             // Empty lines get no mark, because a one-character range would not fit on them.
             if (Document.Lines[e.LineNumber].TextRange.AbsoluteLength > 0) {
                 //clear previously  ErrorText Range
