@@ -248,13 +248,15 @@ namespace ScriptEditor.Tests
             settings.Save();
             Assert.Equal("1.0", new PowerPackInformation((IContainer)PowerPackInformation.GetItemByID(settings, packId)).Version);
 
-            string manifest = Manifest("update.xml", Guid.Empty, "9.1.0.2", "file:///srv/setup.msi");
-            using (ProductUpdater updater = new ProductUpdater(settings, new LocalFileDownloader(manifest)))
+            LocalFileDownloader downloader = new LocalFileDownloader(Manifest("update.xml", Guid.Empty, "9.1.0.2", "file:///srv/setup.msi"));
+            using (ProductUpdater updater = new ProductUpdater(settings, downloader))
             {
                 UpdateInfo info = updater.CheckForUpdate();
                 Assert.Equal(new Version(9, 1, 0, 2), info.ProductVersion);
                 Assert.Equal("file:///srv/setup.msi", info.UpdateUrl);
             }
+            // The manifest is asked for over TLS.
+            Assert.Equal(Uri.UriSchemeHttps, downloader.Requested.Single().Scheme);
         }
 
         [Fact]
@@ -277,6 +279,41 @@ namespace ScriptEditor.Tests
             Assert.Equal("1.2", update.Key.Version);
             Assert.Equal("1.0", update.Value.Version);
             Assert.Equal(new Uri("http://packs.invalid/pack.xml"), downloader.Requested.Single());
+        }
+
+        [Fact]
+        public void PowerPackUpdateCheckRunsAfterAStop()
+        {
+            XMLSettingsManager settings = LoadedSettings();
+            Guid packId = Guid.NewGuid();
+            InstallPack(settings, packId);
+            PowerPackUpdaterAsync updater = new PowerPackUpdaterAsync(settings, new LocalFileDownloader(Manifest("pack.xml", packId, "1.2", "unused")));
+            ManualResetEvent done = new ManualResetEvent(false);
+            updater.CompleteEvt += (s, e) => done.Set();
+
+            updater.Stop();
+            Assert.True(updater.NeedUpdate());
+            updater.BeginUpdate();
+
+            Assert.True(done.WaitOne(10000));
+        }
+
+        [Fact]
+        public void ContainerMadeFromAnActionLeavesTheActionsTypesAlone()
+        {
+            XMLContainer action = new XMLContainer { Types = new[] { "System.Diagnostics.Process" } };
+            new XMLContainer(action).Types = new[] { "System.ServiceProcess.ServiceController" };
+            Assert.Equal(new[] { "System.Diagnostics.Process" }, action.Types);
+        }
+
+        [Fact]
+        public void FailedDownloadHandsOnNoFile()
+        {
+            string file = "";
+            ManualResetEvent done = new ManualResetEvent(false);
+            SimpleFileDownloader.DownloadFileAsync(new Uri(Path.Combine(m_Home, "missing.xml")).AbsoluteUri, path => { file = path; done.Set(); });
+            Assert.True(done.WaitOne(10000));
+            Assert.Null(file);
         }
     }
 }

@@ -49,13 +49,14 @@ namespace FenreRix.Configuration.Utils
     }
 
     /// <summary>
-    /// The event is reset before the new thread starts, so Stop waits for this worker's signal. An
-    /// earlier thread is not stopped. The UI culture is copied so localized text matches the
-    /// caller.
+    /// The event is reset before the new thread starts, so Stop waits for this worker's signal, and
+    /// an earlier Stop's flag is cleared, so the new worker runs its pass. An earlier thread is not
+    /// stopped. The UI culture is copied so localized text matches the caller.
     /// </summary>
     protected void Start(ThreadStart start)
     {
       m_StartedEvent.Reset();
+      m_Stop = false;
       m_Thread = new Thread(start);
       m_Thread.CurrentUICulture = Thread.CurrentThread.CurrentUICulture;
       m_Thread.IsBackground = true;

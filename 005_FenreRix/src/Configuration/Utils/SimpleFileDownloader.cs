@@ -22,6 +22,13 @@ namespace FenreRix.Configuration.Utils
         private static void DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
             SimpleFileDownloader obj = (SimpleFileDownloader)sender;
+            // A failed or cancelled download hands on no file: its temporary file is deleted and
+            // the action gets null.
+            if (e.Error != null || e.Cancelled)
+            {
+                File.Delete(obj.TempFilePath);
+                obj.TempFilePath = null;
+            }
             obj.OnCompleteAction(obj.TempFilePath);
             obj.Dispose();
         }

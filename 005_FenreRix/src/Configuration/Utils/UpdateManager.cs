@@ -50,7 +50,7 @@ namespace FenreRix.Configuration.Utils
         {
             IContainer version = (IContainer)m_Settings[SettingsManager.ID_VERSION];
 
-            m_Downloader.DownloadFile(new Uri("http://downloads.example/powergui/update.xml"), ProductFolder.UPDATE_MANIFEST);
+            m_Downloader.DownloadFile(new Uri("https://downloads.example/powergui/update.xml"), ProductFolder.UPDATE_MANIFEST);
 
             XML.XMLConfiguration config = XMLSettingsManager.LoadConfiguration(ProductFolder.UPDATE_MANIFEST);
 
@@ -122,7 +122,7 @@ namespace FenreRix.Configuration.Utils
                 {
                     IContainer version = (IContainer)m_Settings[SettingsManager.ID_VERSION];
 
-                    m_Downloader.DownloadFile(new Uri("http://downloads.example/powergui/update.xml"), ProductFolder.UPDATE_MANIFEST);
+                    m_Downloader.DownloadFile(new Uri("https://downloads.example/powergui/update.xml"), ProductFolder.UPDATE_MANIFEST);
 
                     XML.XMLConfiguration config = XMLSettingsManager.LoadConfiguration(ProductFolder.UPDATE_MANIFEST);
 

@@ -31,8 +31,9 @@ namespace FenreRix.Configuration.XML
             {
                 this.RequireSelection = from_iai.RequireSelection;
                 this.DisplayResults = from_iai.DisplayResults;
-                // The list reference is shared with the source item, not copied.
-                this._lstTypes = from_iai.ListTypes;
+                // The types are copied into this container's own list, so changing either item's
+                // types leaves the other's alone.
+                this.ListTypes = from_iai.ListTypes;
                 SupportedUIs = from_iai.SupportedUIs;
             }
 
@@ -174,8 +175,7 @@ namespace FenreRix.Configuration.XML
             }
             set
             {
-                // The values are copied into the owned list, unlike the constructor, which keeps
-                // the caller's list.
+                // The values are copied into the owned list, as the constructor copies them.
                 _lstTypes.Clear();
                 if (value != null && value.Count != 0)
                     _lstTypes.AddRange(value);
