@@ -146,11 +146,18 @@ namespace FenreRix.VIClient.Plugin
                     for (; i < processes.Length; i++)
                     {
                         // Matching the full path reuses only the copy from this install location,
-                        // not a same-named process elsewhere.
-                        if (processes[i].MainModule.FileName == applicationPath)
+                        // not a same-named process elsewhere. A process whose module cannot be
+                        // read (another user's, or one of another bitness) is not that copy.
+                        try
                         {
-                            found = true;
-                            break;
+                            if (processes[i].MainModule.FileName == applicationPath)
+                            {
+                                found = true;
+                                break;
+                            }
+                        }
+                        catch (System.ComponentModel.Win32Exception)
+                        {
                         }
                     }
 
@@ -162,6 +169,12 @@ namespace FenreRix.VIClient.Plugin
                     {
                         //Start the application
                         process = Process.Start(applicationPath);
+                    }
+                    // The same-named processes that were not chosen are released now.
+                    foreach (Process other in processes)
+                    {
+                        if (other != process)
+                            other.Dispose();
                     }
 
                     //We need to actions: Connect to Server + Enter Script
@@ -177,11 +190,23 @@ namespace FenreRix.VIClient.Plugin
                     string message = "add-pssnapin vmware* -ErrorAction SilentlyContinue; Connect-VIServer -server " + host + " -port " + port + " -session " + session + ";";
                     // With 3000 the loop checks up to 3001 times at 100 ms each, about five
                     // minutes. If no window appears by then, the command is dropped without an
-                    // error.
-                    SendMessage(process, messagePrefix + message, 3000);
-                    // This releases only the Process handle; the tool keeps running.
-                    process.Close();
-                    process = null;
+                    // error. It waits on a pool thread, so the client's window is not held
+                    // meanwhile; a tool that has exited (its window handle can no longer be read)
+                    // is shown as the click shows its own errors.
+                    ThreadPool.QueueUserWorkItem(delegate
+                    {
+                        try
+                        {
+                            SendMessage(process, messagePrefix + message, 3000);
+                            // This releases only the Process handle; the tool keeps running.
+                            process.Close();
+                            process = null;
+                        }
+                        catch (InvalidOperationException exc)
+                        {
+                            MessageBox.Show(exc.ToString());
+                        }
+                    });
 
                 }
             }
