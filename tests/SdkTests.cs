@@ -356,6 +356,14 @@ namespace ScriptEditor.Tests
         }
 
         [Fact]
+        public void AsyncExecutersWaitEndsWithTheActionsError()
+        {
+            System.Threading.Tasks.Task<Exception> wait = System.Threading.Tasks.Task.Run(() => Record.Exception(() => new FenreRix.SDK.MethodAsyncExecuter(() => { throw new FileNotFoundException("no script"); }).Execute()));
+            Assert.True(wait.Wait(20000));
+            Assert.IsType<FileNotFoundException>(wait.Result);
+        }
+
+        [Fact]
         public void SnippetsAreListedAndOneIsInserted()
         {
             m_Program.Type("$s = $PGSE.DocumentWindows.Add('" + m_Program.NewScript("s.ps1", "") + "')");

@@ -141,11 +141,9 @@ namespace FenreRix.SDK
                 int columnNumber;
                 InternalBinder callStackFrame = new InternalBinder(item);
                 InvocationInfo ii = callStackFrame.GetField("InvocationInfo") as InvocationInfo;
-                // This runs before the empty check, so a null InvocationName throws here instead
-                // of being skipped.
-                int valueBreakPoint = ii.Line.IndexOf(ii.InvocationName);
                 if (!string.IsNullOrEmpty(ii.InvocationName))
                 {
+                    int valueBreakPoint = ii.Line.IndexOf(ii.InvocationName);
                     // The column is 1-based. For example, an invocation name found at offset 4 of
                     // the line gives column 5, and a name that is not found gives column 1.
                     columnNumber = valueBreakPoint >= 0 ? valueBreakPoint + 1 : 1;

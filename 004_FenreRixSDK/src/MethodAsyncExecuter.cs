@@ -1,5 +1,6 @@
 using System;
 using System.Management.Automation.Runspaces;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using FenreRix.Engine.Shell;
@@ -12,6 +13,10 @@ namespace FenreRix.SDK {
         /// Volatile because the worker sets it and the UI thread polls it.
         /// </summary>
         private volatile bool _finished;
+        /// <summary>
+        /// What the action threw, thrown again on the waiting thread.
+        /// </summary>
+        private ExceptionDispatchInfo _error;
         public MethodAsyncExecuter(MethodInvoker action)
         {
             _finished = false;
@@ -23,7 +28,14 @@ namespace FenreRix.SDK {
             MonadShell.CreateDefaultRunspace(false);
             using (Runspace.DefaultRunspace)
             {
-            _action();
+                try
+                {
+                    _action();
+                }
+                catch (Exception ex)
+                {
+                    _error = ExceptionDispatchInfo.Capture(ex);
+                }
                 EndExecute();
             }
         }
@@ -46,6 +58,7 @@ namespace FenreRix.SDK {
                 Application.DoEvents();
                 Thread.Sleep(100);
             }
+            if (_error != null) { _error.Throw(); }
         }
     }
 }

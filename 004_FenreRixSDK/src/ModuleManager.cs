@@ -34,9 +34,12 @@ namespace FenreRix.SDK
                         if (_availableModuleList == null)
                         {
                             // Double-checked under _syncRoot so concurrent first reads run the
-                            // slow listing once; once cached the list is never refreshed.
-                            _availableModuleList = Execute("Get-Module -ListAvailable", true)
+                            // slow listing once; once cached the list is never refreshed. An empty
+                            // list (a failed listing gives one) is not cached, so it is asked again.
+                            PSModuleInfo[] list = Execute("Get-Module -ListAvailable", true)
                                 .Select(it => it.ImmediateBaseObject as PSModuleInfo).ToArray();
+                            if (list.Length == 0) return list;
+                            _availableModuleList = list;
                         }
                     }
                 }
@@ -109,8 +112,10 @@ namespace FenreRix.SDK
             try
             {
                 Runspace instance = ((IMonadHostRunspace)Main.Instance.GetDebuggerManager().Shell).Runspace;
-                Pipeline pipeline = nestedPipeline ? instance.CreateNestedPipeline(command, false) : instance.CreatePipeline(command, false);
-                return pipeline.Invoke();
+                using (Pipeline pipeline = nestedPipeline ? instance.CreateNestedPipeline(command, false) : instance.CreatePipeline(command, false))
+                {
+                    return pipeline.Invoke();
+                }
             }
             catch (Exception _ex)
             {

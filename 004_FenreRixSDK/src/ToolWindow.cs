@@ -131,8 +131,10 @@ namespace FenreRix.SDK
 			set {
 				CheckWindowValid();
 				// Uniqueness is checked on the calling thread before the rename is queued, so a
-				// duplicate name throws before the key changes.
-				CheckUniqueness(value);
+				// duplicate name throws before the key changes. The window's own name, in any
+				// case, is not a duplicate.
+				if (!String.Equals(OriginalWindow.Key, value, StringComparison.OrdinalIgnoreCase))
+					CheckUniqueness(value);
 				SDK.Invoke(new System.Windows.Forms.MethodInvoker(
 				    delegate { OriginalWindow.Key = value; }));
 			}
