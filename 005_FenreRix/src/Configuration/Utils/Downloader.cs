@@ -42,9 +42,9 @@ namespace FenreRix.Configuration.Utils
     {
       WebRequest req = base.GetWebRequest(address);
 
-      // Only plain http requests get the agent and cookies. https and other schemes keep WebClient
+      // Only http and https requests get the agent and cookies. Other schemes keep WebClient
       // defaults.
-      if (Uri.UriSchemeHttp == address.Scheme)
+      if (Uri.UriSchemeHttp == address.Scheme || Uri.UriSchemeHttps == address.Scheme)
       {
         HttpWebRequest httpReq = req as HttpWebRequest;
         if (!string.IsNullOrEmpty(m_UserAgent))
