@@ -1,4 +1,4 @@
-// Stands in for the admin console that hosts the details-page part (010), which is not in the
+// Stands in for the admin console that hosts the details-page part, which is not in the
 // tree. It plays the console's part and no more: it gives the part a settings manager, binds a
 // page to a result type, reads the binding back with a new instance, asks for the page of a type
 // no page is bound to, exports the page into a power pack and imports the pack into an empty

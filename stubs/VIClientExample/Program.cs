@@ -1,4 +1,4 @@
-// Plays the VMware client's part for 002's plug-in (the client itself is not rebuilt): points the
+// Plays the VMware client's part for the editor's plug-in (the client itself is not rebuilt): points the
 // registry at the install folder, makes the client's app and Plugins menu, loads the plug-in,
 // creates the WinForms item of each entry it added, and clicks the editor's item.
 using System;

@@ -1,5 +1,5 @@
 // Stand-in for VMware.VIClient.Plugins, the plug-in API of a VMware client (the host program is
-// not rebuilt). Only the members 002's PluginClass calls, plus what a host needs to play its part
+// not rebuilt). Only the members the plug-in's PluginClass calls, plus what a host needs to play its part
 // (fill the menus, create the WinForms items). Written from the callers.
 using System.Collections.Generic;
 using System.Net;
