@@ -1037,7 +1037,7 @@ namespace FenreRix.PSLanguage
                 {
                     // Identifiers that now name a function, command or alias need re-lexing to
                     // pick up cmdlet coloring.
-                    UpdateByID(tokens, 43,
+                    UpdateByID(tokens, PSLanguageXMLNames.TokenIDs.Identifier,
                         x =>
                         {
                             string tokenText = documentReference.GetTokenText(x);
@@ -1060,7 +1060,7 @@ namespace FenreRix.PSLanguage
 
                 if (_modifiedCollections.FunctionsChanged)
                 {
-                    UpdateByID(tokens, 33,
+                    UpdateByID(tokens, PSLanguageXMLNames.TokenIDs.Cmdlet,
                         x =>
                         {
                             string tokenText = documentReference.GetTokenText(x);
@@ -1079,7 +1079,7 @@ namespace FenreRix.PSLanguage
             {
                 if (_modifiedCollections.AliasesChanged)
                 {
-                    UpdateByID(tokens, 57,
+                    UpdateByID(tokens, PSLanguageXMLNames.TokenIDs.Alias,
                         x => !PSCommandISense.Aliases.Contains(documentReference.GetTokenText(x)));
                 }
             }
@@ -1103,7 +1103,7 @@ namespace FenreRix.PSLanguage
                     for (int i = 0; i < tokensCount - 2; i++)
                     {
                         //takes all the range with variables
-                        if (tokens[i].ID == 39)
+                        if (tokens[i].ID == PSLanguageXMLNames.TokenIDs.Variable)
                         {
                             if (autoVarNames.Contains(GetNormalizedVariableName(documentReference.GetTokenText(tokens[i]))))
                             {
@@ -1138,12 +1138,12 @@ namespace FenreRix.PSLanguage
         private static bool IsNetPropertyOrMethod(TokenCollection tokens, int j)
         {
             // ID 0 is the separator; IDs 26 to 28 are the .NET member tokens.
-            return tokens[j+1].ID == 0 && (tokens[j+2].ID == 27 || tokens[j+2].ID == 28 || tokens[j+2].ID == 26);
+            return tokens[j+1].ID == PSLanguageXMLNames.TokenIDs.Default && (tokens[j+2].ID == PSLanguageXMLNames.TokenIDs.NetClassStaticMethodExpandProperty || tokens[j+2].ID == PSLanguageXMLNames.TokenIDs.NetClassStaticMethodExpandMethod || tokens[j+2].ID == PSLanguageXMLNames.TokenIDs.NetClassStaticMethod);
         }
 
         private static bool IsInvalidProperty(TokenCollection tokens, int j)
         {
-            return tokens[j + 1].ID == 0 && tokens[j + 2].ID == 0 &&
+            return tokens[j + 1].ID == PSLanguageXMLNames.TokenIDs.Default && tokens[j + 2].ID == PSLanguageXMLNames.TokenIDs.Default &&
                                         string.Equals(tokens[j + 1].Key, "DefaultToken") &&
                                         string.Equals(tokens[j + 2].Key, "InvalidToken");
         }
@@ -1194,12 +1194,12 @@ namespace FenreRix.PSLanguage
 
                 if (parseTarget is TokenCollection)
                 {
-                    UpdateFunctionList(((TokenCollection)parseTarget).OfType<IToken>().Where(x => x.ID == 29), parseTarget);
+                    UpdateFunctionList(((TokenCollection)parseTarget).OfType<IToken>().Where(x => x.ID == PSLanguageXMLNames.TokenIDs.FunctionDeclaration), parseTarget);
                 }
                 var result = base.PerformLexicalParse(document, parseTextRange, parseTarget);
                 if (parseTarget is TokenCollection)
                 {
-                    UpdateFunctionList(((TokenCollection)parseTarget).OfType<IToken>().Where(x => x.ID == 29), parseTarget);
+                    UpdateFunctionList(((TokenCollection)parseTarget).OfType<IToken>().Where(x => x.ID == PSLanguageXMLNames.TokenIDs.FunctionDeclaration), parseTarget);
                 }
                 return result;
             }
