@@ -158,8 +158,7 @@ namespace FenreRix.PSLanguage
                     var variables = _variablesProvider.GetPSVariablesAtScope(str);
                     if (variables.ContainsKey(name))
                     {
-                        var result = variables[name];
-                        return result;
+                        return variables[name];
                     }
                 }
                 catch (Exception ex)
@@ -332,7 +331,7 @@ namespace FenreRix.PSLanguage
         {
             //This method updates _monadCommandInfoCollectionWithAliases coolection (add or override item)
             foreach (string aliasKey in _providerItems.Aliases.Keys) {
-                var aliasValue = ((string) _providerItems.Aliases[aliasKey]);
+                var aliasValue = _providerItems.Aliases[aliasKey];
 
                 // The lookup is case-insensitive. An alias whose target is null or empty resolves
                 // to nothing.
@@ -512,7 +511,6 @@ namespace FenreRix.PSLanguage
 
         public static MonadCommandInfo GetCommand(string name)
         {
-            MonadCommandInfo result = null;
             // Null or empty names return null, and any lookup is case-insensitive.
             if (!string.IsNullOrEmpty(name))
             {
@@ -521,7 +519,7 @@ namespace FenreRix.PSLanguage
                     return _monadCommandInfoCollectionWithAliases[name];
                 }
             }
-            return result;
+            return null;
         }
 
         public static IEnumerable<string> AllCommandKeys

@@ -107,8 +107,7 @@ namespace FenreRix.PSLanguage
 					}
 					else if (adapterData.IsFieldExist("methodInformationStructures"))
 					{
-						Array methodStructures = (Array)adapterData.GetField("methodInformationStructures");
-						FillMethodsArray(res, methInfo.Name, methodStructures);
+						FillMethodsArray(res, methInfo.Name, (Array)adapterData.GetField("methodInformationStructures"));
 					}
 					else if(adapterData.IsPropertyExist("MethodInfoStructure") || methInfo.MemberType == PSMemberTypes.ScriptMethod)
 					{
@@ -148,8 +147,7 @@ namespace FenreRix.PSLanguage
 				else if (stackBinder.IsFieldExist("codeReferenceMethodInformation"))
 				{
 
-					Array methodStructures = (Array)stackBinder.GetField("codeReferenceMethodInformation");
-					FillMethodsArray(res, methInfo.Name, methodStructures);
+					FillMethodsArray(res, methInfo.Name, (Array)stackBinder.GetField("codeReferenceMethodInformation"));
 				}
 				else
 				{
