@@ -142,20 +142,20 @@ namespace FenreRix.PSLanguage
         {
             if (_variablesProvider != null && _variablesProvider.PSVariables != null)
             {
-                string str = string.Empty;
+                string scope = string.Empty;
                 // The optional "scope:name" form is split on the colon. Only the first two parts
                 // are used, so "a:b:c" looks up "b" in scope "a". Without a colon, an empty scope
                 // string is passed.
                 var found = name.Contains(":");
                 if (found)
                 {
-                    var tmpString = name.Split(':');
-                    str = tmpString[0];
-                    name = tmpString[1];
+                    var nameParts = name.Split(':');
+                    scope = nameParts[0];
+                    name = nameParts[1];
                 }
                 try
                 {
-                    var variables = _variablesProvider.GetPSVariablesAtScope(str);
+                    var variables = _variablesProvider.GetPSVariablesAtScope(scope);
                     if (variables.ContainsKey(name))
                     {
                         return variables[name];

@@ -90,12 +90,12 @@ namespace FenreRix.PSLanguage
 				= new Dictionary<string, MethodInfo[]>(StringComparer.InvariantCultureIgnoreCase);
 			foreach (PSMethodInfo methInfo in this._methods.Values)
 			{
-				InternalBinder stackBinder = new InternalBinder(methInfo);
+				InternalBinder memberBinder = new InternalBinder(methInfo);
 				// Members are inspected through their private fields, trying each known layout in
 				// turn; the first one found decides how overloads are read.
-				if (stackBinder.IsFieldExist("adapterData"))
+				if (memberBinder.IsFieldExist("adapterData"))
 				{
-					InternalBinder adapterData = new InternalBinder(stackBinder.GetField("adapterData"));
+					InternalBinder adapterData = new InternalBinder(memberBinder.GetField("adapterData"));
 
 					if (adapterData.IsFieldExist("methods"))
 					{
@@ -144,10 +144,10 @@ namespace FenreRix.PSLanguage
 						}
 					}
 				}
-				else if (stackBinder.IsFieldExist("codeReferenceMethodInformation"))
+				else if (memberBinder.IsFieldExist("codeReferenceMethodInformation"))
 				{
 
-					FillMethodsArray(res, methInfo.Name, (Array)stackBinder.GetField("codeReferenceMethodInformation"));
+					FillMethodsArray(res, methInfo.Name, (Array)memberBinder.GetField("codeReferenceMethodInformation"));
 				}
 				else
 				{
@@ -279,10 +279,10 @@ namespace FenreRix.PSLanguage
 			Type res = null;
 			if (this._properties.ContainsKey(property))
 			{
-				InternalBinder stackBinder = new InternalBinder(this._properties[property]);
-				if (stackBinder.IsFieldExist("adapterData"))
+				InternalBinder memberBinder = new InternalBinder(this._properties[property]);
+				if (memberBinder.IsFieldExist("adapterData"))
 				{
-					InternalBinder adapterData = new InternalBinder(stackBinder.GetField("adapterData"));
+					InternalBinder adapterData = new InternalBinder(memberBinder.GetField("adapterData"));
 					// Assumes the adapter data carries a propertyType field holding a Type.
 					res = (Type)adapterData.GetField("propertyType");
 

@@ -601,12 +601,12 @@ namespace FenreRix.PSLanguage
             // A previous cmdlet is searched for only while one is current. This method also
             // replaces _currentCmdletToken with the result, so a word after a statement break
             // clears it.
-            IToken hasPrevCmd = _currentCmdletToken == null ? null : GetPreviousCmdletToken(startOffset-1, out tCmdletParams);
-            _currentCmdletToken = hasPrevCmd;
+            IToken previousCmdletToken = _currentCmdletToken == null ? null : GetPreviousCmdletToken(startOffset-1, out tCmdletParams);
+            _currentCmdletToken = previousCmdletToken;
             string previousCmdletTokenText = string.Empty;
-            if (hasPrevCmd != null)
+            if (previousCmdletToken != null)
             {
-                previousCmdletTokenText = documentReference.GetTokenText(hasPrevCmd).ToLower();
+                previousCmdletTokenText = documentReference.GetTokenText(previousCmdletToken).ToLower();
             }
             switch (lexicalParseData.TokenKey)
             {
@@ -624,16 +624,16 @@ namespace FenreRix.PSLanguage
                     // A parameter is valid only when a preceding cmdlet exists and GetParam
                     // resolves it, exactly or by a unique prefix, against that cmdlet's
                     // parameters. The parameter token is parented to the cmdlet.
-                    if (hasPrevCmd == null)
+                    if (previousCmdletToken == null)
                         return base.CreateInvalidToken(startOffset, length, lexicalParseData.LexicalState);
 
                     if (GetParam(PSCommandISense.GetCommand(previousCmdletTokenText), tokenText) == null)
                         return base.CreateInvalidToken(startOffset, length, lexicalParseData.LexicalState);
-                    parentToken = hasPrevCmd;
+                    parentToken = previousCmdletToken;
                     return base.CreateToken(startOffset, length, lexicalParseFlags, parentToken, lexicalParseData);
                 }
                 case "OperatorToken":
-                    if (hasPrevCmd != null)
+                    if (previousCmdletToken != null)
                     {
                         return CreateToken(startOffset, length, lexicalParseFlags, parentToken, "IdentifierToken", "StringDefaultStyle");
                     }
@@ -645,7 +645,7 @@ namespace FenreRix.PSLanguage
                     // After a command, dotted, slashed and path words are arguments and are styled
                     // as strings. Without a command they may be calls to script-declared
                     // functions.
-                    if (hasPrevCmd != null)
+                    if (previousCmdletToken != null)
                     {
                         return CreateToken(startOffset, length, lexicalParseFlags, parentToken, lexicalParseData.TokenKey, "StringDefaultStyle");
                     }
@@ -663,13 +663,13 @@ namespace FenreRix.PSLanguage
                 return CreateFunctionToken(startOffset, length, lexicalParseFlags, _declaredFunctionsList[tokenText].Token, lexicalParseData);
             }
 
-            if (hasPrevCmd != null)
+            if (previousCmdletToken != null)
             {
                 // Arguments of Get-Help, Get-Command and gcm name commands, so they are colored as
                 // cmdlets under that command. Other arguments become string-styled identifiers.
                 if (previousCmdletTokenText == "get-help" || previousCmdletTokenText == "get-command" || previousCmdletTokenText == "gcm")
                 {
-                    return CreateToken(startOffset, length, lexicalParseFlags, hasPrevCmd, "CmdletToken", "StringDefaultStyle");
+                    return CreateToken(startOffset, length, lexicalParseFlags, previousCmdletToken, "CmdletToken", "StringDefaultStyle");
                 }
                 return CreateToken(startOffset, length, lexicalParseFlags, parentToken, "IdentifierToken", "StringDefaultStyle");
             }
