@@ -601,12 +601,12 @@ namespace FenreRix.PSLanguage
             // A previous cmdlet is searched for only while one is current. This method also
             // replaces _currentCmdletToken with the result, so a word after a statement break
             // clears it.
-            IToken hasPrevCmd = _currentCmdletToken == null ? null : GetPreviousCmdletToken(startOffset-1, out tCmdletParams);
-            _currentCmdletToken = hasPrevCmd;
+            IToken previousCmdletToken = _currentCmdletToken == null ? null : GetPreviousCmdletToken(startOffset-1, out tCmdletParams);
+            _currentCmdletToken = previousCmdletToken;
             string previousCmdletTokenText = string.Empty;
-            if (hasPrevCmd != null)
+            if (previousCmdletToken != null)
             {
-                previousCmdletTokenText = documentReference.GetTokenText(hasPrevCmd).ToLower();
+                previousCmdletTokenText = documentReference.GetTokenText(previousCmdletToken).ToLower();
             }
             switch (lexicalParseData.TokenKey)
             {
@@ -624,16 +624,16 @@ namespace FenreRix.PSLanguage
                     // A parameter is valid only when a preceding cmdlet exists and GetParam
                     // resolves it, exactly or by a unique prefix, against that cmdlet's
                     // parameters. The parameter token is parented to the cmdlet.
-                    if (hasPrevCmd == null)
+                    if (previousCmdletToken == null)
                         return base.CreateInvalidToken(startOffset, length, lexicalParseData.LexicalState);
 
                     if (GetParam(PSCommandISense.GetCommand(previousCmdletTokenText), tokenText) == null)
                         return base.CreateInvalidToken(startOffset, length, lexicalParseData.LexicalState);
-                    parentToken = hasPrevCmd;
+                    parentToken = previousCmdletToken;
                     return base.CreateToken(startOffset, length, lexicalParseFlags, parentToken, lexicalParseData);
                 }
                 case "OperatorToken":
-                    if (hasPrevCmd != null)
+                    if (previousCmdletToken != null)
                     {
                         return CreateToken(startOffset, length, lexicalParseFlags, parentToken, "IdentifierToken", "StringDefaultStyle");
                     }
@@ -645,7 +645,7 @@ namespace FenreRix.PSLanguage
                     // After a command, dotted, slashed and path words are arguments and are styled
                     // as strings. Without a command they may be calls to script-declared
                     // functions.
-                    if (hasPrevCmd != null)
+                    if (previousCmdletToken != null)
                     {
                         return CreateToken(startOffset, length, lexicalParseFlags, parentToken, lexicalParseData.TokenKey, "StringDefaultStyle");
                     }
@@ -663,13 +663,13 @@ namespace FenreRix.PSLanguage
                 return CreateFunctionToken(startOffset, length, lexicalParseFlags, _declaredFunctionsList[tokenText].Token, lexicalParseData);
             }
 
-            if (hasPrevCmd != null)
+            if (previousCmdletToken != null)
             {
                 // Arguments of Get-Help, Get-Command and gcm name commands, so they are colored as
                 // cmdlets under that command. Other arguments become string-styled identifiers.
                 if (previousCmdletTokenText == "get-help" || previousCmdletTokenText == "get-command" || previousCmdletTokenText == "gcm")
                 {
-                    return CreateToken(startOffset, length, lexicalParseFlags, hasPrevCmd, "CmdletToken", "StringDefaultStyle");
+                    return CreateToken(startOffset, length, lexicalParseFlags, previousCmdletToken, "CmdletToken", "StringDefaultStyle");
                 }
                 return CreateToken(startOffset, length, lexicalParseFlags, parentToken, "IdentifierToken", "StringDefaultStyle");
             }
@@ -1037,7 +1037,7 @@ namespace FenreRix.PSLanguage
                 {
                     // Identifiers that now name a function, command or alias need re-lexing to
                     // pick up cmdlet coloring.
-                    UpdateByID(tokens, 43,
+                    UpdateByID(tokens, PSLanguageXMLNames.TokenIDs.Identifier,
                         x =>
                         {
                             string tokenText = documentReference.GetTokenText(x);
@@ -1060,7 +1060,7 @@ namespace FenreRix.PSLanguage
 
                 if (_modifiedCollections.FunctionsChanged)
                 {
-                    UpdateByID(tokens, 33,
+                    UpdateByID(tokens, PSLanguageXMLNames.TokenIDs.Cmdlet,
                         x =>
                         {
                             string tokenText = documentReference.GetTokenText(x);
@@ -1079,7 +1079,7 @@ namespace FenreRix.PSLanguage
             {
                 if (_modifiedCollections.AliasesChanged)
                 {
-                    UpdateByID(tokens, 57,
+                    UpdateByID(tokens, PSLanguageXMLNames.TokenIDs.Alias,
                         x => !PSCommandISense.Aliases.Contains(documentReference.GetTokenText(x)));
                 }
             }
@@ -1103,7 +1103,7 @@ namespace FenreRix.PSLanguage
                     for (int i = 0; i < tokensCount - 2; i++)
                     {
                         //takes all the range with variables
-                        if (tokens[i].ID == 39)
+                        if (tokens[i].ID == PSLanguageXMLNames.TokenIDs.Variable)
                         {
                             if (autoVarNames.Contains(GetNormalizedVariableName(documentReference.GetTokenText(tokens[i]))))
                             {
@@ -1138,12 +1138,12 @@ namespace FenreRix.PSLanguage
         private static bool IsNetPropertyOrMethod(TokenCollection tokens, int j)
         {
             // ID 0 is the separator; IDs 26 to 28 are the .NET member tokens.
-            return tokens[j+1].ID == 0 && (tokens[j+2].ID == 27 || tokens[j+2].ID == 28 || tokens[j+2].ID == 26);
+            return tokens[j+1].ID == PSLanguageXMLNames.TokenIDs.Default && (tokens[j+2].ID == PSLanguageXMLNames.TokenIDs.NetClassStaticMethodExpandProperty || tokens[j+2].ID == PSLanguageXMLNames.TokenIDs.NetClassStaticMethodExpandMethod || tokens[j+2].ID == PSLanguageXMLNames.TokenIDs.NetClassStaticMethod);
         }
 
         private static bool IsInvalidProperty(TokenCollection tokens, int j)
         {
-            return tokens[j + 1].ID == 0 && tokens[j + 2].ID == 0 &&
+            return tokens[j + 1].ID == PSLanguageXMLNames.TokenIDs.Default && tokens[j + 2].ID == PSLanguageXMLNames.TokenIDs.Default &&
                                         string.Equals(tokens[j + 1].Key, "DefaultToken") &&
                                         string.Equals(tokens[j + 2].Key, "InvalidToken");
         }
@@ -1194,12 +1194,12 @@ namespace FenreRix.PSLanguage
 
                 if (parseTarget is TokenCollection)
                 {
-                    UpdateFunctionList(((TokenCollection)parseTarget).OfType<IToken>().Where(x => x.ID == 29), parseTarget);
+                    UpdateFunctionList(((TokenCollection)parseTarget).OfType<IToken>().Where(x => x.ID == PSLanguageXMLNames.TokenIDs.FunctionDeclaration), parseTarget);
                 }
                 var result = base.PerformLexicalParse(document, parseTextRange, parseTarget);
                 if (parseTarget is TokenCollection)
                 {
-                    UpdateFunctionList(((TokenCollection)parseTarget).OfType<IToken>().Where(x => x.ID == 29), parseTarget);
+                    UpdateFunctionList(((TokenCollection)parseTarget).OfType<IToken>().Where(x => x.ID == PSLanguageXMLNames.TokenIDs.FunctionDeclaration), parseTarget);
                 }
                 return result;
             }
