@@ -125,7 +125,7 @@ namespace FenreRix.SDK
                                                                     (int)CurrentPosition.GetProperty("StartLineNumber"),
                                                                     (int)CurrentPosition.GetProperty("StartColumnNumber"),
                                                                     CurrentPosition.GetProperty("Text").ToString(),
-                                                                    (Dictionary<string, object>)ii.BoundParameters));
+                                                                    ii.BoundParameters));
                        });
             }
         }
@@ -154,7 +154,7 @@ namespace FenreRix.SDK
                                                                     ii.ScriptLineNumber,
                                                                     columnNumber,
                                                                     ii.PositionMessage.Substring(ii.PositionMessage.IndexOf("+") + 1),
-                                                                    (Dictionary<string, object>)ii.BoundParameters));
+                                                                    ii.BoundParameters));
                            });
                 }
             }

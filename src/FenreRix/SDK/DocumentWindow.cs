@@ -63,7 +63,7 @@ namespace FenreRix.SDK
 		/// </exception>
 		public string Title
 		{
-			get { CheckWindowValid(); return ((TabWindow)OriginalWindow).Text;  }
+			get { CheckWindowValid(); return OriginalWindow.Text;  }
 		}
 
 		/// <summary>
