@@ -246,10 +246,10 @@ namespace FenreRix.SDK
             {
                 if (field.FieldType == typeof(BarCommandLinkEventHandler))
                 {
-                    BarCommandLinkEventHandler temp = (BarCommandLinkEventHandler)field.GetValue(buttonCmd);
-                    if (temp == null)
+                    BarCommandLinkEventHandler clickHandlers = (BarCommandLinkEventHandler)field.GetValue(buttonCmd);
+                    if (clickHandlers == null)
                         break;
-                    Delegate[] delegates = temp.GetInvocationList();
+                    Delegate[] delegates = clickHandlers.GetInvocationList();
                     foreach (Delegate del in delegates)
                     {
                         _originalClickHandler += (BarCommandLinkEventHandler)del;
