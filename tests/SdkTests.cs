@@ -106,7 +106,7 @@ namespace ScriptEditor.Tests
     }
 
     /// <summary>
-    /// The SDK's jobs, each run as a script in the program's console through $PGSE.
+    /// The SDK's features, each run as a script in the program's console through $PGSE.
     /// </summary>
     [Collection("user data folder")]
     public class SdkTests : IClassFixture<ProgramFixture>
