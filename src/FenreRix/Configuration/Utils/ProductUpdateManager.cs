@@ -232,7 +232,7 @@ namespace FenreRix.Configuration.Utils
       lock (m_SyncObj)
       {
         m_StartedEvent.Set();
-        run_1();
+        CheckPowerPacks();
         if (!m_Stop)
         {
           SetComplete();
@@ -243,7 +243,7 @@ namespace FenreRix.Configuration.Utils
     /// <summary>
     /// Runs on the worker thread and changes PPInfo and ListChecked without a lock.
     /// </summary>
-    private void run_1()
+    private void CheckPowerPacks()
     {
       using (m_Settings.Logger.LogScope())
       {

@@ -106,7 +106,7 @@ namespace FenreRix.Configuration.Utils
             {
                 m_StartedEvent.Set();
                 
-                run_1();
+                CheckForUpdate();
                 if (!m_Stop)
                 {
                     SetComplete();
@@ -114,7 +114,7 @@ namespace FenreRix.Configuration.Utils
             }
         }
 
-        private void run_1()
+        private void CheckForUpdate()
         {
             using (m_Settings.Logger.LogScope())
             {
