@@ -124,10 +124,10 @@ namespace FenreRix
     /// <summary>
     /// Returns the redirect path by name
     /// </summary>
-    public string GetRedirect(string strPath)
+    public string GetRedirect(string strName)
     {
       string strRedirect;
-      if (m_dictRedirections.TryGetValue(strPath, out strRedirect))
+      if (m_dictRedirections.TryGetValue(strName, out strRedirect))
       {
         return strRedirect;
       }

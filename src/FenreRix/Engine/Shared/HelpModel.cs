@@ -62,13 +62,13 @@ namespace FenreRix.Engine.Shared
         /// </summary>
         internal static IList<string> Texts(object value)
         {
-            object b = value is PSObject ? ((PSObject)value).BaseObject : value;
-            if (b == null)
+            object baseObject = value is PSObject ? ((PSObject)value).BaseObject : value;
+            if (baseObject == null)
                 return new List<string>();
-            if (b is string)
-                return new List<string> { Text(b) };
-            if (b is IEnumerable)
-                return ((IEnumerable)b).Cast<object>().SelectMany(Texts).ToList();
+            if (baseObject is string)
+                return new List<string> { Text(baseObject) };
+            if (baseObject is IEnumerable)
+                return ((IEnumerable)baseObject).Cast<object>().SelectMany(Texts).ToList();
             return new List<string> { Text(Prop(value, "Text") ?? value) };
         }
     }
