@@ -317,10 +317,8 @@ namespace FenreRix
         private static XMLConfiguration LoadConfiguration_(string file,
 			XmlNodeEventHandler unkNode, bool decompress)
         {
-            XMLConfiguration xmlCfg = XmlUtils.LoadConfiguration
+            return XmlUtils.LoadConfiguration
 				<XMLConfiguration>(file, unkNode, decompress);
-          
-            return xmlCfg;
         }
 
         /// <summary>
@@ -510,7 +508,7 @@ namespace FenreRix
             m_Configuration = LoadConfiguration(UserPath, new
                 XmlNodeEventHandler(ser_UnknownNode));
 
-            ((PropertiesSettingsBase)DialogSettings).Load(this);
+            DialogSettings.Load(this);
             base.Load();
         }
 
@@ -631,7 +629,7 @@ namespace FenreRix
 
             xmlCfg.Items.Clear();
 
-            foreach (IItem item in (IList<T>)tempList)
+            foreach (IItem item in tempList)
             {
                 xmlCfg.Items.Add(item);
             }
@@ -710,7 +708,7 @@ namespace FenreRix
             xmlConfiguration.Type = container.Type;
             xmlConfiguration.Value = container.Value;
 
-            foreach (IItem item in ((IContainer)container).Items)
+            foreach (IItem item in container.Items)
             {
                 ((IContainer)xmlConfiguration).Items.Add(item);
             }
@@ -744,10 +742,9 @@ namespace FenreRix
             xmlCfg.Type = container.Type;
             xmlCfg.Value = container.Value;
 
-            foreach (IItem item in ((IContainer)container).Items)
+            foreach (IItem item in container.Items)
             {
-                IItem innerItem = item;
-                XmlUtils.TreeWalk(innerItem, (ref IItem node, ref bool bBreak)
+                XmlUtils.TreeWalk(item, (ref IItem node, ref bool bBreak)
                     =>
                 {
                     // Power pack ids are cleared from every node of the saved tree, so the file
@@ -810,8 +807,7 @@ namespace FenreRix
                         continue;
                     // Children are serialized recursively, so the whole subtree is converted to
                     // XML item types.
-                    IItem  tempItm = (IItem)Serialize(itm);
-                    finalCfg.Items.Add(tempItm);
+                    finalCfg.Items.Add(Serialize(itm));
                 }
 
                 return (T)(object)finalCfg;
@@ -841,8 +837,7 @@ namespace FenreRix
                     {
                         // Rebuilds the child tree recursively, so each nested item is also
                         // deserialized as T.
-                        IItem t = Deserialize<T>(itm);
-                        finalItem.Items.Add(t);
+                        finalItem.Items.Add(Deserialize<T>(itm));
                     }
                 }
             }
@@ -1147,7 +1142,7 @@ namespace FenreRix
             XMLFilter filter = value as XMLFilter;
             if (filter != null)
             {
-                MonadFilter f = MonadFilter.CreateMondaFilter 
+                return MonadFilter.CreateMondaFilter 
                     (
                     filter.field, 
                     filter.Operator, 
@@ -1156,7 +1151,6 @@ namespace FenreRix
                     filter.LeftPart, 
                     filter.RightPart
                     );
-                return f;
             }
             XMLScript script = value as XMLScript;
             if (script != null)
