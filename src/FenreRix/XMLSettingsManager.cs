@@ -544,7 +544,7 @@ namespace FenreRix
         /// <returns>Product Version</returns>
         protected virtual string GetProductVersion()
         {
-            return "3.8.0.129";
+            return VersionInfo.Version.ProductVersion;
         }
         
         /// <summary>
