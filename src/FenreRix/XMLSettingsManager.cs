@@ -872,9 +872,9 @@ namespace FenreRix
             // whatever T is. Only other items are built as T.
             if ((item is XMLValueItem) && !(item is XMLContainer))
             {
-                if (((IContainsValue)item).Value != null && ((IContainsValue)item).Value.GetType() == typeof(string))
+                if (item.Value != null && item.Value.GetType() == typeof(string))
                 {
-                    return new ValueItem<string>(item) { Value = FromXmlValue(((IContainsValue)item).Value) };
+                    return new ValueItem<string>(item) { Value = FromXmlValue(item.Value) };
                 }
             }
 
@@ -884,7 +884,7 @@ namespace FenreRix
 
             T result = (T)(object)temp.CreateCopy(item, true);
 
-            result.Value = FromXmlValue(((IContainsValue)item).Value);
+            result.Value = FromXmlValue(item.Value);
 
             return result;
         }

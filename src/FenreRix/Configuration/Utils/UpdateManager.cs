@@ -58,8 +58,8 @@ namespace FenreRix.Configuration.Utils
 			
             return new UpdateInfo()
             {
-                ProductVersion = new Version((string)((IContainsValue)updates).Value),
-                UpdateUrl = (string)((IContainsValue)((IEasyContainer)updates).Items[0]).Value
+                ProductVersion = new Version((string)updates.Value),
+                UpdateUrl = (string)updates.Items[0].Value
             };
 		}
 
@@ -130,8 +130,8 @@ namespace FenreRix.Configuration.Utils
 
                     updateInfo = new UpdateInfo()
                     {
-                        ProductVersion = new Version((string)((IContainsValue)updates).Value),
-                        UpdateUrl = (string)((IContainsValue)((IEasyContainer)updates).Items[0]).Value
+                        ProductVersion = new Version((string)updates.Value),
+                        UpdateUrl = (string)updates.Items[0].Value
                     };
                 }
                 catch (Exception)
