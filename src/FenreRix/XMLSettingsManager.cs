@@ -113,8 +113,7 @@ namespace FenreRix
 			else
 			{
                 List<string> paths = new List<string>();
-                string defaultPath = Path.Combine(ProductFolder.ExecuteFolder, ProductFolder.SpecialFolder.PowerPacks);
-                paths.Add(defaultPath);
+                paths.Add(Path.Combine(ProductFolder.ExecuteFolder, ProductFolder.SpecialFolder.PowerPacks));
 				m_PowerPacksFolders = paths;
 			}
 		}

@@ -146,8 +146,7 @@ namespace FenreRix.Configuration.Utils
 
       public int GetHashCode(KeyValuePair<Guid, string> t)
       {
-        string sComposite = string.Format("{0}{1}", t.Key, t.Value);
-        return sComposite.GetHashCode();
+        return string.Format("{0}{1}", t.Key, t.Value).GetHashCode();
       }
       #endregion
     }
