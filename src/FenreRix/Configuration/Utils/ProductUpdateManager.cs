@@ -146,8 +146,7 @@ namespace FenreRix.Configuration.Utils
 
       public int GetHashCode(KeyValuePair<Guid, string> t)
       {
-        string sComposite = string.Format("{0}{1}", t.Key, t.Value);
-        return sComposite.GetHashCode();
+        return string.Format("{0}{1}", t.Key, t.Value).GetHashCode();
       }
       #endregion
     }
@@ -232,7 +231,7 @@ namespace FenreRix.Configuration.Utils
       lock (m_SyncObj)
       {
         m_StartedEvent.Set();
-        run_1();
+        CheckPowerPacks();
         if (!m_Stop)
         {
           SetComplete();
@@ -243,7 +242,7 @@ namespace FenreRix.Configuration.Utils
     /// <summary>
     /// Runs on the worker thread and changes PPInfo and ListChecked without a lock.
     /// </summary>
-    private void run_1()
+    private void CheckPowerPacks()
     {
       using (m_Settings.Logger.LogScope())
       {

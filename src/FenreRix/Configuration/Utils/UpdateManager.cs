@@ -58,8 +58,8 @@ namespace FenreRix.Configuration.Utils
 			
             return new UpdateInfo()
             {
-                ProductVersion = new Version((string)((IContainsValue)updates).Value),
-                UpdateUrl = (string)((IContainsValue)((IEasyContainer)updates).Items[0]).Value
+                ProductVersion = new Version((string)updates.Value),
+                UpdateUrl = (string)updates.Items[0].Value
             };
 		}
 
@@ -106,7 +106,7 @@ namespace FenreRix.Configuration.Utils
             {
                 m_StartedEvent.Set();
                 
-                run_1();
+                CheckForUpdate();
                 if (!m_Stop)
                 {
                     SetComplete();
@@ -114,7 +114,7 @@ namespace FenreRix.Configuration.Utils
             }
         }
 
-        private void run_1()
+        private void CheckForUpdate()
         {
             using (m_Settings.Logger.LogScope())
             {
@@ -130,8 +130,8 @@ namespace FenreRix.Configuration.Utils
 
                     updateInfo = new UpdateInfo()
                     {
-                        ProductVersion = new Version((string)((IContainsValue)updates).Value),
-                        UpdateUrl = (string)((IContainsValue)((IEasyContainer)updates).Items[0]).Value
+                        ProductVersion = new Version((string)updates.Value),
+                        UpdateUrl = (string)updates.Items[0].Value
                     };
                 }
                 catch (Exception)
