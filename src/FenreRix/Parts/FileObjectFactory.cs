@@ -76,10 +76,10 @@ namespace FenreRix.Parts
                 if (!String.Equals(objTemp.FileContent, content))
                 {
                     objTemp.Dispose();
-                    //Create new FilePath
-                    string newFilePath = Guid.NewGuid().ToString() + Path.GetExtension(strFileName);
+                    //Create new FileName
+                    string newFileName = Guid.NewGuid().ToString() + Path.GetExtension(strFileName);
                     // CreateFileObjectFromContent adds the folder, so the bare name is given.
-                    return CreateFileObjectFromContent(newFilePath, content, enc);
+                    return CreateFileObjectFromContent(newFileName, content, enc);
  
                 }
                 else

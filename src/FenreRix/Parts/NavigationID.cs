@@ -79,10 +79,10 @@ namespace FenreRix.Parts
 		{
 			get
 			{
-				var tmptmp = _powerPackIDs.Keys.ToEnsureList();
-				if (tmptmp.Count() > 0)
+				var ids = _powerPackIDs.Keys.ToEnsureList();
+				if (ids.Count() > 0)
 				{
-					return tmptmp.ToEnsureArray();
+					return ids.ToEnsureArray();
 				}
 				return null;
 			}

@@ -550,13 +550,13 @@ namespace FenreRix.Parts.ViewModels
                         ProcessEngineMessageBase(ea);
                         // Run assumes a result whose first column carries the objects, and a
                         // selected node.
-                        IList<MonadObject> asCtrlProperties = (IList<MonadObject>)ea.Result.Columns[0].ExtendedProperties[MonadShell.MonadObjectsKey];
+                        IList<MonadObject> outputObjects = (IList<MonadObject>)ea.Result.Columns[0].ExtendedProperties[MonadShell.MonadObjectsKey];
                         // When the node's declared types have no page (the default is shown or
                         // pending), the type of the first actual output object, if any, is tried.
                         IFileObject declaredPage = _FileObjectApplicant ?? FileObject;
-                        if ((declaredPage == null || declaredPage == _webSettings.GetDefaultFileObject()) && CurrentNode.IsDynamic && asCtrlProperties.Count > 0)
+                        if ((declaredPage == null || declaredPage == _webSettings.GetDefaultFileObject()) && CurrentNode.IsDynamic && outputObjects.Count > 0)
                         {
-                           TryNavigateByTypes(asCtrlProperties[0].ObjectType);
+                           TryNavigateByTypes(outputObjects[0].ObjectType);
                         }
                      }
                      break;
