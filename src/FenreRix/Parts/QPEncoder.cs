@@ -32,8 +32,7 @@ namespace FenreRix.Parts
 				// The last byte is treated as followed by CR, so a trailing space or tab is
 				// escaped.
 				byte next = (i == bytelist.Length - 1) ? (byte)0x0D /*CR*/ : bytelist[i + 1];
-				var Encoded = EncodeByte(c, next);
-				OutputByte(c, Encoded);
+				OutputByte(c, EncodeByte(c, next));
 			}
 			return sb.ToString();
 		}

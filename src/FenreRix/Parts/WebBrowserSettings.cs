@@ -165,16 +165,14 @@ namespace FenreRix.Parts
 
         internal NavigationID GetNavigationIDFromSettings(NavigationID guidOrType)
         {
-            NavigationID nav = (from x in index2FileObject where NavigationID.IsEqual(guidOrType, x.Key) select x.Key).FirstOrDefault();
-            return nav;
+            return (from x in index2FileObject where NavigationID.IsEqual(guidOrType, x.Key) select x.Key).FirstOrDefault();
         }
 
         internal IFileObject AddNewOrEdit(NavigationID guidOrType, string filepath)
         {
             Delete(guidOrType);
             IFileObject fo = GetPowerGUIFile(filepath);
-            fo = AddNewOrCorrectFileObject(guidOrType, fo);
-            return fo;
+            return AddNewOrCorrectFileObject(guidOrType, fo);
         }
 
         public void AddPowerPackID(NavigationID navID, Guid ppID)

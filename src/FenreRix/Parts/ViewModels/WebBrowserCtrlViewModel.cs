@@ -645,8 +645,7 @@ namespace FenreRix.Parts.ViewModels
       {
          get
          {
-            var s = new Uri(ImagesUriStart + "New.png", UriKind.Absolute);
-            return s;
+            return new Uri(ImagesUriStart + "New.png", UriKind.Absolute);
          }
       }
 
