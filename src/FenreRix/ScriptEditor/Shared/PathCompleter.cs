@@ -26,7 +26,7 @@ namespace FenreRix.ScriptEditor.Shared
         internal PathCompleter(SyntaxEditor editor, PathMatchResult matchResult = null)
             : base(editor)
         {
-            ee.IntelliPrompt.MemberList.ImageList = SyntaxEditor.ReflectionImageList;
+            _editor.IntelliPrompt.MemberList.ImageList = SyntaxEditor.ReflectionImageList;
             _matchResult = matchResult;
         }
 
@@ -61,12 +61,12 @@ namespace FenreRix.ScriptEditor.Shared
         {
             if (_matchResult == null)
             {
-                _matchResult = new PathMathcer(ee).Parse();
+                _matchResult = new PathMathcer(_editor).Parse();
             }
 
             if (_matchResult != null)
             {
-                PopulateMemberList(ee.IntelliPrompt.MemberList, _matchResult.RootPath);
+                PopulateMemberList(_editor.IntelliPrompt.MemberList, _matchResult.RootPath);
             }
             return true;
         }
@@ -77,7 +77,7 @@ namespace FenreRix.ScriptEditor.Shared
         // was completet non intensionally (for example file path was added by mouse double clik)
         protected override void Unbind()
         {
-            ee.IntelliPrompt.MemberList.Abort();
+            _editor.IntelliPrompt.MemberList.Abort();
             // The list is aborted now, but the base unbind waits for a short delay on a pool
             // thread, so events still in flight for this completion reach the handlers before they
             // are detached.
@@ -101,7 +101,7 @@ namespace FenreRix.ScriptEditor.Shared
             {
                 // The whole typed path, from its start up to the end given by EndOffset, is
                 // swapped for the resolved path.
-                ee.Document.ReplaceText(
+                _editor.Document.ReplaceText(
                      DocumentModificationType.Replace
                     , _matchResult.StartOffset
                     , _matchResult.EndOffset - _matchResult.StartOffset
@@ -109,7 +109,7 @@ namespace FenreRix.ScriptEditor.Shared
             }
             else if (e.Modification.Type == DocumentModificationType.Typing && TypedPathSymbolsForSkipping.IndexOf(e.Modification.InsertedText) >= 0)
             {
-                ee.Document.ReplaceText(
+                _editor.Document.ReplaceText(
                     DocumentModificationType.Replace
                     , e.Modification.StartOffset
                     , e.Modification.InsertedText.Length
@@ -146,7 +146,7 @@ namespace FenreRix.ScriptEditor.Shared
         {
             // Slashes are turned into backslashes, so "C:/a" becomes "C:\a" before it is joined.
             string result = _matchResult.RootPath.Replace(System.IO.Path.AltDirectorySeparatorChar, System.IO.Path.DirectorySeparatorChar);
-            string tail = ee.IntelliPrompt.MemberList.SelectedItem.Text;
+            string tail = _editor.IntelliPrompt.MemberList.SelectedItem.Text;
 
             // Is the parth resolving for UNC share
             if (Path.IsPathRooted(tail) && new Uri(tail).IsUnc)
@@ -201,13 +201,13 @@ namespace FenreRix.ScriptEditor.Shared
 
                 // Icons are cached by extension, so each extension's associated icon is looked up
                 // only once per image list.
-                if (!ee.IntelliPrompt.MemberList.ImageList.Images.ContainsKey(ext))
+                if (!_editor.IntelliPrompt.MemberList.ImageList.Images.ContainsKey(ext))
                 {
                     var icon = IconUtil.GetAssosiatedSmall(filePath);
-                    ee.IntelliPrompt.MemberList.ImageList.Images.Add(ext, icon);
+                    _editor.IntelliPrompt.MemberList.ImageList.Images.Add(ext, icon);
                 }
                 memberList.Add(new IntelliPromptMemberListItem(System.IO.Path.GetFileName(filePath),
-                    ee.IntelliPrompt.MemberList.ImageList.Images.IndexOfKey(ext)));
+                    _editor.IntelliPrompt.MemberList.ImageList.Images.IndexOfKey(ext)));
             }
         }
         #endregion

@@ -34,7 +34,7 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
             : base(editor)
         {
             _cutAutoCompletePreText = bCutAutoCompletePreText;
-            PopulateMemberList(ee.IntelliPrompt.MemberList, startText);
+            PopulateMemberList(_editor.IntelliPrompt.MemberList, startText);
         }
 
         protected override char[] AllowedChars

@@ -68,21 +68,21 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
                 // be shifted by its length.
                 if (_startPos != -1)
                 {
-                    ee.Document.InsertText(DocumentModificationType.Custom, _startPos, _startInsertText);
+                    _editor.Document.InsertText(DocumentModificationType.Custom, _startPos, _startInsertText);
                 }
 
                 if (_terminalPos != -1)
                 {
-                    ee.Document.InsertText(DocumentModificationType.Custom, _terminalPos + _startInsertText.Length, _finishInsertText);
+                    _editor.Document.InsertText(DocumentModificationType.Custom, _terminalPos + _startInsertText.Length, _finishInsertText);
                 }
 
                 // This leaves the caret after the closing brace, for example start 10, "${env:"
                 // and "}" give 10 + 6 + 1 = 17. When _terminalPos is -1, the caret offset comes
                 // out negative.
-                ee.Caret.Offset = _terminalPos + _startInsertText.Length + _finishInsertText.Length;
+                _editor.Caret.Offset = _terminalPos + _startInsertText.Length + _finishInsertText.Length;
 
                 // Because of item wasn't complited, after _editor.IntelliPrompt.MemberList.SelectedText
-                ee.IntelliPrompt.MemberList.Clear();
+                _editor.IntelliPrompt.MemberList.Clear();
             }
         }
 
@@ -92,7 +92,7 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
             {
                 // A plain name such as "Path" needs no braces; a name with other characters, such
                 // as "ProgramFiles(x86)", needs the ${...} form.
-                bool variableNameChar = Regex.IsMatch(ee.IntelliPrompt.MemberList.SelectedItem.Text, @"^[a-z0-9_]+$", RegexOptions.IgnoreCase);
+                bool variableNameChar = Regex.IsMatch(_editor.IntelliPrompt.MemberList.SelectedItem.Text, @"^[a-z0-9_]+$", RegexOptions.IgnoreCase);
                 bool drivePrefixed = IsDollarStartWithBlancket();
                 // A colon in the replaced text means the drive prefix, for example "$env:", is
                 // being overwritten and must be put back.
@@ -132,7 +132,7 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
             // "l" is a field of the member list read through the binder; the loop walks back from
             // it to the nearest '$'.
             int i = (int)_memberListBinder.GetField("l");
-            for (; i > 0 && (ee.Document[i] != '$'); i--)
+            for (; i > 0 && (_editor.Document[i] != '$'); i--)
             { }
 
             // With a colon the start is the '$' itself, since the prefix is rewritten from there;
@@ -145,9 +145,9 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
             bool ret = false;
             // This scans back from one past field "l" to the nearest '$' and reports whether a '{'
             // lies between them.
-            for (int i = (int)_memberListBinder.GetField("l") + 1; i >= 0 && (ee.Document[i] != '$'); i--)
+            for (int i = (int)_memberListBinder.GetField("l") + 1; i >= 0 && (_editor.Document[i] != '$'); i--)
             {
-                if (ee.Document[i] == '{')
+                if (_editor.Document[i] == '{')
                 {
                     ret = true;
                     break;

@@ -11,7 +11,7 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
     /// </summary>
     internal abstract class ISenseCompleterBase : IISenseCompleter
     {
-        protected SyntaxEditor ee;
+        protected SyntaxEditor _editor;
         protected InternalBinder _memberListBinder;
         protected Object _tagValueOld;
         protected IntelliPromptMemberListBox _box;
@@ -26,16 +26,16 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
 
         protected ISenseCompleterBase(SyntaxEditor editor)
         {
-            ee = editor;
-            ee.IntelliPromptMemberListClosed += _editor_IntelliPromptMemberListClosed;
-            ee.DocumentPreTextChanging += _editor_DocumentPreTextChanging;
-            ee.DocumentTextChanged += _editor_DocumentTextChanged;
-            ee.KeyDown += _editor_KeyDown;
+            _editor = editor;
+            _editor.IntelliPromptMemberListClosed += _editor_IntelliPromptMemberListClosed;
+            _editor.DocumentPreTextChanging += _editor_DocumentPreTextChanging;
+            _editor.DocumentTextChanged += _editor_DocumentTextChanged;
+            _editor.KeyDown += _editor_KeyDown;
 
             // The previous tag is kept so Unbind can restore it when this completer lets go of the
             // list.
-            _tagValueOld = ee.IntelliPrompt.MemberList.Tag;
-            ee.IntelliPrompt.MemberList.Tag = this;
+            _tagValueOld = _editor.IntelliPrompt.MemberList.Tag;
+            _editor.IntelliPrompt.MemberList.Tag = this;
 
             _memberListBinder = new InternalBinder(editor.IntelliPrompt.MemberList);
             // The list box is reached by reflection through internal fields of the member list.
@@ -43,13 +43,13 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
             _box = (IntelliPromptMemberListBox)(binder.GetField("e"));
             _box.IsSelectionVirtualChanged += _box_IsSelectionVirtualChanged;
             // Start of the completion; moving the caret before it closes the completer.
-            _isenseStartPos = ee.Caret.Offset;
-            ee.SelectionChanged += _editor_SelectionChanged;
-            _allowedCharsOld = ee.IntelliPrompt.MemberList.AllowedCharacters;
+            _isenseStartPos = _editor.Caret.Offset;
+            _editor.SelectionChanged += _editor_SelectionChanged;
+            _allowedCharsOld = _editor.IntelliPrompt.MemberList.AllowedCharacters;
 
             // The editor's allowed characters are swapped for this completer's and restored in
             // Unbind.
-            ee.IntelliPrompt.MemberList.AllowedCharacters = AllowedCharsClass;
+            _editor.IntelliPrompt.MemberList.AllowedCharacters = AllowedCharsClass;
         }
 
         protected ISenseCompleterBase(SyntaxEditor editor, string startCompleteText)
@@ -63,9 +63,9 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
         /// </summary>
         public void Show()
         {
-            if (ee.IntelliPrompt.MemberList.Count > 0)
+            if (_editor.IntelliPrompt.MemberList.Count > 0)
             {
-                ee.IntelliPrompt.MemberList.Show();
+                _editor.IntelliPrompt.MemberList.Show();
             }
             else
             {
@@ -76,13 +76,13 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
 
         public void CompleteWord(int offset, int lenght)
         {
-            if (ee.IntelliPrompt.MemberList.Count > 0)
+            if (_editor.IntelliPrompt.MemberList.Count > 0)
             {
                 if (lenght > 0)
                 {
                     // A word is completed only for a positive length; a zero length shows the list
                     // instead.
-                    bool bRes = ee.IntelliPrompt.MemberList.CompleteWord(offset, lenght);
+                    bool bRes = _editor.IntelliPrompt.MemberList.CompleteWord(offset, lenght);
                     if (bRes)
                     {
                         Unbind();
@@ -158,15 +158,15 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
         {
             // Every subscription and setting made in the constructor is undone here, so a
             // completer is used for one session only.
-            ee.IntelliPrompt.MemberList.Tag = _tagValueOld;
+            _editor.IntelliPrompt.MemberList.Tag = _tagValueOld;
             _tagValueOld = null;
-            ee.IntelliPromptMemberListClosed -= _editor_IntelliPromptMemberListClosed;
-            ee.DocumentPreTextChanging -= _editor_DocumentPreTextChanging;
-            ee.DocumentTextChanged -= _editor_DocumentTextChanged;
+            _editor.IntelliPromptMemberListClosed -= _editor_IntelliPromptMemberListClosed;
+            _editor.DocumentPreTextChanging -= _editor_DocumentPreTextChanging;
+            _editor.DocumentTextChanged -= _editor_DocumentTextChanged;
             _box.IsSelectionVirtualChanged -= _box_IsSelectionVirtualChanged;
-            ee.KeyDown -= _editor_KeyDown;
-            ee.SelectionChanged -= _editor_SelectionChanged;
-            ee.IntelliPrompt.MemberList.AllowedCharacters = _allowedCharsOld;
+            _editor.KeyDown -= _editor_KeyDown;
+            _editor.SelectionChanged -= _editor_SelectionChanged;
+            _editor.IntelliPrompt.MemberList.AllowedCharacters = _allowedCharsOld;
         }
         #endregion
     }

@@ -488,7 +488,7 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
             _box.MouseDown += _box_MouseDown;
             _box.VisibleChanged += _box_VisibleChanged;
             _dollarComplete = dollarComplete;
-            PopulateMemberList(ee.IntelliPrompt.MemberList, startCompleteText);
+            PopulateMemberList(_editor.IntelliPrompt.MemberList, startCompleteText);
         }
 
         void _box_VisibleChanged(object sender, EventArgs e)
@@ -509,7 +509,7 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
             // A real selection that differs from the word at the caret is turned back into a
             // virtual one. This is skipped while navigating with keys or the mouse (_ignoreHide)
             // and when the item already equals the typed word.
-            if (!_ignoreHide && _box.SelectedIndex != -1 && !_box.IsSelectionVirtual && !string.Equals(ee.Document.GetWordText(ee.Caret.Offset), _box.SelectedItem.ToString(), StringComparison.InvariantCultureIgnoreCase))
+            if (!_ignoreHide && _box.SelectedIndex != -1 && !_box.IsSelectionVirtual && !string.Equals(_editor.Document.GetWordText(_editor.Caret.Offset), _box.SelectedItem.ToString(), StringComparison.InvariantCultureIgnoreCase))
             {
                 int lastItem = _box.SelectedIndex;
                 _box.SelectedIndex = -1;
@@ -540,7 +540,7 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
         {
             _box.MouseDown -= _box_MouseDown;
             _box.VisibleChanged -= _box_VisibleChanged;
-            ee.IntelliPrompt.MemberList.Abort();
+            _editor.IntelliPrompt.MemberList.Abort();
             base.Unbind();
         }
 
@@ -598,7 +598,7 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
 
         private void PopulateMemberListWithScriptVariables(IntelliPromptMemberList memberList, string varStartTyped, bool bWithoutDollar)
         {
-            foreach (string varName in ((PSSyntaxEditorControl)ee).Language.ScriptVariables)
+            foreach (string varName in ((PSSyntaxEditorControl)_editor).Language.ScriptVariables)
                 if (varStartTyped.Trim().Length == 0 || varName.StartsWith(varStartTyped, StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Script variables that are also automatic variables are skipped, because they
