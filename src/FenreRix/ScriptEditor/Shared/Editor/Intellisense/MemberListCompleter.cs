@@ -27,12 +27,13 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
         {
             TextStream txt = editor.Document.GetTextStream(GetWordTextRangeStartAtCaret(editor));
             // Completion is offered only when the word at the caret is a dot, directly follows a
-            // dot, or is one of token IDs 19, 25 or 30. Any other token returns false.
+            // dot, or is an open square brace, a .NET type name or a dotted name. Any other token
+            // returns false.
             if (txt.TokenText != "." && 
                 !(txt.PeekTokenReverse() != null && editor.Document.GetTokenText(txt.PeekTokenReverse()) == ".") &&
-                txt.Token.ID != 19 &&
-                txt.Token.ID != 25 &&
-                txt.Token.ID != 30)
+                txt.Token.ID != PSLanguageXMLNames.TokenIDs.OpenSquareBrace &&
+                txt.Token.ID != PSLanguageXMLNames.TokenIDs.NetClassStatic &&
+                txt.Token.ID != PSLanguageXMLNames.TokenIDs.Dotted)
                 return false;
             
             return true;
@@ -84,13 +85,13 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
             try
             {
                 TextStream txtSt = _editor.Document.GetTextStream(offset);
-                if (txtSt.Token.ID == 19 ||
-                    txtSt.Token.ID == 43 ||
-                    txtSt.Token.ID == 30 ||
+                if (txtSt.Token.ID == PSLanguageXMLNames.TokenIDs.OpenSquareBrace ||
+                    txtSt.Token.ID == PSLanguageXMLNames.TokenIDs.Identifier ||
+                    txtSt.Token.ID == PSLanguageXMLNames.TokenIDs.Dotted ||
                     (txtSt.PeekTokenReverse() != null &&
-                        (txtSt.PeekTokenReverse().ID == 30 ||
-                        txtSt.PeekTokenReverse().ID == 43 ||
-                        txtSt.Token.ID == 25)))
+                        (txtSt.PeekTokenReverse().ID == PSLanguageXMLNames.TokenIDs.Dotted ||
+                        txtSt.PeekTokenReverse().ID == PSLanguageXMLNames.TokenIDs.Identifier ||
+                        txtSt.Token.ID == PSLanguageXMLNames.TokenIDs.NetClassStatic)))
                 {
                     string namespaceToList = string.Empty;
 
@@ -137,12 +138,12 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
                 // A call such as "$a.Foo()." is skipped back to the token before the matching "(",
                 // so members come from that token.
                 if (txtSt.Token.Key == "CloseParenthesisToken")
-                    if (txtSt.GoToPreviousMatchingToken(txtSt.Token, 1))
+                    if (txtSt.GoToPreviousMatchingToken(txtSt.Token, PSLanguageXMLNames.TokenIDs.OpenParenthesis))
                         txtSt.GoToPreviousToken();
                 // For an indexed expression such as "$arr[0].", members come from the element type
                 // of the collection, not from the collection itself.
                 if (txtSt.Token.Key == "CloseSquareBraceToken")
-                    if (txtSt.GoToPreviousMatchingToken(txtSt.Token, 19))
+                    if (txtSt.GoToPreviousMatchingToken(txtSt.Token, PSLanguageXMLNames.TokenIDs.OpenSquareBrace))
                     {
                         txtSt.GoToPreviousToken();
                         PopulateMemberListForPSCollectionVariableToken(txtSt.Token);
