@@ -70,8 +70,7 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
             var ii = _args.InvocationInfo;
             // PowerShell reports 1-based line and column; the editor document is 0-based, so both
             // are shifted down by one. Line 5, column 1 becomes line 4, offset 0.
-            var pos = new SEPosition(_control.Document, ii.ScriptLineNumber - 1, ii.OffsetInLine - 1);
-            return pos;
+            return new SEPosition(_control.Document, ii.ScriptLineNumber - 1, ii.OffsetInLine - 1);
         }
 
         internal bool IsInternalDebug()

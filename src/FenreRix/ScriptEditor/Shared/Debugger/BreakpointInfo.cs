@@ -173,8 +173,7 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
         /// </summary>
         public string CommandEnable()
         {
-            string result = string.Format(c_EnableBreakpointPowerShellTmpl, _id.ToString());
-            return result;
+            return string.Format(c_EnableBreakpointPowerShellTmpl, _id.ToString());
         }
 
         /// <summary>
@@ -182,8 +181,7 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
         /// </summary>
         public string CommandDisable()
         {
-            string result = string.Format(c_DisableBreakpointPowerShellTmpl, _id.ToString());
-            return result;
+            return string.Format(c_DisableBreakpointPowerShellTmpl, _id.ToString());
         }
 
         /// <summary>
@@ -249,8 +247,7 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
         /// </summary>
         public string CommandRemove()
         {
-            string result = string.Format(c_RemoveBreakpointPowerShellTmpl, _id.ToString());
-            return result;
+            return string.Format(c_RemoveBreakpointPowerShellTmpl, _id.ToString());
         }
 
         [XmlAttribute("internal")]

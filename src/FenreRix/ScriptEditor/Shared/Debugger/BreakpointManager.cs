@@ -107,18 +107,16 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
         int endOffset = document.Lines[line].EndOffset;
         // A breakpoint matches when its start or its end falls within the line's range. End
         // offsets are exclusive for the start and inclusive for the end.
-        List<BreakpointInfo> list = GetBreakpointsForFile(fileName).Where(
+        return GetBreakpointsForFile(fileName).Where(
             el => startOffset <= el.startOffset && el.startOffset < endOffset
             || startOffset < el.endOffset && el.endOffset <= endOffset).ToList();
-        return list;
     }
 
     public List<BreakpointInfo> GetBreakpointsForFileAndRange(String fileName,int startOffset, int endOffset)
     {
-        List<BreakpointInfo> list = GetBreakpointsForFile(fileName).Where(
+        return GetBreakpointsForFile(fileName).Where(
             el => startOffset <= el.startOffset && el.startOffset < endOffset
             || startOffset < el.endOffset && el.endOffset <= endOffset).ToList();
-        return list;
     }
 
     private void InitBreakpoint()

@@ -161,8 +161,7 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
                         if (rs.RunspaceAvailability == RunspaceAvailability.Available ||
                             rs.RunspaceAvailability == RunspaceAvailability.AvailableForNestedCommand)
                         {
-                            Collection<PSObject> psObjs = rs.ExecuteCommand(command, addToHistory, enableConsoleOutput);
-                            return psObjs;
+                            return rs.ExecuteCommand(command, addToHistory, enableConsoleOutput);
                         }
                         else
                         {

@@ -82,7 +82,7 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
                                 {
                                     ReportPipeEvent(new PipeEventAction(PipeEventType.Stopped));
                                 }
-                                else if (((PipelineStateInfo)_pipe.PipelineStateInfo).Reason.InnerException is System.Management.Automation.Host.PromptingException)
+                                else if (_pipe.PipelineStateInfo.Reason.InnerException is System.Management.Automation.Host.PromptingException)
                                 {
                                     ReportPipeEvent(new PipeEventAction(PipeEventType.Canceled));
                                 }
