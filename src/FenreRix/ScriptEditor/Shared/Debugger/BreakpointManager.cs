@@ -128,10 +128,10 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
               m_Breakpoints.Add(val.guid, val);
           }
       });
-      foreach (BreakpointInfo elessions in m_Breakpoints.Values)
+      foreach (BreakpointInfo breakpoint in m_Breakpoints.Values)
       {
-        Dictionary<Guid, BreakpointInfo> dict = getBreakpointsForFile(elessions.StringScript);
-        dict.Add(elessions.guid, elessions);
+        Dictionary<Guid, BreakpointInfo> dict = getBreakpointsForFile(breakpoint.StringScript);
+        dict.Add(breakpoint.guid, breakpoint);
       }
     }
 

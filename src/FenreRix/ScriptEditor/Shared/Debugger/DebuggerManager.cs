@@ -488,10 +488,10 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
                 if (Shell == null || (_debuggerUserSettings.DebugInNewRunspace && mode != RunScriptMode.ExecuteSelection && mode != RunScriptMode.ExecuteCommandLine))
                 {
                     CreateMonadShell(_debuggerUserSettings.STAMode);
-                    IEnumerable<string> Warnings;
+                    IEnumerable<string> exceptionFiles;
                     var initScripts = PSSyntaxEditorRunspaceInitializer.GetInitScripts(_debuggerUserSettings.LoadProfiles, externalSnapins(), 
-                        out Warnings);
-                    _InitializationScripts.AddScript(initScripts, Warnings);
+                        out exceptionFiles);
+                    _InitializationScripts.AddScript(initScripts, exceptionFiles);
                 }
             }
             return Shell;
@@ -504,9 +504,9 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
                 // CreateMonadShell disposes the old shell first, so its session state is lost.
                 CreateMonadShell(_debuggerUserSettings.STAMode);
                 _InitializationScripts.Clear();
-                IEnumerable<string> Warnings;
-                var initScripts = PSSyntaxEditorRunspaceInitializer.GetInitScripts(_debuggerUserSettings.LoadProfiles, externalSnapins(), out Warnings);
-                _InitializationScripts.AddScript(initScripts, Warnings);
+                IEnumerable<string> exceptionFiles;
+                var initScripts = PSSyntaxEditorRunspaceInitializer.GetInitScripts(_debuggerUserSettings.LoadProfiles, externalSnapins(), out exceptionFiles);
+                _InitializationScripts.AddScript(initScripts, exceptionFiles);
 
                 //To load the functions from the remote shell.
                 Execute(new ScriptProvider() { Script = string.Empty }, RunScriptMode.ExecuteCommandLine);

@@ -205,15 +205,15 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
                 PopulateByElementType(type);
                 return;
             }
-            Type type0 = _editor.Language.GetNetType(token);
-            PopulateByElementType(type0);
+            Type collectionType = _editor.Language.GetNetType(token);
+            PopulateByElementType(collectionType);
         }
 
-        private void PopulateByElementType(Type type0)
+        private void PopulateByElementType(Type collectionType)
         {
-            if (type0 != null && type0.IsArray)
+            if (collectionType != null && collectionType.IsArray)
             {
-                Type type = type0.GetElementType();
+                Type type = collectionType.GetElementType();
                 if (type != null)
                     if (type.FullName != null)
                         PopulateMemberListWithMethods(type.FullName,

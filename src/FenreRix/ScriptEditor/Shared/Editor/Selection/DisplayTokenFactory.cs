@@ -28,13 +28,13 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Selection
 				int foldedDisplayOffset = token.TextRange.FirstOffset - _view.DisplayLines[lineIndex].StartOffset;
 				SizeF offsetToStartCharSizeF = g.MeasureString(_view.DisplayLines[lineIndex].Text.Substring(0, foldedDisplayOffset), _view.SyntaxEditor.Font);
 				var tokenStringValue = _view.DisplayLines[lineIndex].Text.Substring(foldedDisplayOffset, token.Length);
-				var result2 = new Rectangle();
-				result2.Height = _view.DisplayLineHeight;
+				var bounds = new Rectangle();
+				bounds.Height = _view.DisplayLineHeight;
 				// Row comes from the current display line, not lineIndex, so the two agree only
 				// when lineIndex is the current line.
-				result2.Y = (_view.CurrentDisplayLine.Index * _view.DisplayLineHeight) + 1;
-				result2.X = _view.TextAreaBounds.X + (int)offsetToStartCharSizeF.Width - 1;
-				result2.Width = (int)g.MeasureString(tokenStringValue, _view.SyntaxEditor.Font).Width;
+				bounds.Y = (_view.CurrentDisplayLine.Index * _view.DisplayLineHeight) + 1;
+				bounds.X = _view.TextAreaBounds.X + (int)offsetToStartCharSizeF.Width - 1;
+				bounds.Width = (int)g.MeasureString(tokenStringValue, _view.SyntaxEditor.Font).Width;
 				result = null;
 			}
 
