@@ -405,8 +405,8 @@ namespace FenreRix.ScriptEditor.Shared.Debugger
             {
                 // A separator just after a hyphen-backtick token is a line continuation, so the
                 // search goes on from that token.
-                bool b = ts.PeekTokenReverse() != null && ts.PeekTokenReverse().Key == "HyphenBackTick";
-                resultOffset = b ? 
+                bool lineContinues = ts.PeekTokenReverse() != null && ts.PeekTokenReverse().Key == "HyphenBackTick";
+                resultOffset = lineContinues ? 
                     GotoCommandSeparatorOffset(doc, forward ? ts.Token.StartOffset : ts.Token.StartOffset, forward, withInLine) 
                     : ts.Token.EndOffset;
                 // If the token found is whitespace, the result moves back to the end of the
