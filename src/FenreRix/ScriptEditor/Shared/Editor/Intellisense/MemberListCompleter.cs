@@ -27,12 +27,13 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
         {
             TextStream txt = editor.Document.GetTextStream(GetWordTextRangeStartAtCaret(editor));
             // Completion is offered only when the word at the caret is a dot, directly follows a
-            // dot, or is one of token IDs 19, 25 or 30. Any other token returns false.
+            // dot, or is an open square brace, a .NET type name or a dotted name. Any other token
+            // returns false.
             if (txt.TokenText != "." && 
                 !(txt.PeekTokenReverse() != null && editor.Document.GetTokenText(txt.PeekTokenReverse()) == ".") &&
-                txt.Token.ID != 19 &&
-                txt.Token.ID != 25 &&
-                txt.Token.ID != 30)
+                txt.Token.ID != PSLanguageXMLNames.TokenIDs.OpenSquareBrace &&
+                txt.Token.ID != PSLanguageXMLNames.TokenIDs.NetClassStatic &&
+                txt.Token.ID != PSLanguageXMLNames.TokenIDs.Dotted)
                 return false;
             
             return true;
@@ -84,13 +85,13 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
             try
             {
                 TextStream txtSt = _editor.Document.GetTextStream(offset);
-                if (txtSt.Token.ID == 19 ||
-                    txtSt.Token.ID == 43 ||
-                    txtSt.Token.ID == 30 ||
+                if (txtSt.Token.ID == PSLanguageXMLNames.TokenIDs.OpenSquareBrace ||
+                    txtSt.Token.ID == PSLanguageXMLNames.TokenIDs.Identifier ||
+                    txtSt.Token.ID == PSLanguageXMLNames.TokenIDs.Dotted ||
                     (txtSt.PeekTokenReverse() != null &&
-                        (txtSt.PeekTokenReverse().ID == 30 ||
-                        txtSt.PeekTokenReverse().ID == 43 ||
-                        txtSt.Token.ID == 25)))
+                        (txtSt.PeekTokenReverse().ID == PSLanguageXMLNames.TokenIDs.Dotted ||
+                        txtSt.PeekTokenReverse().ID == PSLanguageXMLNames.TokenIDs.Identifier ||
+                        txtSt.Token.ID == PSLanguageXMLNames.TokenIDs.NetClassStatic)))
                 {
                     string namespaceToList = string.Empty;
 
@@ -137,12 +138,12 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
                 // A call such as "$a.Foo()." is skipped back to the token before the matching "(",
                 // so members come from that token.
                 if (txtSt.Token.Key == "CloseParenthesisToken")
-                    if (txtSt.GoToPreviousMatchingToken(txtSt.Token, 1))
+                    if (txtSt.GoToPreviousMatchingToken(txtSt.Token, PSLanguageXMLNames.TokenIDs.OpenParenthesis))
                         txtSt.GoToPreviousToken();
                 // For an indexed expression such as "$arr[0].", members come from the element type
                 // of the collection, not from the collection itself.
                 if (txtSt.Token.Key == "CloseSquareBraceToken")
-                    if (txtSt.GoToPreviousMatchingToken(txtSt.Token, 19))
+                    if (txtSt.GoToPreviousMatchingToken(txtSt.Token, PSLanguageXMLNames.TokenIDs.OpenSquareBrace))
                     {
                         txtSt.GoToPreviousToken();
                         PopulateMemberListForPSCollectionVariableToken(txtSt.Token);
@@ -204,15 +205,15 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
                 PopulateByElementType(type);
                 return;
             }
-            Type type0 = _editor.Language.GetNetType(token);
-            PopulateByElementType(type0);
+            Type collectionType = _editor.Language.GetNetType(token);
+            PopulateByElementType(collectionType);
         }
 
-        private void PopulateByElementType(Type type0)
+        private void PopulateByElementType(Type collectionType)
         {
-            if (type0 != null && type0.IsArray)
+            if (collectionType != null && collectionType.IsArray)
             {
-                Type type = type0.GetElementType();
+                Type type = collectionType.GetElementType();
                 if (type != null)
                     if (type.FullName != null)
                         PopulateMemberListWithMethods(type.FullName,
@@ -488,7 +489,7 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
             _box.MouseDown += _box_MouseDown;
             _box.VisibleChanged += _box_VisibleChanged;
             _dollarComplete = dollarComplete;
-            PopulateMemberList(ee.IntelliPrompt.MemberList, startCompleteText);
+            PopulateMemberList(_editor.IntelliPrompt.MemberList, startCompleteText);
         }
 
         void _box_VisibleChanged(object sender, EventArgs e)
@@ -509,7 +510,7 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
             // A real selection that differs from the word at the caret is turned back into a
             // virtual one. This is skipped while navigating with keys or the mouse (_ignoreHide)
             // and when the item already equals the typed word.
-            if (!_ignoreHide && _box.SelectedIndex != -1 && !_box.IsSelectionVirtual && !string.Equals(ee.Document.GetWordText(ee.Caret.Offset), _box.SelectedItem.ToString(), StringComparison.InvariantCultureIgnoreCase))
+            if (!_ignoreHide && _box.SelectedIndex != -1 && !_box.IsSelectionVirtual && !string.Equals(_editor.Document.GetWordText(_editor.Caret.Offset), _box.SelectedItem.ToString(), StringComparison.InvariantCultureIgnoreCase))
             {
                 int lastItem = _box.SelectedIndex;
                 _box.SelectedIndex = -1;
@@ -540,7 +541,7 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
         {
             _box.MouseDown -= _box_MouseDown;
             _box.VisibleChanged -= _box_VisibleChanged;
-            ee.IntelliPrompt.MemberList.Abort();
+            _editor.IntelliPrompt.MemberList.Abort();
             base.Unbind();
         }
 
@@ -598,7 +599,7 @@ namespace FenreRix.ScriptEditor.Shared.Editor.Intellisense
 
         private void PopulateMemberListWithScriptVariables(IntelliPromptMemberList memberList, string varStartTyped, bool bWithoutDollar)
         {
-            foreach (string varName in ((PSSyntaxEditorControl)ee).Language.ScriptVariables)
+            foreach (string varName in ((PSSyntaxEditorControl)_editor).Language.ScriptVariables)
                 if (varStartTyped.Trim().Length == 0 || varName.StartsWith(varStartTyped, StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Script variables that are also automatic variables are skipped, because they
