@@ -287,22 +287,22 @@ namespace FenreRix.ScriptEditor.Shared
 
         public void FindNext()
         {
-            ShowFindTextForm(true, false);
+            QuickFind(true, false);
         }
 
         public void FindNextSelected()
         {
-            ShowFindTextForm(true, true);
+            QuickFind(true, true);
         }
 
         public void FindPrevious()
         {
-            ShowFindTextForm(false, false);
+            QuickFind(false, false);
         }
 
         public void FindPreviousSelected()
         {
-            ShowFindTextForm(false, true);
+            QuickFind(false, true);
         }
 
         public void PreviousBookMark()
@@ -416,7 +416,7 @@ namespace FenreRix.ScriptEditor.Shared
         /// or else the trimmed word at the caret, becomes the new shared search text. Without it
         /// the last search text is repeated. If that text is empty, nothing happens.
         /// </summary>
-        public void ShowFindTextForm(bool bNext, bool bSelected)
+        public void QuickFind(bool bNext, bool bSelected)
         {
             if (bSelected)
             {
