@@ -1049,8 +1049,8 @@ namespace FenreRix.ScriptEditor.Shared {
                 case "ParameterSetTrigger":
                     bool bTokenFound = false;
                     bool bColonNotation = false;
-                    var gchar = ts.PeekTokenReverse();
-                    if (gchar != null && Document.GetTokenText(gchar) == ":") {
+                    var previousToken = ts.PeekTokenReverse();
+                    if (previousToken != null && Document.GetTokenText(previousToken) == ":") {
                         if (ts.GoToPreviousToken()) {
                             bTokenFound = ts.GoToPreviousToken();
                             bColonNotation = true;
@@ -2102,15 +2102,15 @@ namespace FenreRix.ScriptEditor.Shared {
             var ts = Document.GetTextStream(Caret.Offset - 1);
             IToken token = ts.Token;
 
-            var bt0 = token.StartOffset;
-            var bt1 = token.EndOffset;
+            var tokenStart = token.StartOffset;
+            var tokenEnd = token.EndOffset;
 
             var text = ts.TokenText;
             // For "int[]", completion uses the token two back plus "[]".
             if (token.Key == "CloseSquareBraceToken" && ts.PeekTokenReverse() != null && ts.PeekTokenReverse().Key == "OpenSquareBraceToken") {
                 ts.SeekToken(-2);
                 token = ts.Token;
-                bt0 = token.StartOffset;
+                tokenStart = token.StartOffset;
                 text = ts.TokenText + "[]";
             }
 
@@ -2123,8 +2123,8 @@ namespace FenreRix.ScriptEditor.Shared {
                         // by one to match.
                         if (token.StartOffset == 0 || Document.GetSubstring(token.StartOffset - 1, 1) != "[") {
                             Document.InsertText(DocumentModificationType.Insert, token.StartOffset, "[");
-                            ++bt0;
-                            ++bt1;
+                            ++tokenStart;
+                            ++tokenEnd;
                             ++origOffset;
                         }
 
@@ -2139,16 +2139,16 @@ namespace FenreRix.ScriptEditor.Shared {
                                 fullTypeName = fullTypeName.Substring("system.".Length);
                             }
 
-                            origOffset = bt0 + fullTypeName.Length;
+                            origOffset = tokenStart + fullTypeName.Length;
 
-                            Document.ReplaceText(DocumentModificationType.Insert, bt0,
-                                bt1 - bt0,
+                            Document.ReplaceText(DocumentModificationType.Insert, tokenStart,
+                                tokenEnd - tokenStart,
                                 fullTypeName);
 
-                            bt1 = origOffset;
+                            tokenEnd = origOffset;
                         }
 
-                        Caret.Offset = bt1;
+                        Caret.Offset = tokenEnd;
                     }
             }
         }
