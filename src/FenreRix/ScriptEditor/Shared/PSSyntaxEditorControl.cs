@@ -1968,7 +1968,7 @@ namespace FenreRix.ScriptEditor.Shared {
                 }
 
                 // No completion is offered inside comments.
-                if (ts.Token.LexicalState == (Language as SyntaxLanguage).LexicalStates["Comment"]) {
+                if (ts.Token.LexicalState == Language.LexicalStates["Comment"]) {
                     return;
                 }
 
@@ -2418,7 +2418,7 @@ namespace FenreRix.ScriptEditor.Shared {
                 // An internal breakpoint is not added over an existing one. In that case null is
                 // returned.
                 if (!layer.OverlapsWith(trOffset)) {
-                    spanIndicator = (SpanIndicator)layer.Add(new BreakpointSpanIndicator(), trOffset);
+                    spanIndicator = layer.Add(new BreakpointSpanIndicator(), trOffset);
                     spanIndicator.Tag = guid;
                 }
             }
