@@ -52,8 +52,7 @@ namespace FenreRix.ScriptEditor.Shared
         /// </summary>
         protected virtual void InitializeComponent()
         {
-            ActiproSoftware.SyntaxEditor.Document document = new ActiproSoftware.SyntaxEditor.Document();
-            this.Document = document;
+            this.Document = new ActiproSoftware.SyntaxEditor.Document();
             this.Document.LineModificationMarkingEnabled = true;
             this.AllowDrop = true;
             this.Dock = DockStyle.Fill;

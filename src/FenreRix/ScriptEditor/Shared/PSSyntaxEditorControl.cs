@@ -1181,8 +1181,7 @@ namespace FenreRix.ScriptEditor.Shared {
                         break;
                     case (int) TokenId.Drive:
                     case (int) TokenId.Variable: {
-                            var varName = text;
-                            varName = PowerShellDynamicSyntaxLanguage.GetNormalizedVariableName(varName);
+                            var varName = PowerShellDynamicSyntaxLanguage.GetNormalizedVariableName(text);
                             
                             var psVariable = PSCommandISense.GetPSVariable(varName);
 
@@ -1208,8 +1207,7 @@ namespace FenreRix.ScriptEditor.Shared {
                                 if (varValue.Length>2048) {
                                     varValue = varValue.Substring(0,2048)+"...";
                                 }
-                                var varValueESc = IntelliPrompt.EscapeMarkupText(varValue);
-                                e.ToolTipText += string.Format("<b>{0}</b>", Resources.TLTIP_VALUE) + varValueESc;
+                                e.ToolTipText += string.Format("<b>{0}</b>", Resources.TLTIP_VALUE) + IntelliPrompt.EscapeMarkupText(varValue);
                             }
 
                             var varToolTip = GetAutoVariableToolTip(text);
@@ -1450,8 +1448,7 @@ namespace FenreRix.ScriptEditor.Shared {
                     if (position.Line > max2.Line) max2 = position;
                 }
 
-                var r1 = SelectedView.GetCharacterBounds(min);
-                return new Rectangle(r1.X,
+                return new Rectangle(SelectedView.GetCharacterBounds(min).X,
                     SelectedView.GetCharacterBounds(min2).Y,
                     SelectedView.GetCharacterBounds(max).Right - SelectedView.GetCharacterBounds(min).X,
                     SelectedView.GetCharacterBounds(max2).Bottom - SelectedView.GetCharacterBounds(min2).Y);
@@ -1803,9 +1800,7 @@ namespace FenreRix.ScriptEditor.Shared {
                         var paramInfos = mi.GetParameters();
 
                         foreach (var paramInfo in paramInfos) {
-                            var lTooltip = tooltip;
-
-                            tooltip = lTooltip +
+                            tooltip = tooltip +
                                          paramInfo.ParameterType.Name + " " +
                                          paramInfo.Name + ", ";
                         }
@@ -2281,8 +2276,7 @@ namespace FenreRix.ScriptEditor.Shared {
         #region AutoVariables and Operators
 
         private static string GetAutoVariableToolTip(string variableText) {
-            var currVarTooltip = PSCommandISense.AutoVariables.Get(variableText);
-            return currVarTooltip;
+            return PSCommandISense.AutoVariables.Get(variableText);
         }
 
         private static string GetOperatorToolTip(string opText) {
@@ -2369,8 +2363,7 @@ namespace FenreRix.ScriptEditor.Shared {
         private void SetText(string text) {
             if (!IsDisposed) {
                 if (InvokeRequired) {
-                    var act = new Action<string>(SetText);
-                    Invoke(act, new object[] {text});
+                    Invoke(new Action<string>(SetText), new object[] {text});
                 }
                 else {
                     // Appends on a new line. Calls from other threads are marshalled to the UI
@@ -2385,8 +2378,7 @@ namespace FenreRix.ScriptEditor.Shared {
                 // Marshals to the UI thread because debugger events may arrive on another thread.
                 // Indexes out of range are ignored.
                 if (InvokeRequired) {
-                    var act = new Action<int>(EnsureLineVisible);
-                    Invoke(act, new object[] {lineIndex});
+                    Invoke(new Action<int>(EnsureLineVisible), new object[] {lineIndex});
                 }
                 else {
                     if (lineIndex < Document.Lines.Count && lineIndex>=0) {
@@ -2595,9 +2587,7 @@ namespace FenreRix.ScriptEditor.Shared {
                 return null;
             }
 
-            var spanIndicator = layers.FirstOrDefault(it => it.Tag != null && (Guid)it.Tag == guid);
-
-            return spanIndicator;
+            return layers.FirstOrDefault(it => it.Tag != null && (Guid)it.Tag == guid);
         }
 
         protected SpanIndicator FindExternalBreakPointIndicatorByGuid(Guid guid) {
@@ -2606,10 +2596,8 @@ namespace FenreRix.ScriptEditor.Shared {
                 return null;
             }
 
-            var spanIndicator = layers.FirstOrDefault(
+            return layers.FirstOrDefault(
                     it => it.Tag != null && (it.Tag as List<Guid>) != null && (it.Tag as List<Guid>).Contains(guid));
-
-            return spanIndicator;
         }
 
         /// <summary>
