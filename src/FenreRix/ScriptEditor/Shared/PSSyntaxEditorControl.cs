@@ -1049,8 +1049,8 @@ namespace FenreRix.ScriptEditor.Shared {
                 case "ParameterSetTrigger":
                     bool bTokenFound = false;
                     bool bColonNotation = false;
-                    var gchar = ts.PeekTokenReverse();
-                    if (gchar != null && Document.GetTokenText(gchar) == ":") {
+                    var previousToken = ts.PeekTokenReverse();
+                    if (previousToken != null && Document.GetTokenText(previousToken) == ":") {
                         if (ts.GoToPreviousToken()) {
                             bTokenFound = ts.GoToPreviousToken();
                             bColonNotation = true;
@@ -1181,8 +1181,7 @@ namespace FenreRix.ScriptEditor.Shared {
                         break;
                     case (int) TokenId.Drive:
                     case (int) TokenId.Variable: {
-                            var varName = text;
-                            varName = PowerShellDynamicSyntaxLanguage.GetNormalizedVariableName(varName);
+                            var varName = PowerShellDynamicSyntaxLanguage.GetNormalizedVariableName(text);
                             
                             var psVariable = PSCommandISense.GetPSVariable(varName);
 
@@ -1208,8 +1207,7 @@ namespace FenreRix.ScriptEditor.Shared {
                                 if (varValue.Length>2048) {
                                     varValue = varValue.Substring(0,2048)+"...";
                                 }
-                                var varValueESc = IntelliPrompt.EscapeMarkupText(varValue);
-                                e.ToolTipText += string.Format("<b>{0}</b>", Resources.TLTIP_VALUE) + varValueESc;
+                                e.ToolTipText += string.Format("<b>{0}</b>", Resources.TLTIP_VALUE) + IntelliPrompt.EscapeMarkupText(varValue);
                             }
 
                             var varToolTip = GetAutoVariableToolTip(text);
@@ -1450,8 +1448,7 @@ namespace FenreRix.ScriptEditor.Shared {
                     if (position.Line > max2.Line) max2 = position;
                 }
 
-                var r1 = SelectedView.GetCharacterBounds(min);
-                return new Rectangle(r1.X,
+                return new Rectangle(SelectedView.GetCharacterBounds(min).X,
                     SelectedView.GetCharacterBounds(min2).Y,
                     SelectedView.GetCharacterBounds(max).Right - SelectedView.GetCharacterBounds(min).X,
                     SelectedView.GetCharacterBounds(max2).Bottom - SelectedView.GetCharacterBounds(min2).Y);
@@ -1803,9 +1800,7 @@ namespace FenreRix.ScriptEditor.Shared {
                         var paramInfos = mi.GetParameters();
 
                         foreach (var paramInfo in paramInfos) {
-                            var lTooltip = tooltip;
-
-                            tooltip = lTooltip +
+                            tooltip = tooltip +
                                          paramInfo.ParameterType.Name + " " +
                                          paramInfo.Name + ", ";
                         }
@@ -1968,7 +1963,7 @@ namespace FenreRix.ScriptEditor.Shared {
                 }
 
                 // No completion is offered inside comments.
-                if (ts.Token.LexicalState == (Language as SyntaxLanguage).LexicalStates["Comment"]) {
+                if (ts.Token.LexicalState == Language.LexicalStates["Comment"]) {
                     return;
                 }
 
@@ -2102,15 +2097,15 @@ namespace FenreRix.ScriptEditor.Shared {
             var ts = Document.GetTextStream(Caret.Offset - 1);
             IToken token = ts.Token;
 
-            var bt0 = token.StartOffset;
-            var bt1 = token.EndOffset;
+            var tokenStart = token.StartOffset;
+            var tokenEnd = token.EndOffset;
 
             var text = ts.TokenText;
             // For "int[]", completion uses the token two back plus "[]".
             if (token.Key == "CloseSquareBraceToken" && ts.PeekTokenReverse() != null && ts.PeekTokenReverse().Key == "OpenSquareBraceToken") {
                 ts.SeekToken(-2);
                 token = ts.Token;
-                bt0 = token.StartOffset;
+                tokenStart = token.StartOffset;
                 text = ts.TokenText + "[]";
             }
 
@@ -2123,8 +2118,8 @@ namespace FenreRix.ScriptEditor.Shared {
                         // by one to match.
                         if (token.StartOffset == 0 || Document.GetSubstring(token.StartOffset - 1, 1) != "[") {
                             Document.InsertText(DocumentModificationType.Insert, token.StartOffset, "[");
-                            ++bt0;
-                            ++bt1;
+                            ++tokenStart;
+                            ++tokenEnd;
                             ++origOffset;
                         }
 
@@ -2139,16 +2134,16 @@ namespace FenreRix.ScriptEditor.Shared {
                                 fullTypeName = fullTypeName.Substring("system.".Length);
                             }
 
-                            origOffset = bt0 + fullTypeName.Length;
+                            origOffset = tokenStart + fullTypeName.Length;
 
-                            Document.ReplaceText(DocumentModificationType.Insert, bt0,
-                                bt1 - bt0,
+                            Document.ReplaceText(DocumentModificationType.Insert, tokenStart,
+                                tokenEnd - tokenStart,
                                 fullTypeName);
 
-                            bt1 = origOffset;
+                            tokenEnd = origOffset;
                         }
 
-                        Caret.Offset = bt1;
+                        Caret.Offset = tokenEnd;
                     }
             }
         }
@@ -2281,8 +2276,7 @@ namespace FenreRix.ScriptEditor.Shared {
         #region AutoVariables and Operators
 
         private static string GetAutoVariableToolTip(string variableText) {
-            var currVarTooltip = PSCommandISense.AutoVariables.Get(variableText);
-            return currVarTooltip;
+            return PSCommandISense.AutoVariables.Get(variableText);
         }
 
         private static string GetOperatorToolTip(string opText) {
@@ -2369,8 +2363,7 @@ namespace FenreRix.ScriptEditor.Shared {
         private void SetText(string text) {
             if (!IsDisposed) {
                 if (InvokeRequired) {
-                    var act = new Action<string>(SetText);
-                    Invoke(act, new object[] {text});
+                    Invoke(new Action<string>(SetText), new object[] {text});
                 }
                 else {
                     // Appends on a new line. Calls from other threads are marshalled to the UI
@@ -2385,8 +2378,7 @@ namespace FenreRix.ScriptEditor.Shared {
                 // Marshals to the UI thread because debugger events may arrive on another thread.
                 // Indexes out of range are ignored.
                 if (InvokeRequired) {
-                    var act = new Action<int>(EnsureLineVisible);
-                    Invoke(act, new object[] {lineIndex});
+                    Invoke(new Action<int>(EnsureLineVisible), new object[] {lineIndex});
                 }
                 else {
                     if (lineIndex < Document.Lines.Count && lineIndex>=0) {
@@ -2418,7 +2410,7 @@ namespace FenreRix.ScriptEditor.Shared {
                 // An internal breakpoint is not added over an existing one. In that case null is
                 // returned.
                 if (!layer.OverlapsWith(trOffset)) {
-                    spanIndicator = (SpanIndicator)layer.Add(new BreakpointSpanIndicator(), trOffset);
+                    spanIndicator = layer.Add(new BreakpointSpanIndicator(), trOffset);
                     spanIndicator.Tag = guid;
                 }
             }
@@ -2595,9 +2587,7 @@ namespace FenreRix.ScriptEditor.Shared {
                 return null;
             }
 
-            var spanIndicator = layers.FirstOrDefault(it => it.Tag != null && (Guid)it.Tag == guid);
-
-            return spanIndicator;
+            return layers.FirstOrDefault(it => it.Tag != null && (Guid)it.Tag == guid);
         }
 
         protected SpanIndicator FindExternalBreakPointIndicatorByGuid(Guid guid) {
@@ -2606,10 +2596,8 @@ namespace FenreRix.ScriptEditor.Shared {
                 return null;
             }
 
-            var spanIndicator = layers.FirstOrDefault(
+            return layers.FirstOrDefault(
                     it => it.Tag != null && (it.Tag as List<Guid>) != null && (it.Tag as List<Guid>).Contains(guid));
-
-            return spanIndicator;
         }
 
         /// <summary>
