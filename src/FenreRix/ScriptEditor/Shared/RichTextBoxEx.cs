@@ -245,7 +245,7 @@ namespace FenreRix.ScriptEditor.Shared
         [System.ComponentModel.Browsable(false)]
         public int LinesCount
         {
-            get { return ((IntPtr)SendMessageA(this.Handle, EM_GETLINECOUNT, IntPtr.Zero, IntPtr.Zero)).ToInt32(); }
+            get { return SendMessageA(this.Handle, EM_GETLINECOUNT, IntPtr.Zero, IntPtr.Zero).ToInt32(); }
         }
 
         ///<summary>
@@ -256,7 +256,7 @@ namespace FenreRix.ScriptEditor.Shared
         {
             get
             {
-                return ((IntPtr)SendMessageA(this.Handle, EM_GETFIRSTVISIBLELINE, IntPtr.Zero, IntPtr.Zero)).ToInt32();
+                return SendMessageA(this.Handle, EM_GETFIRSTVISIBLELINE, IntPtr.Zero, IntPtr.Zero).ToInt32();
             }
             set
             {
