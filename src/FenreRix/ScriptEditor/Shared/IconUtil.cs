@@ -58,8 +58,7 @@ namespace FenreRix.ScriptEditor.Shared
                 {
                     // Cloned because the native handle is destroyed in the finally block. The
                     // caller gets an icon that does not depend on it.
-                    Icon result = (Icon)System.Drawing.Icon.FromHandle(shfi.hIcon).Clone();
-                    return result;
+                    return (Icon)System.Drawing.Icon.FromHandle(shfi.hIcon).Clone();
                 }
                 else
                     return null;

@@ -424,9 +424,8 @@ namespace FenreRix.ScriptEditor.Shared
             using (Graphics gfx = createGraphics())
             {
                 // An unbounded area with word breaking measures the full wrapped text.
-                var size = TextRenderer.MeasureText(gfx,strText, font,
+                return TextRenderer.MeasureText(gfx,strText, font,
                     new Size(int.MaxValue, int.MaxValue), TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
-                return size;
             }
         }
 

@@ -185,8 +185,7 @@ namespace FenreRix.ScriptEditor.Shared
             // by position only.
             for (int i = 0; i < this.List.Count; i++)
             {
-                MonadCollectionPropertyDescriptor mopd = new MonadCollectionPropertyDescriptor(this, i);
-                pdc.Add(mopd);
+                pdc.Add(new MonadCollectionPropertyDescriptor(this, i));
             }
             // Caches the first descriptor as the default property, so GetDefaultProperty returns
             // the base lookup until GetProperties has run and after the list is empty.

@@ -16,8 +16,7 @@ namespace FenreRix.ScriptEditor.Shared
             {
                 if (value is MonadObjectWrapper)
                 {
-                    MonadObjectWrapper wp = (MonadObjectWrapper)value;
-                    return wp.ToString();
+                    return ((MonadObjectWrapper)value).ToString();
                 }
             }
             // Other values and target types keep the base expandable conversion.
