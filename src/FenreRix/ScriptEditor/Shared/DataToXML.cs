@@ -356,33 +356,33 @@ namespace FenreRix.ScriptEditor.Shared
             // required, position, default, pipeline input, wildcard.
             root.RemoveAll();
 
-            XmlNode nd = root.AppendChild(prmElem.Clone());
-            FillString(nd, FIELDNAME_TAG_NAME, Resources.HELP_PARAMETER_REQUIRED);
-            FillString(nd, FIELDINFO_TAG_NAME, data.Required);
+            XmlNode requiredRow = root.AppendChild(prmElem.Clone());
+            FillString(requiredRow, FIELDNAME_TAG_NAME, Resources.HELP_PARAMETER_REQUIRED);
+            FillString(requiredRow, FIELDINFO_TAG_NAME, data.Required);
 
-            XmlNode n = root.AppendChild(prmElem.Clone());
-            FillString(n, FIELDNAME_TAG_NAME, Resources.HELP_PARAMETER_POSITION);
-            FillString(n, FIELDINFO_TAG_NAME, data.Position);
+            XmlNode positionRow = root.AppendChild(prmElem.Clone());
+            FillString(positionRow, FIELDNAME_TAG_NAME, Resources.HELP_PARAMETER_POSITION);
+            FillString(positionRow, FIELDINFO_TAG_NAME, data.Position);
 
-            XmlNode node1 = root.AppendChild(prmElem.Clone());
-            FillString(node1, FIELDNAME_TAG_NAME, Resources.HELP_PARAMETER_DEFAULT_VALUE);
+            XmlNode defaultValueRow = root.AppendChild(prmElem.Clone());
+            FillString(defaultValueRow, FIELDNAME_TAG_NAME, Resources.HELP_PARAMETER_DEFAULT_VALUE);
             // Both a null and an empty default show the resource placeholder text.
             if (!string.IsNullOrEmpty(data.DefaultValue))
             {
-                FillString(node1, FIELDINFO_TAG_NAME, data.DefaultValue);
+                FillString(defaultValueRow, FIELDINFO_TAG_NAME, data.DefaultValue);
             }
             else
             {
-                FillString(node1, FIELDINFO_TAG_NAME, Resources.HELP_PARAMETER_DEFAULT_VALUE_EMPTY);
+                FillString(defaultValueRow, FIELDINFO_TAG_NAME, Resources.HELP_PARAMETER_DEFAULT_VALUE_EMPTY);
             }
 
-            XmlNode nd1 = root.AppendChild(prmElem.Clone());
-            FillString(nd1, FIELDNAME_TAG_NAME, Resources.HELP_PARAMETER_PIPELINE_INPUT);
-            FillString(nd1, FIELDINFO_TAG_NAME, data.PipelineInput);
+            XmlNode pipelineInputRow = root.AppendChild(prmElem.Clone());
+            FillString(pipelineInputRow, FIELDNAME_TAG_NAME, Resources.HELP_PARAMETER_PIPELINE_INPUT);
+            FillString(pipelineInputRow, FIELDINFO_TAG_NAME, data.PipelineInput);
 
-            XmlNode node2 = root.AppendChild(prmElem.Clone());
-            FillString(node2, FIELDNAME_TAG_NAME, Resources.HELP_PARAMETER_WILDCARD);
-            FillString(node2, FIELDINFO_TAG_NAME, data.Globbing);
+            XmlNode wildcardRow = root.AppendChild(prmElem.Clone());
+            FillString(wildcardRow, FIELDNAME_TAG_NAME, Resources.HELP_PARAMETER_WILDCARD);
+            FillString(wildcardRow, FIELDINFO_TAG_NAME, data.Globbing);
         }
 
         private void FillCommonParametersInfo()

@@ -22,17 +22,17 @@ namespace FenreRix.ScriptEditor.Shared
         public HelpInfo()
         {
             InitializeComponent();
-            webBr.DocumentTitleChanged += new EventHandler(webBrowser1_DocumentTitleChanged);
+            webBr.DocumentTitleChanged += new EventHandler(webBr_DocumentTitleChanged);
         }
 
         public HelpInfo(bool visible)
         {
             InitializeComponent();
             this.Visible = visible;
-            webBr.DocumentTitleChanged += new EventHandler(webBrowser1_DocumentTitleChanged);
+            webBr.DocumentTitleChanged += new EventHandler(webBr_DocumentTitleChanged);
         }
 
-        private void webBrowser1_DocumentTitleChanged(object sender, EventArgs e)
+        private void webBr_DocumentTitleChanged(object sender, EventArgs e)
         {
             this.Text = webBr.DocumentTitle;
         }

@@ -70,12 +70,12 @@ namespace FenreRix.ScriptEditor.Shared
         /// </summary>
         public InputOutputViewModel()
         {
-            foreach (ConsoleColor nPos in Enum.GetValues(typeof(ConsoleColor)))
+            foreach (ConsoleColor consoleColor in Enum.GetValues(typeof(ConsoleColor)))
             {
                 // Each ConsoleColor name maps to the System.Drawing colour of the same name, for
                 // example DarkBlue to Color.DarkBlue. DarkYellow names no drawing colour, so it
                 // maps to Olive, the console's dark yellow.
-                _translateColor[nPos] = nPos == ConsoleColor.DarkYellow ? Color.Olive : Color.FromName(nPos.ToString());
+                _translateColor[consoleColor] = consoleColor == ConsoleColor.DarkYellow ? Color.Olive : Color.FromName(consoleColor.ToString());
             }
         }
 
@@ -380,7 +380,7 @@ namespace FenreRix.ScriptEditor.Shared
             }
             // shlwapi and gdi32 are not there under Mono: the prompt is shown whole.
             if (Type.GetType("Mono.Runtime") != null) return strPath;
-            string sb;
+            string compactedPath;
             using (Graphics gfx = createGraphics())
             {
                 StringBuilder sbPath = new StringBuilder(strPath);
@@ -397,9 +397,9 @@ namespace FenreRix.ScriptEditor.Shared
                 SelectObject(hdc, hOldFont);
                 DeleteObject(hfnt);
                 gfx.ReleaseHdc(hdc);
-                sb = sbPath.ToString();
+                compactedPath = sbPath.ToString();
             }
-            return sb;
+            return compactedPath;
         }
 
         #endregion

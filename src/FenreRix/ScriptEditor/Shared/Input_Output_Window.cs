@@ -417,8 +417,8 @@ namespace FenreRix.ScriptEditor.Shared
         {
             // At least one line, so an empty command keeps one line of height. Example: 3 display
             // lines of 13 px give 3 * 13 + 2 = 41.
-            int maxHeight = Math.Max(1,edbCommand.SelectedView.DisplayLines.Count);
-            int newHeight = maxHeight * edbCommand.SelectedView.DisplayLineHeight + 2;
+            int lineCount = Math.Max(1,edbCommand.SelectedView.DisplayLines.Count);
+            int newHeight = lineCount * edbCommand.SelectedView.DisplayLineHeight + 2;
             if (newHeight != edbCommand.Height)
                 edbCommand.Height = newHeight;
         }
