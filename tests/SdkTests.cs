@@ -308,12 +308,15 @@ namespace ScriptEditor.Tests
             context.DebuggerStateChanged += (s, e) => { if (run && context.DebuggerState == FenreRix.SDK.DebuggerState.Running) Thread.Sleep(500); };
             try
             {
-                m_Program.Type("$global:seen = $null; $PGSE.DebugContext.add_DebuggerStateChanged({ if ($null -ne $global:seen) { $global:seen += [string]$args[0].DebugContext.DebuggerState } }); "
-                    + "$f = $PGSE.DocumentWindows.Add('" + f + "')");
+                // The script block takes its time at the run's end, so that the program's own commands after
+                // the run, and the line typed next, reach the session while it runs.
+                m_Program.Type("$global:seen = $null; $PGSE.DebugContext.add_DebuggerStateChanged({ if ($null -ne $global:seen) { $global:seen += [string]$args[0].DebugContext.DebuggerState; "
+                    + "if ($global:seen[-1] -eq 'Stopped') { Start-Sleep -Milliseconds 1000 } } }); $f = $PGSE.DocumentWindows.Add('" + f + "')");
                 m_Program.WaitFor(() => m_Program.Main.GetDebuggerManager().State == ShellExecutingState.Idle, "idle");
                 run = true;
                 Click("Debug.Run");
                 m_Program.WaitFor(() => m_Program.Output.Contains("seen="), "the run");
+                Assert.Contains("all=Running,Stopped", m_Program.Type("'all=' + ($global:seen -join ',')"));
             }
             finally
             {

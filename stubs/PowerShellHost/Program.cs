@@ -2,8 +2,8 @@
 // (stubs/PowerShell) starts this program once per runspace and once for parsing. It holds the real
 // runspace (Microsoft.PowerShell.SDK) and talks over standard input and output, one JSON object a line.
 //   in:  {"op":"open"|"invoke"|"stop"|"parse"|"close"|"reply"|"sb", ...} ("sb" runs a script block sent
-//        earlier, nested on the thread that waits for the caller, if one does; while a script runs, on the
-//        next one that does or once the run ends)
+//        earlier; "sb" and "invoke" run nested on the thread that waits for the caller, if one does; while
+//        the session runs something else, on the next one that does or once the session is free)
 //   out: {"re":id,...} answers an op; {"ev":"state"|"out"|"err","pipe":id,...} reports a pipeline;
 //        {"req":n,"call":...} calls the caller's host, debugger or objects (Bridge.cs) and waits for
 //        {"op":"reply","re":n}.
@@ -33,16 +33,17 @@ namespace PowerShellHost
         internal static Runspace Rs;
 
         // A thread that waits for the caller (stopped at a breakpoint, or in a call to the caller's objects)
-        // serves its queue: nested pipelines and script blocks, until the reply comes.
+        // serves its queue: pipelines and script blocks, run nested, until the reply comes.
         class Waiter { public int Req; public BlockingCollection<JsonObject> Queue = new(); }
         static readonly List<Waiter> _waiters = new();   // innermost last
         static volatile Waiter _stop;
 
         static Waiter Innermost() { lock (_waiters) return _waiters.Count > 0 ? _waiters[^1] : null; }
 
-        // Script blocks sent while a script runs and no thread waits: the next thread that waits runs them, or
-        // the session once it is free.
+        // Script blocks and pipelines sent while the session runs something else and no thread waits: the next
+        // thread that waits runs them, or the session once it is free, one at a time.
         static readonly List<JsonObject> _later = new();
+        static bool _busy;   // the session runs a caller's pipeline or a script block of its own
 
         static void Wait(Waiter w)
         {
@@ -157,17 +158,13 @@ namespace PowerShellHost
                     Send(Parse((int)m["id"], (string)m["text"]));
                     break;
                 case "invoke":
-                    var s = Innermost();
-                    if ((bool?)m["nested"] == true && s != null) s.Queue.Add(m);
-                    else Task.Run(() => RunPipeline(m, false));
-                    break;
                 case "sb":
                     lock (_waiters)
                     {
                         var i = Innermost();
                         if (i != null) i.Queue.Add(m);
-                        else if (Rs.RunspaceAvailability == RunspaceAvailability.Busy) _later.Add(m);
-                        else Task.Run(() => RunScriptBlock(m, false));
+                        else if (_busy) _later.Add(m);
+                        else { _busy = true; Task.Run(() => Start(m)); }
                     }
                     break;
                 case "stop":
@@ -197,13 +194,6 @@ namespace PowerShellHost
                         $raw.SetBufferContents(@{ Top = -1; Bottom = -1; Right = -1; Left = -1 },
                             @{ Character = ' '; ForegroundColor = $raw.ForegroundColor; BackgroundColor = $raw.BackgroundColor }) }")
                         .AddScript(Bridge.NewObject).Invoke();
-                Rs.AvailabilityChanged += (s, e) =>
-                {
-                    if (e.RunspaceAvailability != RunspaceAvailability.Available) return;
-                    List<JsonObject> later;
-                    lock (_waiters) { later = _later.ToList(); _later.Clear(); }
-                    if (later.Count > 0) Task.Run(() => later.ForEach(l => RunScriptBlock(l, false)));
-                };
                 Rs.Debugger.SetDebugMode(DebugModes.LocalScript);
                 Rs.Debugger.DebuggerStop += OnDebuggerStop;
                 Rs.Debugger.BreakpointUpdated += (s, e) => Call("bp", new JsonObject
@@ -213,6 +203,27 @@ namespace PowerShellHost
             }
             catch (Exception ex) { reply["throw"] = Wire.Exception(ex); }
             Send(reply);
+        }
+
+        /// <summary>Runs a script block or a caller's pipeline in the session, which is its own until it ends.</summary>
+        static void Start(JsonObject m)
+        {
+            if ((string)m["op"] == "sb") { RunScriptBlock(m, false); Free(); }
+            else RunPipeline(m, false);
+        }
+
+        /// <summary>The session is free: what was sent meanwhile runs next.</summary>
+        static void Free()
+        {
+            JsonObject next;
+            lock (_waiters)
+            {
+                _busy = _later.Count > 0;
+                if (!_busy) return;
+                next = _later[0];
+                _later.RemoveAt(0);
+            }
+            Task.Run(() => Start(next));
         }
 
         static JsonObject Parse(int id, string text)
@@ -320,7 +331,7 @@ namespace PowerShellHost
                         bool done = info.State > PipelineState.Stopping;
                         if (done) Drain();
                         SendState(info);
-                        if (done) { _pipes.TryRemove(id, out _); p.Dispose(); }
+                        if (done) { _pipes.TryRemove(id, out _); p.Dispose(); Free(); }
                     };
                     if (input != null) foreach (var v in input) p.Input.Write(Wire.Value(v));
                     p.Input.Close();
@@ -330,6 +341,7 @@ namespace PowerShellHost
             catch (Exception ex)
             {
                 Send(new JsonObject { ["ev"] = "state", ["pipe"] = id, ["state"] = "Failed", ["reason"] = Wire.Exception(ex) });
+                if (!nested) Free();
             }
             finally { if (nested) { _pipes.TryRemove(id, out _); p?.Dispose(); } }
         }
